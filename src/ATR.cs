@@ -1,0 +1,53 @@
+#region Using declarations
+using System;
+using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
+using System.Windows.Media;
+using System.Xml.Serialization;
+using NinjaTrader.Cbi;
+using NinjaTrader.Data;
+using NinjaTrader.Gui.Chart;
+using NinjaTrader.NinjaScript.DrawingTools;
+#endregion
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+	public class ATR : Indicator
+	{
+		protected override void OnStateChange()
+		{
+			if (State == State.SetDefaults)
+			{
+				Description									= NinjaTrader.Custom.Resource.NinjaScriptIndicatorDescriptionATR;
+				Name										= NinjaTrader.Custom.Resource.NinjaScriptIndicatorNameATR;
+				IsSuspendedWhileInactive					= true;
+				Period										= 14;
+
+				AddPlot(Brushes.DarkCyan, NinjaTrader.Custom.Resource.NinjaScriptIndicatorNameATR);
+			}
+		}
+
+		protected override void OnBarUpdate()
+		{
+			double currentHigh	= High[0];
+			double currentLow	= Low[0];
+
+			if (CurrentBar == 0)
+			{ 
+				Value[0] = currentHigh - currentLow;
+				return;
+			}
+
+			double previousClose = Close[1];
+			double trueRange	= Math.Max(Math.Abs(currentLow - previousClose), Math.Max(currentHigh - currentLow, Math.Abs(currentHigh - previousClose)));
+			Value[0] = ((Math.Min(CurrentBar  + 1, Period) - 1) * Value[1] + trueRange) / Math.Min(CurrentBar  + 1, Period);
+		}
+
+		#region Properties
+		[Range(1, int.MaxValue), NinjaScriptProperty]
+		[Display(ResourceType = typeof(NinjaTrader.Custom.Resource), Name = "Period", GroupName = "NinjaScriptParameters", Order = 0)]
+		public int Period
+		{ get; set; }
+		#endregion
+	}
+}

@@ -1,0 +1,223 @@
+using NinjaTrader.NinjaScript;
+using System;
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+    public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
+    {
+        private int v237ModuleErrorCount;
+        private int v53OnBarErrors, v53OnDepthErrors, v53OnMarketDataErrors;
+        private System.Collections.Generic.Dictionary<int,BarOfSnapshot> snapshots;
+        private long v2957ContextTransactionFailureCount, v2957ContextTransactionRecoveryCount;
+        private string v410PubPath;
+        private long v428Nest, v428DepthFanRef, v428DepthFanEq;
+        [System.ThreadStatic] private static int t428Owner, t428Kind;
+        private long v428HistBip0Calls;
+        private V428Counts v428Counts;
+        private int v428DrawPending;
+        private long v428DrawUtcTicks;
+        private long v428KeySkips;
+        private long v428PubTidDiff, v428FbN, v428FbBip, v428FbTimeMis, v428FbOff, v428V398HistMut;
+        private int v428V398HistLoad, v428V398HistLoadChg;
+        private long v428Err;
+        private readonly System.Collections.Generic.Dictionary<int,V238ResearchFeatureSnapshot> v238FeatureByBar;
+        private readonly System.Collections.Generic.Dictionary<int,V238ResearchSetupAudit> v238SetupAuditByBar;
+        private readonly System.Collections.Generic.Dictionary<int,System.Collections.Generic.List<V238SetupOption>> v238SetupOptionsByBar;
+        private readonly System.Collections.Generic.Dictionary<int,System.Collections.Generic.List<V238SetupOption>> v254BaseSetupOptionsByBar;
+        private readonly System.Collections.Generic.Dictionary<int,System.Collections.Generic.List<V238SetupOption>> v254AdditiveSetupOptionsByBar;
+        private readonly System.Collections.Generic.Dictionary<int,System.Collections.Generic.List<V358BigTradeVisual>> v363HistoricalParentsByBar;
+        private readonly System.Collections.Generic.Dictionary<int,UnifiedMarketContext> v251FrozenDecisionContextByBar;
+        private readonly System.Collections.Generic.Dictionary<int,V216QBarState> v216QBarStates;
+        private readonly System.Collections.Generic.HashSet<int> v216QCompletedFlowRenderedBars;
+        private readonly long[] v428CbN = new long[3], v428CbBip = new long[24], v428CbTicks = new long[3], v428CbMaxTicks = new long[3], v428CoreN = new long[16], v428CoreTicks = new long[16], v428CoreMax = new long[16], v428Pub = new long[4], v428Ovl = new long[9], v428Lk = new long[10], v428PathN = new long[24], v428PathOff = new long[24], v428SrcN = new long[4];
+        private readonly int[] v428InTid = new int[3], v428Tids = new int[24];
+        private readonly long[] v428TidsOver = new long[3];
+        private readonly int v428Id = System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(new object());
+        private readonly object v428PipeLock = new object();
+        private readonly double[] v428Pipe = new double[20];
+        private double v428LoadMs, v428RtMs, v428TransMs;
+        private long v428HistBip0AtTransition;
+        private int v428TickReplay;
+        private long v428HeapPostG2;
+        private int v428DrawCount;
+        private readonly object v428PathLock = new object();
+        private readonly string[] v428PathName = new string[24], v428SrcName = new string[4];
+        private int v428NBips;
+        private static readonly double V428MsPerTick = 1e3 / System.Diagnostics.Stopwatch.Frequency;
+        private static readonly string[] V428CountNames = { "init", "ltsv1", "ltsv2", "ltsd_c", "ltsd_e", "ltsd_x", "v249", "v247_5", "frozen", "snap_rt", "snap_en", "trade", "entrynt", "exitnt", "tm_on", "tm_enq", "tm_cb", "tm_cb_err", "tm_stop", "tm_sv_p", "tm_sv_d", "tm_sv_e", "tm_sv_x", "tm_sv_skip", "tm_sv_err", "tm_seen_trk", "tm_xm", "tm_xm_ord0" };
+        private string V428MemText()
+        {
+            var t=new System.Text.StringBuilder(640);
+            t.Append("heap_mb=").Append(V428N(GC.GetTotalMemory(false)/1048576.0))
+                .Append(" heap_g2_mb=").Append(V428N(System.Threading.Interlocked.Read(ref v428HeapPostG2)<0L?double.NaN:System.Threading.Interlocked.Read(ref v428HeapPostG2)/1048576.0))
+                .Append(" gc=").Append(GC.CollectionCount(0)).Append('/').Append(GC.CollectionCount(1)).Append('/').Append(GC.CollectionCount(2))
+                .Append(" srv=").Append(System.Runtime.GCSettings.IsServerGC?1:0)
+                .Append(" draw=").Append(System.Threading.Volatile.Read(ref v428DrawCount));
+            var c=System.Threading.Volatile.Read(ref v428Counts);
+            if(c!=null){t.Append(" bar=").Append(c.Bar);for(int i=0;i<c.N.Length&&i<V428CountNames.Length;i++)t.Append(' ').Append(V428CountNames[i]).Append('=').Append(c.N[i]);t.Append(" bars=");for(int i=0;i<c.Bars.Length;i++){if(i>0)t.Append('/');t.Append(c.Bars[i]);}}
+            return t.ToString();
+        }
+        private string V428KeysText()
+        {
+            int c=CurrentBar;var t=new System.Text.StringBuilder(640);t.Append("cur=").Append(c);
+            V428Range<V238ResearchFeatureSnapshot>(t,"feat",v238FeatureByBar,c);
+            V428Range<V238ResearchSetupAudit>(t,"audit",v238SetupAuditByBar,c);
+            V428Range<System.Collections.Generic.List<V238SetupOption>>(t,"opt",v238SetupOptionsByBar,c);
+            V428Range<System.Collections.Generic.List<V238SetupOption>>(t,"opt_b",v254BaseSetupOptionsByBar,c);
+            V428Range<System.Collections.Generic.List<V238SetupOption>>(t,"opt_a",v254AdditiveSetupOptionsByBar,c);
+            V428Range<BarOfSnapshot>(t,"snaps",snapshots,c);
+            V428Range<V216QBarState>(t,"qstates",v216QBarStates,c);
+            V428Range<System.Collections.Generic.List<V358BigTradeVisual>>(t,"parents",v363HistoricalParentsByBar,c);
+            V428Range<UnifiedMarketContext>(t,"frozen",v251FrozenDecisionContextByBar,c);
+            t.Append(" rendered=");
+            try{int n=0,mn=int.MaxValue,mx=int.MinValue;foreach(int b in v216QCompletedFlowRenderedBars){n++;if(b<mn)mn=b;if(b>mx)mx=b;}if(n==0)t.Append('0');else t.Append(n).Append('[').Append(mn).Append("..").Append(mx).Append(']').Append("span=").Append(c-mn);}catch(Exception e){t.Append("skip:").Append(e.GetType().Name);System.Threading.Interlocked.Increment(ref v428KeySkips);}
+            return t.ToString();
+        }
+        private void V428Range<T>(System.Text.StringBuilder sb,string name,System.Collections.Generic.Dictionary<int,T> d,int cur)
+        {
+            sb.Append(' ').Append(name).Append('=');
+            if(d==null){sb.Append("null");return;}
+            try{int n=0,mn=int.MaxValue,mx=int.MinValue;foreach(int k in d.Keys){n++;if(k<mn)mn=k;if(k>mx)mx=k;}if(n==0)sb.Append('0');else sb.Append(n).Append('[').Append(mn).Append("..").Append(mx).Append("]span=").Append(cur-mn);}catch(Exception e){sb.Append("skip:").Append(e.GetType().Name);System.Threading.Interlocked.Increment(ref v428KeySkips);}
+        }
+        private string V428PerfText()
+        {
+            int j,p;var t=new System.Text.StringBuilder(768);
+            for(int h=0;h<2;h++){t.Append(h==0?"core_h":" core_r");for(j=0;j<v428NBips;j++){p=h*8+j;long cc=System.Threading.Interlocked.Read(ref v428CoreN[p]);t.Append(" b").Append(j).Append("=n").Append(cc).Append(",avg_us").Append(V428N(cc>0?System.Threading.Interlocked.Read(ref v428CoreTicks[p])*V428MsPerTick*1000.0/cc:double.NaN)).Append(",max_ms").Append(V428N(System.Threading.Interlocked.Read(ref v428CoreMax[p])*V428MsPerTick));}}
+            var pipe=new double[20];lock(v428PipeLock)Array.Copy(v428Pipe,pipe,pipe.Length);
+            for(int h=0;h<2;h++){int o=h*10;double cc=pipe[o];t.Append(h==0?" pipe_h n=":" pipe_r n=").Append(V428N(cc)).Append(" avg=").Append(V428N(cc>0?pipe[o+1]/cc:double.NaN)).Append(" max=").Append(V428N(pipe[o+2])).Append(" ph_ms=").Append(V428N(pipe[o+3])).Append('/').Append(V428N(pipe[o+4])).Append('/').Append(V428N(pipe[o+5])).Append('/').Append(V428N(pipe[o+6])).Append('/').Append(V428N(pipe[o+7])).Append('/').Append(V428N(pipe[o+8])).Append('/').Append(V428N(pipe[o+9]));}
+            t.Append(" load_ms=").Append(V428N(v428LoadMs)).Append(" rt_ms=").Append(V428N(System.Threading.Volatile.Read(ref v428RtMs))).Append(" trans_ms=").Append(V428N(System.Threading.Volatile.Read(ref v428TransMs))).Append(" hist_bars=").Append(v428HistBip0AtTransition).Append(" hist_calls=").Append(v428HistBip0Calls).Append(" tick_replay=").Append(v428TickReplay);return t.ToString();
+        }
+        private string V428ThrText()
+        {
+            var t=new System.Text.StringBuilder(640);
+            t.Append("cb=").Append(System.Threading.Interlocked.Read(ref v428CbN[0])).Append('/').Append(System.Threading.Interlocked.Read(ref v428CbN[1])).Append('/').Append(System.Threading.Interlocked.Read(ref v428CbN[2]));long ov=0;for(int i=0;i<9;i++)ov+=System.Threading.Interlocked.Read(ref v428Ovl[i]);t.Append(" ovl=").Append(ov).Append(" m=");for(int i=0;i<9;i++){if(i>0)t.Append(',');t.Append(System.Threading.Interlocked.Read(ref v428Ovl[i]));}t.Append(" nest=").Append(System.Threading.Interlocked.Read(ref v428Nest)).Append(" fan=").Append(System.Threading.Interlocked.Read(ref v428DepthFanRef)).Append('/').Append(System.Threading.Interlocked.Read(ref v428DepthFanEq));
+            for(int p=0;p<3;p++){t.Append(p==0?" tid_bar=":(p==1?" tid_md=":" tid_depth="));bool any=false;for(int j=0;j<8;j++){int v=System.Threading.Volatile.Read(ref v428Tids[p*8+j]);if(v!=0){if(any)t.Append(',');t.Append(v);any=true;}}if(!any)t.Append('-');long over=System.Threading.Interlocked.Read(ref v428TidsOver[p]);if(over>0)t.Append("+").Append(over);}
+            for(int p=0;p<3;p++){t.Append(p==0?" bip_bar=":(p==1?" bip_md=":" bip_depth="));for(int j=0;j<v428NBips;j++){if(j>0)t.Append('/');t.Append(System.Threading.Interlocked.Read(ref v428CbBip[p*8+j]));}}
+            t.Append(" in_ms=").Append(V428N(System.Threading.Interlocked.Read(ref v428CbTicks[0])*V428MsPerTick)).Append('/').Append(V428N(System.Threading.Interlocked.Read(ref v428CbTicks[1])*V428MsPerTick)).Append('/').Append(V428N(System.Threading.Interlocked.Read(ref v428CbTicks[2])*V428MsPerTick)).Append(" max_ms=").Append(V428N(System.Threading.Interlocked.Read(ref v428CbMaxTicks[0])*V428MsPerTick)).Append('/').Append(V428N(System.Threading.Interlocked.Read(ref v428CbMaxTicks[1])*V428MsPerTick)).Append('/').Append(V428N(System.Threading.Interlocked.Read(ref v428CbMaxTicks[2])*V428MsPerTick));
+            t.Append(" pub=").Append(System.Threading.Interlocked.Read(ref v428Pub[0])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Pub[1])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Pub[2])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Pub[3])).Append(" pub_tid_diff=").Append(System.Threading.Interlocked.Read(ref v428PubTidDiff));
+            lock(v428PathLock)for(int i=0;i<v428PathName.Length&&v428PathName[i]!=null;i++)t.Append(" path_").Append(v428PathName[i]).Append('=').Append(v428PathN[i]).Append('/').Append(v428PathOff[i]);
+            return t.ToString();
+        }
+        private string V428MiscText()
+        {
+            var t=new System.Text.StringBuilder(384);
+            t.Append("tx_fail=").Append(System.Threading.Interlocked.Read(ref v2957ContextTransactionFailureCount)).Append(" tx_recov=").Append(System.Threading.Interlocked.Read(ref v2957ContextTransactionRecoveryCount)).Append(" err_bar=").Append(System.Threading.Volatile.Read(ref v53OnBarErrors)).Append(" err_md=").Append(System.Threading.Volatile.Read(ref v53OnMarketDataErrors)).Append(" err_depth=").Append(System.Threading.Volatile.Read(ref v53OnDepthErrors)).Append(" err_mod=").Append(System.Threading.Volatile.Read(ref v237ModuleErrorCount)).Append(" fb=").Append(System.Threading.Interlocked.Read(ref v428FbN)).Append('/').Append(System.Threading.Interlocked.Read(ref v428FbBip)).Append('/').Append(System.Threading.Interlocked.Read(ref v428FbTimeMis)).Append('/').Append(System.Threading.Interlocked.Read(ref v428FbOff))
+                .Append(" lookup_h=").Append(System.Threading.Interlocked.Read(ref v428Lk[0])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Lk[1])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Lk[2])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Lk[3])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Lk[4])).Append(" lookup_r=").Append(System.Threading.Interlocked.Read(ref v428Lk[5])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Lk[6])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Lk[7])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Lk[8])).Append('/').Append(System.Threading.Interlocked.Read(ref v428Lk[9]))
+                .Append(" v398_hist_mut=").Append(System.Threading.Interlocked.Read(ref v428V398HistMut)).Append(" v398_hist_load=").Append(v428V398HistLoad).Append(" v398_hist_load_chg=").Append(v428V398HistLoadChg)
+                .Append(" keys_skip=").Append(System.Threading.Interlocked.Read(ref v428KeySkips)).Append(" d28_err=").Append(System.Threading.Interlocked.Read(ref v428Err)).Append(" v410_err=").Append(V410ErrSum());
+            lock(v428PathLock)for(int i=0;i<v428SrcName.Length&&v428SrcName[i]!=null;i++)t.Append(" src_").Append(v428SrcName[i]).Append('=').Append(v428SrcN[i]);
+            return t.ToString();
+        }
+        // DRAW object-set summary: enumerates DrawObjects on the chart dispatcher, read-only,
+        // with at most one snapshot pending at a time.
+        private void V428RequestDrawSnapshot()
+        {
+            try
+            {
+                var cc=ChartControl;
+                if(cc==null||cc.Dispatcher==null)
+                    return;
+                if(System.Threading.Interlocked.Exchange(ref v428DrawPending,1)==1)
+                    return;
+                cc.Dispatcher.InvokeAsync(V428DrawSnapshotUi);
+            }
+            catch(Exception ex)
+            {
+                System.Threading.Volatile.Write(ref v428DrawPending,0);
+                V428CountErr(ex);
+            }
+        }
+        private void V428DrawSnapshotUi()
+        {
+            try
+            {
+                if(DrawObjects==null)
+                    return;
+                var objs=DrawObjects.ToList();
+                var groups=new System.Collections.Generic.Dictionary<string,int>(System.StringComparer.Ordinal);
+                int attached=0;
+                int other=0;
+                foreach(var d in objs)
+                {
+                    var dt=d as NinjaTrader.NinjaScript.DrawingTools.DrawingTool;
+                    if(dt==null){other++;continue;}
+                    if(dt.IsAttachedToNinjaScript)attached++;
+                    string g=V428TagGroup(dt.Tag);
+                    int c;
+                    if(groups.TryGetValue(g,out c))groups[g]=c+1;
+                    else if(groups.Count<64)groups[g]=1;
+                    else other++;
+                }
+                System.Threading.Volatile.Write(ref v428DrawCount,objs.Count);
+                System.Threading.Interlocked.Exchange(ref v428DrawUtcTicks,System.DateTime.UtcNow.Ticks);
+                var pairs=new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string,int>>(groups);
+                pairs.Sort((a,b)=>b.Value.CompareTo(a.Value));
+                var t=new System.Text.StringBuilder(512);
+                t.Append("DRAW total=").Append(objs.Count).Append(" attached=").Append(attached)
+                    .Append(" other=").Append(other).Append(" groups=").Append(groups.Count);
+                for(int i=0;i<pairs.Count&&i<16;i++)
+                    t.Append(' ').Append(pairs[i].Key).Append('=').Append(pairs[i].Value);
+                V428Log(t.ToString(),false,false);
+            }
+            catch(Exception ex){V428CountErr(ex);}
+            finally{System.Threading.Volatile.Write(ref v428DrawPending,0);}
+        }
+        // Stable family key from a draw tag: the tag is cut, within its first 24 characters, at the first
+        // separator that is followed by a digit or '-' (e.g. "FBV2_READABILITY_789##" -> FBV2_READABILITY).
+        private static string V428TagGroup(string tag)
+        {
+            if(string.IsNullOrEmpty(tag))
+                return "(none)";
+            int n=Math.Min(tag.Length,24);
+            for(int i=1;i<n;i++)
+            {
+                char ch=tag[i];
+                if((ch=='_'||ch==' '||ch=='|'||ch==':'||ch=='@'||ch=='#')
+                    &&i+1<tag.Length&&(char.IsDigit(tag[i+1])||tag[i+1]=='-')){n=i;break;}
+            }
+            string g=tag.Substring(0,n);
+            return g.IndexOf(' ')<0&&g.IndexOf('=')<0?g:g.Replace(' ','_').Replace('=','_');
+        }
+        private void V428Diag(V410Ctx k)
+        {
+            if(k==null)return;
+            var s=k.Sb;if(s==null)return;
+            int src=3;
+            if(k.OnBarThread)src=0;
+            else if(t428Owner==v428Id){if(t428Kind==2||t428Kind==3)src=t428Kind-1;}
+            System.Threading.Interlocked.Increment(ref v428Pub[src]);
+            if(System.Threading.Volatile.Read(ref v428InTid[0])!=0&&System.Threading.Volatile.Read(ref v428InTid[0])!=System.Threading.Thread.CurrentThread.ManagedThreadId)
+                System.Threading.Interlocked.Increment(ref v428PubTidDiff);
+            string sid=System.Threading.Volatile.Read(ref v410PubPath);var snap=k.Snap;string ds=snap==null?null:snap.DeltaSource;
+            if(sid!=null||(k.Live&&ds!=null))lock(v428PathLock)
+            {
+                if(sid!=null){int si=V428Slot(v428PathName,sid);if(si>=0){v428PathN[si]++;if(src!=0)v428PathOff[si]++;}}
+                if(k.Live&&ds!=null){int si=V428Slot(v428SrcName,ds);if(si>=0)v428SrcN[si]++;}
+            }
+            if(snap!=null&&string.Equals(ds,"PRIMARY_OHLC_CONTEXT_FALLBACK",StringComparison.Ordinal))
+            {
+                System.Threading.Interlocked.Increment(ref v428FbN);
+                if(k.OnBarThread)
+                {
+                    if(BarsInProgress!=0)System.Threading.Interlocked.Increment(ref v428FbBip);
+                    var b0=BarsArray!=null&&BarsArray.Length>0?BarsArray[0]:null;
+                    if(b0!=null&&snap.BarIndex>=0&&snap.BarIndex<b0.Count&&b0.GetTime(snap.BarIndex).Ticks!=snap.Time.Ticks)
+                        System.Threading.Interlocked.Increment(ref v428FbTimeMis);
+                }
+                else System.Threading.Interlocked.Increment(ref v428FbOff);
+            }
+            if(k.Minute%30!=0)return;
+            V428AppendDiag(s,k.Live);
+        }
+        private static int V428Slot(string[] names,string key)
+        {
+            for(int i=0;i<names.Length;i++)
+            {
+                if(names[i]==null){names[i]=key.Length>32?key.Substring(0,32):key;return i;}
+                if(string.Equals(names[i],key,StringComparison.Ordinal)
+                    ||(key.Length>32&&string.Equals(names[i],key.Substring(0,32),StringComparison.Ordinal)))return i;
+            }
+            return -1;
+        }
+    }
+}
