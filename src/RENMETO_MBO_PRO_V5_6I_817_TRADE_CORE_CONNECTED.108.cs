@@ -22,7 +22,6 @@ using SharpDX;
 using SharpDX.DirectWrite;
 using TextAlignment = SharpDX.DirectWrite.TextAlignment;
 using DWFactory = SharpDX.DirectWrite.Factory;
-using TextPosition = SharpDX.DirectWrite.TextPosition;
 using DrawingBrush = System.Windows.Media.Brush;
 using DxBrush = SharpDX.Direct2D1.Brush;
 #endregion

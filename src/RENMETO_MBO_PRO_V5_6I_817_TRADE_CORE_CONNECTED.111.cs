@@ -21,7 +21,7 @@ namespace NinjaTrader.NinjaScript.Indicators
     {
         #region V2.24 immutable snapshot, decision contract, and deep research contract
 
-        private sealed class V224BookLevelSnapshot
+        private sealed partial class V224BookLevelSnapshot
         {
             public string LevelClass = "";
             public string Source = "L2";
@@ -819,7 +819,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public readonly HashSet<string> Days = new HashSet<string>(StringComparer.Ordinal);
         }
 
-        private sealed class V301EntryGapShadowResult
+        private sealed partial class V301EntryGapShadowResult
         {
             public bool Triggered;
             public bool Causal;

@@ -55,7 +55,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             if (State != State.Realtime && !V410IsLifecycleStatus(status))
                 return;
-            int version = Interlocked.Increment(ref v2957ContextStatusVersion);
+            int version = (int)Interlocked.Increment(ref v2957ContextStatusVersion);
             AKTradeCoreSharedBus.PublishRuntimeStatus(new AKTradeCoreRuntimeStatusSnapshot
             {
                 Version = version,

@@ -1,4 +1,3 @@
-using AK;
 using NinjaTrader.Cbi;
 using NinjaTrader.Gui.Chart;
 using NinjaTrader.Gui.Tools;

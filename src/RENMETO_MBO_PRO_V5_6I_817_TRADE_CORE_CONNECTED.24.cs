@@ -18,7 +18,6 @@ using NinjaTrader.Gui.Chart;
 using NinjaTrader.NinjaScript.Indicators;
 using System.Runtime.InteropServices;
 using NinjaTrader.NinjaScript;
-using NinjaTrader.NinjaScript.Bars;
 using SharpDX;
 using SharpDX.Direct2D1;
 

@@ -23,26 +23,12 @@ using NTAlertPriority = NinjaTrader.Cbi.Priority;
 
 namespace NinjaTrader.NinjaScript.Indicators
 {
-    public class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
+    public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
     {
-        private UnifiedMarketContext unifiedContext;
 
-        public int BigTradeMinVolume { get; set; }
 
-        private const double V354ChallengeMinForce = 60.0;
-        private const double V355DMinNativeConfidence = 45.0;
 
-        private const int V252TimeAnchorMaxAgeBars = 80;
-        private bool PreferTapeEventsForBigTrades;
-        private int MaxBigTradeEventsPerBar;
-        private int MinimumMarkerSpacingTicks;
-        private const double V356DMboSameSideEpisodeTicks = 14.0;
 
-         private const double V410BtMinLots = 20.0;
-        private const int V410DROP_DIAG = 50;
-        private const int V410D20MacroMaxDays = 70;
-        private const double V410PaceQuietSecFrac = 0.25;
-        private const int V30ShutdownBusyWaitMs = 150;
 
 
         private double V202SetupScorePro(BarOfSnapshot snap, double bestEntryR, string bt, string lq, string mg, string ac, string evr, string seq)

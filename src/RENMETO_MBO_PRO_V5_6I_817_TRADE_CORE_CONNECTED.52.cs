@@ -20,9 +20,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 	public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
 	{
 		#region V354 Zero-interference profitability scorecard
-		private const double V354ChallengeMinForce = 60.0;
-		private const double V354LowImpact = 40.0;
-		private const double V354PersistenceWeight = 0.10;
 		#endregion
 
 		#region V74 AK Production POI GIANT consolidated core
@@ -32,14 +29,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 		#region V75 AK TAPE CORE A + TRUE PRINT LOG + LOSS AUTOPSY
 
-		private StreamWriter v75LogWriter = null;
-		private StreamWriter v188ResearchWriter = null;
 		#endregion
 
 		#region V125 Precision-on-chop stability unlock
 
-		private const double V250EntryPriceParityToleranceTicks = 0.01;
-		private const double V250RobustVe15 = 1.5;
 		#endregion
 
 		#region V1P BIG TRADE / DOM SUPPORT OVERRIDE
@@ -53,36 +46,29 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 		#region V201 UNIFIED BIG TRADE CORE
 
-		private bool V1PEnableCanonicalBigTradeEngine;
 
-		private bool V1PUseVolumetricFallback;
 
-		private int V1PMinClusterVolume;
 
 		#endregion
 
 		#region V61 AGGRESSION PERSISTENCE / R3 TIERED ENTRY UPGRADE
 
-		private int V61EdgeNearTicks;
 
 		#endregion
 
 		#region V356 DOM ABSORPTION + EDGE TACTICAL V608.3 EXPORTED KPI RECOVERY
 
-		private const double V356DMboSameSideEpisodeTicks = 14.0;
 
 		#endregion
 
 		#region V368D 2.1 BIGTRADE TAPE A + LEVEL FALLBACK COMPATIBILITY PATCH
 
-		private const double V410BtMinLots = 20.0;
 
 		#endregion
 
 		#region V201 UNIFIED MARKET CONTEXT SHADOW LAYER
 
 
-		private RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED.UnifiedMarketContext unifiedContext = null;
 		#endregion
 
 		#region V201 ADVANCED BIG TRADE FLOW / METAFISICA / RISK TELEMETRY

@@ -16,10 +16,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 {
     public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
     {
-        private const double V354ChallengeMinForce = 60.0;
-        private const double V354TradeForceMultiplier = 0.95;
-        private const double V410BtMinLots = 20.0;
-        private const double V410PaceQuietSecFrac = 0.25;
         public int V286ComposerOutcomeBars { get; set; }
         public bool V286ComposerUseAtrNormalization { get; set; }
         public double V286ComposerMinAtrMove { get; set; }
@@ -28,21 +24,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         public int V292ComposerBlockLengthDays { get; set; }
         public int V292ComposerEpisodeCooldownBars { get; set; }
         public int ResearchWindowCalendarDays { get; set; }
-        private int v292M2SAmbiguousEntryBars;
-        private int v292M2SAmbiguousBothHits;
-        private int v292M2SEntryBarStopRisk;
-        private int v292M2SSegmentTradingDayFallbacks;
-        private int v292M2SSegmentTradingDayCount;
-        private bool v292M2SSegmentMapReady;
-        private int v292M2SExecutableExactDedupBlocks;
-        private int v292M2SExecutableOverlapBlocks;
-        private int v292M2SExecutableTrades;
-        private int v292M2SRawInferenceObservations;
-        private DateTime v281RequestedResearchEndTradingDay;
-        private DateTime v269EffectiveResearchStart;
-        private DateTime v275ResolvedResearchEndDate;
-        private readonly Dictionary<string, List<V292M2SPortfolioObservation>> v292M2SObservationsByBase;
-        private readonly List<DateTime> v292M2SSegmentTradingDays;
         private void V286M2SResolveOutcome(int sourceBar,V286M2SArchetype a,V286M2SEntryResult r)
         {
             if(a==null||r==null||!r.Triggered||TickSize<=0)return;

@@ -443,7 +443,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				EnableAKQuoteEventOFIImpactLab		= true;
 				EnableAKQuoteEventOFIAuditLog		= false;
 				AKQuoteRollingWindowBars			= 250;
-				AKQuoteOFIProxyUnit					= 1000.0;
+				AKQuoteOFIProxyUnit					= 1000;
 				AKQuoteExpectedImpactScale			= 0.035;
 				AKQuoteShockZ						= 1.8;
 				AKQuoteFailMaxProgressTicks			= 4.0;
@@ -806,7 +806,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				V356GEnableAlertSystem                  = true;
 				V356GAlertsRealtimeOnly                 = true;
 				V356GEnableDeltaAlert                   = true;
-				V356GDeltaAlertThreshold                = 60.0;
+				V356GDeltaAlertThreshold                = 60;
 				V356GDeltaAlertBuy                      = true;
 				V356GDeltaAlertSell                     = true;
 				V356GDeltaAlertOncePerBar               = true;
@@ -821,8 +821,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 				V357BNearEdgeTicks                      = 5;
 				V357BSweepMinTicks                      = 2;
 				V357BRetestToleranceTicks               = 3;
-				V357BDeltaExtremeThreshold              = 100.0;
-				V357BDeltaFlipThreshold                 = 40.0;
+				V357BDeltaExtremeThreshold              = 100;
+				V357BDeltaFlipThreshold                 = 40;
 				V357BOutcomeHorizonBars                 = 30;
 				V357BStopTicks                          = 20;
 				V357CPreviousEdgeInteractionTicks = 5;

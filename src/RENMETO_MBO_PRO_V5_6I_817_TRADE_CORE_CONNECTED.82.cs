@@ -11,7 +11,6 @@ using NinjaTrader.Cbi;
 using NinjaTrader.Core;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.DrawingTools;
-using RENMETO.Orderflow;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Indicators
@@ -50,10 +49,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         [Browsable(false), XmlIgnore] public double V61EdgeAuthorityScore { get { return unifiedContext != null ? unifiedContext.EdgeAuthorityScore : 0; } }
         [Browsable(false), XmlIgnore] public double V61EdgeFlowConfluenceScore { get { return unifiedContext != null ? unifiedContext.EdgeFlowConfluenceScore : 0; } }
 
-        [Browsable(false)][NinjaScriptProperty]
-        [Range(1, int.MaxValue)]
-        [Display(Name="BigTrade Minimum Volume", Order=1, GroupName="05 Order Flow")]
-        public int BigTradeMinVolume { get; set; }
         [Browsable(false)][NinjaScriptProperty]
         [Range(0, int.MaxValue)]
         [Display(Name="Delta Minimum Volume", Order=2, GroupName="05 Order Flow")]

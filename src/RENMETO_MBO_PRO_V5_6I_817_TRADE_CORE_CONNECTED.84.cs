@@ -25,18 +25,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         // AK_GC MERGED V322 MTF OB MODULE
         // Supplemental OB state machine over 5m/15m/1H/4H zones.
         // ============================================================
-        private Dictionary<int, BarOfSnapshot> snapshots;
-        private bool EnableResearchMode = false;
-        private bool EnableV75ResearchLog = false;
-        private bool V127ResearchMode = false;
-        private bool V127LogMode = false;
-        private const int V410DROP_DIAG = 50;
-        private StreamWriter v322ObLogWriter;
-        private readonly List<V322ObZone> v322ObZones = new List<V322ObZone>();
-        private readonly HashSet<string> v322ObMarkerKeys = new HashSet<string>();
-        private string v322ObRunId = "";
         
-        private const int V252TimeAnchorMaxAgeBars = 80;
         private void V322ObTrimZones(string tfName, int side)
         {
             int keep = Math.Max(1, V322ObShowLastXZonesPerSideTf);
@@ -231,13 +220,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         // Setup candidates, movement seeds, OB confluence rows
         // and the setup registry are logged under AK_GC_V345_EVIDENCE_FREQUENCY_PRO.
         // ------------------------
-        private StreamWriter v324SetupCandidateWriter;
-        private StreamWriter v324MovementSeedWriter;
-        private StreamWriter v324ObConfluenceWriter;
-        private StreamWriter v324RegistryWriter;
-        private string v324RunId = "";
-        private int v324LastDiscoveryLoggedBar = -1;
-        private readonly HashSet<string> v324CandidateDedup = new HashSet<string>();
 
         [NinjaScriptProperty, Display(Name="V324 Enable Complete Discovery", Order=1, GroupName="78 V327 Evidence Frequency Pro"), Browsable(false)]
         public bool V324EnableCompleteDiscovery { get; set; }

@@ -11,16 +11,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 {
     public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
     {
-        [Browsable(false)]
-        [NinjaScriptProperty]
-        [Display(Name="V324 Enable Complete Discovery", Order=1, GroupName="30 V324 Strict Discovery")]
-        public bool V324EnableCompleteDiscovery { get; set; }
 
-        [Browsable(false)]
-        [NinjaScriptProperty]
-        [Range(60,240)]
-        [Display(Name="V324 Discovery Horizon Bars", Order=2, GroupName="30 V324 Strict Discovery")]
-        public int V324DiscoveryHorizonBars { get; set; }
 
         [Browsable(false)]
         [NinjaScriptProperty]
@@ -34,20 +25,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         [Display(Name="V324 Movement Max Clean MAE", Order=4, GroupName="30 V324 Strict Discovery")]
         public int V324DiscoveryMaxCleanMaeTicks { get; set; }
 
-        [Browsable(false)]
-        [NinjaScriptProperty]
-        [Display(Name="V324 Write Known Setup Candidates", Order=5, GroupName="30 V324 Strict Discovery")]
-        public bool V324WriteKnownSetupCandidates { get; set; }
 
-        [Browsable(false)]
-        [NinjaScriptProperty]
-        [Display(Name="V324 Write Movement Seeds", Order=6, GroupName="30 V324 Strict Discovery")]
-        public bool V324WriteMovementSeeds { get; set; }
 
-        [Browsable(false)]
-        [NinjaScriptProperty]
-        [Display(Name="V324 Write OB Confluence Rows", Order=7, GroupName="30 V324 Strict Discovery")]
-        public bool V324WriteObConfluenceRows { get; set; }
 
         [Browsable(false)]
         [NinjaScriptProperty]

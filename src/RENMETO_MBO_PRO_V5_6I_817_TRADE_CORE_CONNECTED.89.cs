@@ -32,10 +32,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         #region V354 extreme-order-book statistical edge architecture
 
         // Classification-only weights.
-        const double V354AggressionWeight = 0.30;
-        const double V354DefenseWeight = 0.22;
-        const double V354ImpactWeight = 0.20;
-        const double V354StructureWeight = 0.18;
 
         #endregion V354 extreme-order-book statistical edge architecture
 
@@ -45,17 +41,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         //
         // Locates the Rithmic adapter of an existing connection through reflection
         // and records exchange/book events.
-        private object v281MboAdapter;
-        private System.Reflection.MethodInfo v281MboAdapterThreadMethod;
-        private StreamWriter v281MboSummaryWriter;
-        private StreamWriter v281MboRawWriter;
-        private long v281MboRawRows;
-        private long v281MboCallbacks;
-        private long v281MboAckCallbacks;
 
-        private long v281MboDeduplicated;
-        private long v281MboPurgeCount;
-        private int v281MboDiagnosticLines;
 
         [NinjaScriptProperty]
         [Display(Name="V281 MBO Echo Diagnostics", Order=1, GroupName="v281 Real MBO Adapter")]
@@ -72,44 +58,20 @@ namespace NinjaTrader.NinjaScript.Indicators
         
 
         // v296-v308 graph compiler settings (diagnostic arbitration only).
-        public int V296CompositeCooldownBars { get; set; }
-        public bool V296UseImpactQualifiedMbo { get; set; }
-        public bool V308UseEpisodeDriversInMboImpact { get; set; }
 
 
         // v356d elite chart-event arbiter. These settings make the chart show only
         // high-edge MBO interpretations and suppress same-episode duplicates.
-        private const double V356DMboSameSideEpisodeTicks = 14.0;
-        private const double V356DMboContinuationMaxResponseTicks = 11.0;
-        private int v356dLastEliteMboBar;
-        private int v356dLastEliteMboSide;
-        private double v356dLastEliteMboPrice;
-        private double v356dLastEliteMboScore;
-        private double v356dLastEliteMboResponseTicks;
-        private int v356dLastEliteMboDriverTier;
-        private string v356dLastEliteMboDriver;
-        private string v356dLastEliteMboCode;
-        private long v356dEliteMboMarkersShown;
 
         // v410 Queue Pace v2.
-        const double V410PaceQuietSecFrac = 0.25;
 
         // v313 chart architecture contracts.
-        private const double AKR_V2_STALE_S = 90.0;
 
         // v314 Universal Candidate Grammar / Unified Market Context.
-        private UnifiedMarketContext unifiedContext;
-        private readonly object v281MboSync = new object();
-        private readonly Dictionary<int, V281MboSubscription> v281MboSubscriptions = new Dictionary<int, V281MboSubscription>();
-        private DateTime v281MboLastHeartbeatUtc = DateTime.MinValue;
-        private DateTime v281MboLastFlushUtc = DateTime.MinValue;
-        private V281MboSnapshot v281MboLatestSnapshot;
 
         #region v342 Exchange Microstructure Enrichment
 
         // v342 reflective member-getter cache.
-        private static readonly ConcurrentDictionary<string, object> v281MboMemberCache = new ConcurrentDictionary<string, object>(StringComparer.Ordinal);
-        private static readonly object v281MboMissingMemberSentinel = new object();
 
         #endregion v342 Exchange Microstructure Enrichment
 

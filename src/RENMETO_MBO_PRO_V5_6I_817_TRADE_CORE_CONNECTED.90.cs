@@ -25,26 +25,13 @@ namespace NinjaTrader.NinjaScript.Indicators
         // =====================================================================
         // v2.9.2 MBO Pulse + Full SQX Price-Queue Snapshot
         // =====================================================================
-        private int v291LifecycleEvents;
-        private readonly Dictionary<string, V292MboLifecycleState> v291MboLifecycle = new Dictionary<string, V292MboLifecycleState>();
-        private readonly Dictionary<string, V292HeatTrailState> v291HeatTrails = new Dictionary<string, V292HeatTrailState>();
 
         // MBO pulse tape state
-        private readonly Queue<V292MboPulse> v291MboPulses = new Queue<V292MboPulse>();
-        private readonly Dictionary<string, DateTime> v291PulseDedup = new Dictionary<string, DateTime>();
 
         // Strict full-queue order map.
-        private readonly Dictionary<string, V281MboOrderState> v281MboOrders = new Dictionary<string, V281MboOrderState>(StringComparer.Ordinal);
-        private readonly Dictionary<int, V281MboPriceLevel> v281MboLevels = new Dictionary<int, V281MboPriceLevel>();
 
         // Sprint 2.8.3 level-only candle event state
-        private readonly Dictionary<string, int> v283LastMboEventBar = new Dictionary<string, int>(StringComparer.Ordinal);
         
-        private int v296LastImpactBullBar = int.MinValue;
-        private int v296LastImpactBearBar = int.MinValue;
-        private long v356dEliteMboMarkersSuppressed;
-        private const int AKR_MBO_PULSE_MAX_COUNT = 1200;
-        private const int V410PruneMapCap = 1000;
         private SimpleFont smallFont = new SimpleFont("Consolas", 8);
 
         // -------- v3.0.0 MBO chart/event bridge --------
@@ -74,22 +61,10 @@ namespace NinjaTrader.NinjaScript.Indicators
         public int V292HeatmapMaxTrails { get; set; }
 
         // ---- Tape retention (v2.9.2) ----
-        [NinjaScriptProperty]
-        [Display(Name = "V292 Tape Zone Retention Seconds", Order = 11092806, GroupName = "36. V292 MBO PULSE / HEATMAP")]
-        public int V292TapeZoneRetentionSeconds { get; set; }
 
         // v3.0.4 = ELITE MBO CHART FILTER parameters
-        [NinjaScriptProperty]
-        [Display(Name = "V296 Require MBO Important Location", Order = 11186032, GroupName = "37. V296 ELITE MBO CHART FILTER")]
-        public bool V296RequireImportantLocation { get; set; }
 
-        [NinjaScriptProperty]
-        [Display(Name = "V296 Use Impact-Qualified MBO Events", Order = 11186033, GroupName = "37. V296 ELITE MBO CHART FILTER")]
-        public bool V296UseImpactQualifiedMbo { get; set; }
 
-        [NinjaScriptProperty]
-        [Display(Name = "V304 Show Primary MBO Driver On Chart (Debug)", Order = 11186087, GroupName = "37. V296 ELITE MBO CHART FILTER")]
-        public bool V304ShowPrimaryMboDriver { get; set; }
 
         private void V283RenderMboEvents(BarOfSnapshot snap, V238ResearchFeatureSnapshot f)
         {

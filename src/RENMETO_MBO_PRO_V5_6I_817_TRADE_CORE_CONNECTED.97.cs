@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace NinjaTrader.NinjaScript.Indicators
 {
-    public class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : NinjaTrader.NinjaScript.Indicators.Indicator
+    public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : NinjaTrader.NinjaScript.Indicators.Indicator
     {
         // ---- v4.2 in-indicator toolbar on the chart window main menu ----
         private void V400OpenFilters()

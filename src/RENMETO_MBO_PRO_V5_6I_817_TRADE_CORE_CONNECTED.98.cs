@@ -24,70 +24,33 @@ using NinjaTrader.NinjaScript.Indicators;
 namespace NinjaTrader.NinjaScript.Indicators {
 public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator {
 
-private const double V354PersistenceWeight = 0.1;
 
 // ------------------------------------------------------------------
 // v4.1.0 - UK/ET cross-market context. The structure JSON is computed
 // once per minute (memoised) and reused by later callers.
 // ------------------------------------------------------------------
-private double[] v410HtfCur;                 // in-progress 15m bucket [end minute, o, h, l, c]
-private string v410SessDay;                  // sess/touch session-day key
-private string v410IbDay;                    // IB candle-count session key
-private TimeZoneInfo v410UkTz, v410EtTz;     // cached time zones
 
-private const int V410DROP_DIAG = 50;
 
-private const int V410PruneMapCap = 1000;
 
 // Session group indices: 0/1 ASIA (00:00-08:00 UK), 2/3 LONDON
 // (08:00-13:00), 4/5 NY (13:00-21:00).
 // Slots 6..11: day + prior-day.
 
-private string v410BarDay;               // last bar's session key, seq-stamped below
-private long v410BarDaySeq;
-private int v410PdBars = 0;              // day-bar count that built the PD extremes
-private int v410PnyBars = 0;             // NY-bar count that built pny
 
-private string v410PdDay;                // day the pd triple was finalised
 
-private int v410IbBars;                  // candles inside 08:20-09:20 this day
 
-private int v410IbPriorBars = 0;         // bar count behind the frozen prior IB
-private string v410IbPriorDay;           // session day those prior-IB extremes were frozen for
-private string v410TzFail;               // time-zone ID that failed (null = healthy)
 
-private const long V410MboMinuteMs = 60 * 1000; // one minute in ms
 
-private string v410RollBannerText;   // contract-roll banner text
 
-private readonly object v410Lock = new object();
-private readonly List<double[]> v410Bars = new List<double[]>(); // [minute, o, h, l, c, barDaySeq]
-private long v410StructLastMin;
-private readonly Dictionary<long, string> v410StructJsonByMin = new Dictionary<long, string>(); // minute fragment cache
 
-private long v410HtfBucket = 0;                      // 15m bucket of the bar being aggregated
-private readonly List<double[]> v410HtfClosed = new List<double[]>();   // closed 15m [end minute,o,h,l,c]
-private readonly double[] v410Sess = new double[12];   // 0..5 sess slots + 6,7 day + 8..11 pd
-private double v410IbH, v410IbL;         // running IB bounds
-private int v420EnrichBar = -1; private long v420EnrichTicks = 0;  // cadence gate
 
-private readonly long[] v410Err = new long[15];       // non-P/L-critical failure counts
-private readonly string[] v410ErrText = new string[45]; // first 3 full texts per category
-private int v410BarThreadId = -1;
-private long v410OffThreadReads;
-private readonly int[] v410SessN = { 0, 0, 0, 0 };    // bar counts: asia, london, ny, day
 
-private double v410OnH = Double.NaN, v410OnL = Double.NaN;
-private double v410IbPriorH = Double.NaN, v410IbPriorL = Double.NaN;
 
-private Dictionary<DateTime, int> v41ConfirmIdx;
 
 // ------------------------------------------------------------------
 // Period structure (v4.1.1 context) - computed ONCE per minute and
 // memoised, so repeated callers get the same fragment.
 // ------------------------------------------------------------------
-private static readonly string[] V410ErrNames =
-{ "http_bus", "hist_lane", "touch", "struct", "touch_record", "mark", "stats_json", "other" };
 private string V410StructJson(AKTradeCoreContextSnapshot x, long minute) {
     lock (v410Lock) {
         string memo;

@@ -843,10 +843,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         private double v92LastFusScore;
         private SimpleFont panelFont;
         private SimpleFont markerFont;
-        private SimpleFont smallFont;
         private SimpleFont liveArrowFont;
         private SimpleFont liveSignalFont;
-        private string lastEventText;
         private int lastDominantSide;
         private double lastDominantVolume;
         private double lastDominantPrice;

@@ -5,46 +5,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 {
     public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
     {
-        private int v237ModuleErrorCount;
-        private int v53OnBarErrors, v53OnDepthErrors, v53OnMarketDataErrors;
-        private System.Collections.Generic.Dictionary<int,BarOfSnapshot> snapshots;
-        private long v2957ContextTransactionFailureCount, v2957ContextTransactionRecoveryCount;
-        private string v410PubPath;
-        private long v428Nest, v428DepthFanRef, v428DepthFanEq;
-        [System.ThreadStatic] private static int t428Owner, t428Kind;
-        private long v428HistBip0Calls;
-        private V428Counts v428Counts;
-        private int v428DrawPending;
-        private long v428DrawUtcTicks;
-        private long v428KeySkips;
-        private long v428PubTidDiff, v428FbN, v428FbBip, v428FbTimeMis, v428FbOff, v428V398HistMut;
-        private int v428V398HistLoad, v428V398HistLoadChg;
-        private long v428Err;
-        private readonly System.Collections.Generic.Dictionary<int,V238ResearchFeatureSnapshot> v238FeatureByBar;
-        private readonly System.Collections.Generic.Dictionary<int,V238ResearchSetupAudit> v238SetupAuditByBar;
-        private readonly System.Collections.Generic.Dictionary<int,System.Collections.Generic.List<V238SetupOption>> v238SetupOptionsByBar;
-        private readonly System.Collections.Generic.Dictionary<int,System.Collections.Generic.List<V238SetupOption>> v254BaseSetupOptionsByBar;
-        private readonly System.Collections.Generic.Dictionary<int,System.Collections.Generic.List<V238SetupOption>> v254AdditiveSetupOptionsByBar;
-        private readonly System.Collections.Generic.Dictionary<int,System.Collections.Generic.List<V358BigTradeVisual>> v363HistoricalParentsByBar;
-        private readonly System.Collections.Generic.Dictionary<int,UnifiedMarketContext> v251FrozenDecisionContextByBar;
-        private readonly System.Collections.Generic.Dictionary<int,V216QBarState> v216QBarStates;
-        private readonly System.Collections.Generic.HashSet<int> v216QCompletedFlowRenderedBars;
-        private readonly long[] v428CbN = new long[3], v428CbBip = new long[24], v428CbTicks = new long[3], v428CbMaxTicks = new long[3], v428CoreN = new long[16], v428CoreTicks = new long[16], v428CoreMax = new long[16], v428Pub = new long[4], v428Ovl = new long[9], v428Lk = new long[10], v428PathN = new long[24], v428PathOff = new long[24], v428SrcN = new long[4];
-        private readonly int[] v428InTid = new int[3], v428Tids = new int[24];
-        private readonly long[] v428TidsOver = new long[3];
-        private readonly int v428Id = System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(new object());
-        private readonly object v428PipeLock = new object();
-        private readonly double[] v428Pipe = new double[20];
-        private double v428LoadMs, v428RtMs, v428TransMs;
-        private long v428HistBip0AtTransition;
-        private int v428TickReplay;
-        private long v428HeapPostG2;
-        private int v428DrawCount;
-        private readonly object v428PathLock = new object();
-        private readonly string[] v428PathName = new string[24], v428SrcName = new string[4];
-        private int v428NBips;
-        private static readonly double V428MsPerTick = 1e3 / System.Diagnostics.Stopwatch.Frequency;
-        private static readonly string[] V428CountNames = { "init", "ltsv1", "ltsv2", "ltsd_c", "ltsd_e", "ltsd_x", "v249", "v247_5", "frozen", "snap_rt", "snap_en", "trade", "entrynt", "exitnt", "tm_on", "tm_enq", "tm_cb", "tm_cb_err", "tm_stop", "tm_sv_p", "tm_sv_d", "tm_sv_e", "tm_sv_x", "tm_sv_skip", "tm_sv_err", "tm_seen_trk", "tm_xm", "tm_xm_ord0" };
         private string V428MemText()
         {
             var t=new System.Text.StringBuilder(640);

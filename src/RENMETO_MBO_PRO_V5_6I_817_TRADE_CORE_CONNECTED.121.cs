@@ -1,0 +1,75 @@
+#region Using declarations
+using System;
+#endregion
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+    public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
+    {
+        // The visible Customer* inputs are the product surface; the engines read the internal settings.
+        // Called in Configure (before the data series are added) and in DataLoaded (before the presets are reapplied).
+        private void ApplyUnifiedInputAliases()
+        {
+            // Data sources.
+            UseNativeVolumetricHistory = CustomerUseNativeVolumetricData;
+            AccuracyMode = CustomerUseHistoricalTickReconstruction ? 2 : (CustomerUseNativeVolumetricData ? 1 : 0);
+            V1PUseVolumetricFallback = CustomerHistoricalBigTradeUseVapFallback;
+            V322ObEnableModule = CustomerShowMtfOrderBlocks;
+
+            // Profile levels.
+            ShowDevelopingLevels = CustomerShowProfileLevels;
+            ShowFinalPeriodSegments = CustomerShowProfileLevels && (CustomerShowPreviousDayProfileLevels || CustomerShowSecondPreviousDayProfileLevels);
+            ShowNakedLevels = CustomerShowProfileLevels && CustomerShowNakedProfileLevels;
+            ShowHVNLVN = CustomerShowProfileLevels && CustomerShowHvnLvnLevels;
+            MaxNodesPerProfile = Math.Max(0, CustomerProfileNodesPerPeriod);
+            MaxDayNodesToDraw = MaxNodesPerProfile;
+            MaxWeekNodesToDraw = MaxNodesPerProfile;
+            MaxMonthNodesToDraw = MaxNodesPerProfile;
+            ShowLabels = CustomerShowLevelLabels;
+            ShowValueMigrationLabels = CustomerShowValueMigrationLabels;
+
+            // VWAPs.
+            ShowVWAP = CustomerShowVwapLevels;
+            ShowVWAPBands1 = CustomerShowVwapLevels && CustomerShowVwapBand1;
+            ShowVWAPBands2 = CustomerShowVwapLevels && CustomerShowVwapBand2;
+            ShowPreviousVWAP = CustomerShowVwapLevels;
+            ShowNakedVWAP = CustomerShowVwapLevels && CustomerShowNakedProfileLevels;
+
+            // Order-flow thresholds.
+            V60TapeBurstMinVolume = CustomerTapeBurstMinimumVolume;
+            V79ImbalanceRatio = CustomerDiagonalImbalanceRatio;
+            V79ImbalanceMinVolume = CustomerImbalanceMinimumVolume;
+            V60DeltaLadderMinLevelDelta = CustomerDeltaLadderMinimumLevelDelta;
+            V60DeltaLadderMinStackedLevels = CustomerDeltaLadderMinimumStackedLevels;
+            TapeMergeWindowMs = CustomerBigTradeMergeWindowMs;
+            V399MinRefills = CustomerIcebergMinimumRefills;
+
+            // Chart events.
+            ShowDeltaLabels = CustomerShowDelta;
+            ShowLiveDeltaBarOnChart = CustomerShowDelta;
+            ShowUnifiedEventMarkers = CustomerShowImportantEvents;
+            ShowV86ChartEventMarkers = CustomerShowImportantEvents;
+            ShowV86IcebergMarkers = CustomerShowImportantEvents && CustomerShowIcebergEvents;
+            ShowV86PullStackMarkers = CustomerShowImportantEvents && CustomerShowPullStackEvents;
+            ShowV86SweepMarkers = CustomerShowImportantEvents && CustomerShowRejectionSweepEvents;
+            ShowV86TapeMarkers = CustomerShowImportantEvents && CustomerShowTapeSweepEvents;
+            ShowV86FootprintMarkers = CustomerShowImportantEvents && CustomerShowDiagonalImbalanceEvents;
+            V239ShowProxyEventsOnChart = CustomerAllowProxyEvents;
+            V239AllowProxyEventsInResearch = CustomerAllowProxyEvents;
+
+            // MBO FlowBook.
+            ShowLiveOrderBookPanel = CustomerShowMboFlowBook;
+            OrderBookPanelWidthPixels = CustomerFlowBookWidthPixels;
+            V283ShowMboEventsOnChart = CustomerShowMboEventMarkers;
+            V283ShowL2Fallback = CustomerShowL2Fallback;
+            V295ShowQueueRank = CustomerShowMboQueueRank;
+            V299ShowDeepTargetMap = CustomerShowDeepTargetMap;
+            V297EnableDeepTargetDom = CustomerShowDeepTargetMap;
+            if (CustomerDepthDisplayLevelsPerSide > 0)
+                V297TargetLevelsPerSide = CustomerDepthDisplayLevelsPerSide;
+            V281MboLargeOrderThreshold = Math.Max(1, CustomerMboLargeOrderLots);
+            V295ManualLargeOrderVolume = CustomerMboLargeOrderLots;
+            V295ManualExtremeOrderVolume = CustomerMboExtremeOrderLots;
+        }
+    }
+}
