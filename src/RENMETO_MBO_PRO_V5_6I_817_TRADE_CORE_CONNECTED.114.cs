@@ -460,7 +460,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public bool V92ShowIceEvent;
             public bool V92ShowPsEvent;
             public bool V92ShowTrEvent;
-            public int V94FootprintLevels;
+            public double V94FootprintLevels;
             public double V94FootprintVolume;
             public string V94QualityNote = "NONE";
             public double V94SweepTicks;
@@ -759,6 +759,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public bool Printed;
             public int Suppressed;
         }
+
         private sealed class OfLevel
         {
             public int Key;

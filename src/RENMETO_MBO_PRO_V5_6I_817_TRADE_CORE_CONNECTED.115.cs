@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.ComponentModel;
+using System.Xml.Serialization;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Indicators
@@ -152,7 +154,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 int minTick = Nodes.Keys.Min();
                 int maxTick = Nodes.Keys.Max();
                 int sep = Math.Max(1, Math.Max(minSeparationTicks, mergeTicks));
-                int half = Math.Max(1, Math.Min(maxZoneWidthTicks > 0 ? maxZoneWidthTicks / 2 : 2, 2));
+                int half = maxZoneWidthTicks >= 4 ? 2 : 1;
                 double hvnMin = MaxNodeVolume * minHvnPercent;
                 double lvnMax = MaxNodeVolume * maxLvnPercent;
 
@@ -433,52 +435,136 @@ namespace NinjaTrader.NinjaScript.Indicators
             return double.NaN;
         }
 
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentDayPOC { get { return ProfileLevelPrice(currentDay, LevelKind.POC); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentDayVAH { get { return ProfileLevelPrice(currentDay, LevelKind.VAH); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentDayVAL { get { return ProfileLevelPrice(currentDay, LevelKind.VAL); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentWeekPOC { get { return ProfileLevelPrice(currentWeek, LevelKind.POC); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentWeekVAH { get { return ProfileLevelPrice(currentWeek, LevelKind.VAH); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentWeekVAL { get { return ProfileLevelPrice(currentWeek, LevelKind.VAL); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentMonthPOC { get { return ProfileLevelPrice(currentMonth, LevelKind.POC); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentMonthVAH { get { return ProfileLevelPrice(currentMonth, LevelKind.VAH); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentMonthVAL { get { return ProfileLevelPrice(currentMonth, LevelKind.VAL); } }
 
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentDayHVN1 { get { return ProfileNodePrice(currentDay, true); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentDayLVN1 { get { return ProfileNodePrice(currentDay, false); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentWeekHVN1 { get { return ProfileNodePrice(currentWeek, true); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentWeekLVN1 { get { return ProfileNodePrice(currentWeek, false); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentMonthHVN1 { get { return ProfileNodePrice(currentMonth, true); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentMonthLVN1 { get { return ProfileNodePrice(currentMonth, false); } }
 
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentDayVWAP { get { return currentDayVwap != null && currentDayVwap.HasValue ? currentDayVwap.Vwap : double.NaN; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentDayVWAPUpper1 { get { return currentDayVwap != null && currentDayVwap.HasValue ? currentDayVwap.Upper1 : double.NaN; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentDayVWAPLower1 { get { return currentDayVwap != null && currentDayVwap.HasValue ? currentDayVwap.Lower1 : double.NaN; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentWeekVWAP { get { return currentWeekVwap != null && currentWeekVwap.HasValue ? currentWeekVwap.Vwap : double.NaN; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentWeekVWAPUpper1 { get { return currentWeekVwap != null && currentWeekVwap.HasValue ? currentWeekVwap.Upper1 : double.NaN; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentWeekVWAPLower1 { get { return currentWeekVwap != null && currentWeekVwap.HasValue ? currentWeekVwap.Lower1 : double.NaN; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentMonthVWAP { get { return currentMonthVwap != null && currentMonthVwap.HasValue ? currentMonthVwap.Vwap : double.NaN; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentMonthVWAPUpper1 { get { return currentMonthVwap != null && currentMonthVwap.HasValue ? currentMonthVwap.Upper1 : double.NaN; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double CurrentMonthVWAPLower1 { get { return currentMonthVwap != null && currentMonthVwap.HasValue ? currentMonthVwap.Lower1 : double.NaN; } }
 
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastFinalDailyPOC { get { return ProfileLevelPrice(lastFinalDay, LevelKind.POC); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastFinalDailyVAH { get { return ProfileLevelPrice(lastFinalDay, LevelKind.VAH); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastFinalDailyVAL { get { return ProfileLevelPrice(lastFinalDay, LevelKind.VAL); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastFinalWeeklyPOC { get { return ProfileLevelPrice(lastFinalWeek, LevelKind.POC); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastFinalWeeklyVAH { get { return ProfileLevelPrice(lastFinalWeek, LevelKind.VAH); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastFinalWeeklyVAL { get { return ProfileLevelPrice(lastFinalWeek, LevelKind.VAL); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastFinalMonthlyPOC { get { return ProfileLevelPrice(lastFinalMonth, LevelKind.POC); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastFinalMonthlyVAH { get { return ProfileLevelPrice(lastFinalMonth, LevelKind.VAH); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastFinalMonthlyVAL { get { return ProfileLevelPrice(lastFinalMonth, LevelKind.VAL); } }
 
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastNakedDailyPOC { get { return LastNakedLevelPrice(ProfileKind.Day); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastNakedWeeklyPOC { get { return LastNakedLevelPrice(ProfileKind.Week); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastNakedMonthlyPOC { get { return LastNakedLevelPrice(ProfileKind.Month); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastNakedDayVWAP { get { return LastNakedVwapPrice(ProfileKind.Day); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastNakedWeekVWAP { get { return LastNakedVwapPrice(ProfileKind.Week); } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double LastNakedMonthVWAP { get { return LastNakedVwapPrice(ProfileKind.Month); } }
 
+        [Browsable(false)]
+        [XmlIgnore]
         public string StrongestEdgeState { get { return strongestEdgeState != null ? strongestEdgeState.State : null; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public int StrongestEdgeTouches { get { return strongestEdgeState != null ? strongestEdgeState.Touches : 0; } }
+        [Browsable(false)]
+        [XmlIgnore]
         public double StrongestEdgeFreshnessScore { get { return strongestEdgeState != null ? strongestEdgeState.FreshnessScore : 0.0; } }
         #endregion
     }

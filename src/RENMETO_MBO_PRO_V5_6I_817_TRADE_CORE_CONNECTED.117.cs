@@ -225,14 +225,20 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
         }
 
+        // Live print: last trade price and the tape aggregates of the context, advanced print by print until the
+        // bar-close reconstruction (UpdateV60ReconstructedTapeContext) recomputes them from the V60 window.
         private void UpdateUnifiedLiveTapeContext(double price, int side, double volume)
         {
             if (unifiedContext == null || price <= 0 || volume <= 0)
                 return;
-            unifiedContext.LastTradePrice = price;
-            if (side > 0) { unifiedContext.TapeBuyVolume += volume; unifiedContext.TapeBuyPrints++; }
-            else if (side < 0) { unifiedContext.TapeSellVolume += volume; unifiedContext.TapeSellPrints++; }
-            unifiedContext.TapeDelta = unifiedContext.TapeBuyVolume - unifiedContext.TapeSellVolume;
+            UnifiedMarketContext c = unifiedContext;
+            c.LastTradePrice = price;
+            if (side > 0) { c.TapeBuyVolume += volume; c.TapeBuyPrints++; }
+            else if (side < 0) { c.TapeSellVolume += volume; c.TapeSellPrints++; }
+            c.TapeSpeed = c.TapeBuyPrints + c.TapeSellPrints;
+            c.TapeDelta = c.TapeBuyVolume - c.TapeSellVolume;
+            c.TapeBurstSide = Math.Abs(c.TapeDelta) >= V60TapeBurstMinVolume && c.TapeSpeed >= V60TapeBurstMinPrints ? Math.Sign(c.TapeDelta) : 0;
+            c.TapeBurstTag = c.TapeBurstSide > 0 ? "TAPE_TRUE_BURST_BUY" : c.TapeBurstSide < 0 ? "TAPE_TRUE_BURST_SELL" : "TAPE_NORMAL";
         }
         #endregion
 

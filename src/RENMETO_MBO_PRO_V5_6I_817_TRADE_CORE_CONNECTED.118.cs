@@ -95,7 +95,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 c.V88FirstTouch = c.EdgeTag != "NO_EDGE";
             }
 
-            UpdatePressureMetrics(snap);
             UpdateV60ReconstructedTapeContext(snap);
             UpdateV60AbsorptionZoneContext(snap);
             UpdateV294ResearchableMicrostructurePacks(snap);
@@ -248,8 +247,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             double decay = FreshnessFullDecayBars > 0 ? Math.Min(1.0, age / FreshnessFullDecayBars) * 40.0 : 0.0;
             info.FreshnessScore = Math.Max(0.0, 100.0 - info.Touches * FreshnessTouchPenalty - decay);
             strongestEdgeState = info;
-            if (ShowFreshnessInEdgeScore)
-                unifiedContext.EdgeScore = unifiedContext.EdgeScore * (0.5 + info.FreshnessScore / 200.0);
         }
         #endregion
 

@@ -121,22 +121,25 @@ namespace NinjaTrader.NinjaScript.Indicators
             V216QResolveActiveOnCompletedBar(snap);
             V216QBarState state = V216QCaptureBarState(snap);
             if (state == null) return;
-            V238ResearchFeatureSnapshot feature = V238GetOrCaptureFeatureSnapshot(snap.BarIndex, 0);
+            V238ResearchFeatureSnapshot feature = V238FeatureForSnapshot(snap);
             V251WriteParityAudit(snap, state, feature);
 
             V216QAdvancePortfolioRoutes(snap);
             V301LiveSignalRecord before = v216QActiveSignal;
             V237ProcessPendingEntry(snap);
             if (v216QActiveSignal != null && !ReferenceEquals(before, v216QActiveSignal))
+            {
                 V250IncrementRouteCounter(v250RouteFilledCounts, v216QActiveSignal.RouteCode);
+                V216QResolveActiveOnCompletedBar(snap);
+            }
 
             if (feature == null) return;
-            V221DecisionAudit audit = V238ResolveResearchDecisionAudit(snap);
+            V221DecisionAudit audit = EnableResearchMode ? V238ResolveResearchDecisionAudit(snap) : null;
             V216QStampAudit(audit);
             int queuedThisBar = 0;
             foreach (V238SetupOption option in V254GetFinalizedRouteOptions(snap.BarIndex, feature).OrderByDescending(x => x.Score))
             {
-                if (option == null || option.Side == 0 || option.V270Vetoed || string.IsNullOrEmpty(option.Family) || option.Family == "NONE") continue;
+                if (option == null || option.Side == 0 || string.IsNullOrEmpty(option.Family) || option.Family == "NONE") continue;
                 int lastCandidate = option.Side > 0 ? v216QLastLongCandidateBar : v216QLastShortCandidateBar;
                 if (snap.BarIndex != lastCandidate && snap.BarIndex - lastCandidate < v216QRawCandidateCooldownBars) { v216QBlockedRawCooldownCount++; continue; }
                 v216QRawCandidateCount++;
@@ -286,7 +289,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             v216QPendingCandidate = chosen;
             V237RecordReadyAudit(chosen, snap.BarIndex, double.IsNaN(chosen.LimitPrice) ? snap.Close : chosen.LimitPrice);
             V216QDropRoute(v250PortfolioPendingRoutes.IndexOf(chosen), chosen, "SELECTED_FOR_ENTRY", true, "NONE");
-            v216QLastDecision = "READY_" + V301ShortSetup(chosen.Setup) + "_" + chosen.EntryModel;
+            v216QLastDecision = "READY_" + V301ShortSetup(chosen.Setup) + "_" + V237ShortEntryModel(chosen.EntryModel);
         }
 
         private void V216QDropRoute(int index, V216QPendingCandidate p, string auditEvent, bool selected, string competing)

@@ -148,7 +148,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             else
             {
-                prints = D32CopyTapeWindowOrdered();
+                prints = D32CopyTapeWindowOrdered().Where(x => x != null && x.Side != 0 && x.Volume > 0).ToList();
                 source = "LIVE_TAPE";
                 quality = "Q3_TRADE_PRINT";
             }
@@ -156,22 +156,18 @@ namespace NinjaTrader.NinjaScript.Indicators
             double windowMs = Math.Max(50, V237TapeSweepWindowMs);
             int bestSide = 0, bestLevels = 0, bestStart = -1, bestEnd = -1;
             double bestVolume = 0.0;
-            int runStart = 0;
+            int runStart = 0, levels = 0, lastKey = int.MinValue;
+            double volume = 0.0;
             for (int i = 0; i < prints.Count; i++)
             {
                 V60TapePrint p = prints[i];
-                bool extend = i > runStart
+                bool extend = i > 0
                     && p.Side == prints[runStart].Side
                     && p.Side * (p.Key - prints[i - 1].Key) >= 0
                     && (p.Time - prints[runStart].Time).TotalMilliseconds <= windowMs;
-                if (i > runStart && !extend) runStart = i;
-                int levels = 0, lastKey = int.MinValue;
-                double volume = 0.0;
-                for (int j = runStart; j <= i; j++)
-                {
-                    if (prints[j].Key != lastKey) { levels++; lastKey = prints[j].Key; }
-                    volume += prints[j].Volume;
-                }
+                if (!extend) { runStart = i; levels = 0; volume = 0.0; lastKey = int.MinValue; }
+                if (p.Key != lastKey) { levels++; lastKey = p.Key; }
+                volume += p.Volume;
                 if (levels > bestLevels || (levels == bestLevels && volume > bestVolume))
                 {
                     bestLevels = levels; bestVolume = volume; bestSide = p.Side; bestStart = runStart; bestEnd = i;

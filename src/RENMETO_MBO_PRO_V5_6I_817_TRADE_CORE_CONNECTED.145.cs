@@ -114,6 +114,17 @@ namespace NinjaTrader.NinjaScript.Indicators
             f.AlignedSourceQuality = V238ResolveAlignedSourceQuality(f, side);
         }
 
+        // Stored feature snapshot of the bar, captured from the snapshot object itself when not stored yet.
+        private V238ResearchFeatureSnapshot V238FeatureForSnapshot(BarOfSnapshot snap)
+        {
+            if (snap == null) return null;
+            V238ResearchFeatureSnapshot f;
+            if (v238FeatureByBar.TryGetValue(snap.BarIndex, out f) && f != null) return f;
+            f = V238CaptureFeatureSnapshot(snap);
+            v238FeatureByBar[snap.BarIndex] = f;
+            return f;
+        }
+
         // Point-in-time event features of one bar: the frozen context of that bar, the bar's footprint and tape.
         private V238ResearchFeatureSnapshot V238CaptureFeatureSnapshot(BarOfSnapshot snap)
         {
@@ -176,6 +187,35 @@ namespace NinjaTrader.NinjaScript.Indicators
                 f.TrapSide = c.V237TrapSide; f.TrapScore = c.V237TrapScore; f.TrapTag = c.V237TrapTag ?? "TRAP_NONE";
             }
 
+            V261AuctionMemorySnapshot am = snap.V261AuctionMemoryContext;
+            if (am != null)
+            {
+                f.V262AuctionMemoryReady = V238QualityAtLeast(am.SourceQuality, 1);
+                f.V262QuarterDecisionEligible = am.QuarterDecisionEligible; f.V262YtdDecisionEligible = am.YtdDecisionEligible;
+                f.V262PriorYearDecisionEligible = am.PriorYearDecisionEligible; f.V262MacroExcludedLevelCount = am.MacroExcludedLevelCount;
+                V261LevelCluster cl = am.DominantCluster;
+                if (cl != null)
+                {
+                    f.V262ClusterPrice = cl.Price; f.V262ClusterRole = cl.Role; f.V262ClusterRawStrength = cl.RawStrength; f.V262ClusterPercentile = cl.Percentile;
+                    f.V262ClusterAuthority = cl.Authority; f.V262ClusterFamilyCount = cl.FamilyCount; f.V262ClusterHorizonCount = cl.HorizonCount;
+                    f.V263ClusterPopulationPercentile = cl.PopulationPercentile; f.V263ClusterDominantHistoryPercentile = cl.DominantHistoryPercentile;
+                    f.V263ClusterWithinBarRank = cl.WithinBarRank; f.V263ClusterDominanceMarginVsSecond = cl.DominanceMarginVsSecond;
+                }
+                f.V262LongClearPathTicks = am.LongClearPathTicks; f.V262LongObstacleCount = am.LongObstacleCount; f.V262LongObstacleStrength = am.LongObstacleStrength;
+                f.V262LongCorridorTicks = am.LongLowVolumeCorridorTicks; f.V262ShortClearPathTicks = am.ShortClearPathTicks; f.V262ShortObstacleCount = am.ShortObstacleCount;
+                f.V262ShortObstacleStrength = am.ShortObstacleStrength; f.V262ShortCorridorTicks = am.ShortLowVolumeCorridorTicks;
+                f.V262LongPathTag = am.LongPathTag; f.V262ShortPathTag = am.ShortPathTag; f.V262AcceptanceState = am.AcceptanceState;
+                f.V262RotationLifecycleState = am.RotationLifecycleState; f.V262RotationLifecycleSide = am.RotationLifecycleSide; f.V262RotationLifecycleAgeBars = am.RotationLifecycleAgeBars;
+            }
+            V260CausalSnapshot cc = snap.V260CausalContext;
+            if (cc != null)
+            {
+                f.V263SequenceTag = cc.SequenceTag; f.V263SequenceSide = cc.SequenceSide; f.V263SequenceScore = cc.SequenceScore;
+                f.V263LastResponseSide = cc.LastResponseEventSide; f.V263LastResponseState = cc.LastResponseState;
+                f.V263TrapSide = cc.TrappedInventorySide; f.V263TrapTag = cc.TrappedInventoryTag; f.V263TrapConfirmed = cc.TrappedInventoryConfirmed;
+                f.V263TrapConfirmDelayBars = cc.TrapConfirmDelayBars; f.V263TrapMoveBeforeConfirmationTicks = cc.TrapMoveBeforeConfirmationTicks;
+            }
+
             double deltaScale = Math.Max(1.0, (double)DeltaMinVolume);
             f.DeltaBarValue = snap.Delta;
             f.DeltaBarSide = Math.Abs(snap.Delta) >= DeltaMinVolume ? Math.Sign(snap.Delta) : 0;
@@ -222,9 +262,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         private void V238OnPrimaryBarClosed(BarOfSnapshot snap)
         {
             if (snap == null || TickSize <= 0) return;
-            v238FeatureByBar.Remove(snap.BarIndex);
-            V238ResearchFeatureSnapshot f = V238GetOrCaptureFeatureSnapshot(snap.BarIndex, 0);
-            if (f == null) return;
+            V238ResearchFeatureSnapshot f = V238CaptureFeatureSnapshot(snap);
+            v238FeatureByBar[snap.BarIndex] = f;
 
             V252AttachResearchFeatures(snap, f);
             V238ResolveResearchSetup(snap, f);

@@ -181,5 +181,82 @@ namespace NinjaTrader.NinjaScript.Indicators
                 m2 += d * (value - Mean);
             }
         }
+        private List<string> V259AuctionContextHeader()
+        {
+            return new List<string> { "SchemaVersion","RunId","Time","TradingDay","BarIndex","Price",
+                "Rolling15Vwap","Rolling15Std","Rolling15Z","Rolling15Slope","Rolling60Vwap","Rolling60Std","Rolling60Z","Rolling60Slope",
+                "Rolling240Vwap","Rolling240Std","Rolling240Z","Rolling240Slope","DayVwap","DayStd","DayZ","DaySlope",
+                "WeekVwap","WeekStd","WeekZ","WeekSlope","WeekBandZone","MonthVwap","MonthStd","MonthZ","MonthSlope","MonthBandZone","MonthSide",
+                "QuarterVwap","QuarterStd","QuarterZ","QuarterSlope","QuarterBandZone","QuarterSide","QuarterCoverageComplete",
+                "YearVwap","YearStd","YearZ","YearSlope","YearBandZone","YearSide","YearCoverageComplete",
+                "MacroCoverageScore","MacroCoverageTier","MacroBiasSide","MacroBiasScore","MacroBiasConfidence","LongTermStack",
+                "WeeklyHalfDeviationRotation","RthOpenCaptured","RthOpenPrice","RthOpenInsidePriorValue","PriorDayVah","PriorDayVal","PriceInsideCurrentDayValue",
+                "AuctionPhase","RotationScore","ProvisionalRotation","RotationMode","RthRotationConfirmed","RotationLifecycleState","RotationLifecycleAgeBars",
+                "RotationLocationScore","RotationLocationState","HorizonAgreementCount","HorizonConflict","AtRotationLow","AtRotationHigh",
+                "RotationFailureSide","RotationFailureState","NextSessionContinuationSide","DayMode","PreferredSide","PreferredSetupTag",
+                "LongCompatibility","ShortCompatibility","ContextConfidence","SourceQuality",
+                "ExhaustionSide","AbsorptionSide","AggressionFailureSide","RejectionSide","Policy" };
+        }
+
+        private void V259WriteAuctionContext(BarOfSnapshot snap)
+        {
+            if (v259AuctionContextWriter == null || snap == null || snap.V259AuctionContext == null || !V250InsideResearchWindow(snap.Time)) return;
+            V259AuctionSnapshot a = snap.V259AuctionContext;
+            List<string> v = new List<string> { V225ResearchSchemaVersion, v225ResearchRunId, V225T(a.Time), V225D(a.Time), V225I(a.BarIndex), V225F(a.Price),
+                V225F(a.Rolling15Vwap), V225F(a.Rolling15Std), V225F(a.Rolling15Z), V225F(a.Rolling15Slope), V225F(a.Rolling60Vwap), V225F(a.Rolling60Std), V225F(a.Rolling60Z), V225F(a.Rolling60Slope),
+                V225F(a.Rolling240Vwap), V225F(a.Rolling240Std), V225F(a.Rolling240Z), V225F(a.Rolling240Slope), V225F(a.DayVwap), V225F(a.DayStd), V225F(a.DayZ), V225F(a.DaySlope),
+                V225F(a.WeekVwap), V225F(a.WeekStd), V225F(a.WeekZ), V225F(a.WeekSlope), a.WeekBandZone, V225F(a.MonthVwap), V225F(a.MonthStd), V225F(a.MonthZ), V225F(a.MonthSlope), a.MonthBandZone, V225I(a.MonthSide),
+                V225F(a.QuarterVwap), V225F(a.QuarterStd), V225F(a.QuarterZ), V225F(a.QuarterSlope), a.QuarterBandZone, V225I(a.QuarterSide), V225B(a.QuarterCoverageComplete),
+                V225F(a.YearVwap), V225F(a.YearStd), V225F(a.YearZ), V225F(a.YearSlope), a.YearBandZone, V225I(a.YearSide), V225B(a.YearCoverageComplete),
+                V225F(a.MacroCoverageScore), a.MacroCoverageTier, V225I(a.MacroBiasSide), V225F(a.MacroBiasScore), V225F(a.MacroBiasConfidence), a.LongTermStack,
+                V225B(a.WeeklyHalfDeviationRotation), V225B(a.RthOpenCaptured), V225F(a.RthOpenPrice), V225B(a.RthOpenInsidePriorValue), V225F(a.PriorDayVah), V225F(a.PriorDayVal), V225B(a.PriceInsideCurrentDayValue),
+                a.AuctionPhase, V225F(a.RotationScore), V225B(a.ProvisionalRotation), V225B(a.RotationMode), V225B(a.RthRotationConfirmed), a.RotationLifecycleState, V225I(a.RotationLifecycleAgeBars),
+                V225F(a.RotationLocationScore), a.RotationLocationState, V225I(a.HorizonAgreementCount), V225B(a.HorizonConflict), V225B(a.AtRotationLow), V225B(a.AtRotationHigh),
+                V225I(a.RotationFailureSide), a.RotationFailureState, V225I(a.NextSessionContinuationSide), a.DayMode, V225I(a.PreferredSide), a.PreferredSetupTag,
+                V225F(a.LongCompatibility), V225F(a.ShortCompatibility), V225F(a.ContextConfidence), a.SourceQuality,
+                V225I(a.ExhaustionSide), V225I(a.AbsorptionSide), V225I(a.AggressionFailureSide), V225I(a.RejectionSide),
+                "RESEARCH_ONLY|CAUSAL_BAR_CLOSE|MACRO_GATED_BY_COVERAGE" };
+            V225WriteRow(v259AuctionContextWriter, v, v259AuctionContextHeaderCount, "V259_AUCTION_CONTEXT");
+            v259AuctionContextRows++;
+        }
+
+        private List<string> V260CausalFeatureHeader()
+        {
+            return new List<string> { "SchemaVersion","RunId","Time","TradingDay","BarIndex","Close","Delta",
+                "AggressiveBuyerAveragePrice","AggressiveSellerAveragePrice","TrappedBuyerVolume","TrappedSellerVolume",
+                "TrappedInventorySide","TrappedInventoryScore","TrappedInventoryRatio","TrappedInventoryDistanceTicks","TrappedInventoryDurationBars",
+                "TrappedInventoryConfirmed","TrappedInventoryTag","TrapCandidateBar","TrapConfirmBar","TrapConfirmDelayBars","TrapMoveBeforeConfirmationTicks",
+                "TrapReclaimConfirmed","TrapOppositeResponseConfirmed","TrapResolutionReason",
+                "DeltaRunSide","DeltaRunLength","DeltaPersistence3","DeltaPersistence5","PersistenceBucket","VolumeSurpriseZ",
+                "SequenceSide","SequenceScore","SequenceTag","LastResponseEventSide","LastResponseState",
+                "DayEntropy","DayPocDominance","DaySkew","DayBimodality","DayValueWidthTicks","DayAsymmetry","DayProfileTag","Policy" };
+        }
+
+        private List<string> V260ResponseLedgerHeader()
+        {
+            return new List<string> { "SchemaVersion","RunId","ResponseKey","EpisodeKey","SourceTime","TradingDay","SourceBar","Side",
+                "EventCode","EventScore","ScoreBucket","VolatilityBucket","AtrTicks","ExpectedTicks","ExpectedModel","ExpectedBaselineSamples",
+                "SourceQuality","Session","Regime","EdgeTag","SequenceTag","UsableBars","SourceBarsSeen",
+                "Mfe3Bars","Mae3Bars","Net3Bars","Mfe5Bars","Mae5Bars","Net5Bars","Mfe10Bars","Mae10Bars","Net10Bars","DeficitTicks",
+                "ResponseState","Mfe5BarsLess1T","Mfe5BarsLess2T","Mfe5BarsLess4T","HorizonStatus" };
+        }
+
+        private void V260WriteCausalFeature(BarOfSnapshot snap)
+        {
+            if (v260CausalFeatureWriter == null || snap == null || snap.V260CausalContext == null || !V250InsideResearchWindow(snap.Time)) return;
+            V260CausalSnapshot c = snap.V260CausalContext;
+            List<string> v = new List<string> { V225ResearchSchemaVersion, v225ResearchRunId, V225T(snap.Time), V225D(snap.Time), V225I(snap.BarIndex), V225F(snap.Close), V225F(snap.Delta),
+                V225F(c.AggressiveBuyerAveragePrice), V225F(c.AggressiveSellerAveragePrice), V225F(c.TrappedBuyerVolume), V225F(c.TrappedSellerVolume),
+                V225I(c.TrappedInventorySide), V225F(c.TrappedInventoryScore), V225F(c.TrappedInventoryRatio), V225F(c.TrappedInventoryDistanceTicks), V225I(c.TrappedInventoryDurationBars),
+                V225B(c.TrappedInventoryConfirmed), c.TrappedInventoryTag, V225I(c.TrapCandidateBar), V225I(c.TrapConfirmBar), V225I(c.TrapConfirmDelayBars), V225F(c.TrapMoveBeforeConfirmationTicks),
+                V225B(c.TrapReclaimConfirmed), V225B(c.TrapOppositeResponseConfirmed), c.TrapResolutionReason,
+                V225I(c.DeltaRunSide), V225I(c.DeltaRunLength), V225I(c.DeltaPersistence3), V225I(c.DeltaPersistence5), V260PersistenceBucket(c), V225F(c.VolumeSurpriseZ),
+                V225I(c.SequenceSide), V225F(c.SequenceScore), c.SequenceTag, V225I(c.LastResponseEventSide), c.LastResponseState,
+                V225F(v260CachedDayEntropy), V225F(v260CachedDayPocDominance), V225F(v260CachedDaySkew), V225F(v260CachedDayBimodality), V225F(v260CachedDayValueWidth), V225F(v260CachedDayAsymmetry), v260CachedProfileTag,
+                "RESEARCH_ONLY|CAUSAL_BAR_CLOSE|NO_FUTURE_FIELDS" };
+            V225WriteRow(v260CausalFeatureWriter, v, v260CausalFeatureHeaderCount, "V260_CAUSAL_FEATURE");
+            v260CausalFeatureRows++;
+        }
     }
 }
+

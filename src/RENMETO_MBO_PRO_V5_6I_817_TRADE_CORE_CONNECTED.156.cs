@@ -362,7 +362,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             a.PriorYearDecisionEligible = a.PriorYearAvailable;
             a.FullMacroUsable = a.QuarterDecisionEligible && a.YtdDecisionEligible && a.PriorYearDecisionEligible;
             double close = snap.Close;
-            V261PeriodProfileEngine prior = null; V261ProfileSummary priorSession;
+            V261ProfileSummary priorSession;
             v261PriorSessionSummaries.TryGetValue(session, out priorSession);
             a.SessionAuctionTag = session + "|" + a.ActiveSessionProfile.Shape + "|" + V261ValueLocation(a.ActiveSessionProfile, close) + "|PRIOR_" + V261ValueLocation(priorSession, close);
             a.RollingProfileStack = "R15:" + a.Rolling15.Shape + "|R60:" + a.Rolling60.Shape + "|R240:" + a.Rolling240.Shape;

@@ -99,7 +99,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public string State = "NAKED";
             public bool Armed;
             public int ArmedBar = -1;
-            public DateTime ArmedTime = DateTime.MaxValue;
+            public DateTime ArmedTime = DateTime.MinValue;
             public int Touches;
             public int ImmediateInteractions;
             public int LastTouchBar = -1;

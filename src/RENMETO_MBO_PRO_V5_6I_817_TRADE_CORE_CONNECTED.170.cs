@@ -98,6 +98,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public bool IsBid;
             public long Volume;
             public bool Removed;
+            public DateTime OrderFirstSeenUtc;
         }
 
         // Rebuild (image) in progress for one subscribed price.

@@ -45,7 +45,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         [NinjaScriptProperty, Range(2, 20), Display(Name = "V285 Structural Edge Watch Count", GroupName = "v285 MBO Edge Watch", Order = 3), Browsable(false)] public int V285StructuralEdgeWatchCount { get; set; } = 6;
 
         // v286 research pass / checkpoint / movement composer settings (defaults in SetDefaults).
-        [NinjaScriptProperty, Range(0, 3), Display(Name = "V286 Research Pass Mode", GroupName = "v286 Research Passes", Order = 1, Description = "0 = discovery, 1 = validation, 2 = full diagnostic, 3 = discovery + validation.")] public int V286ResearchPassMode { get; set; }
+        [NinjaScriptProperty, Range(0, 2), Display(Name = "V286 Research Pass Mode", GroupName = "v286 Research Passes", Order = 1, Description = "0 = discovery, 1 = validation (frozen external rule catalog), 2 = full diagnostic (discovery / validation / final OOS split by trading day).")] public int V286ResearchPassMode { get; set; }
         [NinjaScriptProperty, Range(1000, 10000000), Display(Name = "V286 Max Discovery Keys", GroupName = "v286 Research Passes", Order = 2)] public int V286MaxDiscoveryKeys { get; set; }
         [NinjaScriptProperty, Display(Name = "V286 Enable Periodic Checkpoints", GroupName = "v286 Research Passes", Order = 3)] public bool V286EnablePeriodicCheckpoints { get; set; }
         [NinjaScriptProperty, Range(1, 250), Display(Name = "V286 Checkpoint Every Trading Days", GroupName = "v286 Research Passes", Order = 4)] public int V286CheckpointEveryTradingDays { get; set; }

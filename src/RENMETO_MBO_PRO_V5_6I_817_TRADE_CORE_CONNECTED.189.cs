@@ -320,9 +320,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private bool V301ShouldRenderLiveVisual(BarOfSnapshot snap)
         {
-            if (snap == null || !v301ShowLiveSignals) return false;
-            if (State == State.Historical && !EnableBacktestVisualMode && !RenderPanelDuringHistorical && snap.BarIndex < CurrentBar - 1) return false;
-            return snap.Rendered || snap.DeltaReliable;
+            // Headless historical research paints nothing; every other state renders completed flow.
+            return snap != null && !V227HeadlessHistoricalResearch();
         }
 
         private string V356GResolveAlertSoundPath(string fileName)

@@ -80,11 +80,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                 string mg = V202MagnetMapFull(snap);
                 akvNextMainMagnet = V202Field(mg, "Main");
-                akvNextMagnetAbove = V202Field(mg, "Above");
-                akvNextMagnetBelow = V202Field(mg, "Below");
                 akvNextMagnetConflict = V202Field(mg, "Conflict");
-                akvNextMagnetAboveDist = AKVNextMagnetDist(akvNextMagnetAbove, akvNextMainMagnet);
-                akvNextMagnetBelowDist = AKVNextMagnetDist(akvNextMagnetBelow, akvNextMainMagnet);
+                string next = V194NextMagnet(snap);
+                AKVNextMagnetSplit(V202Field(next, "Above"), out akvNextMagnetAbove, out akvNextMagnetAboveDist);
+                AKVNextMagnetSplit(V202Field(next, "Below"), out akvNextMagnetBelow, out akvNextMagnetBelowDist);
 
                 string ac = V202AcceptanceState(snap);
                 string evr = V202EffortResultClass(snap);
@@ -141,16 +140,16 @@ namespace NinjaTrader.NinjaScript.Indicators
             return reversal ? -flowSide : flowSide;
         }
 
-        // Distance in ticks from a magnet text "...@12.5t"; NaN when the text carries none.
-        private static double AKVNextMagnetDist(string tag, string fallbackTag)
+        // "TAG:12.5" (V194NextMagnet) -> tag and distance in ticks; none found = NONE / NaN.
+        private static void AKVNextMagnetSplit(string value, out string tag, out double distTicks)
         {
-            string t = string.IsNullOrEmpty(tag) || tag.IndexOf('@') < 0 ? fallbackTag : tag;
-            if (string.IsNullOrEmpty(t)) return double.NaN;
-            int at = t.LastIndexOf('@');
-            if (at < 0) return double.NaN;
-            string num = t.Substring(at + 1).TrimEnd('t');
-            double v;
-            return double.TryParse(num, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : double.NaN;
+            tag = "NONE"; distTicks = double.NaN;
+            if (string.IsNullOrEmpty(value)) return;
+            int c = value.LastIndexOf(':');
+            double d;
+            if (c <= 0 || !double.TryParse(value.Substring(c + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out d) || d >= 999999.0) return;
+            tag = value.Substring(0, c);
+            distTicks = d;
         }
 
         // ==================== AK order-flow depth book ====================

@@ -22,6 +22,9 @@ namespace NinjaTrader.Core
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "NinjaTrader 8") + Path.DirectorySeparatorChar; }
         }
 
+        // The host program's folder (NinjaTrader's own installation folder there), with the trailing separator.
+        public static string InstallDir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+
         public static GeneralOptions GeneralOptions { get { return generalOptions; } }
 
         public static Version ProductVersion { get { return typeof(Globals).Assembly.GetName().Version; } }

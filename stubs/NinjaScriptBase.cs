@@ -182,7 +182,7 @@ namespace NinjaTrader.NinjaScript
         public Bars[] BarsArray { get { return barsArray; } }
         public int[] CurrentBars { get { return currentBars; } }
         public int BarsInProgress { get; private set; }
-        public int CurrentBar { get { return currentBars[BarsInProgress]; } }
+        public int CurrentBar { get { return currentBars.Length > 0 ? currentBars[BarsInProgress] : -1; } }
         public Bars Bars { get { return barsArray.Length > 0 ? barsArray[BarsInProgress] : null; } }
         public BarsPeriod[] BarsPeriods { get { return barsPeriods; } }
         public BarsPeriod BarsPeriod { get { return barsPeriods.Length > 0 ? barsPeriods[BarsInProgress] : null; } }
@@ -339,8 +339,6 @@ namespace NinjaTrader.NinjaScript
             BarsInProgress = 0;
             OnBarUpdate();
         }
-
-        internal void SetStateQuiet(State state) { State = state; }
 
         internal void CopyPrimaryFrom(NinjaScriptBase source, int barsIndex)
         {

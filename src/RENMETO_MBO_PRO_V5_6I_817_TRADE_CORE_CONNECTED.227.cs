@@ -1,0 +1,113 @@
+#region Using declarations
+using System;
+using System.Diagnostics;
+using System.Threading;
+using NinjaTrader.Data;
+using NinjaTrader.Gui.Chart;
+using SharpDX.Direct2D1;
+using SharpDX.DirectWrite;
+#endregion
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+	public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
+	{
+		protected override void OnMarketDepth(MarketDepthEventArgs e)
+		{
+			if (!akLicOk || !RenmeToLicense.Ok)
+				return;
+
+			try
+			{
+				V410XEnterSafe(2);
+				// The probe sees every fan-out copy (one per added series); the book is fed once.
+				V428DepthProbe(e);
+				if (BarsInProgress != 0)
+					return;
+
+				Interlocked.Exchange(ref v214LastDepthUtcTicks, DateTime.UtcNow.Ticks);
+				if (Volatile.Read(ref v53DepthModuleDisabled) == 0)
+				{
+					V53OnMarketDepthCore(e);
+					V214ScheduleDepthSnapshotPump();
+				}
+			}
+			catch (Exception ex)
+			{
+				Interlocked.Increment(ref v53OnDepthErrors);
+				V53RecordCallbackError("ON_MARKET_DEPTH", ex);
+				V410CountError(9, ex);
+			}
+			finally
+			{
+				V410XExitSafe(2);
+			}
+		}
+
+		protected override void OnRender(ChartControl chartControl, ChartScale chartScale)
+		{
+			if (!akLicOk || !RenmeToLicense.Ok)
+				return;
+
+			long start = Stopwatch.GetTimestamp();
+			try
+			{
+				base.OnRender(chartControl, chartScale);
+
+				try { V41RenderLayers(chartControl, chartScale); }
+				catch (Exception exLayers) { V410CountError(10, exLayers); }
+
+				if ((v400ShowHealth || v400ShowPace) && ChartPanel != null && RenderTarget != null)
+				{
+					try
+					{
+						int cnt = ChartBars != null && ChartBars.Bars != null ? ChartBars.Bars.Count : 0;
+						V400RenderHealthRow(cnt, ChartPanel.X, ChartPanel.X + ChartPanel.W, ChartPanel.Y + 2f);
+					}
+					catch (Exception exHealth)
+					{
+						Interlocked.Increment(ref v400RenderErr[6]); // V400RenderBlocks[6] = "health"
+						V410CountError(12, exHealth);
+					}
+				}
+			}
+			finally
+			{
+				if (CustomerShowPerformanceHealth)
+				{
+					long dt = Stopwatch.GetTimestamp() - start;
+					double ms = dt * 1000.0 / Stopwatch.Frequency;
+					Interlocked.Increment(ref v362RenderCountTotal);
+					Interlocked.Exchange(ref v362LastRenderStopwatchTicks, dt);
+					V428Max(ref v362MaxRenderStopwatchTicks, dt);
+					v362LastRenderMilliseconds = ms;
+					if (ms > v362PeakRenderMilliseconds)
+						v362PeakRenderMilliseconds = ms;
+				}
+			}
+		}
+
+		public override void OnRenderTargetChanged()
+		{
+			v223RenderTargetChanges++;
+			if (dashStroke != null)
+			{
+				dashStroke.Dispose();
+				dashStroke = null;
+			}
+			if (v400TfInfo != null)
+			{
+				v400TfInfo.Dispose();
+				v400TfInfo = null;
+			}
+			v400D40CharW = 0f;
+			if (RenderTarget == null)
+				return;
+
+			dashStroke = new StrokeStyle(RenderTarget.Factory, new StrokeStyleProperties { DashStyle = SharpDX.Direct2D1.DashStyle.Dash });
+			v400TfInfo = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", 11f);
+			if (textFormat == null)
+				textFormat = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Arial", Math.Max(8f, Math.Min(24f, (float)CustomerLevelLabelFontSize)));
+		}
+	}
+}
