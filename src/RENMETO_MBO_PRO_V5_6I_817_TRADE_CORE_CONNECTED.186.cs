@@ -167,7 +167,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (!dlcTag) return false;
             bool ladder = f.DeltaLadderSide > 0 && f.DeltaLadderScore >= V354ChallengeMinForce;
             bool quality = f.SetupScore >= 76.0 || (f.SetupChartConfirmed && ladder);
-            bool edge = V345PrimeEdge(edgeFamily, edgeTag, Math.Abs(f.V252NearestLevelDistanceTicks), 24.0) || f.ConfluenceClusterAligned;
+            bool edge = V332NearActionableEdge(snap, edgeFamily, edgeTag, 24.0) || f.ConfluenceClusterAligned;
             return (f.SetupSide > 0 || ladder) && quality && edge && V345DirectionalBody(snap, 1) && V329NoStrongOppositeAbs(f, 1, 72.0);
         }
 
@@ -227,13 +227,16 @@ namespace NinjaTrader.NinjaScript.Indicators
         private bool V332NearActionableEdge(BarOfSnapshot snap, string edgeFamily, string edgeTag, double maxTicks)
         {
             if (snap == null) return false;
+            if (unifiedContext != null && unifiedContext.BarIndex == snap.BarIndex)
+            {
+                double dist = Math.Abs(unifiedContext.EdgeDistanceTicks);
+                if (V345PrimeEdge(edgeFamily, edgeTag, dist, maxTicks) || V344NearEvidenceEdge(edgeFamily, edgeTag, dist, maxTicks)) return true;
+            }
             V238ResearchFeatureSnapshot f = V353FeatureAtBar(snap.BarIndex);
-            double dist = f != null ? Math.Abs(f.V252NearestLevelDistanceTicks) : double.NaN;
-            if (V345PrimeEdge(edgeFamily, edgeTag, double.IsNaN(dist) ? 0.0 : dist, maxTicks) && !double.IsNaN(dist)) return true;
             if (f == null) return false;
-            return (f.V257NearestPoolDistanceTicks <= maxTicks && f.V257NearestPoolDistanceTicks >= 0)
-                || (f.V257NearestObDistanceTicks <= maxTicks && f.V257NearestObDistanceTicks >= 0)
-                || (f.V257NearestMidasDistanceTicks <= maxTicks && f.V257NearestMidasDistanceTicks >= 0);
+            return (f.V257NearestPoolDistanceTicks >= 0 && f.V257NearestPoolDistanceTicks <= maxTicks)
+                || (f.V257NearestObDistanceTicks >= 0 && f.V257NearestObDistanceTicks <= maxTicks)
+                || (f.V257NearestMidasDistanceTicks >= 0 && f.V257NearestMidasDistanceTicks <= maxTicks);
         }
 
         private bool V332DffSupportEvent(BarOfSnapshot snap, V238ResearchFeatureSnapshot f, int side)

@@ -163,7 +163,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             double price = snap.Close;
             foreach (V322ObZone z in v322ObZones)
             {
-                if (z == null || z.Broken || z.Side != want || z.CreatedPrimaryBar > snap.BarIndex) continue;
+                if (z == null || z.Side != want || z.CreatedPrimaryBar > snap.BarIndex || (z.Broken && (z.BrokenPrimaryBar < 0 || z.BrokenPrimaryBar <= snap.BarIndex))) continue;
                 string rel = price > z.Top ? "ABOVE" : price < z.Bottom ? "BELOW" : "INSIDE";
                 double dist = rel == "ABOVE" ? (price - z.Top) / TickSize : rel == "BELOW" ? (z.Bottom - price) / TickSize : 0.0;
                 if (!double.IsNaN(best.DistanceTicks) && dist >= best.DistanceTicks) continue;
