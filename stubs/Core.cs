@@ -17,10 +17,8 @@ namespace NinjaTrader.Core
         public static DateTime Now { get { return DateTime.Now; } }
 
         // Documents\NinjaTrader 8\ (with the trailing separator, as NinjaTrader gives it).
-        public static string UserDataDir
-        {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "NinjaTrader 8") + Path.DirectorySeparatorChar; }
-        }
+        // A host may point it elsewhere (the replay example uses a temporary folder).
+        public static string UserDataDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "NinjaTrader 8") + Path.DirectorySeparatorChar;
 
         // The host program's folder (NinjaTrader's own installation folder there), with the trailing separator.
         public static string InstallDir { get { return AppDomain.CurrentDomain.BaseDirectory; } }

@@ -1,6 +1,6 @@
 // Stand-in for NinjaTrader 8 (NinjaTrader.NinjaScript: NinjaScriptBase, series, states, attributes).
 // NinjaTrader 8 is not available here; this holds only what the indicator code uses, with plain working bodies,
-// plus a small host-driver surface (SetState, SetPrimaryBars, AppendBar, UpdateLastBar, SendMarketData,
+// plus a small host-driver surface (SetState, SetPrimaryBars, AddBar, BarUpdate, UpdateLastBar, SendMarketData,
 // SendMarketDepth, SendConnectionStatus) through which a host program does NinjaTrader's part.
 using System;
 using System.Collections.Generic;
@@ -296,12 +296,16 @@ namespace NinjaTrader.NinjaScript
                 AddBarsSeries(bars);
         }
 
-        // Appends a bar to series barsIndex and calls OnBarUpdate with BarsInProgress/CurrentBars set.
-        public void AppendBar(int barsIndex, DateTime time, double open, double high, double low, double close, long volume)
+        // Appends a bar to series barsIndex (its order-flow data can then be filled before BarUpdate).
+        public void AddBar(int barsIndex, DateTime time, double open, double high, double low, double close, long volume)
         {
-            Bars bars = barsArray[barsIndex];
-            bars.Add(time, open, high, low, close, volume);
-            currentBars[barsIndex] = bars.Count - 1;
+            barsArray[barsIndex].Add(time, open, high, low, close, volume);
+        }
+
+        // Calls OnBarUpdate for the last bar of series barsIndex with BarsInProgress/CurrentBars set.
+        public void BarUpdate(int barsIndex)
+        {
+            currentBars[barsIndex] = barsArray[barsIndex].Count - 1;
             BarsInProgress = barsIndex;
             OnBarUpdate();
         }
@@ -325,10 +329,22 @@ namespace NinjaTrader.NinjaScript
                 if (marketDataUpdate.Bid > 0) currentBid = marketDataUpdate.Bid;
                 if (marketDataUpdate.Ask > 0) currentAsk = marketDataUpdate.Ask;
             }
-            OnMarketData(marketDataUpdate);
+            // NinjaTrader calls once per series of the instrument, with BarsInProgress set to it.
+            for (int i = 0; i < barsArray.Length; i++)
+            {
+                BarsInProgress = i;
+                OnMarketData(marketDataUpdate);
+            }
         }
 
-        public void SendMarketDepth(MarketDepthEventArgs marketDepthUpdate) { OnMarketDepth(marketDepthUpdate); }
+        public void SendMarketDepth(MarketDepthEventArgs marketDepthUpdate)
+        {
+            for (int i = 0; i < barsArray.Length; i++)
+            {
+                BarsInProgress = i;
+                OnMarketDepth(marketDepthUpdate);
+            }
+        }
 
         public void SendConnectionStatus(ConnectionStatusEventArgs connectionStatusUpdate) { OnConnectionStatusUpdate(connectionStatusUpdate); }
 

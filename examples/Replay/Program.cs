@@ -156,7 +156,7 @@ namespace AKFlowBook.Replay
             Instrument instrument = new Instrument("ES 03-26", new MasterInstrument("ES", 0.25));
             Connection connection = new Connection("Replay") { Status = ConnectionStatus.Connected, PriceStatus = ConnectionStatus.Connected };
             Connection.Connections.Add(connection);
-            string userData = NinjaTrader.Core.Globals.UserDataDir;
+            string userData = NinjaTrader.Core.Globals.UserDataDir = Path.Combine(Path.GetTempPath(), "AKFlowBookReplay") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(userData);   // NinjaTrader's user data folder always exists
             Dictionary<string, DateTime> filesBefore = Files(userData);
             DateTime lastDay = events.Max(e => e.Time.Date);
@@ -201,9 +201,10 @@ namespace AKFlowBook.Replay
             }
             foreach (Bar b in bars.OrderBy(b => b.Time).ThenBy(b => b.Series))
             {
-                ind.AppendBar(b.Series, b.Time, b.O, b.H, b.L, b.C, b.V);
+                ind.AddBar(b.Series, b.Time, b.O, b.H, b.L, b.C, b.V);
                 foreach (Ev t in b.Trades)
                     AddVolumetricTrade(ind.BarsArray[b.Series], t);
+                ind.BarUpdate(b.Series);
             }
             Out.WriteLine("Historical: {0} bars ({1})", bars.Count, string.Join(", ", Enumerable.Range(0, feeds.Length).Select(i => "series " + i + ": " + ind.BarsArray[i].Count)));
 
@@ -239,8 +240,9 @@ namespace AKFlowBook.Replay
                     DateTime time;
                     if (feeds[i].Next(e, out time))
                     {
-                        ind.AppendBar(i, time, e.Price, e.Price, e.Price, e.Price, e.Size);
+                        ind.AddBar(i, time, e.Price, e.Price, e.Price, e.Price, e.Size);
                         AddVolumetricTrade(ind.BarsArray[i], e);
+                        ind.BarUpdate(i);
                     }
                     else
                     {
