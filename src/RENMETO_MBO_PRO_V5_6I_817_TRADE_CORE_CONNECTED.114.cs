@@ -46,11 +46,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             public double AbsDelta;
             public double AbsorptionScore;
             public int AbsorptionSide;
-            public string AbsorptionTag = "NONE";
+            public string AbsorptionTag = "NO_ABS";
             public int AbsorptionZoneLevels;
             public double AbsorptionZonePrice;
             public int AbsorptionZoneSide;
-            public string AbsorptionZoneTag = "NONE";
+            public string AbsorptionZoneTag = "ABS_ZONE_NONE";
             public double AbsorptionZoneVolume;
             public double AdvancedEventScore;
             public string AdvancedEventTag = "NONE";
@@ -67,7 +67,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public int DeltaLadderSellLevels;
             public double DeltaLadderSellVolume;
             public int DeltaLadderSide;
-            public string DeltaLadderTag = "NONE";
+            public string DeltaLadderTag = "DLADDER_NONE";
             public double DOMAskVol;
             public double DomAskVolume;
             public double DOMBidVol;
@@ -80,7 +80,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public double EdgeFlowConfluenceScore;
             public bool EdgeIsNaked;
             public double EdgePrice = double.NaN;
-            public string EdgeQualityTag = "NONE";
+            public string EdgeQualityTag = "NO_EDGE";
             public int EdgeReactionSide;
             public double EdgeScore;
             public string EdgeTag = "NO_EDGE";
@@ -88,10 +88,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             public double IcebergPrice;
             public double IcebergScore;
             public int IcebergSide;
-            public string IcebergTag = "NONE";
+            public string IcebergTag = "NO_ICE";
             public double LastBigTradePrice;
             public int LastBigTradeSide;
-            public string LastBigTradeTag = "NONE";
+            public string LastBigTradeTag = "NO_A";
             public double LastBigTradeVolume;
             public double LastTradePrice;
             public double LiquidityWallAskPrice;
@@ -99,7 +99,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public double LiquidityWallBidPrice;
             public double LiquidityWallBidVolume;
             public int OrderBookSide;
-            public string OrderBookTag = "NONE";
+            public string OrderBookTag = "DOM_NA";
             public double PassiveImbalance;
             public double PocPrice;
             public double PocVolume;
@@ -112,9 +112,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             public double SweepLevelPrice;
             public double SweepScore;
             public int SweepSide;
-            public string SweepTag = "NONE";
+            public string SweepTag = "NO_SWP";
             public int TapeBurstSide;
-            public string TapeBurstTag = "NONE";
+            public string TapeBurstTag = "TAPE_NORMAL";
             public int TapeBuyPrints;
             public double TapeBuyVolume;
             public double TapeDelta;
@@ -237,7 +237,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public int V132EventStack;
             public double V132FlowScore;
             public int V132FlowSide;
-            public string V132LocationClass = "NONE";
+            public string V132LocationClass = "NO_EDGE";
             public string V132RejectReason = "NONE";
             public bool V132ResearchReady;
             public string V132RiskFlags = "NONE";
@@ -308,7 +308,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public string V237FootprintQuality = "NONE";
             public string V237FootprintSource = "NONE";
             public int V237FootprintSourceBar;
-            public string V237IcebergClass = "NONE";
+            public string V237IcebergClass = "ICE_NONE";
             public double V237IcebergConsumedVolume;
             public double V237IcebergDisplayedVolume;
             public bool V237IcebergIsProxy;
@@ -386,7 +386,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public string V79IcebergQualityTag = "NONE";
             public int V79ImbalanceLevels;
             public int V79ImbalanceSide;
-            public string V79ImbalanceTag = "NONE";
+            public string V79ImbalanceTag = "IMB_NONE";
             public double V79ImbalanceVolume;
             public int V79StackedImbalanceLevels;
             public int V79StackedImbalanceSide;
@@ -464,7 +464,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public double V94FootprintVolume;
             public string V94QualityNote = "NONE";
             public double V94SweepTicks;
-            public string V94SweepType = "NONE";
+            public string V94SweepType = "SWP94_NONE";
             public double V95BearScore;
             public double V95BullScore;
             public double V95DominanceDiff;

@@ -68,7 +68,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             unifiedContext.V114StructureState = state;
         }
 
-        // Progress per unit of delta; strong delta with no progress is an aggression failure of that side.
+        // Progress per unit of delta; strong delta with no progress is an aggression failure: BUY when sellers fail (bullish), SELL when buyers fail.
         private void UpdateV114DeltaEfficiency()
         {
             if (!V114EnableDeltaEfficiency || unifiedContext == null || TickSize <= 0)
@@ -90,7 +90,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 + (1.0 - Math.Min(1.0, efficiency / threshold)) * 30.0 + (progress < 0 ? 20.0 : 0.0));
             if (score < V114AggFailureMinScore)
                 return;
-            bool buyers = s.Delta > 0;
+            bool buyers = s.Delta < 0;
             unifiedContext.V114AggressionFailureScore = score;
             unifiedContext.V114AggressionFailureSide = buyers ? "BUY" : "SELL";
             unifiedContext.V114AggressionFailureTag = buyers ? "AGG_FAIL_BUY" : "AGG_FAIL_SELL";

@@ -200,6 +200,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     phaseResearch = System.Diagnostics.Stopwatch.GetTimestamp();
 
                     V238SafeOnPrimaryBarClosed(snap);
+                    V228OnPrimaryBarClosed(snap);
 
                     if (EnableResearchMode && V250InsideResearchWindow(snap.Time))
                     {

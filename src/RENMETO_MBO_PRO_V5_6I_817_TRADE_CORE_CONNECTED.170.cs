@@ -281,7 +281,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public bool IsReload;
             public bool WasReducedRecently;
             public bool IsIceberg;
-            public bool IsAggressive;
+            public bool IsAggressive { get { return IsAggressiveOrder; } }
             public bool IsAggressiveOrder;
             public bool IsAggressiveIceberg;
             public bool IsTrappedIceberg;

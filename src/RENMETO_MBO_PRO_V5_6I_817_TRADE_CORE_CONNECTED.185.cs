@@ -122,8 +122,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             public int TimeToTP = -1;
             public int TimeToSL = -1;
             public double StressR;
-            public double Mfe5, Mfe10, Mfe20, Mfe30, Mfe60, Mfe120;
-            public double Mae5, Mae10, Mae20, Mae30, Mae60, Mae120;
+            public double Mfe5 = double.NaN, Mfe10 = double.NaN, Mfe20 = double.NaN, Mfe30 = double.NaN, Mfe60 = double.NaN, Mfe120 = double.NaN;
+            public double Mae5 = double.NaN, Mae10 = double.NaN, Mae20 = double.NaN, Mae30 = double.NaN, Mae60 = double.NaN, Mae120 = double.NaN;
         }
 
         private sealed class V304EntryPlan

@@ -45,6 +45,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				V239WriteThresholdSummary();
 				V255WriteDiscoverySummary();
 				V258FinalizeMoveFirst();
+				V228FinalizeCausalShadowResearch();
 				BarOfSnapshot finalSnapshot = V301GetSnapshot(v225LastResearchBar);
 				if (finalSnapshot != null)
 				{

@@ -13,7 +13,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             public string Kind;
             public long Minute;
-            public int Bar;
+            public int Bar = -1;
             public int Side;
             public double P0;
             public double P1;
