@@ -46,6 +46,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // Chart events.
             ShowDeltaLabels = CustomerShowDelta;
+            V356GEnableDeltaAlert = CustomerEnableDeltaAlert;
             ShowLiveDeltaBarOnChart = CustomerShowDelta;
             ShowUnifiedEventMarkers = CustomerShowImportantEvents;
             ShowV86ChartEventMarkers = CustomerShowImportantEvents;

@@ -278,6 +278,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void V370UpdateVolumeFilterCache(BarOfSnapshot snap)
         {
+            V356GTryFireDeltaAlert(snap);
             if (!CustomerShowCandleVolumeFilters || snap == null || snap.BarIndex < 0 || snap.BuyByPrice == null || snap.SellByPrice == null) return;
             if (State == State.Realtime && snap.BarIndex == CurrentBar && !V370PreviewDue(snap.BarIndex)) return;
 
