@@ -262,6 +262,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         V251WritePerformanceAudit(snap, msCore, msStructure, msResearchCore, msCandidate, msConfluence, msSignal, msTrade, V251ElapsedMs(t0));
 
                     V56HPublishMarketContextPanelSnapshot(snap);
+                    V56HPublishTradeCoreContext(snap);
                     v2957TxnPublished = true;
                     if (Interlocked.Exchange(ref v2957ContextRecoveryPending, 0) != 0)
                     {

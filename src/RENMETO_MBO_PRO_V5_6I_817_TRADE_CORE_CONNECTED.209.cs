@@ -333,6 +333,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             V410FinishPart(k, "edge", V410D21Edge);
             V410FinishPart(k, "d22", V410D22Build);
+            int diag0 = sb.Length;
+            V410FinishPart(k, "h2", V412H2DiagPart);
+            V410FinishPart(k, "diag", V428Diag);
+            k.OptRange(V410DROP_DIAG, "diag", diag0, sb.Length, "");
             sb.Append('}');
             string dropped = V410ApplyCap(sb, k.O, V410MaxAk410Chars, 32);   // 32: room for the "dropped" list
             if (dropped != null)
