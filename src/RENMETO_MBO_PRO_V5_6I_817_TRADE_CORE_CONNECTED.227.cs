@@ -56,6 +56,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 				try { V41RenderLayers(chartControl, chartScale); }
 				catch (Exception exLayers) { V410CountError(10, exLayers); }
+				try { V370RenderVolumeFilters(chartControl, chartScale); }
+				catch (Exception exVolFilters) { V410CountError(10, exVolFilters); }
+				try { V56HRenderMarketContextPanel(); }
+				catch (Exception exContextPanel) { V410CountError(10, exContextPanel); }
 
 				if ((v400ShowHealth || v400ShowPace) && ChartPanel != null && RenderTarget != null)
 				{
