@@ -49,6 +49,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				if (v400TfInfo != null) { v400TfInfo.Dispose(); v400TfInfo = null; }
 				if (v41Tf != null) { v41Tf.Dispose(); v41Tf = null; }
 				if (v41TfBanner != null) { v41TfBanner.Dispose(); v41TfBanner = null; }
+				S20DisposeFormats();
 			}
 		}
 

@@ -56,6 +56,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 				try { V41RenderLayers(chartControl, chartScale); }
 				catch (Exception exLayers) { V410CountError(10, exLayers); }
+				try { S20Render(chartControl, chartScale); } catch (Exception exS20) { V410CountError(10, exS20); }
 
 				if ((v400ShowHealth || v400ShowPace) && ChartPanel != null && RenderTarget != null)
 				{

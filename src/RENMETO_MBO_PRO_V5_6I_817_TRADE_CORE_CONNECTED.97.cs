@@ -127,6 +127,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             v400Toolbar = null;
             v400ChartWindow = null;
             v400Buttons.Clear();
+            S20RemoveButtons();
         }
 
         // ---- v4.0 persistence (stage C: setup toggles survive indicator re-apply / restart) ----
