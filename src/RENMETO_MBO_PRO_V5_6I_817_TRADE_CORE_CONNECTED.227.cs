@@ -60,6 +60,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 				catch (Exception exVolFilters) { V410CountError(10, exVolFilters); }
 				try { V56HRenderMarketContextPanel(); }
 				catch (Exception exContextPanel) { V410CountError(10, exContextPanel); }
+				try { S20Render(chartControl, chartScale); }
+				catch (Exception exS20) { V410CountError(10, exS20); }
 
 				if ((v400ShowHealth || v400ShowPace) && ChartPanel != null && RenderTarget != null)
 				{
