@@ -33,6 +33,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (v != null) cache.NakedVwaps.Add(V222CloneRenderVwap(v));
             v222RenderCache = cache;
             v222LastPublishedRenderBar = CurrentBar;
+            if (UseStableManagedEdgeRenderer && !V227HeadlessHistoricalResearch()) V230DrawManagedEdges(cache);
         }
 
         private RenderVwap V222CloneRenderVwap(RenderVwap src)
