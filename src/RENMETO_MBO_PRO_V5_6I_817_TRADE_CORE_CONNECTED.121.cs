@@ -56,6 +56,20 @@ namespace NinjaTrader.NinjaScript.Indicators
             ShowV86FootprintMarkers = CustomerShowImportantEvents && CustomerShowDiagonalImbalanceEvents;
             V239ShowProxyEventsOnChart = CustomerAllowProxyEvents;
             V239AllowProxyEventsInResearch = CustomerAllowProxyEvents;
+            ShowV238AbsorptionEvent = CustomerShowImportantEvents && CustomerShowAbsorptionEvents;
+            ShowV238AggressionFailureEvent = CustomerShowImportantEvents && CustomerShowAggressionFailureEvents;
+            ShowV238DeltaLadderEvent = CustomerShowImportantEvents && CustomerShowDeltaLadderEvents;
+            ShowV238CvdDivergenceEvent = CustomerShowImportantEvents && CustomerShowCvdDivergenceEvents;
+            ShowV238ExhaustionEvent = CustomerShowImportantEvents && CustomerShowExhaustionTrapEvents;
+            ShowV238TrapEvent = CustomerShowImportantEvents && CustomerShowExhaustionTrapEvents;
+            ShowV238LiquidityVacuumEvent = CustomerShowImportantEvents && CustomerShowLiquidityVacuumEvents;
+            V238ChartEventsNearEdgeOnly = CustomerEventsNearImportantLevelsOnly;
+            V238ChartEventNearEdgeTicks = CustomerEventNearEdgeTicks;
+            V283MboEventsNearEdgeOnly = CustomerEventsNearImportantLevelsOnly;
+            V296RequireImportantLocation = CustomerEventsNearImportantLevelsOnly;
+            V283MboEventNearEdgeTicks = CustomerMboEventNearEdgeTicks;
+            V239AllowHistoricalTapeTiming = CustomerAllowHistoricalTapeEvents;
+            RenderEventsLastDays = CustomerRenderRecentDays;
 
             // MBO FlowBook.
             ShowLiveOrderBookPanel = CustomerShowMboFlowBook;
@@ -65,6 +79,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             V295ShowQueueRank = CustomerShowMboQueueRank;
             V299ShowDeepTargetMap = CustomerShowDeepTargetMap;
             V297EnableDeepTargetDom = CustomerShowDeepTargetMap;
+            V297TargetLevelsPerSide = CustomerPerformanceMode == 0 ? 80 : (CustomerPerformanceMode == 2 ? 240 : 160);
             if (CustomerDepthDisplayLevelsPerSide > 0)
                 V297TargetLevelsPerSide = CustomerDepthDisplayLevelsPerSide;
             V281MboLargeOrderThreshold = Math.Max(1, CustomerMboLargeOrderLots);

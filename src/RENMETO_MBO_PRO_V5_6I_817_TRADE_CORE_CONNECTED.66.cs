@@ -237,6 +237,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if(EnableMasterSetupEngine && ShowMasterSetupLabels) DrawMasterSetupLabel(barIndex, barsAgo, snap);
                 if(EnableConfluenceEngine && ShowConfluenceMarkers) DrawV250ConfluenceMarker(barIndex, barsAgo, snap);
             }
+            V238DrawChartEvents(barIndex, barsAgo, snap);
 
             lastEventText = BuildLastEventText(snap);
         }
