@@ -31,6 +31,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (snap == null)
             {
                 snap = V202BuildPrimaryFallbackSnapshot(snapBar);
+                V428NoteLookupFallback(snapBar, snap);
                 if (snap == null) return;
                 if (snapshots != null) snapshots[snapBar] = snap;
             }

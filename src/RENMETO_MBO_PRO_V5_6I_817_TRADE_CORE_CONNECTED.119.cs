@@ -132,11 +132,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             int barIndex = snap.BarIndex;
 
             if (ShowLiveDeltaBarOnChart) DrawV166DeltaOnlyMarker(barIndex, barsAgo, snap);
-            if (ShowLiveBigTradeEventOnChart)
-            {
-                V1RDrawBigTradeEventsDirect(snap, barsAgo);
-                V1RDrawCanonicalBigTradeFromContext(snap, barsAgo);
-            }
+            V1RDrawBigTradeEventsDirect(snap, barsAgo);
+            V1RDrawCanonicalBigTradeFromContext(snap, barsAgo);
             if (ShowLiveAbsorptionEventOnChart) DrawV166AbsorptionZoneLine(barIndex, barsAgo, snap);
             if (ShowLiveImbalanceEventOnChart) DrawV166ImbalanceZoneLine(barIndex, barsAgo, snap);
             if (ShowLiveCompactSignalText) DrawV166FlowOnlyMarker(barIndex, barsAgo, snap);

@@ -236,6 +236,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (snap == null)
             {
                 snap = V202BuildPrimaryFallbackSnapshot(closedBar);
+                V428NoteLookupFallback(closedBar, snap);
                 source = "PRIMARY_OHLC_CONTEXT_FALLBACK";
             }
 
@@ -313,7 +314,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (snapshots != null)
                         snapshots.TryGetValue(hb, out hsnap);
                     if (hsnap == null)
-                        hsnap = V202BuildPrimaryFallbackSnapshot(hb);
+                        V428NoteLookupFallback(hb, hsnap = V202BuildPrimaryFallbackSnapshot(hb));
                     if (hsnap == null)
                     {
                         v380HistoricalPumpCursor++;

@@ -36,13 +36,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             ShowNakedVWAP = CustomerShowVwapLevels && CustomerShowNakedProfileLevels;
 
             // Order-flow thresholds.
-            V60TapeBurstMinVolume = CustomerTapeBurstMinimumVolume;
-            V79ImbalanceRatio = CustomerDiagonalImbalanceRatio;
-            V79ImbalanceMinVolume = CustomerImbalanceMinimumVolume;
-            V60DeltaLadderMinLevelDelta = CustomerDeltaLadderMinimumLevelDelta;
-            V60DeltaLadderMinStackedLevels = CustomerDeltaLadderMinimumStackedLevels;
+            V60TapeBurstMinVolume = CustomerUseInstrumentPresetThresholds ? v56ResolvedTapeBurstVolume : CustomerTapeBurstMinimumVolume;
+            V79ImbalanceRatio = CustomerUseInstrumentPresetThresholds ? v56ResolvedImbalanceRatio : CustomerDiagonalImbalanceRatio;
+            V79ImbalanceMinVolume = CustomerUseInstrumentPresetThresholds ? v56ResolvedImbalanceMinimumVolume : CustomerImbalanceMinimumVolume;
+            V60DeltaLadderMinLevelDelta = CustomerUseInstrumentPresetThresholds ? v56ResolvedDeltaLadderLevel : CustomerDeltaLadderMinimumLevelDelta;
+            V60DeltaLadderMinStackedLevels = CustomerUseInstrumentPresetThresholds ? v56ResolvedDeltaLadderLevels : CustomerDeltaLadderMinimumStackedLevels;
             TapeMergeWindowMs = CustomerBigTradeMergeWindowMs;
-            V399MinRefills = CustomerIcebergMinimumRefills;
+            V399MinRefills = CustomerUseInstrumentPresetThresholds ? v56ResolvedIcebergRefills : CustomerIcebergMinimumRefills;
 
             // Chart events.
             ShowDeltaLabels = CustomerShowDelta;
@@ -67,9 +67,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             V297EnableDeepTargetDom = CustomerShowDeepTargetMap;
             if (CustomerDepthDisplayLevelsPerSide > 0)
                 V297TargetLevelsPerSide = CustomerDepthDisplayLevelsPerSide;
-            V281MboLargeOrderThreshold = Math.Max(1, CustomerMboLargeOrderLots);
-            V295ManualLargeOrderVolume = CustomerMboLargeOrderLots;
-            V295ManualExtremeOrderVolume = CustomerMboExtremeOrderLots;
+            V281MboLargeOrderThreshold = Math.Max(1, CustomerUseInstrumentPresetThresholds ? v56ResolvedMboLargeOrder : CustomerMboLargeOrderLots);
+            V295ManualLargeOrderVolume = CustomerUseInstrumentPresetThresholds ? v56ResolvedMboLargeOrder : CustomerMboLargeOrderLots;
+            V295ManualExtremeOrderVolume = CustomerUseInstrumentPresetThresholds ? v56ResolvedMboExtremeOrder : CustomerMboExtremeOrderLots;
         }
     }
 }

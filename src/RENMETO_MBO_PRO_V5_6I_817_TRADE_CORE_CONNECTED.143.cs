@@ -368,6 +368,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             v["CreatedTime"] = V225T(c.CreatedTime); v["TradingDay"] = V225D(c.CreatedTime); v["CreatedBar"] = V225I(c.CreatedBar); v["Side"] = V225I(c.Side);
             v["RawSetup"] = c.Family; v["Family"] = c.Family; v["DecisionSetup"] = c.DecisionSetup; v["FamilySource"] = c.Family.StartsWith("EVENT_OBSERVATION_", StringComparison.Ordinal) ? "DOMINANT_EVENT" : "SETUP_OPTION";
             v["Score"] = V225F(c.Score); v["Grade"] = c.Score >= 80 ? "A" : c.Score >= 65 ? "B" : "C";
+            v["V347TradeModeCandidate"] = V347TradeModeFromOutcomes(c);
             v["V348MacroRegime"] = c.V348MacroRegime; v["V348MacroStrength"] = V225F(c.V348MacroStrength); v["V348MacroSide"] = V225I(c.V348MacroSide); v["V348RelSide"] = c.V348RelSide;
             v["V348DayDriftR"] = V225F(c.V348DayDriftR); v["V348ExcessR"] = V225F(c.V348ExcessR); v["V348DayDriftN"] = V225I(c.V348DayDriftN); v["V348RegimeReason"] = c.V348RegimeReason;
             v["V350EffectiveRegime"] = c.V350EffectiveRegime; v["V350EffectiveStrength"] = V225F(c.V350EffectiveStrength); v["V350EffectiveSide"] = V225I(c.V350EffectiveSide);

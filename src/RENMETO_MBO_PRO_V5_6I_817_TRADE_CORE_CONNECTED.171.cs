@@ -24,7 +24,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         [NinjaScriptProperty, Range(2, 200), Display(Name = "V281 MBO Max Price Subscriptions", GroupName = "v281 Real MBO Adapter", Order = 5), Browsable(false)] public int V281MboMaxPriceSubscriptions { get; set; } = 40;
         [NinjaScriptProperty, Range(1, 400), Display(Name = "V281 MBO Max Edge Distance Ticks", GroupName = "v281 Real MBO Adapter", Order = 6), Browsable(false)] public double V281MboMaxEdgeDistanceTicks { get; set; } = 40;
         [NinjaScriptProperty, Range(10, 100000), Display(Name = "V281 MBO Max Diagnostic Lines", GroupName = "v281 Real MBO Adapter", Order = 7), Browsable(false)] public int V281MboMaxDiagnosticLines { get; set; } = 400;
-        [NinjaScriptProperty, Display(Name = "V281 MBO Write Shadow Summary", GroupName = "v281 Real MBO Adapter", Order = 8), Browsable(false)] public bool V281MboWriteShadowSummary { get; set; } = true;
+        [NinjaScriptProperty, Display(Name = "V281 MBO Write Shadow Summary", GroupName = "v281 Real MBO Adapter", Order = 8), Browsable(false)] public bool V281MboWriteShadowSummary { get; set; }
         [NinjaScriptProperty, Display(Name = "V281 MBO Write Raw Journal", GroupName = "v281 Real MBO Adapter", Order = 9), Browsable(false)] public bool V281MboWriteRawJournal { get; set; }
 
         // v283 order-book level settings.
@@ -59,7 +59,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         [NinjaScriptProperty, Display(Name = "V286 Composer Require Structural Destination", GroupName = "v286 Movement Composer", Order = 8)] public bool V286ComposerRequireStructuralDestination { get; set; }
 
         // v287 live-forward research settings.
-        [NinjaScriptProperty, Display(Name = "V287 Enable Live Forward Research", GroupName = "v287 Live Forward Research", Order = 1), Browsable(false)] public bool V287EnableLiveForwardResearch { get; set; } = true;
+        [NinjaScriptProperty, Display(Name = "V287 Enable Live Forward Research", GroupName = "v287 Live Forward Research", Order = 1), Browsable(false)] public bool V287EnableLiveForwardResearch { get; set; }
         [NinjaScriptProperty, Range(0.0, 100.0), Display(Name = "V287 Live Min Setup Score", GroupName = "v287 Live Forward Research", Order = 2), Browsable(false)] public double V287LiveMinSetupScore { get; set; } = 70.0;
         [NinjaScriptProperty, Range(0.0, 100.0), Display(Name = "V287 Live Min MBO Event Score", GroupName = "v287 Live Forward Research", Order = 3), Browsable(false)] public double V287LiveMinMboEventScore { get; set; } = 80.0;
         [NinjaScriptProperty, Range(0.0, 100.0), Display(Name = "V287 Live Min Core Event Score", GroupName = "v287 Live Forward Research", Order = 4), Browsable(false)] public double V287LiveMinCoreEventScore { get; set; } = 75.0;

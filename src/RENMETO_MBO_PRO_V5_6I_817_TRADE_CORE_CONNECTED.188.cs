@@ -75,7 +75,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 v.IsParentOrder = p.PrintCount > 1;
                 v.HistoricalApproximation = historical;
                 v.Source = historical ? "HIST_TICK_PARENT" : "LIVE_PARENT";
-                v.Tag = "AK_V358_BT_" + v.Bar.ToString(CultureInfo.InvariantCulture) + "_" + v.Serial.ToString(CultureInfo.InvariantCulture);
+                v.Tag = V400PfxBig[0] + v.Bar.ToString(CultureInfo.InvariantCulture) + "_" + v.Serial.ToString(CultureInfo.InvariantCulture);
                 if (historical)
                 {
                     List<V358BigTradeVisual> list;

@@ -30,8 +30,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             private readonly HashSet<string> inBar = new HashSet<string>(StringComparer.Ordinal);
             private BarStats cur = new BarStats();
 
-            public int Tracked { get { return executed.Count; } }
-
             public void Observe(string orderId, int side, double price, long executedTotal)
             {
                 if (orderId == null || side == 0 || executedTotal <= 0) return;

@@ -243,6 +243,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // V95 dominance is updated before ranking.
             UpdateV95Dominance();
+            unifiedContext.V97DomQualified = V97DomPassesQualityFilter();
 
             if (!V98UseTopEventRenderer) return;
 

@@ -1430,6 +1430,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				V355DResetAdaptiveOfiState(true);
 				V355DResetNativeDepthState("DATA_LOADED");
 				if (V322ObEnableModule) V322ObDataLoaded();
+				V56ResolveInstrumentPreset();
 				ApplyUnifiedInputAliases();
 				// Reapply the same presets after the aliases have mirrored the inputs.
 				V357ApplyCommercialLivePreset();

@@ -36,9 +36,13 @@ namespace AKFlowBook.Tests
             R.Call(t, "Observe", "A", 1, 100.25, 18L);   // forgotten order starts from zero again
             Assert.Equal(18L, (long)R.Get(R.Call(t, "Close", 9), "BuyFilled"));
 
+            R.Call(t, "Observe", "B", -1, 101.0, 30L);   // +5 in the open bar, dropped by Reset
             R.Call(t, "Reset");
-            Assert.Equal(0, (int)R.Get(t, "Tracked"));
-            Assert.Equal(0, (int)R.Get(R.Call(t, "Close", 10), "Orders"));
+            R.Call(t, "Observe", "A", 1, 100.25, 18L);   // Reset forgets executed totals: counted from zero
+            object b4 = R.Call(t, "Close", 10);
+            Assert.Equal(1, (int)R.Get(b4, "Orders"));
+            Assert.Equal(18L, (long)R.Get(b4, "BuyFilled"));
+            Assert.Equal(0L, (long)R.Get(b4, "SellFilled"));
         }
 
         // V410Ctx.OptRange registers the optional ranges of the ak410 payload (empty ranges ignored);
