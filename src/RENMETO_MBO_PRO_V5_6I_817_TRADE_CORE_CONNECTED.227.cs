@@ -56,6 +56,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 				try { V41RenderLayers(chartControl, chartScale); }
 				catch (Exception exLayers) { V410CountError(10, exLayers); }
+				try { V53RenderFlowBook(chartScale); }
+				catch (Exception exBook) { V410CountError(10, exBook); }
 
 				if ((v400ShowHealth || v400ShowPace) && ChartPanel != null && RenderTarget != null)
 				{
@@ -101,6 +103,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				v400TfInfo = null;
 			}
 			v400D40CharW = 0f;
+			V53DisposeDxCaches();
 			if (RenderTarget == null)
 				return;
 

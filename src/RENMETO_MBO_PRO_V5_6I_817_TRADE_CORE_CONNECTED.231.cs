@@ -1,0 +1,176 @@
+#region Using declarations
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using NinjaTrader.Gui.Chart;
+using SharpDX;
+using SharpDX.Direct2D1;
+using SharpDX.DirectWrite;
+using DxBrush = SharpDX.Direct2D1.Brush;
+#endregion
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+    public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
+    {
+        #region V53 MBO FlowBook / price map render (right edge, rows of v223OrderBookSnapshot)
+        // Called from OnRender. Rows sit at their price (price-synchronized); the ladder (V108CompactDomPanelWidth)
+        // docks at the right edge, the price map (MapWidthPixels) takes its place or sits left of it
+        // (MapReplaceLegacyFlowBook). Device resources stay in v53DxBrushes / v53TextFormats until the render
+        // target changes or the indicator terminates (V53DisposeDxCaches).
+        private void V53RenderFlowBook(ChartScale cs)
+        {
+            V224OrderBookSnapshot snap = v223OrderBookSnapshot;
+            if (!ShowLiveOrderBookPanel || snap == null || RenderTarget == null || cs == null || ChartPanel == null || TickSize <= 0) return;
+            bool map = CustomerShowMboPriceMap;
+            float right = ChartPanel.X + ChartPanel.W - MapRightGapPixels;
+            float ladderW = map && MapReplaceLegacyFlowBook ? 0f : V108CompactDomPanelWidth;
+            float mapW = map ? (float)Math.Min(MapWidthPixels, ChartPanel.W * V300MaximumPanelChartFraction) : 0f;
+            float left = right - ladderW - mapW;
+            float tickPx = Math.Abs(cs.GetYByValue(cs.MinValue) - cs.GetYByValue(cs.MinValue + TickSize));
+            int mode = V283ResolveOrderBookVisualMode(ChartPanel.W, tickPx);
+
+            // Nearest rows per side (the snapshot lists run from the best price outwards), then the most important
+            // remote rows beyond them.
+            for (int side = 0; side < 2; side++)
+            {
+                List<V224BookLevelSnapshot> src = side == 0 ? snap.TargetAsks : snap.TargetBids;
+                List<V224BookLevelSnapshot> rows = side == 0 ? v6iMapAsks : v6iMapBids;
+                List<V224BookLevelSnapshot> remote = new List<V224BookLevelSnapshot>();
+                rows.Clear();
+                for (int i = 0; i < src.Count; i++)
+                {
+                    if (i < CustomerFlowBookRowsPerSide) rows.Add(src[i]);
+                    else if (V292ShowRemoteImportantLevels && V53IsImportantBookRow(src[i])) V53AddTopBookRow(remote, src[i], V292RemoteImportantLevelsPerSide);
+                }
+                rows.AddRange(remote);
+            }
+
+            v6iMapD42Placed.Clear();
+            if (ladderW > 0f) V53DrawBookPanel(snap, cs, right - ladderW, ladderW, tickPx, mode, false);
+            if (map) V53DrawBookPanel(snap, cs, left, mapW, tickPx, mode, true);
+
+            // Top targets, left of the book, pointing into the chart.
+            DxBrush tag = V53BookBrush(v6iMapTagBackground, 0.9f), gold = V53BookBrush("v53Gold", 1f, 0.84f, 0f, 1f);
+            for (int side = 0; side < 2; side++)
+                foreach (V224BookLevelSnapshot t in side == 0 ? snap.TopTargetAsks : snap.TopTargetBids)
+                    if (t != null && t.Price <= cs.MaxValue && t.Price >= cs.MinValue)
+                        V53BookText(t.V53TargetLabelBase, left - 114f, cs.GetYByValue(t.Price), 112f, gold, tag);
+
+            // Header: book stats, stale chip, render timing.
+            string stale = V400BookStaleText(snap);
+            string perf = CustomerShowPerformanceHealth
+                ? "RENDER " + v362LastRenderMilliseconds.ToString("0.0", CultureInfo.InvariantCulture) + "ms PEAK "
+                    + v362PeakRenderMilliseconds.ToString("0.0", CultureInfo.InvariantCulture) + "ms"
+                : null;
+            int lines = stale != null || perf != null ? 3 : 2;
+            float top = ChartPanel.Y + 22f;
+            TextFormat tf = V53BookFormat();
+            DxBrush txt = V53BookBrush("v53Text", 0.9f, 0.9f, 0.9f, 1f);
+            RenderTarget.FillRectangle(new RectangleF(left, top, right - left, lines * 13f + 4f), V53BookBrush(v6iMapHeaderBackground, 0.9f));
+            RenderTarget.DrawText(snap.V53TopStats, tf, new RectangleF(left + 4f, top + 2f, right - left - 8f, 13f), txt, DrawTextOptions.Clip);
+            RenderTarget.DrawText(snap.V53ScaleStatsBase, tf, new RectangleF(left + 4f, top + 15f, right - left - 8f, 13f), txt, DrawTextOptions.Clip);
+            if (stale != null)
+                RenderTarget.DrawText(stale, tf, new RectangleF(left + 4f, top + 28f, 120f, 13f), V53BookBrush("v53Warn", 1f, 0.75f, 0.10f, 1f), DrawTextOptions.Clip);
+            if (perf != null)
+                RenderTarget.DrawText(perf, tf, new RectangleF(left + (stale != null ? 128f : 4f), top + 28f, 200f, 13f), txt, DrawTextOptions.Clip);
+        }
+
+        private void V53DrawBookPanel(V224OrderBookSnapshot snap, ChartScale cs, float x, float w, float tickPx, int mode, bool map)
+        {
+            float rowH = Math.Max(1f, tickPx - 1f);
+            float barX = x + (mode >= 2 ? 46f : 0f);
+            float barMax = (x + w - barX) * (mode >= 2 && CustomerShowMboOrderCells ? 0.5f : 0.9f);
+            float cellW = V299FixedOrderCellPixels;
+            bool badges = map && V6IMapD42Rt(V6D42_EVT) != 0 && V400BookStaleText(snap) == null;
+            bool ice = badges && V6IMapD42Rt(V6D42_ICE) != 0, spf = badges && V6IMapD42Rt(V6D42_SPF) != 0;
+            bool vac = badges && V6IMapD42Rt(V6D42_VAC) != 0, wall = badges && V6IMapD42Rt(V6D42_WALL) != 0;
+            DxBrush txt = V53BookBrush("v53Text", 0.9f, 0.9f, 0.9f, 1f), edge = V53BookBrush("v53Wall", 1f, 1f, 1f, 0.9f);
+            DxBrush badgeBg = V53BookBrush(v6iMapBadgeBackground, 0.9f);
+            for (int side = 0; side < 2; side++)
+            {
+                foreach (V224BookLevelSnapshot r in side == 0 ? v6iMapAsks : v6iMapBids)
+                {
+                    if (r == null || r.Price > cs.MaxValue || r.Price < cs.MinValue) continue;
+                    float y = cs.GetYByValue(r.Price);
+                    float len = (float)(barMax * Math.Min(1d, r.Volume / Math.Max(1d, snap.ScaleMax)));
+                    RectangleF bar = new RectangleF(barX, y - rowH / 2f, Math.Max(1f, len), rowH);
+                    RenderTarget.FillRectangle(bar, V53BookSideBrush(r.IsBid, r.IsStrong));
+                    if (r.IsWall) RenderTarget.DrawRectangle(bar, edge, 1.5f);
+                    if (mode >= 2) V53BookText(r.V53PriceText, x + 2f, y, 42f, txt, null);
+                    V53BookText(r.V53VolumeText, barX + 2f, y, 42f, txt, null);
+                    float bx = barX + 46f;
+                    if (ice && r.IcebergOrderCount + r.SyntheticIcebergOrderCount > 0 && V53BookText("ICE", bx, y, 28f, txt, badgeBg)) bx += 30f;
+                    if (spf && r.IsSpoofRisk && V53BookText("SPF", bx, y, 28f, txt, badgeBg)) bx += 30f;
+                    if (vac && r.IsVacuum && V53BookText("VAC", bx, y, 28f, txt, badgeBg)) bx += 30f;
+                    if (wall && r.IsWall) V53BookText(r.IsBid ? "WB" : "WA", bx, y, 28f, txt, badgeBg);
+                    if (mode >= 3) V53BookText("O" + r.V53DisplayedOrderCountText + " L" + r.V53QualifiedLargestText, barX + barMax - 64f, y, 62f, txt, null);
+                    if (mode < 2 || !CustomerShowMboOrderCells || r.DisplayOrders == null) continue;
+                    // Exact order cells in queue order, queue front nearest the bar; a number only from the minimum lots.
+                    float cx = barX + barMax + 4f;
+                    foreach (V292MboOrderCellSnapshot o in r.DisplayOrders)
+                    {
+                        if (o == null || cx + cellW > x + w) break;
+                        RectangleF cell = new RectangleF(cx, y - rowH / 2f, cellW - 2f, rowH);
+                        RenderTarget.FillRectangle(cell, V53BookSideBrush(r.IsBid, o.IsLarge));
+                        if (o.IsExtreme) RenderTarget.DrawRectangle(cell, edge, 1f);
+                        string q = (o.Quantity >= CustomerMboMinimumOrderLots ? o.V53QuantityText : "")
+                            + (CustomerShowMboQueueRank ? "#" + o.V53QueueRankText : "");
+                        V53BookText(q, cx, y, cellW - 2f, txt, null);
+                        cx += cellW;
+                    }
+                }
+            }
+        }
+
+        // Draws a one-line text unless it would overlap one already placed this frame (v6iMapD42Placed).
+        private bool V53BookText(string text, float x, float yMid, float w, DxBrush fg, DxBrush bg)
+        {
+            if (string.IsNullOrEmpty(text)) return false;
+            RectangleF r = new RectangleF(x, yMid - 6.5f, w, 13f);
+            for (int i = 0; i < v6iMapD42Placed.Count; i++)
+                if (v6iMapD42Placed[i].Intersects(r)) return false;
+            v6iMapD42Placed.Add(r);
+            if (bg != null) RenderTarget.FillRectangle(r, bg);
+            RenderTarget.DrawText(text, V53BookFormat(), r, fg, DrawTextOptions.Clip);
+            return true;
+        }
+
+        // Bid / ask in the buy / sell colours of V41RenderLayers; strong rows and large cells more opaque.
+        private DxBrush V53BookSideBrush(bool bid, bool strong)
+        {
+            float a = strong ? 0.85f : 0.45f;
+            return bid ? V53BookBrush(strong ? "v53BidS" : "v53Bid", 0.10f, 0.80f, 1.00f, a)
+                : V53BookBrush(strong ? "v53AskS" : "v53Ask", 1.00f, 0.35f, 0.10f, a);
+        }
+
+        private DxBrush V53BookBrush(string key, float r, float g, float b, float a)
+        {
+            DxBrush br;
+            if (!v53DxBrushes.TryGetValue(key, out br) || br == null)
+                v53DxBrushes[key] = br = new SolidColorBrush(RenderTarget, new Color4(r, g, b, a));
+            return br;
+        }
+
+        // A WPF brush of the code (v6iMap*) as a device brush; v53BrushIdentityCache names it.
+        private DxBrush V53BookBrush(System.Windows.Media.Brush wpf, float a)
+        {
+            string key;
+            if (!v53BrushIdentityCache.TryGetValue(wpf, out key))
+                v53BrushIdentityCache[wpf] = key = "v53Wpf" + v53BrushIdentityCache.Count.ToString(CultureInfo.InvariantCulture);
+            DxBrush br;
+            if (v53DxBrushes.TryGetValue(key, out br) && br != null) return br;
+            System.Windows.Media.Color c = ((System.Windows.Media.SolidColorBrush)wpf).Color;
+            return V53BookBrush(key, c.R / 255f, c.G / 255f, c.B / 255f, a);
+        }
+
+        private TextFormat V53BookFormat()
+        {
+            TextFormat tf;
+            if (!v53TextFormats.TryGetValue("v53Book", out tf) || tf == null)
+                v53TextFormats["v53Book"] = tf = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", 10f) { WordWrapping = WordWrapping.NoWrap };
+            return tf;
+        }
+        #endregion
+    }
+}
