@@ -58,10 +58,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 				catch (Exception exLayers) { V410CountError(10, exLayers); }
 				try { V370RenderVolumeFilters(chartControl, chartScale); }
 				catch (Exception exVolFilters) { V410CountError(10, exVolFilters); }
-				try { V56HRenderMarketContextPanel(); }
-				catch (Exception exContextPanel) { V410CountError(10, exContextPanel); }
 				try { S20Render(chartControl, chartScale); }
 				catch (Exception exS20) { V410CountError(10, exS20); }
+				try { V53RenderFlowBook(chartScale); }
+				catch (Exception exBook) { V410CountError(10, exBook); }
+				try { V56HRenderMarketContextPanel(); }
+				catch (Exception exContextPanel) { V410CountError(10, exContextPanel); }
 
 				if ((v400ShowHealth || v400ShowPace) && ChartPanel != null && RenderTarget != null)
 				{
@@ -107,6 +109,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				v400TfInfo = null;
 			}
 			v400D40CharW = 0f;
+			V53DisposeDxCaches();
 			if (RenderTarget == null)
 				return;
 
