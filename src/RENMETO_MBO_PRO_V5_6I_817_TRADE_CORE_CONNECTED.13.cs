@@ -127,7 +127,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             currentDayVwap = null; currentWeekVwap = null; currentMonthVwap = null;
             finalLevels.Clear(); nakedLevels.Clear(); previousVwaps.Clear(); nakedVwaps.Clear(); finalizedVwaps.Clear(); edgeStates.Clear();
             strongestEdgeState = null;
-            v223ManagedEdgeTags.Clear();
+            V223RemoveManagedEdgeTags();
             v222RenderCache = null; v222LastPublishedRenderBar = -1000000; v222RenderCacheVersion++;
             V261ResetAuctionMemory();
             v281CanonicalLocationSeedResetDone = true;

@@ -65,7 +65,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 : null;
             int lines = stale != null || perf != null ? 3 : 2;
             float top = ChartPanel.Y + 22f;
-            TextFormat tf = V53BookFormat();
+            TextFormat tf = V53CachedTextFormat("v53Book", 10f, false);
             DxBrush txt = V53BookBrush("v53Text", 0.9f, 0.9f, 0.9f, 1f);
             RenderTarget.FillRectangle(new RectangleF(left, top, right - left, lines * 13f + 4f), V53BookBrush(v6iMapHeaderBackground, 0.9f));
             RenderTarget.DrawText(snap.V53TopStats, tf, new RectangleF(left + 4f, top + 2f, right - left - 8f, 13f), txt, DrawTextOptions.Clip);
@@ -132,7 +132,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (v6iMapD42Placed[i].Intersects(r)) return false;
             v6iMapD42Placed.Add(r);
             if (bg != null) RenderTarget.FillRectangle(r, bg);
-            RenderTarget.DrawText(text, V53BookFormat(), r, fg, DrawTextOptions.Clip);
+            RenderTarget.DrawText(text, V53CachedTextFormat("v53Book", 10f, false), r, fg, DrawTextOptions.Clip);
             return true;
         }
 
@@ -152,7 +152,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             return br;
         }
 
-        // A WPF brush of the code (v6iMap*) as a device brush; v53BrushIdentityCache names it.
+        // A WPF brush of the code (v6iMap*, tier colours) as a device brush; v53BrushIdentityCache names it. A brush that is
+        // not solid shows grey.
         private DxBrush V53BookBrush(System.Windows.Media.Brush wpf, float a)
         {
             string key;
@@ -160,16 +161,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 v53BrushIdentityCache[wpf] = key = "v53Wpf" + v53BrushIdentityCache.Count.ToString(CultureInfo.InvariantCulture);
             DxBrush br;
             if (v53DxBrushes.TryGetValue(key, out br) && br != null) return br;
-            System.Windows.Media.Color c = ((System.Windows.Media.SolidColorBrush)wpf).Color;
-            return V53BookBrush(key, c.R / 255f, c.G / 255f, c.B / 255f, a);
-        }
-
-        private TextFormat V53BookFormat()
-        {
-            TextFormat tf;
-            if (!v53TextFormats.TryGetValue("v53Book", out tf) || tf == null)
-                v53TextFormats["v53Book"] = tf = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", 10f) { WordWrapping = WordWrapping.NoWrap };
-            return tf;
+            System.Windows.Media.SolidColorBrush sb = wpf as System.Windows.Media.SolidColorBrush;
+            System.Windows.Media.Color c = sb != null ? sb.Color : System.Windows.Media.Colors.Gray;
+            return V53BookBrush(key, c.R / 255f, c.G / 255f, c.B / 255f, a * c.A / 255f);
         }
         #endregion
     }

@@ -17,7 +17,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			TextFormat tf;
 			if (v53TextFormats.TryGetValue(key, out tf))
 				return tf;
-			tf = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontWeight.Bold, FontStyle.Normal, size);
+			tf = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontWeight.Bold, FontStyle.Normal, size) { WordWrapping = WordWrapping.NoWrap };
 			if (center)
 			{
 				tf.TextAlignment = TextAlignment.Center;
@@ -46,41 +46,21 @@ namespace NinjaTrader.NinjaScript.Indicators
 			TextFormat tf = numbers ? V53CachedTextFormat("V370", 9f, true) : null;
 			float bw = Math.Max(2f, (float)cc.Properties.BarDistance);
 			float h = Math.Min(14f, Math.Max(numbers ? 12f : 6f, Math.Abs(cs.GetYByValue(0) - cs.GetYByValue(TickSize))));
-			SharpDX.Direct2D1.SolidColorBrush[] fill = new SharpDX.Direct2D1.SolidColorBrush[6];
-			SharpDX.Direct2D1.SolidColorBrush dark = null, light = null;
-			try
+			SharpDX.Direct2D1.Brush dark = V53BookBrush("v53Black", 0f, 0f, 0f, 1f), light = V53BookBrush("v53White", 1f, 1f, 1f, 1f);
+			foreach (V370VolumeFilterMark m in marks)
 			{
-				dark = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new Color4(0f, 0f, 0f, 1f));
-				light = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new Color4(1f, 1f, 1f, 1f));
-				foreach (V370VolumeFilterMark m in marks)
-				{
-					double price = KeyToPrice(m.PriceKey);
-					if (price < cs.MinValue || price > cs.MaxValue)
-						continue;
-					int t = m.Tier;
-					System.Windows.Media.Brush wpf = V370TierBrush(t);
-					if (fill[t] == null)
-					{
-						System.Windows.Media.SolidColorBrush sb = wpf as System.Windows.Media.SolidColorBrush;
-						System.Windows.Media.Color c = sb != null ? sb.Color : System.Windows.Media.Colors.Gray;
-						fill[t] = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new Color4(c.R / 255f, c.G / 255f, c.B / 255f, c.A / 255f));
-					}
-					string txt = numbers ? m.Volume.ToString("0", CultureInfo.InvariantCulture) : null;
-					float w = numbers ? 6f * txt.Length + 4f : h;
-					float x = cc.GetXByBarIndex(ChartBars, m.BarIndex);
-					x = m.Side < 0 ? x - 0.3f * bw - w : x + 0.3f * bw;
-					RectangleF r = new RectangleF(x, cs.GetYByValue(price) - h / 2f, w, h);
-					RenderTarget.FillRectangle(r, fill[t]);
-					if (numbers)
-						RenderTarget.DrawText(txt, tf, r, V370BrushIsLight(wpf) ? dark : light);
-				}
-			}
-			finally
-			{
-				for (int i = 0; i < fill.Length; i++)
-					if (fill[i] != null) fill[i].Dispose();
-				if (dark != null) dark.Dispose();
-				if (light != null) light.Dispose();
+				double price = KeyToPrice(m.PriceKey);
+				if (price < cs.MinValue || price > cs.MaxValue)
+					continue;
+				System.Windows.Media.Brush wpf = V370TierBrush(m.Tier);
+				string txt = numbers ? m.Volume.ToString("0", CultureInfo.InvariantCulture) : null;
+				float w = numbers ? 6f * txt.Length + 4f : h;
+				float x = cc.GetXByBarIndex(ChartBars, m.BarIndex);
+				x = m.Side < 0 ? x - 0.3f * bw - w : x + 0.3f * bw;
+				RectangleF r = new RectangleF(x, cs.GetYByValue(price) - h / 2f, w, h);
+				RenderTarget.FillRectangle(r, V53BookBrush(wpf, 1f));
+				if (numbers)
+					RenderTarget.DrawText(txt, tf, r, V370BrushIsLight(wpf) ? dark : light);
 			}
 		}
 	}

@@ -65,11 +65,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         private MAX[] cacheMAX;
         private MIN[] cacheMIN;
 
-        public MAX MAX(int period)
-        {
-            return MAX(Input, period);
-        }
-
         public MAX MAX(ISeries<double> input, int period)
         {
             if (cacheMAX != null)
@@ -77,11 +72,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (cacheMAX[idx] != null && cacheMAX[idx].Period == period && cacheMAX[idx].EqualsInput(input))
                         return cacheMAX[idx];
             return CacheIndicator<MAX>(new MAX() { Period = period }, input, ref cacheMAX);
-        }
-
-        public MIN MIN(int period)
-        {
-            return MIN(Input, period);
         }
 
         public MIN MIN(ISeries<double> input, int period)
