@@ -133,7 +133,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             if (ShowLiveDeltaBarOnChart) DrawV166DeltaOnlyMarker(barIndex, barsAgo, snap);
             V1RDrawBigTradeEventsDirect(snap, barsAgo);
-            V1RDrawCanonicalBigTradeFromContext(snap, barsAgo);
+            if (ShowLiveBigTradeEventOnChart) V1RDrawCanonicalBigTradeFromContext(snap, barsAgo);
             if (ShowLiveAbsorptionEventOnChart) DrawV166AbsorptionZoneLine(barIndex, barsAgo, snap);
             if (ShowLiveImbalanceEventOnChart) DrawV166ImbalanceZoneLine(barIndex, barsAgo, snap);
             if (ShowLiveCompactSignalText) DrawV166FlowOnlyMarker(barIndex, barsAgo, snap);
