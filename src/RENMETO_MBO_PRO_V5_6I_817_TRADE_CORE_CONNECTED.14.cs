@@ -200,6 +200,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     phaseResearch = System.Diagnostics.Stopwatch.GetTimestamp();
 
                     V238SafeOnPrimaryBarClosed(snap);
+                    V358RenderValidatedCommercialSetups(snap, V353FeatureAtBar(snap.BarIndex), unifiedContext);
                     V228OnPrimaryBarClosed(snap);
 
                     if (EnableResearchMode && V250InsideResearchWindow(snap.Time))

@@ -210,7 +210,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         private void DrawSnapshot(int barIndex, int barsAgo, BarOfSnapshot snap)
         {
             UpdateUnifiedCoreContextFromSnapshot(snap);
-            V358RenderValidatedCommercialSetups(snap, V238FeatureForSnapshot(snap), unifiedContext);
             // V299: pending continuation-style boxes are evaluated in the same
             // bar-close path as the rest of the completed-bar processing.
             V347ProcessPendingLiveBoxes(snap);
