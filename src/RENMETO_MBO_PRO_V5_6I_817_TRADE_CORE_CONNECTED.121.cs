@@ -18,7 +18,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // Profile levels.
             ShowDevelopingLevels = CustomerShowProfileLevels;
-            ShowFinalPeriodSegments = CustomerShowProfileLevels && (CustomerShowPreviousDayProfileLevels || CustomerShowSecondPreviousDayProfileLevels);
+            ShowFinalPeriodSegments = CustomerShowProfileLevels;
             ShowNakedLevels = CustomerShowProfileLevels && CustomerShowNakedProfileLevels;
             ShowHVNLVN = CustomerShowProfileLevels && CustomerShowHvnLvnLevels;
             MaxNodesPerProfile = Math.Max(0, CustomerProfileNodesPerPeriod);

@@ -42,6 +42,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                     }
             }
             // Final levels: the last finished week and month, and for days PD (previous) and P2D (second previous).
+            // Their naked copies (same kind, start bar and price; AddFinalLevel/FinalizeVWAP) are not drawn twice.
+            HashSet<string> finals = new HashSet<string>();
+            Func<ProfileKind, string, int, double, string> at = (k, l, b, price) => k + "|" + l + "|" + b + "|" + PriceToTickIndex(price);
             if (ShowFinalPeriodSegments)
                 foreach (IGrouping<ProfileKind, RenderLevel> g in c.FinalLevels.GroupBy(l => l.Kind))
                 {
@@ -53,10 +56,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                         string name = rank == 1 ? "P2D" + lv.Label.Substring(2) : lv.Label;
                         bool poc = lv.Level == LevelKind.POC;
                         V230Edge(keep, font, name, lv.Kind, lv.StartBar, lv.Price, poc ? CustomerPocLineStyle : CustomerProfileLineStyle, poc ? PocLineWidth : LineWidth, ShowLabels ? name : null);
+                        finals.Add(at(lv.Kind, lv.Level.ToString(), lv.StartBar, lv.Price));
                     }
                 }
             if (ShowNakedLevels)
-                foreach (RenderLevel lv in c.NakedLevels.Where(l => !l.IsTouched))
+                foreach (RenderLevel lv in c.NakedLevels.Where(l => !l.IsTouched && !finals.Contains(at(l.Kind, l.Level.ToString(), l.StartBar, l.Price))))
                     V230Edge(keep, font, lv.Label + "_" + lv.StartBar, lv.Kind, lv.StartBar, lv.Price, CustomerNakedLevelLineStyle, NakedLineWidth, ShowLabels && CustomerShowNakedLevelLabels ? lv.Label : null);
             bool vwapLabels = ShowLabels && CustomerShowVwapLabels;
             foreach (VwapBucket v in new[] { c.CurrentDayVwap, c.CurrentWeekVwap, c.CurrentMonthVwap })
@@ -64,9 +68,12 @@ namespace NinjaTrader.NinjaScript.Indicators
                     V230Label(keep, font, "CUR_" + ProfileKindCode(v.Kind) + "_VWAP", V230Brush(v.Kind), v.Vwap, BuildVwapLabel(v.Kind, v.Vwap, false).Substring(1));
             if (ShowPreviousVWAP)
                 foreach (VwapBucket v in c.FinalizedVwaps.GroupBy(b => b.Kind).Select(g => g.Last()))
+                {
                     V230Edge(keep, font, BuildVwapLabel(v.Kind, v.Vwap, false), v.Kind, v.StartBar, v.Vwap, CustomerProfileLineStyle, VWAPLineWidth, vwapLabels ? BuildVwapLabel(v.Kind, v.Vwap, false) : null);
+                    finals.Add(at(v.Kind, "VWAP", v.StartBar, v.Vwap));
+                }
             if (ShowNakedVWAP)
-                foreach (RenderVwap v in c.NakedVwaps.Where(x => !x.IsTouched))
+                foreach (RenderVwap v in c.NakedVwaps.Where(x => !x.IsTouched && !finals.Contains(at(x.Kind, "VWAP", x.StartBar, x.Price))))
                     V230Edge(keep, font, v.Label + "_" + v.StartBar, v.Kind, v.StartBar, v.Price, CustomerNakedLevelLineStyle, VWAPLineWidth, vwapLabels ? v.Label : null);
             foreach (string tag in v223ManagedEdgeTags.Where(t => !keep.Contains(t)).ToList())
             {
@@ -75,10 +82,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
         }
 
-        // Colour of the period, as the VWAP plots: day Blue, week Yellow, month White.
-        private static Brush V230Brush(ProfileKind kind)
+        // Colour of the period: DailyBrush, WeeklyBrush, MonthlyBrush (SetDefaults).
+        private Brush V230Brush(ProfileKind kind)
         {
-            return kind == ProfileKind.Month ? Brushes.White : kind == ProfileKind.Week ? Brushes.Yellow : Brushes.Blue;
+            return kind == ProfileKind.Month ? MonthlyBrush : kind == ProfileKind.Week ? WeeklyBrush : DailyBrush;
         }
 
         // style: 0 Solid / 1 Dash / 2 Dot / 3 DashDot / 4 DashDotDot (the Customer*LineStyle settings).
