@@ -43,6 +43,12 @@ namespace NinjaTrader.NinjaScript.Indicators
             V60DeltaLadderMinStackedLevels = CustomerUseInstrumentPresetThresholds ? v56ResolvedDeltaLadderLevels : CustomerDeltaLadderMinimumStackedLevels;
             TapeMergeWindowMs = CustomerBigTradeMergeWindowMs;
             V399MinRefills = CustomerUseInstrumentPresetThresholds ? v56ResolvedIcebergRefills : CustomerIcebergMinimumRefills;
+            DeltaNormalMin = CustomerUseInstrumentPresetThresholds ? v56ResolvedDelta : CustomerDeltaMinimumAbs;
+            BigTradeMinVolume = CustomerUseInstrumentPresetThresholds ? v56ResolvedBigTrade : CustomerBigTradeMinimumLots;
+            V295MinDisplayedOrderVolume = CustomerUseInstrumentPresetThresholds ? v56ResolvedMboMinimumOrder : CustomerMboMinimumOrderLots;
+            V308NativeMinExecutedLots = CustomerUseInstrumentPresetThresholds ? v56ResolvedIcebergConsumed : CustomerIcebergMinimumConsumedLots;
+            V292QueueSweepMinVolume = CustomerUseInstrumentPresetThresholds ? v56ResolvedQueueSweepVolume : CustomerQueueSweepMinimumVolume;
+            V292QueueSweepMinTicks = CustomerUseInstrumentPresetThresholds ? v56ResolvedQueueSweepLevels : CustomerQueueSweepMinimumLevels;
 
             // Chart events.
             ShowDeltaLabels = CustomerShowDelta;

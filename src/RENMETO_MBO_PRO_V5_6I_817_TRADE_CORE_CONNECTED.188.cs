@@ -61,7 +61,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         // Turns a completed parent burst into a visual when it reaches the minimum lots.
         private V358BigTradeVisual V358CloseParent(V363ParentState p, bool historical)
         {
-            if (p == null || p.Volume < Math.Max(1, CustomerBigTradeMinimumLots)) return null;
+            if (p == null || p.Volume < Math.Max(1, BigTradeMinVolume)) return null;
             V358BigTradeVisual v = new V358BigTradeVisual();
             lock (v358BigTradeLock)
             {
@@ -348,7 +348,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private V358BigTradeVisual V368ClassifyBridgedParent(V358BigTradeVisual parent, BarOfSnapshot snap)
         {
             if (parent == null || snap == null || parent.Side == 0 || TickSize <= 0 || double.IsNaN(parent.Price)) return null;
-            if (parent.Volume < Math.Max(1, CustomerBigTradeMinimumLots)) return null;
+            if (parent.Volume < Math.Max(1, BigTradeMinVolume)) return null;
             V358BigTradeVisual v = parent.CloneVisual();
             int s = v.Side;
             v.DecisionBar = snap.BarIndex;
@@ -357,7 +357,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             v.CloseProgressTicks = s * (snap.Close - v.Price) / TickSize;
             v.ParentTravelTicks = double.IsNaN(v.MaxPrice) || double.IsNaN(v.MinPrice) ? 0.0 : (v.MaxPrice - v.MinPrice) / TickSize;
             v.RetracementTicks = Math.Max(0.0, v.FavorableTicks - v.CloseProgressTicks);
-            v.VolumeMultiple = v.Volume / Math.Max(1.0, CustomerBigTradeMinimumLots);
+            v.VolumeMultiple = v.Volume / Math.Max(1.0, BigTradeMinVolume);
             if (unifiedContext != null && !string.IsNullOrEmpty(unifiedContext.EdgeTag) && unifiedContext.EdgeTag != "NO_EDGE" && unifiedContext.EdgePrice > 0)
             {
                 v.EdgeTag = unifiedContext.EdgeTag;

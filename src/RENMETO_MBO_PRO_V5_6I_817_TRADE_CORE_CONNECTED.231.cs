@@ -114,7 +114,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         RectangleF cell = new RectangleF(cx, y - rowH / 2f, cellW - 2f, rowH);
                         RenderTarget.FillRectangle(cell, V53BookSideBrush(r.IsBid, o.IsLarge));
                         if (o.IsExtreme) RenderTarget.DrawRectangle(cell, edge, 1f);
-                        string q = (o.Quantity >= CustomerMboMinimumOrderLots ? o.V53QuantityText : "")
+                        string q = (o.Quantity >= V295MinDisplayedOrderVolume ? o.V53QuantityText : "")
                             + (CustomerShowMboQueueRank ? "#" + o.V53QueueRankText : "");
                         V53BookText(q, cx, y, cellW - 2f, txt, null);
                         cx += cellW;
