@@ -333,6 +333,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private class V292SyntheticLevelState
         {
             public DateTime LastExecutionUtc;
+            public int Replacements;
         }
 
         private class V292HeatTrailRenderSnapshot

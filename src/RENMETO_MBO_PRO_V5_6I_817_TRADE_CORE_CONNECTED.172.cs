@@ -49,7 +49,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             DateTime now = DateTime.UtcNow;
             int n = 0;
             V281MboRawEvent e;
-            while (n < Math.Max(1, maxEvents) && v281MboRawQueue.TryDequeue(out e))
+            long budgetEnd = System.Diagnostics.Stopwatch.GetTimestamp() + System.Diagnostics.Stopwatch.Frequency
+                * Math.Max(1, V298IsMboDegraded() ? V298DegradedDrainBudgetMilliseconds : V298NormalDrainBudgetMilliseconds) / 1000;
+            while (n < Math.Max(1, maxEvents) && System.Diagnostics.Stopwatch.GetTimestamp() < budgetEnd && v281MboRawQueue.TryDequeue(out e))
             {
                 Interlocked.Decrement(ref v298MboRawQueueDepth);
                 n++;
@@ -236,13 +238,15 @@ namespace NinjaTrader.NinjaScript.Indicators
             V292MboLifecycleState life = V292GetOrCreateLifecycle(o, now);
             if (life == null) return;
             life.RefillCount = o.RefillCount;
-            bool executed = life.ConsumedVolume > 0 || v281MboPendingDecreases.Any(p => p.OrderId == o.OrderId);
+            bool executed = life.ConsumedVolume + v281MboPendingDecreases.Where(p => p.OrderId == o.OrderId).Sum(p => p.Volume) >= Math.Max(1, V308NativeMinExecutedLots);
             V292AddPulse("RF", side, life.CurrentPrice, Math.Min(100.0, 50.0 + 8.0 * o.RefillCount), volume, o.OrderId, "REFILL", now);
             if (!executed) return;
+            bool known = life.IsExactRefillIceberg;
             if (!life.IsExactRefillIceberg) { life.IsExactRefillIceberg = true; v291IcebergsDetected++; }
             if (life.AggressivePartVolume > 0 && !life.IsAggressiveIceberg) { life.IsAggressiveIceberg = true; v291AggressiveIcebergsDetected++; }
             V292UpdateLifecycleClass(life);
             V292AddPulse(life.IsAggressiveIceberg ? "AIB" : "IB", side, life.CurrentPrice, life.Score, life.ConsumedVolume, o.OrderId, "EXACT_REFILL_" + o.RefillCount.ToString(CultureInfo.InvariantCulture), now);
+            V308EmitIceLifecyclePulse(life, known ? "IT" : "ID", now, known ? "ICE_TESTED_REFILLED" : "ICE_DEFENDED");
         }
 
         // A new live order: aggressive remainder, front-run of a wall, or the far side of a flip.
@@ -347,8 +351,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Hidden liquidity: fills keep coming at a level that is replenished by other orders.
             string synKey = side.ToString(CultureInfo.InvariantCulture) + "|" + p.TickKey.ToString(CultureInfo.InvariantCulture);
             V292SyntheticLevelState syn;
-            if (v291SyntheticLevels.TryGetValue(synKey, out syn) && syn != null && (now - syn.LastExecutionUtc).TotalMilliseconds <= Math.Max(100, V292SyntheticIcebergWindowMs)
-                && levelVolume > 0 && exec3 > levelVolume && exec3 >= large)
+            if (v291SyntheticLevels.TryGetValue(synKey, out syn) && syn != null)
+                syn.Replacements = (now - syn.LastExecutionUtc).TotalMilliseconds <= Math.Max(100, V292SyntheticIcebergWindowMs) && levelVolume > 0 ? syn.Replacements + 1 : 0;
+            if (syn != null && syn.Replacements >= Math.Max(1, V292SyntheticIcebergReplacements) && exec3 > levelVolume && exec3 >= large)
             {
                 V281MboPriceLevel level;
                 if (v281MboLevels.TryGetValue(p.TickKey, out level))
@@ -377,6 +382,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             V281MboAddFlow(now, p.TickKey, p.IsBid, "CANCEL", p.Volume, p.OrderId);
             V292MboLifecycleState life;
             if (!p.Removed || !v291MboLifecycle.TryGetValue(p.OrderId, out life) || life == null) return;
+            if (V308IsIceEpisode(life) && !life.IsTrapped && life.State == "DONE") { life.State = "CANCELLED"; V308EmitIceLifecyclePulse(life, "IC", now, "ICE_PULLED"); }
             long large = Math.Max(1, V281MboLargeOrderThreshold);
             bool shortLived = p.OrderFirstSeenUtc != DateTime.MinValue && (p.TimeUtc - p.OrderFirstSeenUtc).TotalSeconds <= 2.0;
             if (p.Volume >= large && life.ConsumedVolume == 0 && shortLived && Math.Abs(life.CurrentPrice - (p.IsBid ? v281MboBestBid : v281MboBestAsk)) <= 3 * TickSize)
@@ -394,9 +400,9 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             long large = Math.Max(1, V281MboLargeOrderThreshold);
             if (tp.Volume >= large) V292AddPulse("BT", tp.AggressorSide, tp.Price, Math.Min(100.0, 50.0 + 25.0 * tp.Volume / large), tp.Volume, "", "BIG_PRINT", now);
-            List<V281MboTradePrint> burst = v281MboRecentTrades.Where(x => x.AggressorSide == tp.AggressorSide && (tp.TimeUtc - x.TimeUtc).TotalMilliseconds <= 300.0).ToList();
+            List<V281MboTradePrint> burst = v281MboRecentTrades.Where(x => x.AggressorSide == tp.AggressorSide && (tp.TimeUtc - x.TimeUtc).TotalMilliseconds <= Math.Max(100, V292QueueSweepWindowMs)).ToList();
             int levels = burst.Select(x => PriceToTickIndex(x.Price)).Distinct().Count();
-            if (levels >= 3)
+            if (levels >= Math.Max(1, V292QueueSweepMinTicks) && burst.Sum(x => x.Volume) >= Math.Max(1, V292QueueSweepMinVolume))
             {
                 v291QueueSweepEvents++;
                 V292AddPulse("QS", tp.AggressorSide, tp.Price, Math.Min(100.0, 50.0 + 10.0 * levels), burst.Sum(x => x.Volume), "", "SWEEP_" + levels.ToString(CultureInfo.InvariantCulture) + "_LEVELS", now);

@@ -33,6 +33,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 V308UpdateBrokenIce(s, now, close);
                 if (s.IsTrapped) continue;
                 if (!s.IsExactRefillIceberg && !s.IsAggressiveIceberg && !s.IsSyntheticIceberg) continue;
+                if (!s.IsWorking && s.State == "DONE" && (now - s.CompletedUtc).TotalSeconds > 2.0) { s.State = "EXHAUSTED"; V308EmitIceLifecyclePulse(s, "IE", now, "ICE_EXHAUSTED"); }
                 bool buy = s.Side > 0 && close <= s.CurrentPrice - Math.Max(1, V292TrappedBreakTicks) * TickSize;
                 bool sell = s.Side < 0 && close >= s.CurrentPrice + Math.Max(1, V292TrappedBreakTicks) * TickSize;
                 if (!buy && !sell) continue;
