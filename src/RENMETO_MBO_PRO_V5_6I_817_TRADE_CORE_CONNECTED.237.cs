@@ -9,10 +9,11 @@ namespace NinjaTrader.NinjaScript.Indicators
     public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
     {
         #region V356G delta alert
-        // Realtime only, for the bar the volume-filter alert sees: |delta| >= threshold on an enabled side.
+        // Behind the alert master switch (realtime only when "Alerts Realtime Only"), for the bar the volume-filter
+        // alert sees: |delta| >= threshold on an enabled side.
         private void V356GTryFireDeltaAlert(BarOfSnapshot snap)
         {
-            if (!V356GEnableDeltaAlert || State != State.Realtime || snap == null || snap.BarIndex < CurrentBar - 1) return;
+            if (!V356GEnableAlertSystem || !V356GEnableDeltaAlert || (V356GAlertsRealtimeOnly && State != State.Realtime) || snap == null || snap.BarIndex < CurrentBar - 1) return;
             if (V356GDeltaAlertRequireReliable && !snap.DeltaReliable) return;
             if (Math.Abs(snap.Delta) < V356GDeltaAlertThreshold) return;
             bool buy = snap.Delta > 0;
