@@ -186,6 +186,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public int AggressorSide;
             public int DecisionBar = -1;
             public string Source = "NONE";
+            public Dictionary<int, double> ChildLotsByTick;
 
             public V358BigTradeVisual CloneVisual()
             {
@@ -210,6 +211,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public double LastPrice = double.NaN;
             public double IgnoredOppositeVolume;
             public int IgnoredOppositePrintCount;
+            public Dictionary<int, double> ChildLotsByTick;
         }
 
         private sealed class V365RawPrintAudit

@@ -51,6 +51,13 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             p.Volume += volume;
             p.PrintCount++;
+            if (CustomerBigTradeShowChildPrints)
+            {
+                if (p.ChildLotsByTick == null) p.ChildLotsByTick = new Dictionary<int, double>();
+                double lots;
+                p.ChildLotsByTick.TryGetValue(tick, out lots);
+                p.ChildLotsByTick[tick] = lots + volume;
+            }
             p.LastTick = tick;
             p.MinTick = Math.Min(p.MinTick, tick);
             p.MaxTick = Math.Max(p.MaxTick, tick);
@@ -67,7 +74,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 v.Serial = v358NextBigTradeSerial++;
                 v.Bar = p.Bar; v.Side = p.Side; v.AggressorSide = p.Side; v.Time = p.StartTime; v.LastUpdate = p.LastTime;
-                v.Volume = p.Volume; v.PrintCount = p.PrintCount; v.SpanTicks = p.MaxTick - p.MinTick;
+                v.Volume = p.Volume; v.PrintCount = p.PrintCount; v.SpanTicks = p.MaxTick - p.MinTick; v.ChildLotsByTick = p.ChildLotsByTick;
                 v.DurationMs = Math.Max(0.0, (p.LastTime - p.StartTime).TotalMilliseconds);
                 v.FirstPrice = p.FirstPrice; v.LastPrice = p.LastPrice;
                 v.MinPrice = p.MinTick * TickSize; v.MaxPrice = p.MaxTick * TickSize;
@@ -131,6 +138,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 Draw.Text(this, v.Tag, false, txt, barsAgo, v.Price, 0, brush, smallFont, TextAlignment.Center, Brushes.Transparent, Brushes.Transparent, 0);
                 if (CustomerBigTradeShowPriceLine)
                     Draw.Line(this, v.Tag + "_LN", false, barsAgo, v.Price, Math.Max(0, barsAgo - 1), v.Price, brush, DashStyleHelper.Dot, 1);
+                // Child prints merged into the parent: lots at each of its prices, beside the total.
+                if (CustomerBigTradeShowChildPrints && v.ChildLotsByTick != null)
+                    foreach (KeyValuePair<int, double> c in v.ChildLotsByTick)
+                        Draw.Text(this, v.Tag + "_C" + c.Key.ToString(CultureInfo.InvariantCulture), false, ((int)Math.Round(c.Value)).ToString(CultureInfo.InvariantCulture),
+                            barsAgo, c.Key * TickSize, 0, brush, smallFont, TextAlignment.Left, Brushes.Transparent, Brushes.Transparent, 0);
                 v.Displayed = true;
                 lock (v358BigTradeLock) v358HistoricalBigTradeTags.Add(v.Tag);
             }
