@@ -42,6 +42,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 				x.EdgeScore = c.EdgeScore;
 			}
 			x.EventNearEdgeTicks = CustomerEventNearEdgeTicks;
+			x.EventSensitivity = CustomerSignalSensitivity;
+			x.EventValidationMode = CustomerEventValidationMode;
+			x.EventsNearImportantLevelsOnly = CustomerEventsNearImportantLevelsOnly;
 
 			V238ResearchFeatureSnapshot f = V353FeatureAtBar(snap.BarIndex) ?? V238GetOrCaptureFeatureSnapshot(snap.BarIndex, 0);
 			if (f != null)
