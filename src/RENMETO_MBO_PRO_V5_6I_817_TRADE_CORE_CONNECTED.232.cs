@@ -45,7 +45,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			bool numbers = CustomerVolumeFilterShowNumbers;
 			TextFormat tf = numbers ? V53CachedTextFormat("V370", 9f, true) : null;
 			float bw = Math.Max(2f, (float)cc.Properties.BarDistance);
-			float h = Math.Min(14f, Math.Max(numbers ? 12f : 6f, Math.Abs(cs.GetYByValue(0) - cs.GetYByValue(TickSize))));
+			float h = Math.Min(14f, Math.Max(numbers ? 12f : 6f, Math.Abs(cs.GetYByValue(cs.MinValue) - cs.GetYByValue(cs.MinValue + TickSize))));
 			SharpDX.Direct2D1.Brush dark = V53BookBrush("v53Black", 0f, 0f, 0f, 1f), light = V53BookBrush("v53White", 1f, 1f, 1f, 1f);
 			foreach (V370VolumeFilterMark m in marks)
 			{
