@@ -51,6 +51,13 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             p.Volume += volume;
             p.PrintCount++;
+            if (CustomerBigTradeShowChildPrints)
+            {
+                if (p.ChildLotsByTick == null) p.ChildLotsByTick = new Dictionary<int, double>();
+                double lots;
+                p.ChildLotsByTick.TryGetValue(tick, out lots);
+                p.ChildLotsByTick[tick] = lots + volume;
+            }
             p.LastTick = tick;
             p.MinTick = Math.Min(p.MinTick, tick);
             p.MaxTick = Math.Max(p.MaxTick, tick);
@@ -61,13 +68,13 @@ namespace NinjaTrader.NinjaScript.Indicators
         // Turns a completed parent burst into a visual when it reaches the minimum lots.
         private V358BigTradeVisual V358CloseParent(V363ParentState p, bool historical)
         {
-            if (p == null || p.Volume < Math.Max(1, CustomerBigTradeMinimumLots)) return null;
+            if (p == null || p.Volume < Math.Max(1, BigTradeMinVolume)) return null;
             V358BigTradeVisual v = new V358BigTradeVisual();
             lock (v358BigTradeLock)
             {
                 v.Serial = v358NextBigTradeSerial++;
                 v.Bar = p.Bar; v.Side = p.Side; v.AggressorSide = p.Side; v.Time = p.StartTime; v.LastUpdate = p.LastTime;
-                v.Volume = p.Volume; v.PrintCount = p.PrintCount; v.SpanTicks = p.MaxTick - p.MinTick;
+                v.Volume = p.Volume; v.PrintCount = p.PrintCount; v.SpanTicks = p.MaxTick - p.MinTick; v.ChildLotsByTick = p.ChildLotsByTick;
                 v.DurationMs = Math.Max(0.0, (p.LastTime - p.StartTime).TotalMilliseconds);
                 v.FirstPrice = p.FirstPrice; v.LastPrice = p.LastPrice;
                 v.MinPrice = p.MinTick * TickSize; v.MaxPrice = p.MaxTick * TickSize;
@@ -131,6 +138,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 Draw.Text(this, v.Tag, false, txt, barsAgo, v.Price, 0, brush, smallFont, TextAlignment.Center, Brushes.Transparent, Brushes.Transparent, 0);
                 if (CustomerBigTradeShowPriceLine)
                     Draw.Line(this, v.Tag + "_LN", false, barsAgo, v.Price, Math.Max(0, barsAgo - 1), v.Price, brush, DashStyleHelper.Dot, 1);
+                // Child prints merged into the parent: lots at each of its prices, beside the total.
+                if (CustomerBigTradeShowChildPrints && v.ChildLotsByTick != null)
+                    foreach (KeyValuePair<int, double> c in v.ChildLotsByTick)
+                        Draw.Text(this, v.Tag + "_C" + c.Key.ToString(CultureInfo.InvariantCulture), false, ((int)Math.Round(c.Value)).ToString(CultureInfo.InvariantCulture),
+                            barsAgo, c.Key * TickSize, 0, brush, smallFont, TextAlignment.Left, Brushes.Transparent, Brushes.Transparent, 0);
                 v.Displayed = true;
                 lock (v358BigTradeLock) v358HistoricalBigTradeTags.Add(v.Tag);
             }
@@ -348,7 +360,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private V358BigTradeVisual V368ClassifyBridgedParent(V358BigTradeVisual parent, BarOfSnapshot snap)
         {
             if (parent == null || snap == null || parent.Side == 0 || TickSize <= 0 || double.IsNaN(parent.Price)) return null;
-            if (parent.Volume < Math.Max(1, CustomerBigTradeMinimumLots)) return null;
+            if (parent.Volume < Math.Max(1, BigTradeMinVolume)) return null;
             V358BigTradeVisual v = parent.CloneVisual();
             int s = v.Side;
             v.DecisionBar = snap.BarIndex;
@@ -357,7 +369,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             v.CloseProgressTicks = s * (snap.Close - v.Price) / TickSize;
             v.ParentTravelTicks = double.IsNaN(v.MaxPrice) || double.IsNaN(v.MinPrice) ? 0.0 : (v.MaxPrice - v.MinPrice) / TickSize;
             v.RetracementTicks = Math.Max(0.0, v.FavorableTicks - v.CloseProgressTicks);
-            v.VolumeMultiple = v.Volume / Math.Max(1.0, CustomerBigTradeMinimumLots);
+            v.VolumeMultiple = v.Volume / Math.Max(1.0, BigTradeMinVolume);
             if (unifiedContext != null && !string.IsNullOrEmpty(unifiedContext.EdgeTag) && unifiedContext.EdgeTag != "NO_EDGE" && unifiedContext.EdgePrice > 0)
             {
                 v.EdgeTag = unifiedContext.EdgeTag;
