@@ -64,6 +64,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             ShowV238ExhaustionEvent = CustomerShowImportantEvents && CustomerShowExhaustionTrapEvents;
             ShowV238TrapEvent = CustomerShowImportantEvents && CustomerShowExhaustionTrapEvents;
             ShowV238LiquidityVacuumEvent = CustomerShowImportantEvents && CustomerShowLiquidityVacuumEvents;
+            ShowV238DiagonalEvent = CustomerShowImportantEvents && CustomerShowDiagonalImbalanceEvents;
+            ShowV238TapeSweepEvent = CustomerShowImportantEvents && CustomerShowTapeSweepEvents;
+            ShowV238IcebergEvent = CustomerShowImportantEvents && CustomerShowIcebergEvents;
+            ShowV238PullStackEvent = CustomerShowImportantEvents && CustomerShowPullStackEvents;
+            ShowV239RejectionEvent = ShowV239SweepEvent = CustomerShowImportantEvents && CustomerShowRejectionSweepEvents;
             V238ChartEventsNearEdgeOnly = CustomerEventsNearImportantLevelsOnly;
             V238ChartEventNearEdgeTicks = CustomerEventNearEdgeTicks;
             V283MboEventsNearEdgeOnly = CustomerEventsNearImportantLevelsOnly;

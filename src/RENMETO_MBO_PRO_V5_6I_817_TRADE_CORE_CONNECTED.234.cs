@@ -29,6 +29,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (V238ChartEventsNearEdgeOnly && (!hasEdge || Math.Abs(anchor - c.EdgePrice) / TickSize > V238ChartEventNearEdgeTicks)) return;
                 all.Add(new V238ChartEvent { Side = side, Score = score, Value = raw, Code = code, AnchorPrice = anchor, ValueText = V90Label(code + (side > 0 ? "+" : "-"), score) });
             };
+            add("REJ", ShowV239RejectionEvent, f.RejectionPrice);
+            add("SWP", ShowV239SweepEvent, f.SweepPrice);
             add("ABS", ShowV238AbsorptionEvent, f.AbsorptionPrice);
             add("AF", ShowV238AggressionFailureEvent, double.NaN);
             add("DL", ShowV238DeltaLadderEvent, f.DeltaLadderStartPrice);
