@@ -24,9 +24,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             Action<string, bool, double> add = (code, on, price) =>
             {
                 int side; double score, raw; string quality; bool proxy;
-                if (!on || !V239TryGetEventData(code, f, out side, out score, out raw, out quality, out proxy) || !V239EventEligible(code, f, 2) || score < V238ChartEventMinScore) return;
+                if (!on || !V239TryGetEventData(code, f, out side, out score, out raw, out quality, out proxy) || !V239EventEligible(code, f, 2) || score < Math.Max(V238ChartEventMinScore, V56EffectiveCustomerEventScore(code))) return;
                 double anchor = price > 0 ? price : (side > 0 ? snap.Low : snap.High);
-                if (V238ChartEventsNearEdgeOnly && (!hasEdge || Math.Abs(anchor - c.EdgePrice) / TickSize > V238ChartEventNearEdgeTicks)) return;
+                bool nearEdge = hasEdge && Math.Abs(anchor - c.EdgePrice) / TickSize <= V238ChartEventNearEdgeTicks;
+                if ((V238ChartEventsNearEdgeOnly && !nearEdge) || (code == "AF" && !nearEdge && score < V313MAfMidAirMinScore)) return;
                 all.Add(new V238ChartEvent { Side = side, Score = score, Value = raw, Code = code, AnchorPrice = anchor, ValueText = V90Label(code + (side > 0 ? "+" : "-"), score) });
             };
             add("REJ", ShowV239RejectionEvent, f.RejectionPrice);

@@ -383,7 +383,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             if (best == null) return 101.0;
             string d = (best.PrimaryDriver ?? "MBO").ToUpperInvariant();
-            double baseFloor = Math.Max(V283MboCandleMinScore, Math.Max(V283MboEventMinScore, V304EffectiveMboScoreFloor()));
+            double baseFloor = Math.Max(V283MboCandleMinScore, Math.Max(V283MboEventMinScore, Math.Max(V304EffectiveMboScoreFloor(), V56EffectiveCustomerEventScore("MBO"))));
             if (V356DIsEliteLifecycleDriver(d)) return Math.Max(78.0, baseFloor - 4.0);
             if (d == "PA") return Math.Max(80.0, baseFloor);
             if (d == "QD") return Math.Max(82.0, baseFloor);
