@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 #endregion
@@ -12,7 +13,8 @@ namespace NinjaTrader.NinjaScript.Indicators
     {
         #region V238 chart event texts of a closed bar
         // Order-flow event texts of one closed primary bar: each switched-on event type with a side in the bar's
-        // feature snapshot (chart lane, min score, near the bar's edge), then one main + one confirmation per side.
+        // feature snapshot (chart lane, min score, near the bar's edge), then one main + one confirmation per side
+        // (balance preset) or the top V238MaxEventsPerBar by score, with a flash at the main text.
         private void V238DrawChartEvents(int barIndex, int barsAgo, BarOfSnapshot snap)
         {
             if (!ShowV238NewEventsOnChart || snap == null || TickSize <= 0 || barsAgo < 0 || V227HeadlessHistoricalResearch()) return;
@@ -28,6 +30,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 double anchor = price > 0 ? price : (side > 0 ? snap.Low : snap.High);
                 bool nearEdge = hasEdge && Math.Abs(anchor - c.EdgePrice) / TickSize <= V238ChartEventNearEdgeTicks;
                 if ((V238ChartEventsNearEdgeOnly && !nearEdge) || (code == "AF" && !nearEdge && score < V313MAfMidAirMinScore)) return;
+                int last;
+                if (v238LastRenderedEventBar.TryGetValue(code + "|" + side, out last) && barIndex > last && barIndex - last < V238ChartEventCooldownBars) return;
                 all.Add(new V238ChartEvent { Side = side, Score = score, Value = raw, Code = code, AnchorPrice = anchor, ValueText = V90Label(code + (side > 0 ? "+" : "-"), score) });
             };
             add("REJ", ShowV239RejectionEvent, f.RejectionPrice);
@@ -41,7 +45,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             add("DOM", ShowV238DomFlowEvent, double.NaN);
             add("UA", ShowV238UnfinishedAuctionEvent, f.UnfinishedAuctionPrice);
             add("EXH", ShowV238ExhaustionEvent, f.ExhaustionPrice);
-            add("DP", ShowV238DeltaPocEvent, f.DeltaPocPrice);
+            add("DP", ShowV238DeltaPocEvent && V313OShowDpOnChart && V313DIsDpDisplayLocationOk(), f.DeltaPocPrice);
             add("TRAP", ShowV238TrapEvent, double.NaN);
             add("VN", ShowV238LargeVapEvent, f.LargeVapPrice);
             add("PS", ShowV238PullStackEvent, double.NaN);
@@ -49,17 +53,21 @@ namespace NinjaTrader.NinjaScript.Indicators
             add("VAC", ShowV238LiquidityVacuumEvent, double.NaN);
             if (all.Count == 0) return;
 
-            double offset = Math.Max(6, V86EventMarkerOffsetTicks) * TickSize;
+            double offset = V238ChartEventOffsetTicks * TickSize, row = V239EventTextRowTicks * TickSize;
+            string prefix = "AK_V239_EVENT_ROW_" + barIndex.ToString(CultureInfo.InvariantCulture) + "_";
             foreach (bool buy in new[] { true, false })
             {
-                List<V238ChartEvent> picks = V313MSelectBalancedEvents(all, buy);
+                List<V238ChartEvent> picks = V313MUseEventBalancePreset ? V313MSelectBalancedEvents(all, buy)
+                    : all.Where(x => x.Side > 0 == buy).OrderByDescending(x => x.Score).Take(V238MaxEventsPerBar).ToList();
+                Brush brush = buy ? Brushes.LightGreen : Brushes.LightCoral;
                 for (int i = 0; i < picks.Count; i++)
                 {
                     V238ChartEvent e = picks[i];
-                    double y = buy ? Math.Min(e.AnchorPrice, V1UChartLow(barsAgo, snap)) - offset * (1.0 + i * 0.72)
-                                   : Math.Max(e.AnchorPrice, V1UChartHigh(barsAgo, snap)) + offset * (1.0 + i * 0.72);
-                    Draw.Text(this, "AK_V239_EVENT_ROW_" + barIndex.ToString(CultureInfo.InvariantCulture) + "_" + e.Code, false, e.ValueText, barsAgo, y, 0,
-                        buy ? Brushes.LightGreen : Brushes.LightCoral, smallFont, TextAlignment.Center, Brushes.Transparent, Brushes.Transparent, 0);
+                    double y = buy ? Math.Min(e.AnchorPrice, V1UChartLow(barsAgo, snap)) - offset - i * row
+                                   : Math.Max(e.AnchorPrice, V1UChartHigh(barsAgo, snap)) + offset + i * row;
+                    Draw.Text(this, prefix + e.Code, false, e.ValueText, barsAgo, y, 0, brush, smallFont, TextAlignment.Center, Brushes.Transparent, Brushes.Transparent, 0);
+                    if (i == 0) V305DrawEventFlash(prefix + (buy ? "B" : "S"), barsAgo, buy ? y + V305EventTextGapTicks * TickSize : y - V305EventTextGapTicks * TickSize, buy, brush);
+                    v238LastRenderedEventBar[e.Code + "|" + e.Side] = barIndex;
                 }
             }
         }
