@@ -23,6 +23,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				V400LoadSettings();
 				V400D40LoadOwnSettings();
 				V41LoadSettingsOnce();
+				V6IMapD42Load();
 				V400D40BindPace();
 				V400D40StartTimer();
 			}

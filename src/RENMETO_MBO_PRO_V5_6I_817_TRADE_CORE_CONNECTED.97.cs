@@ -128,6 +128,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             v400ChartWindow = null;
             v400Buttons.Clear();
             S20RemoveButtons();
+            V6IMapD42Close();
         }
 
         // ---- v4.0 persistence (stage C: setup toggles survive indicator re-apply / restart) ----

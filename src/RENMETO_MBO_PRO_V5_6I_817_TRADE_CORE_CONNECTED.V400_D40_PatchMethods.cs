@@ -34,6 +34,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 V400D40Button("PACE", () => v400ShowPace, (bool v) => { v400ShowPace = v; },
                     "BURST / QUIET chip: D23's live 10 s window (same state as ak410.pace burst_on), display only");
 
+                V6IMapD42AddButtons();
                 S20AddButtons();
                 V4xCompactToolbar();
             }

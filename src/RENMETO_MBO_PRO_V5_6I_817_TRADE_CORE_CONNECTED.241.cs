@@ -1,0 +1,189 @@
+#region Using declarations
+using System;
+using System.Globalization;
+using System.Text;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+#endregion
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+    public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
+    {
+        #region D42 map runtime table: load / save, STORM button, MAP window
+        private static readonly string[] V6D42StormNames = new string[] { "HIDE", "LIGHT", "FULL" };
+        // MAP window rows of the switch slots V6D42_EVT .. V6D42_B2 (the Display names of the Map* settings).
+        private static readonly string[] V6D42SwitchLabels = new string[] { "Event badges (master switch)", "ICE iceberg", "SPF spoof",
+            "PS pull / stack", "VAC vacuum", "ABS absorption", "QS queue sweep", "STP stop chain", "BT big trade", "WB / WA walls",
+            "B2 single aggressive order (bt2)" };
+
+        // DataLoaded: the table starts from the settings, then takes the values saved for this chart (keys V6D42Keys).
+        private void V6IMapD42Load()
+        {
+            for (int i = 0; i < V6D42_N; i++)
+            {
+                v6iD42Base[i] = V6IMapD42Clamp(i, V6IMapD42Prop(i));
+                Volatile.Write(ref v6iD42Rt[i], v6iD42Base[i]);
+            }
+            try
+            {
+                string p = V41SettingsPath();
+                v6iD42Path = p == null ? null : p.Replace("RENMETO_V400_layers_", "RENMETO_V400_map_");
+                if (v6iD42Path != null && System.IO.File.Exists(v6iD42Path))
+                {
+                    lock (v6iD42FileLock)
+                    {
+                        foreach (string line in System.IO.File.ReadAllLines(v6iD42Path))
+                        {
+                            int eq = line.IndexOf('='), v;
+                            int i = eq <= 0 ? -1 : Array.IndexOf(V6D42Keys, line.Substring(0, eq).Trim());
+                            if (i >= 0 && int.TryParse(line.Substring(eq + 1).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v))
+                                V6IMapD42Put(i, v);
+                        }
+                    }
+                    V400Note("D42 map settings loaded from " + v6iD42Path);
+                }
+            }
+            catch (Exception ex) { V400Log("d42_load_settings", ex); }
+            Volatile.Write(ref v6iD42Inited, 1);
+        }
+
+        // Saves the whole table off the UI thread; only the newest request writes.
+        private void V6IMapD42Save()
+        {
+            string path = v6iD42Path;
+            if (path == null) return;
+            long seq = Interlocked.Increment(ref v6iD42SaveSeq);
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                try
+                {
+                    lock (v6iD42FileLock)
+                    {
+                        if (seq < Interlocked.Read(ref v6iD42SaveSeq) || seq <= v6iD42SavedSeq) return;
+                        StringBuilder sb = new StringBuilder(320);
+                        for (int i = 0; i < V6D42_N; i++)
+                            sb.Append(V6D42Keys[i]).Append('=').Append(V6IMapD42Rt(i).ToString(CultureInfo.InvariantCulture)).Append("\r\n");
+                        System.IO.File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
+                        v6iD42SavedSeq = seq;
+                    }
+                }
+                catch (Exception ex) { V400Log("d42_save_settings", ex); }
+            });
+        }
+
+        // A live change: table, file, STORM label, repaint.
+        private void V6IMapD42Set(int i, int value)
+        {
+            V6IMapD42Put(i, value);
+            V6IMapD42Changed();
+        }
+
+        private void V6IMapD42Changed()
+        {
+            V6IMapD42Save();
+            V6IMapD42StormLabel();
+            if (ChartControl != null) ChartControl.InvalidateVisual();
+            ForceRefresh();
+        }
+
+        // STORM (cycles MapStormMode 0/1/2) and MAP (opens the map window); V4xCompactToolbar parks both in MORE.
+        private void V6IMapD42AddButtons()
+        {
+            v6iD42Toolbar = v400Toolbar;
+            v6iD42StormBtnMode = -1;
+            v6iD42StormBtn = new Button { Margin = new Thickness(1, 0, 1, 0), Padding = new Thickness(4, 0, 4, 0), FontSize = 10,
+                ToolTip = "MBO price map while the tick-storm guard is active: HIDE / LIGHT (rows + totals, redrawn at most every 250 ms) / FULL; click cycles (display only)" };
+            v6iD42StormBtn.Click += delegate
+            {
+                try { V6IMapD42Set(V6D42_STORM, (V6IMapD42Rt(V6D42_STORM) + 1) % 3); }
+                catch (Exception ex) { V400Log("d42_storm_button", ex); }
+            };
+            V6IMapD42StormLabel();
+            v400Toolbar.Children.Add(v6iD42StormBtn);
+            Button map = new Button { Content = "MAP", Margin = new Thickness(3, 0, 1, 0), Padding = new Thickness(4, 0, 4, 0), FontSize = 10,
+                ToolTip = "MBO price map: storm mode, badges, B2 minimum lots, STALE limit (display only, no reload)" };
+            map.Click += delegate { V6IMapD42OpenWindow(); };
+            v400Toolbar.Children.Add(map);
+        }
+
+        private void V6IMapD42StormLabel()
+        {
+            int m = V6IMapD42Rt(V6D42_STORM);
+            if (v6iD42StormBtn == null || m == v6iD42StormBtnMode) return;
+            v6iD42StormBtnMode = m;
+            v6iD42StormBtn.Content = "STORM " + V6D42StormNames[m];
+        }
+
+        private void V6IMapD42OpenWindow()
+        {
+            try
+            {
+                if (v6iD42Win != null) { v6iD42Win.Activate(); return; }
+                StackPanel panel = new StackPanel { Margin = new Thickness(10) };
+                panel.Children.Add(new TextBlock { Text = "In a tick storm the map is:", FontSize = 10 });
+                int storm = V6IMapD42Rt(V6D42_STORM);
+                for (int k = 0; k < 3; k++)
+                {
+                    v6iD42StormRadios[k] = new RadioButton { Content = k.ToString(CultureInfo.InvariantCulture) + " " + V6D42StormNames[k], GroupName = "d42storm", IsChecked = k == storm };
+                    panel.Children.Add(v6iD42StormRadios[k]);
+                }
+                CheckBox[] boxes = new CheckBox[V6D42SwitchLabels.Length];
+                for (int k = 0; k < boxes.Length; k++)
+                {
+                    boxes[k] = new CheckBox { Content = V6D42SwitchLabels[k], IsChecked = V6IMapD42Rt(V6D42_EVT + k) != 0, Margin = new Thickness(0, 2, 0, 0) };
+                    panel.Children.Add(boxes[k]);
+                }
+                int[] numSlots = new int[] { V6D42_B2MIN, V6D42_STALEMS };
+                string[] numLabels = new string[] { "B2: minimum lots", "STALE after (ms)" };
+                TextBox[] nums = new TextBox[2];
+                for (int k = 0; k < 2; k++)
+                {
+                    DockPanel row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+                    nums[k] = new TextBox { Text = V6IMapD42Rt(numSlots[k]).ToString(CultureInfo.InvariantCulture), Width = 60 };
+                    DockPanel.SetDock(nums[k], Dock.Right);
+                    row.Children.Add(nums[k]);
+                    row.Children.Add(new TextBlock { Text = numLabels[k], VerticalAlignment = VerticalAlignment.Center });
+                    panel.Children.Add(row);
+                }
+                Button apply = new Button { Content = "Apply", Padding = new Thickness(10, 2, 10, 2), HorizontalAlignment = HorizontalAlignment.Right };
+                apply.Click += delegate
+                {
+                    try
+                    {
+                        for (int k = 0; k < 3; k++)
+                            if (v6iD42StormRadios[k].IsChecked == true) V6IMapD42Put(V6D42_STORM, k);
+                        for (int k = 0; k < boxes.Length; k++) V6IMapD42Put(V6D42_EVT + k, boxes[k].IsChecked == true ? 1 : 0);
+                        for (int k = 0; k < 2; k++)
+                        {
+                            int v;
+                            if (int.TryParse(nums[k].Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v))
+                                V6IMapD42Put(numSlots[k], v);
+                            nums[k].Text = V6IMapD42Rt(numSlots[k]).ToString(CultureInfo.InvariantCulture);
+                        }
+                        V6IMapD42Changed();
+                    }
+                    catch (Exception ex) { V400Log("d42_map_apply", ex); }
+                };
+                panel.Children.Add(apply);
+                v6iD42Win = new Window { Title = "AK price map (display)", Content = panel, Width = 300, SizeToContent = SizeToContent.Height,
+                    WindowStyle = WindowStyle.ToolWindow, Topmost = true, ResizeMode = ResizeMode.NoResize, Owner = v400ChartWindow };
+                Window self = v6iD42Win;
+                v6iD42Win.Closed += delegate { if (v6iD42Win == self) v6iD42Win = null; };
+                v6iD42Win.Show();
+            }
+            catch (Exception ex) { V400Log("d42_map_window", ex); }
+        }
+
+        // With the toolbar (V400RemoveToolbar, also on Terminated): the window closes, the buttons are dropped.
+        private void V6IMapD42Close()
+        {
+            try { Window w = v6iD42Win; v6iD42Win = null; if (w != null) w.Close(); } catch { }
+            v6iD42StormBtn = null;
+            v6iD42Toolbar = null;
+            Array.Clear(v6iD42StormRadios, 0, v6iD42StormRadios.Length);
+        }
+        #endregion
+    }
+}
