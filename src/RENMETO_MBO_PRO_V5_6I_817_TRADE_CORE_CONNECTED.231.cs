@@ -20,9 +20,16 @@ namespace NinjaTrader.NinjaScript.Indicators
         // target changes or the indicator terminates (V53DisposeDxCaches).
         private void V53RenderFlowBook(ChartScale cs)
         {
-            V224OrderBookSnapshot snap = v223OrderBookSnapshot;
+            // D42 storm mode while the V395 guard holds: 0 hides the map, 1 (LIGHT) redraws rows + totals from a cache at
+            // most every 250 ms, 2 draws the full map.
+            v6iMapD42StormFrame = v395StormActive && CustomerShowMboPriceMap;
+            int stormMode = v6iMapD42StormFrame ? V6IMapD42Rt(V6D42_STORM) : 2;
+            v6iMapD42LightFrame = stormMode == 1;
+            long nowTicks = DateTime.UtcNow.Ticks;
+            bool rebuild = !v6iMapD42LightFrame || v6iMapD42LightSnap == null || nowTicks - v6iMapD42PartTicks >= 250 * TimeSpan.TicksPerMillisecond;
+            V224OrderBookSnapshot snap = rebuild ? v223OrderBookSnapshot : v6iMapD42LightSnap;
             if (!ShowLiveOrderBookPanel || snap == null || RenderTarget == null || cs == null || ChartPanel == null || TickSize <= 0) return;
-            bool map = CustomerShowMboPriceMap;
+            bool map = CustomerShowMboPriceMap && stormMode != 0;
             float right = ChartPanel.X + ChartPanel.W - MapRightGapPixels;
             float ladderW = map && MapReplaceLegacyFlowBook ? 0f : V108CompactDomPanelWidth;
             float mapW = map ? (float)Math.Min(MapWidthPixels, ChartPanel.W * V300MaximumPanelChartFraction) : 0f;
@@ -32,7 +39,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // Nearest rows per side (the snapshot lists run from the best price outwards), then the most important
             // remote rows beyond them.
-            for (int side = 0; side < 2; side++)
+            for (int side = 0; side < 2 && rebuild; side++)
             {
                 List<V224BookLevelSnapshot> src = side == 0 ? snap.TargetAsks : snap.TargetBids;
                 List<V224BookLevelSnapshot> rows = side == 0 ? v6iMapAsks : v6iMapBids;
@@ -44,6 +51,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                     else if (V292ShowRemoteImportantLevels && V53IsImportantBookRow(src[i])) V53AddTopBookRow(remote, src[i], V292RemoteImportantLevelsPerSide);
                 }
                 rows.AddRange(remote);
+                v6iMapD42LightSnap = v6iMapD42LightFrame ? snap : null;
+                v6iMapD42PartTicks = nowTicks;
             }
 
             v6iMapD42Placed.Clear();
@@ -52,7 +61,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // Top targets, left of the book, pointing into the chart.
             DxBrush tag = V53BookBrush(v6iMapTagBackground, 0.9f), gold = V53BookBrush("v53Gold", 1f, 0.84f, 0f, 1f);
-            for (int side = 0; side < 2; side++)
+            for (int side = 0; side < 2 && !v6iMapD42LightFrame; side++)
                 foreach (V224BookLevelSnapshot t in side == 0 ? snap.TopTargetAsks : snap.TopTargetBids)
                     if (t != null && t.Price <= cs.MaxValue && t.Price >= cs.MinValue)
                         V53BookText(t.V53TargetLabelBase, left - 114f, cs.GetYByValue(t.Price), 112f, gold, tag);
@@ -63,7 +72,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 ? "RENDER " + v362LastRenderMilliseconds.ToString("0.0", CultureInfo.InvariantCulture) + "ms PEAK "
                     + v362PeakRenderMilliseconds.ToString("0.0", CultureInfo.InvariantCulture) + "ms"
                 : null;
-            int lines = stale != null || perf != null ? 3 : 2;
+            int lines = stale != null || perf != null || v6iMapD42LightFrame ? 3 : 2;
             float top = ChartPanel.Y + 22f;
             TextFormat tf = V53CachedTextFormat("v53Book", 10f, false);
             DxBrush txt = V53BookBrush("v53Text", 0.9f, 0.9f, 0.9f, 1f);
@@ -72,8 +81,14 @@ namespace NinjaTrader.NinjaScript.Indicators
             RenderTarget.DrawText(snap.V53ScaleStatsBase, tf, new RectangleF(left + 4f, top + 15f, right - left - 8f, 13f), txt, DrawTextOptions.Clip);
             if (stale != null)
                 RenderTarget.DrawText(stale, tf, new RectangleF(left + 4f, top + 28f, 120f, 13f), V53BookBrush("v53Warn", 1f, 0.75f, 0.10f, 1f), DrawTextOptions.Clip);
+            float chipX = left + (stale != null ? 128f : 4f);
+            if (v6iMapD42LightFrame)
+            {
+                RenderTarget.DrawText("STORM", tf, new RectangleF(chipX, top + 28f, 48f, 13f), V53BookBrush("v53Warn", 1f, 0.75f, 0.10f, 1f), DrawTextOptions.Clip);
+                chipX += 52f;
+            }
             if (perf != null)
-                RenderTarget.DrawText(perf, tf, new RectangleF(left + (stale != null ? 128f : 4f), top + 28f, 200f, 13f), txt, DrawTextOptions.Clip);
+                RenderTarget.DrawText(perf, tf, new RectangleF(chipX, top + 28f, 200f, 13f), txt, DrawTextOptions.Clip);
         }
 
         private void V53DrawBookPanel(V224OrderBookSnapshot snap, ChartScale cs, float x, float w, float tickPx, int mode, bool map)
@@ -82,7 +97,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             float barX = x + (mode >= 2 ? 46f : 0f);
             float barMax = (x + w - barX) * (mode >= 2 && CustomerShowMboOrderCells ? 0.5f : 0.9f);
             float cellW = V299FixedOrderCellPixels;
-            bool badges = map && V6IMapD42Rt(V6D42_EVT) != 0 && V400BookStaleText(snap) == null;
+            bool badges = map && !v6iMapD42LightFrame && V6IMapD42Rt(V6D42_EVT) != 0 && V400BookStaleText(snap) == null;
             bool ice = badges && V6IMapD42Rt(V6D42_ICE) != 0, spf = badges && V6IMapD42Rt(V6D42_SPF) != 0;
             bool vac = badges && V6IMapD42Rt(V6D42_VAC) != 0, wall = badges && V6IMapD42Rt(V6D42_WALL) != 0;
             DxBrush txt = V53BookBrush("v53Text", 0.9f, 0.9f, 0.9f, 1f), edge = V53BookBrush("v53Wall", 1f, 1f, 1f, 0.9f);
@@ -104,6 +119,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (spf && r.IsSpoofRisk && V53BookText("SPF", bx, y, 28f, txt, badgeBg)) bx += 30f;
                     if (vac && r.IsVacuum && V53BookText("VAC", bx, y, 28f, txt, badgeBg)) bx += 30f;
                     if (wall && r.IsWall) V53BookText(r.IsBid ? "WB" : "WA", bx, y, 28f, txt, badgeBg);
+                    if (v6iMapD42LightFrame) continue;
                     if (mode >= 3) V53BookText("O" + r.V53DisplayedOrderCountText + " L" + r.V53QualifiedLargestText, barX + barMax - 64f, y, 62f, txt, null);
                     if (mode < 2 || !CustomerShowMboOrderCells || r.DisplayOrders == null) continue;
                     // Exact order cells in queue order, queue front nearest the bar; a number only from the minimum lots.

@@ -12,6 +12,7 @@ namespace NinjaTrader.NinjaScript.Indicators
     public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
     {
         #region D42 map runtime table: load / save, STORM button, MAP window
+        private V224OrderBookSnapshot v6iMapD42LightSnap; // LIGHT storm frames redraw this snapshot's rows until 250 ms have passed
         private static readonly string[] V6D42StormNames = new string[] { "HIDE", "LIGHT", "FULL" };
         // MAP window rows of the switch slots V6D42_EVT .. V6D42_B2 (the Display names of the Map* settings).
         private static readonly string[] V6D42SwitchLabels = new string[] { "Event badges (master switch)", "ICE iceberg", "SPF spoof",
