@@ -55,6 +55,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 v6iMapD42PartTicks = nowTicks;
             }
 
+            string stale = map ? V6IMapD42StaleText(snap) : V400BookStaleText(snap);
             v6iMapD42Placed.Clear();
             if (ladderW > 0f) V53DrawBookPanel(snap, cs, right - ladderW, ladderW, tickPx, mode, false);
             if (map) V53DrawBookPanel(snap, cs, left, mapW, tickPx, mode, true);
@@ -67,7 +68,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                         V53BookText(t.V53TargetLabelBase, left - 114f, cs.GetYByValue(t.Price), 112f, gold, tag);
 
             // Header: book stats, stale chip, render timing.
-            string stale = V400BookStaleText(snap);
             string perf = CustomerShowPerformanceHealth
                 ? "RENDER " + v362LastRenderMilliseconds.ToString("0.0", CultureInfo.InvariantCulture) + "ms PEAK "
                     + v362PeakRenderMilliseconds.ToString("0.0", CultureInfo.InvariantCulture) + "ms"
@@ -97,7 +97,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             float barX = x + (mode >= 2 ? 46f : 0f);
             float barMax = (x + w - barX) * (mode >= 2 && CustomerShowMboOrderCells ? 0.5f : 0.9f);
             float cellW = V299FixedOrderCellPixels;
-            bool badges = map && !v6iMapD42LightFrame && V6IMapD42Rt(V6D42_EVT) != 0 && V400BookStaleText(snap) == null;
+            bool badges = map && !v6iMapD42LightFrame && V6IMapD42Rt(V6D42_EVT) != 0 && !v6iMapD42StaleShown;
             bool ice = badges && V6IMapD42Rt(V6D42_ICE) != 0, spf = badges && V6IMapD42Rt(V6D42_SPF) != 0;
             bool vac = badges && V6IMapD42Rt(V6D42_VAC) != 0, wall = badges && V6IMapD42Rt(V6D42_WALL) != 0;
             DxBrush txt = V53BookBrush("v53Text", 0.9f, 0.9f, 0.9f, 1f), edge = V53BookBrush("v53Wall", 1f, 1f, 1f, 0.9f);

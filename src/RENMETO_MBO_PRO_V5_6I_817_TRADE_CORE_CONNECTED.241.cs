@@ -177,6 +177,31 @@ namespace NinjaTrader.NinjaScript.Indicators
             catch (Exception ex) { V400Log("d42_map_window", ex); }
         }
 
+        // Map STALE chip: the snapshot age plus the MBO lag above its own recent floor (the lowest lag seen this minute and
+        // the minute before) against V6D42_STALEMS; null when fresh. Keeps v6iMapD42StaleMs / v6iMapD42StaleShown for the badges.
+        private string V6IMapD42StaleText(V224OrderBookSnapshot snap)
+        {
+            long now = DateTime.UtcNow.Ticks;
+            double age = snap.CreatedUtc == DateTime.MinValue ? 0d : (now - snap.CreatedUtc.Ticks) / (double)TimeSpan.TicksPerMillisecond;
+            bool hasLag = snap.MboAvailable && snap.MboAgeMs >= 0d && snap.MboAgeMs < double.MaxValue;
+            long bucket = now / TimeSpan.TicksPerMinute;
+            if (bucket != v6iMapD42BaseBucket)
+            {
+                v6iMapD42BasePrev = bucket == v6iMapD42BaseBucket + 1 ? v6iMapD42BaseCur : double.MaxValue;
+                v6iMapD42BaseCur = double.MaxValue;
+                v6iMapD42BaseBucket = bucket;
+            }
+            if (hasLag && snap.Version != v6iMapD42BaseVer)
+            {
+                v6iMapD42BaseVer = snap.Version;
+                v6iMapD42BaseCur = Math.Min(v6iMapD42BaseCur, snap.MboAgeMs);
+            }
+            double floor = Math.Min(v6iMapD42BaseCur, v6iMapD42BasePrev);
+            v6iMapD42StaleMs = age + (hasLag && floor < double.MaxValue ? Math.Max(0d, snap.MboAgeMs - floor) : 0d);
+            v6iMapD42StaleShown = v6iMapD42StaleMs > V6IMapD42Rt(V6D42_STALEMS);
+            return v6iMapD42StaleShown ? "STALE " + (v6iMapD42StaleMs / 1000d).ToString("0.0", CultureInfo.InvariantCulture) + "s" : null;
+        }
+
         // With the toolbar (V400RemoveToolbar, also on Terminated): the window closes, the buttons are dropped.
         private void V6IMapD42Close()
         {
