@@ -837,8 +837,14 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
         }
 
+        // One badge of the price map this frame: its text (B2 also its lots), price, side and lane at that price.
         private sealed class V6IMapBadge
         {
+            public string Text;
+            public string Lots;
+            public double Price;
+            public int Side;
+            public int Lane;
         }
 
         private sealed class RenderedNodeZone

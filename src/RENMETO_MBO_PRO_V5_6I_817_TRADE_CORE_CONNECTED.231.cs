@@ -114,11 +114,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (r.IsWall) RenderTarget.DrawRectangle(bar, edge, 1.5f);
                     if (mode >= 2) V53BookText(r.V53PriceText, x + 2f, y, 42f, txt, null);
                     V53BookText(r.V53VolumeText, barX + 2f, y, 42f, txt, null);
-                    float bx = barX + 46f;
-                    if (ice && r.IcebergOrderCount + r.SyntheticIcebergOrderCount > 0 && V53BookText("ICE", bx, y, 28f, txt, badgeBg)) bx += 30f;
-                    if (spf && r.IsSpoofRisk && V53BookText("SPF", bx, y, 28f, txt, badgeBg)) bx += 30f;
-                    if (vac && r.IsVacuum && V53BookText("VAC", bx, y, 28f, txt, badgeBg)) bx += 30f;
-                    if (wall && r.IsWall) V53BookText(r.IsBid ? "WB" : "WA", bx, y, 28f, txt, badgeBg);
+                    if (badges) V6IMapBadgeRow(r.Price);
+                    if (ice && r.IcebergOrderCount + r.SyntheticIcebergOrderCount > 0) V6IMapAddBadge("ICE", null, r.Price, 0);
+                    if (spf && r.IsSpoofRisk) V6IMapAddBadge("SPF", null, r.Price, 0);
+                    if (vac && r.IsVacuum) V6IMapAddBadge("VAC", null, r.Price, 0);
+                    if (wall && r.IsWall) V6IMapAddBadge(r.IsBid ? "WB" : "WA", null, r.Price, 0);
                     if (v6iMapD42LightFrame) continue;
                     if (mode >= 3) V53BookText("O" + r.V53DisplayedOrderCountText + " L" + r.V53QualifiedLargestText, barX + barMax - 64f, y, 62f, txt, null);
                     if (mode < 2 || !CustomerShowMboOrderCells || r.DisplayOrders == null) continue;
@@ -137,6 +137,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                     }
                 }
             }
+            if (!badges) return;
+            V6IMapD42EventBadges();
+            V6IMapDrawBadges(cs, barX + 46f, x + w, txt, badgeBg);
         }
 
         // Draws a one-line text unless it would overlap one already placed this frame (v6iMapD42Placed).

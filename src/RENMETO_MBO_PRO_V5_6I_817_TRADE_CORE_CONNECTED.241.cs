@@ -1,5 +1,7 @@
 #region Using declarations
 using System;
+using NinjaTrader.Gui.Chart;
+using DxBrush = SharpDX.Direct2D1.Brush;
 using System.Globalization;
 using System.Text;
 using System.Threading;
@@ -200,6 +202,103 @@ namespace NinjaTrader.NinjaScript.Indicators
             v6iMapD42StaleMs = age + (hasLag && floor < double.MaxValue ? Math.Max(0d, snap.MboAgeMs - floor) : 0d);
             v6iMapD42StaleShown = v6iMapD42StaleMs > V6IMapD42Rt(V6D42_STALEMS);
             return v6iMapD42StaleShown ? "STALE " + (v6iMapD42StaleMs / 1000d).ToString("0.0", CultureInfo.InvariantCulture) + "s" : null;
+        }
+
+        // Badge codes of the map and the MBO pulse codes the first commit ties to them (the V296 impact drivers, .89):
+        // PS pull / stack, PA passive absorption, QS queue sweep, SC stop chain, BT big trade.
+        private static readonly string[] V6D42PulseCodes = new string[] { "PS", "PA", "QS", "SC", "BT" };
+        private static readonly string[] V6D42PulseBadges = new string[] { "PS", "ABS", "QS", "STP", "BT" };
+        private static readonly int[] V6D42PulseSlots = new int[] { V6D42_PS, V6D42_ABS, V6D42_QS, V6D42_STP, V6D42_BT };
+
+        // A row drawn on the map: its price takes badges from lane 0.
+        private void V6IMapBadgeRow(double price)
+        {
+            v6iMapBadgeLanes[PriceToTickIndex(price)] = 0;
+        }
+
+        // Takes the next free lane at the badge's price (B2 with its lots takes two).
+        private void V6IMapAddBadge(string text, string lots, double price, int side)
+        {
+            int key = PriceToTickIndex(price), lane;
+            v6iMapBadgeLanes.TryGetValue(key, out lane);
+            v6iMapBadgeLanes[key] = lane + (lots == null ? 1 : 2);
+            V6IMapBadge b;
+            if (v6iMapBadgePool.Count > 0) { b = v6iMapBadgePool[v6iMapBadgePool.Count - 1]; v6iMapBadgePool.RemoveAt(v6iMapBadgePool.Count - 1); }
+            else b = new V6IMapBadge();
+            b.Text = text; b.Lots = lots; b.Price = price; b.Side = side; b.Lane = lane;
+            v6iMapBadges.Add(b);
+        }
+
+        private bool V6IMapHasBadge(string text, double price)
+        {
+            int key = PriceToTickIndex(price);
+            for (int i = 0; i < v6iMapBadges.Count; i++)
+                if (v6iMapBadges[i].Text == text && PriceToTickIndex(v6iMapBadges[i].Price) == key) return true;
+            return false;
+        }
+
+        // Event badges after the rows: the recent MBO pulses at a row's price (one per code and price), then B2 at the
+        // first print price of the latest live bt2 orders (at most 3, 3 s from when the map first saw them).
+        private void V6IMapD42EventBadges()
+        {
+            long now = DateTime.UtcNow.Ticks, window = V6D42B2WindowMs * TimeSpan.TicksPerMillisecond;
+            try
+            {
+                foreach (V292MboPulse p in v291MboPulses)
+                {
+                    int c = p == null || now - p.TimeUtc.Ticks > window ? -1 : Array.IndexOf(V6D42PulseCodes, p.Code);
+                    if (c < 0 || V6IMapD42Rt(V6D42PulseSlots[c]) == 0 || !v6iMapBadgeLanes.ContainsKey(PriceToTickIndex(p.Price))
+                        || V6IMapHasBadge(V6D42PulseBadges[c], p.Price)) continue;
+                    V6IMapAddBadge(V6D42PulseBadges[c], null, p.Price, p.Side);
+                }
+            }
+            catch (InvalidOperationException) { } // the MBO thread added a pulse meanwhile: the rest waits for the next frame
+            V410MarksSnapshot view = V410MarksView();
+            if (view != null && view != v6iMapD42NotedView && view.Bt2 != null)
+            {
+                long at = v6iMapD42NotedView == null ? 0L : now; // marks already there at the first look are not new
+                v6iMapD42NotedView = view;
+                v6iMapD42NotedPassTicks = now;
+                for (int i = Math.Max(0, view.Bt2.Length - V6D42ScanCap); i < view.Bt2.Length; i++)
+                {
+                    V410Mark m = view.Bt2[i];
+                    if (m == null || !m.Live || Array.IndexOf(v6iMapD42Seen, m) >= 0) continue;
+                    v6iMapD42Seen[v6iMapD42SeenNext] = m;
+                    v6iMapD42SeenAt[v6iMapD42SeenNext] = at;
+                    v6iMapD42SeenNext = (v6iMapD42SeenNext + 1) % V6D42SeenCap;
+                    v6iMapD42SeenCount = Math.Min(V6D42SeenCap, v6iMapD42SeenCount + 1);
+                }
+            }
+            if (V6IMapD42Rt(V6D42_B2) == 0) return;
+            for (int k = 1, shown = 0; k <= v6iMapD42SeenCount && shown < 3; k++)
+            {
+                int j = (v6iMapD42SeenNext - k + V6D42SeenCap) % V6D42SeenCap;
+                V410Mark m = v6iMapD42Seen[j];
+                if (m == null || now - v6iMapD42SeenAt[j] > window) break;
+                if (m.Vol < V6IMapD42Rt(V6D42_B2MIN) || !(m.P0 > 0)) continue;
+                V6IMapAddBadge("B2", V41Label(m), m.P0, m.Side);
+                shown++;
+            }
+        }
+
+        // Draws the frame's badges in their lanes (30 px each from x0, up to xMax), event badges in the side colour, and
+        // returns them to the pool.
+        private void V6IMapDrawBadges(ChartScale cs, float x0, float xMax, DxBrush fg, DxBrush bg)
+        {
+            for (int i = 0; i < v6iMapBadges.Count; i++)
+            {
+                V6IMapBadge b = v6iMapBadges[i];
+                float bx = x0 + b.Lane * 30f;
+                if (b.Price <= cs.MaxValue && b.Price >= cs.MinValue && bx + (b.Lots == null ? 28f : 58f) <= xMax)
+                {
+                    float y = cs.GetYByValue(b.Price);
+                    DxBrush c = b.Side == 0 ? fg : V53BookSideBrush(b.Side > 0, true);
+                    if (V53BookText(b.Text, bx, y, b.Lots == null ? 28f : 18f, c, bg) && b.Lots != null) V53BookText(b.Lots, bx + 19f, y, 39f, c, bg);
+                }
+                v6iMapBadgePool.Add(b);
+            }
+            v6iMapBadges.Clear();
+            v6iMapBadgeLanes.Clear();
         }
 
         // With the toolbar (V400RemoveToolbar, also on Terminated): the window closes, the buttons are dropped.
