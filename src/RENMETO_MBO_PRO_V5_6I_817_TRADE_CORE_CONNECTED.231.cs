@@ -20,6 +20,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         // target changes or the indicator terminates (V53DisposeDxCaches).
         private void V53RenderFlowBook(ChartScale cs)
         {
+            V224OrderBookSnapshot snap = v223OrderBookSnapshot;
+            if (!ShowLiveOrderBookPanel || snap == null || RenderTarget == null || cs == null || ChartPanel == null || TickSize <= 0) return;
             // D42 storm mode while the V395 guard holds: 0 hides the map, 1 (LIGHT) redraws rows + totals from a cache at
             // most every 250 ms, 2 draws the full map.
             v6iMapD42StormFrame = v395StormActive && CustomerShowMboPriceMap;
@@ -27,15 +29,14 @@ namespace NinjaTrader.NinjaScript.Indicators
             v6iMapD42LightFrame = stormMode == 1;
             long nowTicks = DateTime.UtcNow.Ticks;
             bool rebuild = !v6iMapD42LightFrame || v6iMapD42LightSnap == null || nowTicks - v6iMapD42PartTicks >= 250 * TimeSpan.TicksPerMillisecond;
-            V224OrderBookSnapshot snap = rebuild ? v223OrderBookSnapshot : v6iMapD42LightSnap;
-            if (!ShowLiveOrderBookPanel || snap == null || RenderTarget == null || cs == null || ChartPanel == null || TickSize <= 0) return;
+            if (!rebuild) snap = v6iMapD42LightSnap;
             bool map = CustomerShowMboPriceMap && stormMode != 0;
             float right = ChartPanel.X + ChartPanel.W - MapRightGapPixels;
             float ladderW = map && MapReplaceLegacyFlowBook ? 0f : V108CompactDomPanelWidth;
             float mapW = map ? (float)Math.Min(MapWidthPixels, ChartPanel.W * V300MaximumPanelChartFraction) : 0f;
             float left = right - ladderW - mapW;
             float tickPx = Math.Abs(cs.GetYByValue(cs.MinValue) - cs.GetYByValue(cs.MinValue + TickSize));
-            int mode = V283ResolveOrderBookVisualMode(ChartPanel.W, tickPx);
+            int mode = V283ResolveOrderBookVisualMode(ChartPanel.W, V301EnableAdaptiveZoomFlowBook ? tickPx : float.MaxValue);
 
             // Nearest rows per side (the snapshot lists run from the best price outwards), then the most important
             // remote rows beyond them.
@@ -45,9 +46,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 List<V224BookLevelSnapshot> rows = side == 0 ? v6iMapAsks : v6iMapBids;
                 List<V224BookLevelSnapshot> remote = new List<V224BookLevelSnapshot>();
                 rows.Clear();
-                for (int i = 0; i < src.Count; i++)
+                for (int i = 0, near = 0; i < src.Count; i++)
                 {
-                    if (i < CustomerFlowBookRowsPerSide) rows.Add(src[i]);
+                    if (!V53BookLevelShown(src[i])) continue;
+                    if (near++ < CustomerFlowBookRowsPerSide) rows.Add(src[i]);
                     else if (V292ShowRemoteImportantLevels && V53IsImportantBookRow(src[i])) V53AddTopBookRow(remote, src[i], V292RemoteImportantLevelsPerSide);
                 }
                 rows.AddRange(remote);
@@ -62,17 +64,18 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // Top targets, left of the book, pointing into the chart.
             DxBrush tag = V53BookBrush(v6iMapTagBackground, 0.9f), gold = V53BookBrush("v53Gold", 1f, 0.84f, 0f, 1f);
-            for (int side = 0; side < 2 && !v6iMapD42LightFrame; side++)
+            for (int side = 0; side < 2 && !v6iMapD42LightFrame && V299ShowBestTargetLabels; side++)
                 foreach (V224BookLevelSnapshot t in side == 0 ? snap.TopTargetAsks : snap.TopTargetBids)
-                    if (t != null && t.Price <= cs.MaxValue && t.Price >= cs.MinValue)
-                        V53BookText(t.V53TargetLabelBase, left - 114f, cs.GetYByValue(t.Price), 112f, gold, tag);
+                    if (t != null && t.TargetScore >= V299TargetLabelMinimumScore && t.Price <= cs.MaxValue && t.Price >= cs.MinValue
+                        && V53BookText(t.V53TargetLabelBase, left - 114f, cs.GetYByValue(t.Price), 112f, gold, tag) && V299ShowTargetDistanceTicks)
+                        V53BookText(t.DistanceTicks.ToString("0", CultureInfo.InvariantCulture) + "t", left - 146f, cs.GetYByValue(t.Price), 30f, gold, tag);
 
             // Header: book stats, stale chip, render timing.
             string perf = CustomerShowPerformanceHealth
                 ? "RENDER " + v362LastRenderMilliseconds.ToString("0.0", CultureInfo.InvariantCulture) + "ms PEAK "
                     + v362PeakRenderMilliseconds.ToString("0.0", CultureInfo.InvariantCulture) + "ms"
                 : null;
-            int lines = stale != null || perf != null || v6iMapD42LightFrame ? 3 : 2;
+            int lines = stale != null || perf != null || v6iMapD42LightFrame || V298ShowBackpressureStatus ? 3 : 2;
             float top = ChartPanel.Y + 22f;
             TextFormat tf = V53CachedTextFormat("v53Book", 10f, false);
             DxBrush txt = V53BookBrush("v53Text", 0.9f, 0.9f, 0.9f, 1f);
@@ -87,6 +90,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RenderTarget.DrawText("STORM", tf, new RectangleF(chipX, top + 28f, 48f, 13f), V53BookBrush("v53Warn", 1f, 0.75f, 0.10f, 1f), DrawTextOptions.Clip);
                 chipX += 52f;
             }
+            if (V298ShowBackpressureStatus)
+            {
+                RenderTarget.DrawText(snap.MboBackpressureState, tf, new RectangleF(chipX, top + 28f, 110f, 13f), snap.MboBackpressureDegraded ? V53BookBrush("v53Warn", 1f, 0.75f, 0.10f, 1f) : txt, DrawTextOptions.Clip);
+                chipX += 114f;
+            }
             if (perf != null)
                 RenderTarget.DrawText(perf, tf, new RectangleF(chipX, top + 28f, 200f, 13f), txt, DrawTextOptions.Clip);
         }
@@ -96,44 +104,67 @@ namespace NinjaTrader.NinjaScript.Indicators
             float rowH = Math.Max(1f, tickPx - 1f);
             float barX = x + (mode >= 2 ? 46f : 0f);
             float barMax = (x + w - barX) * (mode >= 2 && CustomerShowMboOrderCells ? 0.5f : 0.9f);
-            float cellW = V299FixedOrderCellPixels;
+            float gap = Math.Max(0, V307BreakdownCellGapPixels), more = V307ShowBreakdownOverflowCount ? V307OverflowBadgeWidthPixels : 0f;
+            int detailCap = (Math.Max(0, V297MaximumDetailedRows) + 1) / 2;
             bool badges = map && !v6iMapD42LightFrame && V6IMapD42Rt(V6D42_EVT) != 0 && !v6iMapD42StaleShown;
             bool ice = badges && V6IMapD42Rt(V6D42_ICE) != 0, spf = badges && V6IMapD42Rt(V6D42_SPF) != 0;
             bool vac = badges && V6IMapD42Rt(V6D42_VAC) != 0, wall = badges && V6IMapD42Rt(V6D42_WALL) != 0;
             DxBrush txt = V53BookBrush("v53Text", 0.9f, 0.9f, 0.9f, 1f), edge = V53BookBrush("v53Wall", 1f, 1f, 1f, 0.9f);
             DxBrush badgeBg = V53BookBrush(v6iMapBadgeBackground, 0.9f);
+            // Every retained level in view as a thin price-synchronised strip; the rows below draw over theirs.
+            for (int side = 0; side < 2 && !v6iMapD42LightFrame && (V300ShowAllVisiblePriceLevels || V297ShowEveryFarLevel); side++)
+                foreach (V224BookLevelSnapshot l in side == 0 ? snap.TargetAsks : snap.TargetBids)
+                    if (V53BookLevelShown(l) && l.Price <= cs.MaxValue && l.Price >= cs.MinValue) V53BookStrip(l, cs, barX, barMax, snap.ScaleMax);
             for (int side = 0; side < 2; side++)
             {
+                int detailed = 0;
                 foreach (V224BookLevelSnapshot r in side == 0 ? v6iMapAsks : v6iMapBids)
                 {
                     if (r == null || r.Price > cs.MaxValue || r.Price < cs.MinValue) continue;
+                    // Past the detailed cap, and plain L2 rows when their text is hidden: a strip without text.
+                    if (detailed >= detailCap || (V301HidePlainL2Text && !r.IsMboExact && !V53IsImportantBookRow(r)))
+                    {
+                        V53BookStrip(r, cs, barX, barMax, snap.ScaleMax);
+                        continue;
+                    }
+                    detailed++;
                     float y = cs.GetYByValue(r.Price);
                     float len = (float)(barMax * Math.Min(1d, r.Volume / Math.Max(1d, snap.ScaleMax)));
                     RectangleF bar = new RectangleF(barX, y - rowH / 2f, Math.Max(1f, len), rowH);
                     RenderTarget.FillRectangle(bar, V53BookSideBrush(r.IsBid, r.IsStrong));
-                    if (r.IsWall) RenderTarget.DrawRectangle(bar, edge, 1.5f);
+                    if (r.IsWall && V295ShowLevelFlags) RenderTarget.DrawRectangle(bar, edge, 1.5f);
                     if (mode >= 2) V53BookText(r.V53PriceText, x + 2f, y, 42f, txt, null);
                     V53BookText(r.V53VolumeText, barX + 2f, y, 42f, txt, null);
                     if (badges) V6IMapBadgeRow(r.Price);
-                    if (ice && r.IcebergOrderCount + r.SyntheticIcebergOrderCount > 0) V6IMapAddBadge("ICE", null, r.Price, 0);
+                    if (ice && V295ShowLevelFlags && r.IcebergOrderCount + r.SyntheticIcebergOrderCount > 0) V6IMapAddBadge("ICE", null, r.Price, 0);
                     if (spf && r.IsSpoofRisk) V6IMapAddBadge("SPF", null, r.Price, 0);
                     if (vac && r.IsVacuum) V6IMapAddBadge("VAC", null, r.Price, 0);
-                    if (wall && r.IsWall) V6IMapAddBadge(r.IsBid ? "WB" : "WA", null, r.Price, 0);
+                    if (wall && V295ShowLevelFlags && r.IsWall) V6IMapAddBadge(r.IsBid ? "WB" : "WA", null, r.Price, 0);
                     if (v6iMapD42LightFrame) continue;
-                    if (mode >= 3) V53BookText("O" + r.V53DisplayedOrderCountText + " L" + r.V53QualifiedLargestText, barX + barMax - 64f, y, 62f, txt, null);
+                    if (mode >= 3) V53BookText(V303ShowQualifiedTotalsOnly ? "O" + r.V53DisplayedOrderCountText + " L" + r.V53QualifiedLargestText
+                        : "O" + r.OrderCount.ToString(CultureInfo.InvariantCulture) + " L" + r.LargestOrder.ToString(CultureInfo.InvariantCulture), barX + barMax - 64f, y, 62f, txt, null);
                     if (mode < 2 || !CustomerShowMboOrderCells || r.DisplayOrders == null) continue;
-                    // Exact order cells in queue order, queue front nearest the bar; a number only from the minimum lots.
+                    // Exact order cells in queue order, queue front nearest the bar; a number only from the minimum lots. Width
+                    // proportional to the lots (V295 min..max) or equal; +N for the qualified orders that do not fit.
                     float cx = barX + barMax + 4f;
-                    foreach (V292MboOrderCellSnapshot o in r.DisplayOrders)
+                    for (int k = 0; k < r.DisplayOrders.Count; k++)
                     {
-                        if (o == null || cx + cellW > x + w) break;
-                        RectangleF cell = new RectangleF(cx, y - rowH / 2f, cellW - 2f, rowH);
-                        RenderTarget.FillRectangle(cell, V53BookSideBrush(r.IsBid, o.IsLarge));
-                        if (o.IsExtreme) RenderTarget.DrawRectangle(cell, edge, 1f);
+                        V292MboOrderCellSnapshot o = r.DisplayOrders[k];
+                        if (o == null) continue;
+                        float cellW = V295OrderCellWidthMode == 1 ? V299FixedOrderCellPixels
+                            : Math.Max(V295OrderCellMinPixels, Math.Min(V295OrderCellMaxPixels, V295OrderCellMaxPixels * o.Quantity / (float)Math.Max(1L, r.QualifiedLargestOrder)));
+                        if (cx + cellW > x + w - (k < r.DisplayOrders.Count - 1 ? more : 0f))
+                        {
+                            if (more > 0f) V53BookText("+" + (r.DisplayOrders.Count - k).ToString(CultureInfo.InvariantCulture), cx, y, more, txt, badgeBg);
+                            break;
+                        }
+                        RectangleF cell = new RectangleF(cx, y - rowH / 2f, cellW, rowH);
+                        RenderTarget.FillRectangle(cell, V53BookSideBrush(r.IsBid, V306HighlightLargeProminentOrders && o.IsLarge));
+                        if (V306HighlightLargeProminentOrders && o.IsExtreme) RenderTarget.DrawRectangle(cell, edge, 1f);
                         string q = (o.Quantity >= CustomerMboMinimumOrderLots ? o.V53QuantityText : "")
-                            + (CustomerShowMboQueueRank ? "#" + o.V53QueueRankText : "");
-                        V53BookText(q, cx, y, cellW - 2f, txt, null);
-                        cx += cellW;
+                            + (V295ShowQueueRank ? "#" + o.V53QueueRankText : "") + (V295ShowOrderIdInCell || V292ShowOrderIdSuffix ? " " + o.OrderIdShort : "");
+                        V53BookText(q, cx, y, cellW, txt, null);
+                        cx += cellW + gap;
                     }
                 }
             }
@@ -153,6 +184,19 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (bg != null) RenderTarget.FillRectangle(r, bg);
             RenderTarget.DrawText(text, V53CachedTextFormat("v53Book", 10f, false), r, fg, DrawTextOptions.Clip);
             return true;
+        }
+
+        // The level filters: minimum level total, and levels without a qualified order when they are hidden.
+        private bool V53BookLevelShown(V224BookLevelSnapshot l)
+        {
+            return l != null && l.Volume >= V295MinDisplayedLevelVolume && (!V295HideLevelsWithoutQualifiedOrders || l.HasQualifiedDisplayedOrder);
+        }
+
+        // A level as a thin strip at its price, without text.
+        private void V53BookStrip(V224BookLevelSnapshot r, ChartScale cs, float barX, float barMax, double scaleMax)
+        {
+            float len = (float)(barMax * Math.Min(1d, r.Volume / Math.Max(1d, scaleMax)));
+            RenderTarget.FillRectangle(new RectangleF(barX, cs.GetYByValue(r.Price) - 1f, Math.Max(1f, len), 2f), V53BookSideBrush(r.IsBid, false));
         }
 
         // Bid / ask in the buy / sell colours of V41RenderLayers; strong rows and large cells more opaque.
