@@ -94,6 +94,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         // STORM (cycles MapStormMode 0/1/2) and MAP (opens the map window); V4xCompactToolbar parks both in MORE.
         private void V6IMapD42AddButtons()
         {
+            if (v6iD42Toolbar == v400Toolbar) return;
             v6iD42Toolbar = v400Toolbar;
             v6iD42StormBtnMode = -1;
             v6iD42StormBtn = new Button { Margin = new Thickness(1, 0, 1, 0), Padding = new Thickness(4, 0, 4, 0), FontSize = 10,
