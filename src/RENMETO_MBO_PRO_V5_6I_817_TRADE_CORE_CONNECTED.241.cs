@@ -1,12 +1,12 @@
 #region Using declarations
 using System;
-using NinjaTrader.Gui.Chart;
-using DxBrush = SharpDX.Direct2D1.Brush;
 using System.Globalization;
 using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using NinjaTrader.Gui.Chart;
+using DxBrush = SharpDX.Direct2D1.Brush;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Indicators
