@@ -47,6 +47,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 				else
 					V400RemoveToolbar();
 				if (v400TfInfo != null) { v400TfInfo.Dispose(); v400TfInfo = null; }
+				if (v400TfLabel != null) { v400TfLabel.Dispose(); v400TfLabel = null; }
+				if (v400TfSmall != null) { v400TfSmall.Dispose(); v400TfSmall = null; }
+				if (v400TfLive != null) { v400TfLive.Dispose(); v400TfLive = null; }
 				if (v41Tf != null) { v41Tf.Dispose(); v41Tf = null; }
 				if (v41TfBanner != null) { v41TfBanner.Dispose(); v41TfBanner = null; }
 				S20DisposeFormats();

@@ -65,6 +65,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 				try { V56HRenderMarketContextPanel(); }
 				catch (Exception exContextPanel) { V410CountError(10, exContextPanel); }
 
+				bool v400Frame = false; // V400RenderBlocks: frame, sessions, separator, confirm, live_delta, health, info
+				try { v400Frame = V400RenderFrame(chartControl, chartScale); } catch (Exception exFrame) { Interlocked.Increment(ref v400RenderErr[0]); V410CountError(12, exFrame); }
 				if ((v400ShowHealth || v400ShowPace) && ChartPanel != null && RenderTarget != null)
 				{
 					try
@@ -108,6 +110,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 				v400TfInfo.Dispose();
 				v400TfInfo = null;
 			}
+			if (v400TfLabel != null) { v400TfLabel.Dispose(); v400TfLabel = null; }
+			if (v400TfSmall != null) { v400TfSmall.Dispose(); v400TfSmall = null; }
+			if (v400TfLive != null) { v400TfLive.Dispose(); v400TfLive = null; }
 			v400D40CharW = 0f;
 			V53DisposeDxCaches();
 			if (RenderTarget == null)
@@ -115,6 +120,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			dashStroke = new StrokeStyle(RenderTarget.Factory, new StrokeStyleProperties { DashStyle = SharpDX.Direct2D1.DashStyle.Dash });
 			v400TfInfo = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", 11f);
+			v400TfLabelSize = Math.Max(8f, Math.Min(24f, (float)CustomerLevelLabelFontSize));
+			v400TfLabel = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", v400TfLabelSize) { WordWrapping = WordWrapping.NoWrap };
+			v400TfSmall = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", 9f) { WordWrapping = WordWrapping.NoWrap };
+			v400TfLive = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontWeight.Bold, FontStyle.Normal, 12f) { WordWrapping = WordWrapping.NoWrap };
 			if (textFormat == null)
 				textFormat = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Arial", Math.Max(8f, Math.Min(24f, (float)CustomerLevelLabelFontSize)));
 		}
