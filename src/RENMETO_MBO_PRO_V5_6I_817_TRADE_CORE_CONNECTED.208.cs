@@ -28,7 +28,12 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         // Session level of the chart view (held in v400Levels / v400RsLv).
-        private sealed class V400SessLevel { }
+        private sealed class V400SessLevel
+        {
+            public string Id;
+            public double Price = double.NaN;
+            public float Y;
+        }
 
         // Per draw-object state of the D41 visibility pass.
         private sealed class V41Obj

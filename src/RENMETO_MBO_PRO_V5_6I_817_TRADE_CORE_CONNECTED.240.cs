@@ -20,6 +20,102 @@ namespace NinjaTrader.NinjaScript.Indicators
 			return RenderTarget != null && cc != null && cs != null && ChartPanel != null && ChartBars != null && ChartBars.Bars != null
 				&& v400TfInfo != null && v400TfLabel != null && v400TfSmall != null && v400TfLive != null;
 		}
+
+		// The session levels of the V410 context (v410Sess: ASIA, LON, NY, day, prior day, prior NY; IB and overnight)
+		// copied into the V400 fields, and into v400Levels by the ids of V410STouchIds.
+		private void V400SyncSessLevels()
+		{
+			double[] s = new double[12];
+			double ibH, ibL, onH, onL;
+			string day;
+			lock (v410Lock)
+			{
+				Array.Copy(v410Sess, s, 12);
+				ibH = v410IbH; ibL = v410IbL; onH = v410OnH; onL = v410OnL; day = v410SessDay;
+			}
+			lock (v400Lock)
+			{
+				v400AsiaH = s[0]; v400AsiaL = s[1]; v400LonH = s[2]; v400LonL = s[3]; v400NyH = s[4]; v400NyL = s[5];
+				v400DayH = s[6]; v400DayL = s[7]; v400PdH = s[8]; v400PdL = s[9]; v400PnyH = s[10]; v400PnyL = s[11];
+				v400IbH = ibH; v400IbL = ibL; v400OnH = onH; v400OnL = onL;
+				DateTime td;
+				if (day != null && DateTime.TryParseExact(day, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out td))
+					v400TradingDay = td;
+				double[] p = { v400PdH, v400PdL, v400PnyH, v400PnyL, v400AsiaH, v400AsiaL, v400LonH, v400LonL, v400NyH, v400NyL, v400IbH, v400IbL, v400OnH, v400OnL };
+				for (int i = 0; i < V410STouchIds.Length; i++)
+				{
+					V400SessLevel lv;
+					if (!v400Levels.TryGetValue(V410STouchIds[i], out lv))
+						v400Levels[V410STouchIds[i]] = lv = new V400SessLevel { Id = V410STouchIds[i] };
+					lv.Price = p[i];
+				}
+			}
+		}
+
+		// sessions (SESS): one line per session level in view, its id at the left edge; levels closer than a label
+		// height share one label. A session of today that is still forming (UK clock, as the V410 context) is dashed.
+		private void V400RenderSessions(ChartControl cc, ChartScale cs)
+		{
+			if (!V400ShowSessions)
+				return;
+			V400SyncSessLevels();
+			int n = 0;
+			lock (v400Lock)
+			{
+				if (v400RsLv.Length != V410STouchIds.Length)
+				{
+					v400RsLv = new V400SessLevel[V410STouchIds.Length];
+					v400RsUsed = new bool[V410STouchIds.Length];
+				}
+				for (int i = 0; i < V410STouchIds.Length; i++)
+				{
+					V400SessLevel lv = v400Levels[V410STouchIds[i]];
+					if (double.IsNaN(lv.Price) || lv.Price <= 0 || lv.Price < cs.MinValue || lv.Price > cs.MaxValue)
+						continue;
+					lv.Y = cs.GetYByValue(lv.Price);
+					int k = n++;
+					while (k > 0 && v400RsLv[k - 1].Y > lv.Y) { v400RsLv[k] = v400RsLv[k - 1]; k--; }
+					v400RsLv[k] = lv;
+				}
+			}
+			if (n == 0)
+				return;
+			int ukMin = -1;
+			TimeZoneInfo uk = V410Tz(ref v400UkTzCache, "GMT Standard Time");
+			if (uk != null)
+			{
+				DateTime t = TimeZoneInfo.ConvertTimeFromUtc(V356GCanonicalUtc(ChartBars.Bars.GetTime(ChartBars.Bars.Count - 1)).AddMinutes(-1), uk);
+				ukMin = t.Hour * 60 + t.Minute;
+			}
+			DxBrush br = V53BookBrush("v400Sess", 0.85f, 0.65f, 0.25f, 0.85f);
+			float left = ChartPanel.X, right = ChartPanel.X + ChartPanel.W, h = v400TfLabelSize + 3f;
+			for (int i = 0; i < n; i++)
+			{
+				V400SessLevel lv = v400RsLv[i];
+				string id = lv.Id;
+				bool forming = ukMin >= 0 && ((id.StartsWith("ASIA", StringComparison.Ordinal) && ukMin < 480)
+					|| (id.StartsWith("LON", StringComparison.Ordinal) && ukMin >= 480 && ukMin < 780)
+					|| (id.StartsWith("NY", StringComparison.Ordinal) && ukMin >= 780 && ukMin < 1260));
+				if (forming && dashStroke != null)
+					RenderTarget.DrawLine(new Vector2(left, lv.Y), new Vector2(right, lv.Y), br, 1f, dashStroke);
+				else
+					RenderTarget.DrawLine(new Vector2(left, lv.Y), new Vector2(right, lv.Y), br, 1f);
+				v400RsUsed[i] = false;
+			}
+			for (int i = 0; i < n; i++)
+			{
+				if (v400RsUsed[i])
+					continue;
+				v400RsSb.Clear().Append(v400RsLv[i].Id);
+				for (int j = i + 1; j < n && v400RsLv[j].Y - v400RsLv[i].Y < h; j++)
+				{
+					v400RsUsed[j] = true;
+					v400RsSb.Append(' ').Append(v400RsLv[j].Id);
+				}
+				string label = v400RsSb.ToString();
+				RenderTarget.DrawText(label, v400TfLabel, new RectangleF(left + 4f, v400RsLv[i].Y - h, label.Length * v400TfLabelSize, h), br);
+			}
+		}
 		#endregion
 	}
 }
