@@ -116,6 +116,29 @@ namespace NinjaTrader.NinjaScript.Indicators
 				RenderTarget.DrawText(label, v400TfLabel, new RectangleF(left + 4f, v400RsLv[i].Y - h, label.Length * v400TfLabelSize, h), br);
 			}
 		}
+
+		// separator (BAND): RECOMPUTED bars (history) | CATCH-UP bars (run after realtime was entered, closed before it)
+		// | LIVE bars from the first live bar (closed at v400FirstRtTime): separators, and an amber band over the catch-up
+		// bars, to the right edge while no live bar has closed yet.
+		private void V400RenderSeparator(ChartControl cc)
+		{
+			int rt = v400FirstRtBar, live = v400FirstLiveBar;
+			if (!v400ShowCatchUp || rt < 0)
+				return;
+			float half = 0.5f * (float)cc.Properties.BarDistance, top = ChartPanel.Y, bottom = ChartPanel.Y + ChartPanel.H, yText = bottom - 14f;
+			float x0 = cc.GetXByBarIndex(ChartBars, rt) + half;
+			float x1 = live >= 0 ? cc.GetXByBarIndex(ChartBars, live) - half : ChartPanel.X + ChartPanel.W;
+			DxBrush amber = V53BookBrush("v400Band", 1f, 0.75f, 0.10f, 0.9f);
+			if (x1 > x0)
+				RenderTarget.FillRectangle(new RectangleF(x0, top, x1 - x0, bottom - top), V53BookBrush("v400BandFill", 1f, 0.75f, 0.10f, 0.12f));
+			RenderTarget.DrawLine(new Vector2(x0, top), new Vector2(x0, bottom), amber, 1f);
+			RenderTarget.DrawText("RECOMPUTED", v400TfSmall, new RectangleF(x0 - 64f, yText, 62f, 12f), amber);
+			RenderTarget.DrawText("CATCH-UP", v400TfSmall, new RectangleF(x0 + 3f, yText - 12f, 60f, 12f), amber);
+			if (live < 0)
+				return;
+			RenderTarget.DrawLine(new Vector2(x1, top), new Vector2(x1, bottom), amber, 1f);
+			RenderTarget.DrawText("LIVE " + v400FirstRtTime.ToString("HH:mm", CultureInfo.InvariantCulture), v400TfSmall, new RectangleF(x1 + 3f, yText, 70f, 12f), amber);
+		}
 		#endregion
 	}
 }
