@@ -139,6 +139,34 @@ namespace NinjaTrader.NinjaScript.Indicators
 			RenderTarget.DrawLine(new Vector2(x1, top), new Vector2(x1, bottom), amber, 1f);
 			RenderTarget.DrawText("LIVE " + v400FirstRtTime.ToString("HH:mm", CultureInfo.InvariantCulture), v400TfSmall, new RectangleF(x1 + 3f, yText, 70f, 12f), amber);
 		}
+
+		// confirm (@C): for each validated row of the visibility pass (V41PublishConfirmRows), a close mark right of its
+		// bar at the close, labelled @C, and an open mark left of the next bar at its open.
+		private void V400RenderConfirm(ChartControl cc, ChartScale cs)
+		{
+			if (!V400ShowConfirmMarks)
+				return;
+			List<KeyValuePair<DateTime, double>> rows;
+			lock (v400Lock)
+				rows = v400ConfirmRows;
+			NinjaTrader.Data.Bars bars = ChartBars.Bars;
+			float tick = 0.5f * Math.Max(2f, (float)cc.Properties.BarDistance) + 4f;
+			DxBrush br = V53BookBrush("v400Confirm", 0.95f, 0.95f, 0.95f, 0.9f);
+			foreach (KeyValuePair<DateTime, double> row in rows)
+			{
+				int bar = V400ConfirmBarIndex(row.Key);
+				if (bar < ChartBars.FromIndex || bar > ChartBars.ToIndex)
+					continue;
+				float x = cc.GetXByBarIndex(ChartBars, bar), y = cs.GetYByValue(bars.GetClose(bar));
+				RenderTarget.DrawLine(new Vector2(x, y), new Vector2(x + tick, y), br, 2f);
+				RenderTarget.DrawText("@C", v400TfSmall, new RectangleF(x + tick + 1f, y - 6f, 16f, 12f), br);
+				if (bar + 1 >= bars.Count)
+					continue;
+				x = cc.GetXByBarIndex(ChartBars, bar + 1);
+				y = cs.GetYByValue(bars.GetOpen(bar + 1));
+				RenderTarget.DrawLine(new Vector2(x - tick, y), new Vector2(x, y), br, 2f);
+			}
+		}
 		#endregion
 	}
 }
