@@ -70,6 +70,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				if (v400Frame) try { V400RenderSessions(chartControl, chartScale); } catch (Exception exSess) { Interlocked.Increment(ref v400RenderErr[1]); V410CountError(12, exSess); }
 				if (v400Frame) try { V400RenderSeparator(chartControl); } catch (Exception exSep) { Interlocked.Increment(ref v400RenderErr[2]); V410CountError(12, exSep); }
 				if (v400Frame) try { V400RenderConfirm(chartControl, chartScale); } catch (Exception exConf) { Interlocked.Increment(ref v400RenderErr[3]); V410CountError(12, exConf); }
+				if (v400Frame) try { V400RenderLiveDelta(chartControl, chartScale); } catch (Exception exLive) { Interlocked.Increment(ref v400RenderErr[4]); V410CountError(12, exLive); }
 				if ((v400ShowHealth || v400ShowPace) && ChartPanel != null && RenderTarget != null)
 				{
 					try

@@ -167,6 +167,26 @@ namespace NinjaTrader.NinjaScript.Indicators
 				RenderTarget.DrawLine(new Vector2(x - tick, y), new Vector2(x, y), br, 2f);
 			}
 		}
+
+		// live_delta: the forming candle's live delta (liveDelta) above its high when buying, below its low when selling,
+		// once its size reaches the display delta minimum (FILTERS: a lower value only shows the number here).
+		private void V400RenderLiveDelta(ChartControl cc, ChartScale cs)
+		{
+			if (!V400ShowLiveDelta)
+				return;
+			int bar;
+			double hi, lo, d = liveDelta;
+			lock (v400Lock)
+			{
+				bar = v400FormBar; hi = v400FormHi; lo = v400FormLo;
+			}
+			if (bar < ChartBars.FromIndex || bar > ChartBars.ToIndex || Math.Abs(d) < V400EffDeltaMin())
+				return;
+			string txt = (d > 0 ? "+" : "") + d.ToString("0", CultureInfo.InvariantCulture);
+			float w = 8f * txt.Length + 4f, x = cc.GetXByBarIndex(ChartBars, bar) - w / 2f;
+			float y = d >= 0 ? cs.GetYByValue(hi) - 18f : cs.GetYByValue(lo) + 3f;
+			RenderTarget.DrawText(txt, v400TfLive, new RectangleF(x, y, w, 15f), d >= 0 ? V53BookBrush("v400DeltaBuy", 0.35f, 0.90f, 0.45f, 1f) : V53BookBrush("v400DeltaSell", 1f, 0.30f, 0.30f, 1f));
+		}
 		#endregion
 	}
 }
