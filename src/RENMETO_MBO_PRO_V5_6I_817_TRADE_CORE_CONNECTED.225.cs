@@ -66,6 +66,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				return;
 			// New live primary bar: visibility of the new objects, pending completed-flow renders, live memory bounds.
 			V400ApplyDrawVisibility();
+			V400Vol5Step();
 			V216QFlushPendingCompletedFlowSnapshots();
 			D32TrimCompletedFlowRenderedBars(CurrentBar);
 			D32PruneResearchMapsLive(CurrentBar);
@@ -73,9 +74,14 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 		private void V400OnMarketData(MarketDataEventArgs e)
 		{
-			if (e == null || e.MarketDataType != MarketDataType.Last || BarsInProgress != 0 || State != State.Realtime)
+			if (e == null || BarsInProgress != 0 || State != State.Realtime)
+				return;
+			if (e.MarketDataType == MarketDataType.Bid) v400Bid = e.Price;
+			else if (e.MarketDataType == MarketDataType.Ask) v400Ask = e.Price;
+			if (e.MarketDataType != MarketDataType.Last)
 				return;
 			V400D40OnTrade(e.Volume);
+			V400InfoOnTrade(e.Price, e.Time);
 		}
 
 		// Toolbar on the chart window's main menu, built on the chart's dispatcher.

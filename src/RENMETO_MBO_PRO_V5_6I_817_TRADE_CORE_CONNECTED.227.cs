@@ -84,6 +84,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						V410CountError(12, exHealth);
 					}
 				}
+				if (v400Frame) try { V400RenderInfo(); } catch (Exception exInfo) { Interlocked.Increment(ref v400RenderErr[5]); V410CountError(12, exInfo); }
 			}
 			finally
 			{

@@ -187,6 +187,84 @@ namespace NinjaTrader.NinjaScript.Indicators
 			float y = d >= 0 ? cs.GetYByValue(hi) - 18f : cs.GetYByValue(lo) + 3f;
 			RenderTarget.DrawText(txt, v400TfLive, new RectangleF(x, y, w, 15f), d >= 0 ? V53BookBrush("v400DeltaBuy", 0.35f, 0.90f, 0.45f, 1f) : V53BookBrush("v400DeltaSell", 1f, 0.30f, 0.30f, 1f));
 		}
+
+		// info values of one realtime trade (V400OnMarketData): its time and the price range of its second.
+		private void V400InfoOnTrade(double price, DateTime time)
+		{
+			DateTime utc = V356GCanonicalUtc(time);
+			long sec = utc.Ticks / TimeSpan.TicksPerSecond;
+			v400LastTradeUtc = utc;
+			if (sec != v400CurSec)
+			{
+				v400CurSec = sec; v400SecLo = price; v400SecHi = price;
+			}
+			else
+			{
+				v400SecLo = Math.Min(v400SecLo, price); v400SecHi = Math.Max(v400SecHi, price);
+			}
+		}
+
+		// 5-minute volumes of the trading day from the closed primary bars (V400OnBarUpdate, each new live bar; a bar
+		// counts in the 5 minutes its close falls in): v400Vol5Now the current 5 minutes, v400Vol5Today the completed ones.
+		private void V400Vol5Step()
+		{
+			NinjaTrader.Data.Bars bars = BarsArray[0];
+			int closed = CurrentBar - 1;
+			if (closed < 0 || closed <= v400LastVolBar)
+				return;
+			Func<int, long> key = k => (bars.GetTime(k).Ticks - 1) / (5 * TimeSpan.TicksPerMinute);
+			string day = V410D21TradingDayOfBar(closed);
+			lock (v400Lock)
+			{
+				int from = v400LastVolBar + 1;
+				if (v400LastVolBar < 0 || day != V410D21TradingDayOfBar(v400LastVolBar))
+				{
+					v400Vol5Today.Clear(); v400Vol5Sorted.Clear(); v400Vol5Now = double.NaN; v400LastVolBar = -1;
+					for (from = closed; from > 0 && closed - from < 2000 && V410D21TradingDayOfBar(from - 1) == day; from--) { }
+				}
+				for (int k = from; k <= closed; k++)
+				{
+					if (v400LastVolBar >= 0 && key(k) != key(v400LastVolBar))
+					{
+						v400Vol5Today.Add(v400Vol5Now);
+						v400Vol5Now = 0d;
+					}
+					v400Vol5Now = (double.IsNaN(v400Vol5Now) ? 0d : v400Vol5Now) + bars.GetVolume(k);
+					v400LastVolBar = k;
+				}
+				V400D40SyncVol5Sorted();
+			}
+		}
+
+		// info (INFO): one line under the health row: the last event, the BM state, bid x ask, and the current 5-minute
+		// volume against today's completed 5-minute volumes (median, share below it).
+		private void V400RenderInfo()
+		{
+			if (!V400ShowInfoLine)
+				return;
+			CultureInfo inv = CultureInfo.InvariantCulture;
+			double bid = v400Bid, ask = v400Ask;
+			string txt = "EVT " + lastEventText + " | " + V400ObsText() + " | "
+				+ (double.IsNaN(bid) ? "?" : bid.ToString("0.####", inv)) + " x " + (double.IsNaN(ask) ? "?" : ask.ToString("0.####", inv));
+			lock (v400Lock)
+			{
+				int n = v400Vol5Sorted.Count;
+				if (!double.IsNaN(v400Vol5Now))
+				{
+					txt += " | VOL5 " + v400Vol5Now.ToString("0", inv);
+					if (n > 0)
+					{
+						int below = v400Vol5Sorted.BinarySearch(v400Vol5Now);
+						if (below < 0) below = ~below;
+						txt += " today med " + v400Vol5Sorted[n / 2].ToString("0", inv) + " P" + (100 * below / n).ToString(inv);
+					}
+				}
+			}
+			float y = (v400ShowHealth || v400ShowPace) && v400HN > 0 ? ChartPanel.Y + 21f : ChartPanel.Y + 2f;
+			float w = Math.Min(txt.Length * V400D40CharW() + 10f, ChartPanel.W - 8f);
+			RenderTarget.FillRectangle(new RectangleF(ChartPanel.X + 4f, y, w, 17f), V53BookBrush("v400InfoBg", 0f, 0f, 0f, 0.6f));
+			RenderTarget.DrawText(txt, v400TfInfo, new RectangleF(ChartPanel.X + 8f, y + 1f, w - 4f, 16f), V53BookBrush("v400InfoText", 0.75f, 0.75f, 0.75f, 0.95f));
+		}
 		#endregion
 	}
 }
