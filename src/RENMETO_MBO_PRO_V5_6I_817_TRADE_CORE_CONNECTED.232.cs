@@ -31,7 +31,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		// tier colour at the mark's price, sell marks left of the candle, buy marks right, the volume inside on request.
 		private void V370RenderVolumeFilters(ChartControl cc, ChartScale cs)
 		{
-			if (!CustomerShowCandleVolumeFilters || RenderTarget == null || cc == null || cs == null || ChartBars == null || TickSize <= 0)
+			if (!CustomerShowCandleVolumeFilters || !V400ShowVolFilter || RenderTarget == null || cc == null || cs == null || ChartBars == null || TickSize <= 0)
 				return;
 			List<V370VolumeFilterMark> marks = new List<V370VolumeFilterMark>();
 			lock (v370VolumeFilterSync)
@@ -52,7 +52,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 				double price = KeyToPrice(m.PriceKey);
 				if (price < cs.MinValue || price > cs.MaxValue)
 					continue;
-				System.Windows.Media.Brush wpf = V370TierBrush(m.Tier);
+				int tier = m.Volume < v400DispV1 ? 0 : m.Volume < v400DispV2 ? 1 : m.Volume < v400DispV3 ? 2 : m.Volume < v400DispV4 ? 3 : m.Volume < v400DispV5 ? 4 : 5;
+				if (tier == 0)
+					continue;
+				System.Windows.Media.Brush wpf = V370TierBrush(tier);
 				string txt = numbers ? m.Volume.ToString("0", CultureInfo.InvariantCulture) : null;
 				float w = numbers ? 6f * txt.Length + 4f : h;
 				float x = cc.GetXByBarIndex(ChartBars, m.BarIndex);
