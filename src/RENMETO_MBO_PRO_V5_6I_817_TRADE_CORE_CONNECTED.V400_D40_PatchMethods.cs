@@ -584,6 +584,12 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (lots >= 0 && lots < deltaMin)
                         show = false;
                 }
+                if (show && o.G == 7 && o.Text != null && tool.Tag.StartsWith(V400PfxEvents[0], StringComparison.Ordinal))
+                {
+                    int score = V400FirstInt(o.Text); // unified event row: "CODE+ score" (V90Label)
+                    if (score >= 0 && score < V400EventMinQuality)
+                        show = false;
+                }
                 if (show && o.G == 4 && v41SmallBig.Count > 0 && o.Base != null && v41SmallBig.ContainsKey(o.Base))
                     show = false;
                 DateTime at = DateTime.MinValue;
