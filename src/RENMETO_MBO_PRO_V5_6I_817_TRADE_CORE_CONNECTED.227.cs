@@ -65,7 +65,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				try { V56HRenderMarketContextPanel(); }
 				catch (Exception exContextPanel) { V410CountError(10, exContextPanel); }
 
-				bool v400Frame = false; // V400RenderBlocks: frame, sessions, separator, confirm, live_delta, health, info
+				bool v400Frame = false; // V400RenderBlocks, one v400RenderErr slot each: frame 0, sessions 1, separator 2, confirm 3, live_delta 4, info 5 (under the health row 6)
 				try { v400Frame = V400RenderFrame(chartControl, chartScale); } catch (Exception exFrame) { Interlocked.Increment(ref v400RenderErr[0]); V410CountError(12, exFrame); }
 				if (v400Frame) try { V400RenderSessions(chartControl, chartScale); } catch (Exception exSess) { Interlocked.Increment(ref v400RenderErr[1]); V410CountError(12, exSess); }
 				if (v400Frame) try { V400RenderSeparator(chartControl); } catch (Exception exSep) { Interlocked.Increment(ref v400RenderErr[2]); V410CountError(12, exSep); }
