@@ -48,6 +48,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 				else
 					V400RemoveToolbar();
 				if (v400TfInfo != null) { v400TfInfo.Dispose(); v400TfInfo = null; }
+				if (v400TfLabel != null) { v400TfLabel.Dispose(); v400TfLabel = null; }
+				if (v400TfSmall != null) { v400TfSmall.Dispose(); v400TfSmall = null; }
+				if (v400TfLive != null) { v400TfLive.Dispose(); v400TfLive = null; }
 				if (v41Tf != null) { v41Tf.Dispose(); v41Tf = null; }
 				if (v41TfBanner != null) { v41TfBanner.Dispose(); v41TfBanner = null; }
 				S20DisposeFormats();
@@ -64,6 +67,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				return;
 			// New live primary bar: visibility of the new objects, pending completed-flow renders, live memory bounds.
 			V400ApplyDrawVisibility();
+			V400Vol5Step();
 			V216QFlushPendingCompletedFlowSnapshots();
 			D32TrimCompletedFlowRenderedBars(CurrentBar);
 			D32PruneResearchMapsLive(CurrentBar);
@@ -71,9 +75,14 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 		private void V400OnMarketData(MarketDataEventArgs e)
 		{
-			if (e == null || e.MarketDataType != MarketDataType.Last || BarsInProgress != 0 || State != State.Realtime)
+			if (e == null || BarsInProgress != 0 || State != State.Realtime)
+				return;
+			if (e.MarketDataType == MarketDataType.Bid) v400Bid = e.Price;
+			else if (e.MarketDataType == MarketDataType.Ask) v400Ask = e.Price;
+			if (e.MarketDataType != MarketDataType.Last)
 				return;
 			V400D40OnTrade(e.Volume);
+			V400InfoOnTrade(e.Price, e.Time);
 		}
 
 		// Toolbar on the chart window's main menu, built on the chart's dispatcher.

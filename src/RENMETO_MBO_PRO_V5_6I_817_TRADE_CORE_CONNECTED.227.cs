@@ -60,11 +60,17 @@ namespace NinjaTrader.NinjaScript.Indicators
 				catch (Exception exVolFilters) { V410CountError(10, exVolFilters); }
 				try { S20Render(chartControl, chartScale); }
 				catch (Exception exS20) { V410CountError(10, exS20); }
-				try { V53RenderFlowBook(chartScale); }
+				try { if (V400ShowDom) V53RenderFlowBook(chartScale); }
 				catch (Exception exBook) { V410CountError(10, exBook); }
 				try { V56HRenderMarketContextPanel(); }
 				catch (Exception exContextPanel) { V410CountError(10, exContextPanel); }
 
+				bool v400Frame = false; // V400RenderBlocks, one v400RenderErr slot each: frame 0, sessions 1, separator 2, confirm 3, live_delta 4, info 5 (under the health row 6)
+				try { v400Frame = V400RenderFrame(chartControl, chartScale); } catch (Exception exFrame) { Interlocked.Increment(ref v400RenderErr[0]); V410CountError(12, exFrame); }
+				if (v400Frame) try { V400RenderSessions(chartControl, chartScale); } catch (Exception exSess) { Interlocked.Increment(ref v400RenderErr[1]); V410CountError(12, exSess); }
+				if (v400Frame) try { V400RenderSeparator(chartControl); } catch (Exception exSep) { Interlocked.Increment(ref v400RenderErr[2]); V410CountError(12, exSep); }
+				if (v400Frame) try { V400RenderConfirm(chartControl, chartScale); } catch (Exception exConf) { Interlocked.Increment(ref v400RenderErr[3]); V410CountError(12, exConf); }
+				if (v400Frame) try { V400RenderLiveDelta(chartControl, chartScale); } catch (Exception exLive) { Interlocked.Increment(ref v400RenderErr[4]); V410CountError(12, exLive); }
 				if ((v400ShowHealth || v400ShowPace) && ChartPanel != null && RenderTarget != null)
 				{
 					try
@@ -78,6 +84,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						V410CountError(12, exHealth);
 					}
 				}
+				if (v400Frame) try { V400RenderInfo(); } catch (Exception exInfo) { Interlocked.Increment(ref v400RenderErr[5]); V410CountError(12, exInfo); }
 			}
 			finally
 			{
@@ -108,6 +115,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 				v400TfInfo.Dispose();
 				v400TfInfo = null;
 			}
+			if (v400TfLabel != null) { v400TfLabel.Dispose(); v400TfLabel = null; }
+			if (v400TfSmall != null) { v400TfSmall.Dispose(); v400TfSmall = null; }
+			if (v400TfLive != null) { v400TfLive.Dispose(); v400TfLive = null; }
 			v400D40CharW = 0f;
 			V53DisposeDxCaches();
 			if (RenderTarget == null)
@@ -115,6 +125,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 			dashStroke = new StrokeStyle(RenderTarget.Factory, new StrokeStyleProperties { DashStyle = SharpDX.Direct2D1.DashStyle.Dash });
 			v400TfInfo = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", 11f);
+			v400TfLabelSize = Math.Max(8f, Math.Min(24f, (float)CustomerLevelLabelFontSize));
+			v400TfLabel = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", v400TfLabelSize) { WordWrapping = WordWrapping.NoWrap };
+			v400TfSmall = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", 9f) { WordWrapping = WordWrapping.NoWrap };
+			v400TfLive = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontWeight.Bold, FontStyle.Normal, 12f) { WordWrapping = WordWrapping.NoWrap };
 			if (textFormat == null)
 				textFormat = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Arial", Math.Max(8f, Math.Min(24f, (float)CustomerLevelLabelFontSize)));
 		}
