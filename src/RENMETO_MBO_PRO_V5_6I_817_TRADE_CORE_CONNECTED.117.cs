@@ -250,8 +250,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private double V128Clamp100(double value)
         {
-            if (double.IsNaN(value) || double.IsInfinity(value)) return 0.0;
-            return Math.Max(0.0, Math.Min(100.0, value));
+            return V354Clamp(value);
         }
 
         // Event score (0..100) weighted with the bar's absolute delta as confirmation, plus a context bonus.
