@@ -265,7 +265,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             x.EdgeMemoryState = strongestEdgeState == null ? "EDGE_MEMORY_NA" : "TOUCHES_" + strongestEdgeState.Touches.ToString(CultureInfo.InvariantCulture) + "_" + strongestEdgeState.State;
             x.EdgeMemoryScore = strongestEdgeState == null ? 0.0 : strongestEdgeState.FreshnessScore;
 
-            TimeSpan tod = snap.Time.TimeOfDay;
+            TimeSpan tod = V356GCanonicalEastern(snap.Time).TimeOfDay;
             x.TimeContextState = tod < new TimeSpan(9, 30, 0) ? "PRE_OPEN" : tod < new TimeSpan(10, 30, 0) ? "OPEN_DRIVE" : tod < new TimeSpan(14, 0, 0) ? "MIDDAY" : tod < new TimeSpan(16, 0, 0) ? "CLOSE_SESSION" : "AFTER_HOURS";
             x.TimeContextScore = x.TimeContextState == "OPEN_DRIVE" || x.TimeContextState == "CLOSE_SESSION" ? 70.0 : x.TimeContextState == "MIDDAY" ? 40.0 : 25.0;
 
