@@ -114,8 +114,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (!v147OpeningRangeHighCache.TryGetValue(key, out orHigh) || !v147OpeningRangeLowCache.TryGetValue(key, out orLow))
             {
                 int minute = V356GCanonicalEasternMinute(snap.Time);
-                if (minute < 570 || minute >= 1080) return "OR_PRE_OPEN";
-                if (minute < 600) return "OR_FORMING";
+                if (minute < V259RthOpenMinute || minute >= 1080) return "OR_PRE_OPEN";
+                if (minute < V259RthOpenMinute + 30) return "OR_FORMING";
                 orHigh = double.MinValue;
                 orLow = double.MaxValue;
                 for (int i = snap.BarIndex; i >= Math.Max(0, snap.BarIndex - 1600); i--)
@@ -124,7 +124,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (!snapshots.TryGetValue(i, out s) || s == null) continue;
                     if (GetDayKey(s.Time) != day) break;
                     int m = V356GCanonicalEasternMinute(s.Time);
-                    if (m < 570 || m >= 600) continue;
+                    if (m < V259RthOpenMinute || m >= V259RthOpenMinute + 30) continue;
                     orHigh = Math.Max(orHigh, s.High);
                     orLow = Math.Min(orLow, s.Low);
                 }
