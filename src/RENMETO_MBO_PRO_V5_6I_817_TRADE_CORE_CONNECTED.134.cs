@@ -269,8 +269,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (snap == null || n < 4) return "NO_STRUCTURE";
             int lastHigh = isHigh[n - 1] ? n - 1 : n - 2;
             int lastLow = isHigh[n - 1] ? n - 2 : n - 1;
-            double h1 = prices[lastHigh], h0 = prices[lastHigh - 2 >= 0 ? lastHigh - 2 : lastHigh];
-            double l1 = prices[lastLow], l0 = prices[lastLow - 2 >= 0 ? lastLow - 2 : lastLow];
+            double h1 = prices[lastHigh], h0 = prices[lastHigh - 2];
+            double l1 = prices[lastLow], l0 = prices[lastLow - 2];
             bool upTrend = h1 > h0 && l1 > l0;
             bool downTrend = h1 < h0 && l1 < l0;
             if (snap.Close > h1) return upTrend ? "BOS_UP" : "CHOCH_UP";
