@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Indicators
@@ -135,16 +134,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         // 64-bit FNV-1a over the UTF-8 bytes, as hex.
         private string V251Fnv1a(string text)
         {
-            ulong hash = 14695981039346656037UL;
-            foreach (byte b in Encoding.UTF8.GetBytes(text ?? string.Empty))
-            {
-                unchecked
-                {
-                    hash ^= b;
-                    hash *= 1099511628211UL;
-                }
-            }
-            return hash.ToString("X16", CultureInfo.InvariantCulture);
+            return V268Hash64(text).ToString("X16", CultureInfo.InvariantCulture);
         }
     }
 }
