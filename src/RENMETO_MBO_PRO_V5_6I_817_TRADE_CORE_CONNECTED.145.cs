@@ -94,11 +94,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             V238ResearchFeatureSnapshot f;
             if (!v238FeatureByBar.TryGetValue(barIndex, out f) || f == null)
             {
-                BarOfSnapshot snap = V301GetSnapshot(barIndex);
-                if (snap == null && snapshots != null) snapshots.TryGetValue(barIndex, out snap);
-                if (snap == null) return null;
-                f = V238CaptureFeatureSnapshot(snap);
-                v238FeatureByBar[barIndex] = f;
+                f = V238FeatureForSnapshot(V301GetSnapshot(barIndex));
+                if (f == null) return null;
             }
             if (side == 0 || side == f.SetupSide || (f.SetupSide == 0 && side == f.DominantEventSide)) return f;
             V238ResearchFeatureSnapshot sided = f.Clone();

@@ -100,13 +100,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             v257FvgCreated = 0; v257ObCreated = 0; v257PoolsCreated = 0; v257MidasCreated = 0; v257SetupSignalBars = 0;
         }
 
-        private BarOfSnapshot V257Bar(int barIndex)
-        {
-            BarOfSnapshot s = V301GetSnapshot(barIndex);
-            if (s == null && snapshots != null) snapshots.TryGetValue(barIndex, out s);
-            return s;
-        }
-
         private static double V257BarVolume(BarOfSnapshot s) { return Math.Max(1.0, s.Buy + s.Sell); }
 
         // Swing structure, liquidity pools, FVG/order-block zones, MIDAS anchors, trendline/channel and day-VWAP type of one closed bar.
@@ -143,7 +136,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (sd > 0.0 && snap.High >= vwap + 2.0 * sd) v257TouchedUpper2 = true;
             if (sd > 0.0 && snap.Low <= vwap - 2.0 * sd) v257TouchedLower2 = true;
             double vwapBack;
-            z.VwapSlopeTicksPerBar = v257DayVwapByBar.TryGetValue(i - 5, out vwapBack) && GetDayKey(V257Bar(i - 5) == null ? snap.Time : V257Bar(i - 5).Time) == day ? (vwap - vwapBack) / 5.0 / tick : 0.0;
+            z.VwapSlopeTicksPerBar = v257DayVwapByBar.TryGetValue(i - 5, out vwapBack) && GetDayKey(V301GetSnapshot(i - 5) == null ? snap.Time : V301GetSnapshot(i - 5).Time) == day ? (vwap - vwapBack) / 5.0 / tick : 0.0;
             z.VwapCrossCount = v257VwapCrossCount;
             bool trendUp = v257VwapCrossCount <= 1 && z.VwapSlopeTicksPerBar >= 0.5 && v257TouchedUpper2 && !v257TouchedLower2;
             bool trendDown = v257VwapCrossCount <= 1 && z.VwapSlopeTicksPerBar <= -0.5 && v257TouchedLower2 && !v257TouchedUpper2;
@@ -152,7 +145,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // Displacement: a large body closing near its extreme.
             double bodySum = 0.0; int bodyN = 0;
-            for (int b = i - 10; b < i; b++) { BarOfSnapshot s = V257Bar(b); if (s == null) continue; bodySum += Math.Abs(s.Close - s.Open); bodyN++; }
+            for (int b = i - 10; b < i; b++) { BarOfSnapshot s = V301GetSnapshot(b); if (s == null) continue; bodySum += Math.Abs(s.Close - s.Open); bodyN++; }
             double avgBody = bodyN == 0 ? 0.0 : bodySum / bodyN, body = Math.Abs(snap.Close - snap.Open), range = Math.Max(tick, snap.High - snap.Low);
             int bodySide = Math.Sign(snap.Close - snap.Open);
             bool nearExtreme = bodySide > 0 ? (snap.High - snap.Close) <= 0.25 * range : (snap.Close - snap.Low) <= 0.25 * range;
@@ -163,7 +156,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
 
             // Fractal pivots (5-bar swing, confirmed two bars later) and 3-bar internal pivots.
-            BarOfSnapshot c0 = V257Bar(i - 2), l1 = V257Bar(i - 4), l2 = V257Bar(i - 3), r1 = V257Bar(i - 1);
+            BarOfSnapshot c0 = V301GetSnapshot(i - 2), l1 = V301GetSnapshot(i - 4), l2 = V301GetSnapshot(i - 3), r1 = V301GetSnapshot(i - 1);
             if (c0 != null && l1 != null && l2 != null && r1 != null)
             {
                 if (c0.High > Math.Max(l1.High, l2.High) && c0.High >= Math.Max(r1.High, snap.High)) z.NewSwingConfirmed |= V257AddPivot(c0, i, 1, "FAST");
@@ -292,7 +285,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     Side = -type, AnchorBar = bar.BarIndex, DetectionBar = detectionBar, AnchorPrice = price };
                 for (int b = bar.BarIndex; b < detectionBar; b++)
                 {
-                    BarOfSnapshot s = V257Bar(b);
+                    BarOfSnapshot s = V301GetSnapshot(b);
                     if (s == null) continue;
                     double v = V257BarVolume(s);
                     a.CumPv += (s.High + s.Low + s.Close) / 3.0 * v;
@@ -301,7 +294,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 a.Vwap = a.CumVol > 0.0 ? a.CumPv / a.CumVol : price;
                 v257MidasAnchors.Add(a);
                 v257MidasCreated++;
-                V257WriteMidasRow("CREATED", a, V257Bar(detectionBar - 1) ?? bar);
+                V257WriteMidasRow("CREATED", a, V301GetSnapshot(detectionBar - 1) ?? bar);
             }
             return true;
         }
@@ -316,7 +309,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (overlap != null) { zone.Overlap = overlap.Kind + ":" + overlap.Id; overlap.Overlap = kind + ":" + zone.Id; }
             v257Zones.Add(zone);
             if (kind == "FVG") v257FvgCreated++; else v257ObCreated++;
-            BarOfSnapshot s = V257Bar(detectionBar);
+            BarOfSnapshot s = V301GetSnapshot(detectionBar);
             if (s != null) V257WriteZoneRow("CREATED", zone, s);
         }
 
@@ -325,7 +318,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             for (int b = snap.BarIndex - 1; b >= snap.BarIndex - 10; b--)
             {
-                BarOfSnapshot s = V257Bar(b);
+                BarOfSnapshot s = V301GetSnapshot(b);
                 if (s == null) continue;
                 if (side > 0 ? s.Close < s.Open : s.Close > s.Open)
                 {
@@ -466,7 +459,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (broken && v257TrendlineBreakBar < b.DetectionBar) { v257TrendlineBreakBar = snap.BarIndex; v257TrendlineBreakPrice = line; v257TrendlineBreakSide = -z.TrendlineSide; }
             }
             List<double> closes = new List<double>();
-            for (int k = snap.BarIndex - 19; k <= snap.BarIndex; k++) { BarOfSnapshot s = k == snap.BarIndex ? snap : V257Bar(k); if (s != null) closes.Add(s.Close); }
+            for (int k = snap.BarIndex - 19; k <= snap.BarIndex; k++) { BarOfSnapshot s = k == snap.BarIndex ? snap : V301GetSnapshot(k); if (s != null) closes.Add(s.Close); }
             if (closes.Count < 10) return;
             int n = closes.Count;
             double mx = (n - 1) / 2.0, my = closes.Average(), sxy = 0.0, sxx = 0.0;
