@@ -136,7 +136,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (sd > 0.0 && snap.High >= vwap + 2.0 * sd) v257TouchedUpper2 = true;
             if (sd > 0.0 && snap.Low <= vwap - 2.0 * sd) v257TouchedLower2 = true;
             double vwapBack;
-            z.VwapSlopeTicksPerBar = v257DayVwapByBar.TryGetValue(i - 5, out vwapBack) && GetDayKey(V301GetSnapshot(i - 5) == null ? snap.Time : V301GetSnapshot(i - 5).Time) == day ? (vwap - vwapBack) / 5.0 / tick : 0.0;
+            z.VwapSlopeTicksPerBar = v257DayVwapByBar.TryGetValue(i - 5, out vwapBack) && GetDayKey((V301GetSnapshot(i - 5) ?? snap).Time) == day ? (vwap - vwapBack) / 5.0 / tick : 0.0;
             z.VwapCrossCount = v257VwapCrossCount;
             bool trendUp = v257VwapCrossCount <= 1 && z.VwapSlopeTicksPerBar >= 0.5 && v257TouchedUpper2 && !v257TouchedLower2;
             bool trendDown = v257VwapCrossCount <= 1 && z.VwapSlopeTicksPerBar <= -0.5 && v257TouchedLower2 && !v257TouchedUpper2;
