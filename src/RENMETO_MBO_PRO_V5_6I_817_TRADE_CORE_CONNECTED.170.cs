@@ -327,7 +327,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             public bool IsIceberg;
             public bool IsActive;
             public string Class;
-            public DateTime LastSeenUtc;
         }
 
         private class V292SyntheticLevelState

@@ -89,7 +89,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 t.IsIceberg = t.IsIceberg || iceberg;
                 t.IsActive = true;
                 t.Class = string.IsNullOrEmpty(row.LevelClass) ? (row.IsWall ? "W" : "S") : row.LevelClass;
-                t.LastSeenUtc = now;
             }
             foreach (KeyValuePair<string, V292HeatTrailState> kv in v291HeatTrails)
                 if (kv.Value != null && !seen.Contains(kv.Key)) { kv.Value.IsActive = false; kv.Value.CurrentVolume = 0; }
