@@ -77,8 +77,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         // Acceptance record of one level (tick): touch episodes, closes, volume and delta on each side, failed reclaims.
         private sealed class V261AcceptanceMemory
         {
-            public string Key;
-            public int Tick;
             public bool InTouch;
             public int LastCloseSide;
             public int TouchEpisodes, ClosesAbove, ClosesBelow, FailedReclaims;
@@ -406,7 +404,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 int tick = PriceToTickIndex(a.DominantCluster.Price);
                 string key = "LVL|" + tick.ToString();
                 V261AcceptanceMemory m;
-                if (!v261AcceptanceByKey.TryGetValue(key, out m)) { m = new V261AcceptanceMemory { Key = key, Tick = tick }; v261AcceptanceByKey[key] = m; }
+                if (!v261AcceptanceByKey.TryGetValue(key, out m)) { m = new V261AcceptanceMemory(); v261AcceptanceByKey[key] = m; }
                 double level = TickIndexToPrice(tick);
                 bool touch = snap.Low <= level + TickSize && snap.High >= level - TickSize;
                 if (touch && !m.InTouch) m.TouchEpisodes++;
