@@ -104,7 +104,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         // Rebuild (image) in progress for one subscribed price.
         private class V281MboBuildState
         {
-            public long Generation;
             public DateTime StartedUtc;
             public readonly HashSet<string> SeenOrderIds = new HashSet<string>(StringComparer.Ordinal);
         }

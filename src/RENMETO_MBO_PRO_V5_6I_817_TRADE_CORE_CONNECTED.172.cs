@@ -59,7 +59,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 try
                 {
                     if (e.Kind == "DBO") V281MboApplyEvent(e, now);
-                    else if (e.Kind == "BUILD_START") v281MboBuilds[e.ContextTick] = new V281MboBuildState { Generation = e.Generation, StartedUtc = e.TimeUtc };
+                    else if (e.Kind == "BUILD_START") v281MboBuilds[e.ContextTick] = new V281MboBuildState { StartedUtc = e.TimeUtc };
                     else if (e.Kind == "ACK") V281MboCompleteBuild(e);
                     else if (e.Kind == "UNSUBSCRIBED") V281MboPurgeTick(e.ContextTick, DateTime.MaxValue, null);
                     else if (e.Kind == "CONNECTION_RESET" && e.Generation > Volatile.Read(ref v356MboAppliedConnectionEpoch))
