@@ -85,7 +85,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             public bool IsBid;
             public string Kind;
             public long Volume;
-            public string OrderId;
         }
 
         // A displayed-size decrease not yet known to be a cancel or a fill: resolved against trade prints.

@@ -89,10 +89,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private static bool V281MboIsBid(string side) { return string.Equals(side, "BID", StringComparison.Ordinal); }
 
-        private void V281MboAddFlow(DateTime time, int tickKey, bool isBid, string kind, long volume, string orderId)
+        private void V281MboAddFlow(DateTime time, int tickKey, bool isBid, string kind, long volume)
         {
             if (volume <= 0) return;
-            v281MboFlowWindow.Enqueue(new V281MboFlowEvent { TimeUtc = time, TickKey = tickKey, IsBid = isBid, Kind = kind, Volume = volume, OrderId = orderId });
+            v281MboFlowWindow.Enqueue(new V281MboFlowEvent { TimeUtc = time, TickKey = tickKey, IsBid = isBid, Kind = kind, Volume = volume });
         }
 
         private void V281MboLevelAdd(int tickKey, string orderId)
@@ -185,7 +185,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
                 else if (!image)
                 {
-                    V281MboAddFlow(t, tick, isBid, "ADD", e.Quantity, o.OrderId);
+                    V281MboAddFlow(t, tick, isBid, "ADD", e.Quantity);
                     V281MboOnNewOrder(o, t, now);
                 }
                 V292GetOrCreateLifecycle(o, now);
@@ -195,7 +195,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (e.Sequence > 0) o.Sequence = e.Sequence;
             if (tick != o.TickKey)
             {
-                V281MboAddFlow(t, o.TickKey, isBid, "MOVE", o.Quantity, o.OrderId);
+                V281MboAddFlow(t, o.TickKey, isBid, "MOVE", o.Quantity);
                 V281MboLevelRemove(o.TickKey, o.OrderId);
                 o.TickKey = tick;
                 V281MboLevelAdd(tick, o.OrderId);
@@ -220,7 +220,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     o.Quantity = e.Quantity;
                     o.MaxQuantity = Math.Max(o.MaxQuantity, e.Quantity);
                     if (refill) V281MboOnRefill(o, inc, t, now);
-                    else V281MboAddFlow(t, tick, isBid, "ADD", inc, o.OrderId);
+                    else V281MboAddFlow(t, tick, isBid, "ADD", inc);
                 }
             }
             V292GetOrCreateLifecycle(o, now);
@@ -234,7 +234,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             o.RefillCount++;
             o.MaxQuantity = Math.Max(o.MaxQuantity, o.Quantity);
             Interlocked.Increment(ref v281MboRefills);
-            V281MboAddFlow(t, o.TickKey, isBid, "REFILL", volume, o.OrderId);
+            V281MboAddFlow(t, o.TickKey, isBid, "REFILL", volume);
             V292MboLifecycleState life = V292GetOrCreateLifecycle(o, now);
             if (life == null) return;
             life.RefillCount = o.RefillCount;
@@ -336,7 +336,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             int side = p.IsBid ? 1 : -1;
             Interlocked.Increment(ref v281MboExecutions);
-            V281MboAddFlow(now, p.TickKey, p.IsBid, "EXEC", fill, p.OrderId);
+            V281MboAddFlow(now, p.TickKey, p.IsBid, "EXEC", fill);
             V292MboLifecycleState life;
             if (v291MboLifecycle.TryGetValue(p.OrderId, out life) && life != null)
             {
@@ -379,7 +379,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private void V281MboOnCancel(V281MboPendingDecrease p, DateTime now)
         {
             Interlocked.Increment(ref v281MboCancels);
-            V281MboAddFlow(now, p.TickKey, p.IsBid, "CANCEL", p.Volume, p.OrderId);
+            V281MboAddFlow(now, p.TickKey, p.IsBid, "CANCEL", p.Volume);
             V292MboLifecycleState life;
             if (!p.Removed || !v291MboLifecycle.TryGetValue(p.OrderId, out life) || life == null) return;
             if (V308IsIceEpisode(life) && !life.IsTrapped && life.State == "DONE") { life.State = "CANCELLED"; V308EmitIceLifecyclePulse(life, "IC", now, "ICE_PULLED"); }
@@ -389,7 +389,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 life.IsSpoof = true;
                 Interlocked.Increment(ref v281MboSpoofCandidates);
-                V281MboAddFlow(now, p.TickKey, p.IsBid, "SPOOF", p.Volume, p.OrderId);
+                V281MboAddFlow(now, p.TickKey, p.IsBid, "SPOOF", p.Volume);
                 V292UpdateLifecycleClass(life);
                 V292AddPulse("SF", p.IsBid ? 1 : -1, p.Price, Math.Min(100.0, 50.0 + 15.0 * p.Volume / large), p.Volume, p.OrderId, "LARGE_PULLED_UNFILLED", now);
             }
