@@ -70,7 +70,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private sealed class V261ArchivedProfile
         {
-            public DateTime Day;
             public Dictionary<int, double> Nodes;
         }
 
@@ -309,7 +308,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 if (v261DayProfile.Key != DateTime.MinValue && v261DayProfile.Nodes.Count > 0)
                 {
-                    v261CompletedDays.Enqueue(new V261ArchivedProfile { Day = v261DayProfile.Key, Nodes = new Dictionary<int, double>(v261DayProfile.Nodes) });
+                    v261CompletedDays.Enqueue(new V261ArchivedProfile { Nodes = new Dictionary<int, double>(v261DayProfile.Nodes) });
                     while (v261CompletedDays.Count > 20) v261CompletedDays.Dequeue();
                     List<V261ArchivedProfile> days = v261CompletedDays.ToList();
                     v261Composite5 = days.Count >= 5 ? V261Summarize(V261SumNodes(days.Skip(days.Count - 5)), "COMP5", v261Composite5, exact) : new V261ProfileSummary();
