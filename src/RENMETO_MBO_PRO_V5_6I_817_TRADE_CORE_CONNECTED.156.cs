@@ -70,15 +70,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private sealed class V261ArchivedProfile
         {
-            public DateTime Day;
             public Dictionary<int, double> Nodes;
         }
 
         // Acceptance record of one level (tick): touch episodes, closes, volume and delta on each side, failed reclaims.
         private sealed class V261AcceptanceMemory
         {
-            public string Key;
-            public int Tick;
             public bool InTouch;
             public int LastCloseSide;
             public int TouchEpisodes, ClosesAbove, ClosesBelow, FailedReclaims;
@@ -311,7 +308,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 if (v261DayProfile.Key != DateTime.MinValue && v261DayProfile.Nodes.Count > 0)
                 {
-                    v261CompletedDays.Enqueue(new V261ArchivedProfile { Day = v261DayProfile.Key, Nodes = new Dictionary<int, double>(v261DayProfile.Nodes) });
+                    v261CompletedDays.Enqueue(new V261ArchivedProfile { Nodes = new Dictionary<int, double>(v261DayProfile.Nodes) });
                     while (v261CompletedDays.Count > 20) v261CompletedDays.Dequeue();
                     List<V261ArchivedProfile> days = v261CompletedDays.ToList();
                     v261Composite5 = days.Count >= 5 ? V261Summarize(V261SumNodes(days.Skip(days.Count - 5)), "COMP5", v261Composite5, exact) : new V261ProfileSummary();
@@ -406,7 +403,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 int tick = PriceToTickIndex(a.DominantCluster.Price);
                 string key = "LVL|" + tick.ToString();
                 V261AcceptanceMemory m;
-                if (!v261AcceptanceByKey.TryGetValue(key, out m)) { m = new V261AcceptanceMemory { Key = key, Tick = tick }; v261AcceptanceByKey[key] = m; }
+                if (!v261AcceptanceByKey.TryGetValue(key, out m)) { m = new V261AcceptanceMemory(); v261AcceptanceByKey[key] = m; }
                 double level = TickIndexToPrice(tick);
                 bool touch = snap.Low <= level + TickSize && snap.High >= level - TickSize;
                 if (touch && !m.InTouch) m.TouchEpisodes++;

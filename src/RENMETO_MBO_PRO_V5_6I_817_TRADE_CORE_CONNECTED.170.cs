@@ -85,7 +85,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             public bool IsBid;
             public string Kind;
             public long Volume;
-            public string OrderId;
         }
 
         // A displayed-size decrease not yet known to be a cancel or a fill: resolved against trade prints.
@@ -104,7 +103,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         // Rebuild (image) in progress for one subscribed price.
         private class V281MboBuildState
         {
-            public long Generation;
             public DateTime StartedUtc;
             public readonly HashSet<string> SeenOrderIds = new HashSet<string>(StringComparer.Ordinal);
         }
@@ -327,7 +325,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             public bool IsIceberg;
             public bool IsActive;
             public string Class;
-            public DateTime LastSeenUtc;
         }
 
         private class V292SyntheticLevelState
