@@ -71,7 +71,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             public string EdgeTag;
             public int SweepBar;
             public double SweepExtreme;
-            public bool Reclaimed;
             public int Age;
         }
 
@@ -252,7 +251,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 string key = "ESRR|" + ctx.EdgeTag + "|" + side;
                 int last;
                 if (v357bLastTriggerBarByKey.TryGetValue(key, out last) && snap.BarIndex - last < V357CEsrrEpisodeCooldownBars) continue;
-                v357bEsrrStates[key] = new V357BEsrrState { Key = key, Side = side, EdgePrice = edge, EdgeTag = ctx.EdgeTag, SweepBar = snap.BarIndex, SweepExtreme = side > 0 ? snap.Low : snap.High, Reclaimed = true };
+                v357bEsrrStates[key] = new V357BEsrrState { Key = key, Side = side, EdgePrice = edge, EdgeTag = ctx.EdgeTag, SweepBar = snap.BarIndex, SweepExtreme = side > 0 ? snap.Low : snap.High };
             }
         }
 
