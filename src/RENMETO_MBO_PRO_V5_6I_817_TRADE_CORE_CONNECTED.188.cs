@@ -293,7 +293,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             p = null;
             if (done == null || !V367DeveloperBigTradeAuditEnabled() || done.Volume < Math.Max(1, CustomerBigTradeAuditMinimumLots)) return;
             string row = string.Join(",", "STRICT_PARENT", mode, done.Bar.ToString(CultureInfo.InvariantCulture),
-                done.StartTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture), (done.Side > 0 ? done.MaxTick : done.MinTick).ToString(CultureInfo.InvariantCulture),
+                done.StartTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture), ((done.Side > 0 ? done.MaxTick : done.MinTick) * TickSize).ToString(CultureInfo.InvariantCulture),
                 done.Volume.ToString(CultureInfo.InvariantCulture), done.Side.ToString(CultureInfo.InvariantCulture), reason ?? "NONE");
             lock (v364BigTradeAuditLock) v364BigTradeAuditPending.Add(row);
         }
