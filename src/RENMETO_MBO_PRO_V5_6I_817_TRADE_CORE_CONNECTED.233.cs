@@ -32,15 +32,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 			int pos = CustomerContextPanelPosition;
 			float x = pos == 1 || pos == 3 ? ChartPanel.X + ChartPanel.W - w - 6f : ChartPanel.X + 6f;
 			float y = pos >= 2 ? ChartPanel.Y + ChartPanel.H - h - 6f : ChartPanel.Y + 6f;
-			using (SharpDX.Direct2D1.SolidColorBrush bg = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget,
-				new Color4(0f, 0f, 0f, CustomerContextPanelBackgroundOpacity / 100f)))
-			using (SharpDX.Direct2D1.SolidColorBrush fg = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget,
-				new Color4(0.92f, 0.92f, 0.92f, 1f)))
-			{
-				RenderTarget.FillRectangle(new RectangleF(x, y, w, h), bg);
-				for (int i = 0; i < rows.Count; i++)
-					RenderTarget.DrawText(rows[i], tf, new RectangleF(x + 6f, y + 4f + i * lh, w - 12f, lh), fg);
-			}
+			SharpDX.Direct2D1.Brush fg = V53BookBrush("V56HText", 0.92f, 0.92f, 0.92f, 1f);
+			RenderTarget.FillRectangle(new RectangleF(x, y, w, h), V53BookBrush("V56HBg" + CustomerContextPanelBackgroundOpacity, 0f, 0f, 0f, CustomerContextPanelBackgroundOpacity / 100f));
+			for (int i = 0; i < rows.Count; i++)
+				RenderTarget.DrawText(rows[i], tf, new RectangleF(x + 6f, y + 4f + i * lh, w - 12f, lh), fg);
 		}
 	}
 }
