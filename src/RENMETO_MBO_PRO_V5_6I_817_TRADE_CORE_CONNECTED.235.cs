@@ -27,80 +27,61 @@ namespace NinjaTrader.NinjaScript.Indicators
 			if (s21Tf == null) s21Tf = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", FontWeight.Bold, FontStyle.Normal, 11f);
 			float bw = Math.Max(2f, (float)cc.Properties.BarDistance);
 			System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.InvariantCulture;
-			SolidColorBrush bHi = null, bLo = null, bB = null, bS = null, bFb = null, bFs = null, bWh = null, bBg = null;
-			try
+			SharpDX.Direct2D1.Brush bHi = V53BookBrush("s20Hi", 1.00f, 0.35f, 0.35f, 0.85f), bLo = V53BookBrush("s20Lo", 0.30f, 0.85f, 0.40f, 0.85f),
+				bB = V53BookBrush("s20B", 0.10f, 0.80f, 1.00f, 0.95f), bS = V53BookBrush("s20S", 1.00f, 0.35f, 0.10f, 0.95f),
+				bFb = V53BookBrush("s20Fb", 0.10f, 0.80f, 1.00f, 0.35f), bFs = V53BookBrush("s20Fs", 1.00f, 0.35f, 0.10f, 0.35f),
+				bWh = V53BookBrush("s20Wh", 1f, 1f, 1f, 0.90f), bBg = V53BookBrush("s20Bg", 0f, 0f, 0f, 0.70f);
+			Func<int, float> X = i => cc.GetXByBarIndex(ChartBars, Math.Min(Math.Max(i, from), to));
+			Func<double, bool> In = p => p >= cs.MinValue && p <= cs.MaxValue;
+			lock (s20Lock)
 			{
-				bHi = new SolidColorBrush(RenderTarget, new Color4(1.00f, 0.35f, 0.35f, 0.85f));
-				bLo = new SolidColorBrush(RenderTarget, new Color4(0.30f, 0.85f, 0.40f, 0.85f));
-				bB = new SolidColorBrush(RenderTarget, new Color4(0.10f, 0.80f, 1.00f, 0.95f));
-				bS = new SolidColorBrush(RenderTarget, new Color4(1.00f, 0.35f, 0.10f, 0.95f));
-				bFb = new SolidColorBrush(RenderTarget, new Color4(0.10f, 0.80f, 1.00f, 0.35f));
-				bFs = new SolidColorBrush(RenderTarget, new Color4(1.00f, 0.35f, 0.10f, 0.35f));
-				bWh = new SolidColorBrush(RenderTarget, new Color4(1f, 1f, 1f, 0.90f));
-				bBg = new SolidColorBrush(RenderTarget, new Color4(0f, 0f, 0f, 0.70f));
-				Func<int, float> X = i => cc.GetXByBarIndex(ChartBars, Math.Min(Math.Max(i, from), to));
-				Func<double, bool> In = p => p >= cs.MinValue && p <= cs.MaxValue;
-				lock (s20Lock)
+				bool[] clsOn = new bool[] { s20Minor, s20L2, s20Major };
+				for (int k = 0; k < 3; k++)
 				{
-					bool[] clsOn = new bool[] { s20Minor, s20L2, s20Major };
-					for (int k = 0; k < 3; k++)
+					if (!clsOn[k]) continue;
+					foreach (S20Level z in s20Lv[k])
 					{
-						if (!clsOn[k]) continue;
-						foreach (S20Level z in s20Lv[k])
-						{
-							int end = z.TakenBar >= 0 ? z.TakenBar : cnt - 1;
-							if (end < from || z.StartBar > to || !In(z.Px)) continue;
-							float x0 = X(z.StartBar), x1 = X(end), y = cs.GetYByValue(z.Px);
-							SolidColorBrush br = z.Kind > 0 ? bHi : bLo;
-							RenderTarget.DrawLine(new Vector2(x0, y), new Vector2(x1, y), br, 1f + 0.5f * k);
-							RenderTarget.DrawText(S20ClsName[k], s20Tf, new RectangleF(x0 + 2f, z.Kind > 0 ? y - 13f : y + 1f, 40f, 12f), br);
-							if (s20TakenMarks && z.TakenBar >= from && z.TakenBar <= to)
-								RenderTarget.DrawText("x " + bars.GetTime(z.TakenBar).ToString("HH:mm", ci), s20Tf, new RectangleF(x1 + 2f, y - 6f, 60f, 12f), br);
-						}
+						int end = z.TakenBar >= 0 ? z.TakenBar : cnt - 1;
+						if (end < from || z.StartBar > to || !In(z.Px)) continue;
+						float x0 = X(z.StartBar), x1 = X(end), y = cs.GetYByValue(z.Px);
+						SharpDX.Direct2D1.Brush br = z.Kind > 0 ? bHi : bLo;
+						RenderTarget.DrawLine(new Vector2(x0, y), new Vector2(x1, y), br, 1f + 0.5f * k);
+						RenderTarget.DrawText(S20ClsName[k], s20Tf, new RectangleF(x0 + 2f, z.Kind > 0 ? y - 13f : y + 1f, 40f, 12f), br);
+						if (s20TakenMarks && z.TakenBar >= from && z.TakenBar <= to)
+							RenderTarget.DrawText("x " + bars.GetTime(z.TakenBar).ToString("HH:mm", ci), s20Tf, new RectangleF(x1 + 2f, y - 6f, 60f, 12f), br);
 					}
-					if (s20AlignMarks) S20Marks(s20Align, "ALIGN", bB, bS, cs, from, to, X, In, bw);
-					if (s20FourMarks) S20Marks(s20Four, "4/5", bFb, bFs, cs, from, to, X, In, bw);
-					if (s20ShowSwp) S20Marks(s20Swp, "SWP-S", bB, bS, cs, from, to, X, In, bw);
-					if (s20ShowElq) S20Marks(s20Elq, "ELQ", bB, bS, cs, from, to, X, In, bw);
-					if (s21Show)
-						foreach (S21Sig s in s21Conf)
-						{
-							int b0 = Math.Max(s.EntryBar, s.Bar);
-							if (b0 > to || !In(s.Entry)) continue;
-							float x0 = X(b0), x1 = X(to) + bw, y = cs.GetYByValue(s.Entry);
-							SolidColorBrush br = s.Side > 0 ? bB : bS;
-							RenderTarget.DrawLine(new Vector2(x0, y), new Vector2(x1, y), bWh, 1.5f);
-							if (In(s.Stop)) RenderTarget.DrawLine(new Vector2(x0, cs.GetYByValue(s.Stop)), new Vector2(x1, cs.GetYByValue(s.Stop)), s.Side > 0 ? bS : bB, 1f);
-							if (In(s.T1)) RenderTarget.DrawLine(new Vector2(x0, cs.GetYByValue(s.T1)), new Vector2(x1, cs.GetYByValue(s.T1)), br, 1f);
-							if (In(s.T2)) RenderTarget.DrawLine(new Vector2(x0, cs.GetYByValue(s.T2)), new Vector2(x1, cs.GetYByValue(s.T2)), br, 1f);
-							RenderTarget.DrawText("SS " + (s.Side > 0 ? "BUY" : "SELL") + (s.StructOk ? "*" : ""), s21Tf, new RectangleF(x0, y - 15f, 90f, 14f), br);
-						}
 				}
-				string txt = s20PanelText;
-				if (s20Panel && !string.IsNullOrEmpty(txt))
-					using (TextLayout tl = new TextLayout(NinjaTrader.Core.Globals.DirectWriteFactory, txt, s20TfPanel, 640f, 400f))
+				if (s20AlignMarks) S20Marks(s20Align, "ALIGN", bB, bS, cs, from, to, X, In, bw);
+				if (s20FourMarks) S20Marks(s20Four, "4/5", bFb, bFs, cs, from, to, X, In, bw);
+				if (s20ShowSwp) S20Marks(s20Swp, "SWP-S", bB, bS, cs, from, to, X, In, bw);
+				if (s20ShowElq) S20Marks(s20Elq, "ELQ", bB, bS, cs, from, to, X, In, bw);
+				if (s21Show)
+					foreach (S21Sig s in s21Conf)
 					{
-						float w = tl.Metrics.Width + 12f, h = tl.Metrics.Height + 8f, x = ChartPanel.X + 6f, y = ChartPanel.Y + ChartPanel.H - h - 6f;
-						RenderTarget.FillRectangle(new RectangleF(x, y, w, h), bBg);
-						RenderTarget.DrawTextLayout(new Vector2(x + 6f, y + 4f), tl, bWh);
+						int b0 = Math.Max(s.EntryBar, s.Bar);
+						if (b0 > to || !In(s.Entry)) continue;
+						float x0 = X(b0), x1 = X(to) + bw, y = cs.GetYByValue(s.Entry);
+						SharpDX.Direct2D1.Brush br = s.Side > 0 ? bB : bS;
+						RenderTarget.DrawLine(new Vector2(x0, y), new Vector2(x1, y), bWh, 1.5f);
+						if (In(s.Stop)) RenderTarget.DrawLine(new Vector2(x0, cs.GetYByValue(s.Stop)), new Vector2(x1, cs.GetYByValue(s.Stop)), s.Side > 0 ? bS : bB, 1f);
+						if (In(s.T1)) RenderTarget.DrawLine(new Vector2(x0, cs.GetYByValue(s.T1)), new Vector2(x1, cs.GetYByValue(s.T1)), br, 1f);
+						if (In(s.T2)) RenderTarget.DrawLine(new Vector2(x0, cs.GetYByValue(s.T2)), new Vector2(x1, cs.GetYByValue(s.T2)), br, 1f);
+						RenderTarget.DrawText("SS " + (s.Side > 0 ? "BUY" : "SELL") + (s.StructOk ? "*" : ""), s21Tf, new RectangleF(x0, y - 15f, 90f, 14f), br);
 					}
 			}
-			finally
-			{
-				if (bHi != null) bHi.Dispose();
-				if (bLo != null) bLo.Dispose();
-				if (bB != null) bB.Dispose();
-				if (bS != null) bS.Dispose();
-				if (bFb != null) bFb.Dispose();
-				if (bFs != null) bFs.Dispose();
-				if (bWh != null) bWh.Dispose();
-				if (bBg != null) bBg.Dispose();
-			}
+			string txt = s20PanelText;
+			if (s20Panel && !string.IsNullOrEmpty(txt))
+				using (TextLayout tl = new TextLayout(NinjaTrader.Core.Globals.DirectWriteFactory, txt, s20TfPanel, 640f, 400f))
+				{
+					float w = tl.Metrics.Width + 12f, h = tl.Metrics.Height + 8f, x = ChartPanel.X + 6f, y = ChartPanel.Y + ChartPanel.H - h - 6f;
+					RenderTarget.FillRectangle(new RectangleF(x, y, w, h), bBg);
+					RenderTarget.DrawTextLayout(new Vector2(x + 6f, y + 4f), tl, bWh);
+				}
 		}
 
 		// ALIGN and 4/5 marks (no price) sit under the bar's low (buy) or over its high (sell); SWP-S and ELQ marks at their
 		// level from Bar0 to Bar, with the level's class ("1m" for 1m pivots, shown with the 1M switch).
-		private void S20Marks(List<S20Mark> marks, string txt, SolidColorBrush up, SolidColorBrush dn, ChartScale cs, int from, int to,
+		private void S20Marks(List<S20Mark> marks, string txt, SharpDX.Direct2D1.Brush up, SharpDX.Direct2D1.Brush dn, ChartScale cs, int from, int to,
 			Func<int, float> X, Func<double, bool> In, float bw)
 		{
 			foreach (S20Mark m in marks)
@@ -110,7 +91,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				double p = lv ? m.Px : (m.Side > 0 ? ChartBars.Bars.GetLow(m.Bar) : ChartBars.Bars.GetHigh(m.Bar));
 				if (!In(p)) continue;
 				float x = X(m.Bar), y = cs.GetYByValue(p);
-				SolidColorBrush br = m.Side > 0 ? up : dn;
+				SharpDX.Direct2D1.Brush br = m.Side > 0 ? up : dn;
 				if (lv) RenderTarget.DrawLine(new Vector2(X(m.Bar0), y), new Vector2(x + bw, y), br, 1.5f);
 				RenderTarget.DrawText(lv ? txt + " " + (m.Cls >= 0 ? S20ClsName[m.Cls] : "1m") : txt, s20Tf,
 					new RectangleF(x - 2f, m.Side > 0 ? y + 2f : y - 14f, 90f, 12f), br);
