@@ -11,9 +11,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		// (reset at Transition/DataLoaded) and the V357B discovery engine (own gates and files).
 		private void V228OnPrimaryBarClosed(BarOfSnapshot snap)
 		{
-			V238ResearchFeatureSnapshot f;
-			if (snap != null && v238FeatureByBar.TryGetValue(snap.BarIndex, out f))
-				V259EnrichAuctionContextWithOrderFlow(snap, f);
+			V259EnrichAuctionContextWithOrderFlow(snap, V353FeatureAtBar(snap.BarIndex));
 			try { V355DUpdateAdaptiveOfiMarketPolicy(snap); }
 			catch (Exception ex) { V237RecordModuleError("V355D_ADAPTIVE_OFI", ex); }
 			try { V357BProcessCompletedBar(snap); }
