@@ -46,7 +46,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			x.EventValidationMode = CustomerEventValidationMode;
 			x.EventsNearImportantLevelsOnly = CustomerEventsNearImportantLevelsOnly;
 
-			V238ResearchFeatureSnapshot f = V353FeatureAtBar(snap.BarIndex) ?? V238GetOrCaptureFeatureSnapshot(snap.BarIndex, 0);
+			V238ResearchFeatureSnapshot f = V238GetOrCaptureFeatureSnapshot(snap.BarIndex, 0);
 			if (f != null)
 			{
 				x.BigTradeSide = f.BigTradeSide;
