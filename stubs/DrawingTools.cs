@@ -118,8 +118,6 @@ namespace NinjaTrader.NinjaScript.DrawingTools
 
         public int Count { get { return items.Count; } }
 
-        public IDrawingTool this[string tag] { get { IDrawingTool t; return byTag.TryGetValue(tag, out t) ? t : null; } }
-
         public List<IDrawingTool> ToList() { return new List<IDrawingTool>(items); }
 
         public IEnumerator<IDrawingTool> GetEnumerator() { return items.GetEnumerator(); }

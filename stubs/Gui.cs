@@ -54,7 +54,6 @@ namespace NinjaTrader.Gui.Tools
 
         public string Family { get; set; }
         public double Size { get; set; }
-        public bool Bold { get; set; }
     }
 
     public class NTWindow : System.Windows.Window
