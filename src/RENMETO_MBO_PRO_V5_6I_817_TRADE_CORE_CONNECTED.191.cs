@@ -130,7 +130,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             v322ObMarkerKeys.Clear();
             v322ObRunId = (Instrument == null ? "" : Instrument.MasterInstrument.Name + "_") + DateTime.Now.ToString("yyyyMMdd_HHmmss");
             if (V322ObEnableCsvLog) V322ObOpenLog();
-            V324DataLoaded();
         }
 
         private void V322ObTerminate()
