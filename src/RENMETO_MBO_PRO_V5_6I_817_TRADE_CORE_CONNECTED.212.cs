@@ -101,13 +101,14 @@ namespace NinjaTrader.NinjaScript.Indicators
         // a filter value of 0 means the FlowBook value. Display only; no setting is changed.
         private void V400ApplyDisplayFilters()
         {
-            if (v400OrigDelta < 0) v400OrigDelta = CustomerDeltaMinimumAbs;
-            if (v400OrigBig < 0) v400OrigBig = CustomerBigTradeMinimumLots;
+            // The FlowBook values as resolved in DataLoaded (instrument preset or manual settings, ApplyUnifiedInputAliases).
+            if (v400OrigDelta < 0) v400OrigDelta = DeltaNormalMin;
+            if (v400OrigBig < 0) v400OrigBig = BigTradeMinVolume;
             if (v400OrigBig2 < 0) v400OrigBig2 = BigTradeMinVolume;
             if (v400OrigV1 < 0)
             {
-                v400OrigV1 = CustomerVolumeFilterTier1; v400OrigV2 = CustomerVolumeFilterTier2; v400OrigV3 = CustomerVolumeFilterTier3;
-                v400OrigV4 = CustomerVolumeFilterTier4; v400OrigV5 = CustomerVolumeFilterTier5;
+                v400OrigV1 = v56ResolvedVol1; v400OrigV2 = v56ResolvedVol2; v400OrigV3 = v56ResolvedVol3;
+                v400OrigV4 = v56ResolvedVol4; v400OrigV5 = v56ResolvedVol5;
             }
             v400DispV1 = V400VolTier1 > 0 ? V400VolTier1 : v400OrigV1;
             v400DispV2 = V400VolTier2 > 0 ? V400VolTier2 : v400OrigV2;
