@@ -74,7 +74,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             int direction = lastMasterSetupTag.StartsWith("MASTER_LONG", StringComparison.Ordinal) ? 1 : -1;
             double anchor = direction > 0 ? snap.Low : snap.High;
             if (EnableSignalCompression && direction == lastDrawnMasterDirection && !double.IsNaN(lastDrawnMasterPrice)
-                && Math.Abs(anchor - lastDrawnMasterPrice) / TickSize <= MasterSignalClusterTicks && lastMasterScore <= lastDrawnMasterScore)
+                && barIndex - lastDrawnMasterBar <= MasterSignalCooldownBars && Math.Abs(anchor - lastDrawnMasterPrice) / TickSize <= MasterSignalClusterTicks && lastMasterScore <= lastDrawnMasterScore)
                 return;
 
             string text = UseCompactMasterSignals && !ShowFullMasterTextOnChart ? (direction > 0 ? "L" : "S") : lastMasterSetupTag.Replace("MASTER_", "");
