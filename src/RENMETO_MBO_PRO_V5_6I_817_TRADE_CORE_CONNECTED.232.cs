@@ -47,12 +47,13 @@ namespace NinjaTrader.NinjaScript.Indicators
 			float bw = Math.Max(2f, (float)cc.Properties.BarDistance);
 			float h = Math.Min(14f, Math.Max(numbers ? 12f : 6f, Math.Abs(cs.GetYByValue(cs.MinValue) - cs.GetYByValue(cs.MinValue + TickSize))));
 			SharpDX.Direct2D1.Brush dark = V53BookBrush("v53Black", 0f, 0f, 0f, 1f), light = V53BookBrush("v53White", 1f, 1f, 1f, 1f);
+			int[] tiers = new int[] { v400DispV1, v400DispV2, v400DispV3, v400DispV4, v400DispV5 };
 			foreach (V370VolumeFilterMark m in marks)
 			{
 				double price = KeyToPrice(m.PriceKey);
 				if (price < cs.MinValue || price > cs.MaxValue)
 					continue;
-				int tier = m.Volume < v400DispV1 ? 0 : m.Volume < v400DispV2 ? 1 : m.Volume < v400DispV3 ? 2 : m.Volume < v400DispV4 ? 3 : m.Volume < v400DispV5 ? 4 : 5;
+				int tier = V370ResolveTier(m.Volume, tiers);
 				if (tier == 0)
 					continue;
 				System.Windows.Media.Brush wpf = V370TierBrush(tier);

@@ -223,6 +223,12 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             int[] tiers = v370TierScratch;
             tiers[0] = v56ResolvedVol1; tiers[1] = v56ResolvedVol2; tiers[2] = v56ResolvedVol3; tiers[3] = v56ResolvedVol4; tiers[4] = v56ResolvedVol5;
+            return V370ResolveTier(volume, tiers);
+        }
+
+        // Tier 1..5 of the highest threshold met (thresholds <= 0 are disabled tiers); 0 below the first active one.
+        private static int V370ResolveTier(double volume, int[] tiers)
+        {
             int minTier = 0;
             for (int i = 0; i < tiers.Length; i++) if (tiers[i] > 0) { minTier = tiers[i]; break; }
             if (minTier <= 0 || volume < minTier) return 0;

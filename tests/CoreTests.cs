@@ -57,6 +57,18 @@ namespace AKFlowBook.Tests
         }
 
         // VwapBucket: volume-weighted price and standard deviation, sigma bands, one path point per bar.
+        // Candle volume-filter tiers (V370ResolveTier, for the cached marks and the chart's re-tier against the display
+        // thresholds): a threshold <= 0 is a disabled tier ("Set 0 to disable this tier"), the highest threshold met wins,
+        // and below the first active threshold there is no mark.
+        [Fact]
+        public void V370ResolveTier_SkipsDisabledTiers()
+        {
+            Assert.Equal(4, (int)R.CallStatic("", "V370ResolveTier", 600.0, new[] { 30, 50, 100, 200, 0 }));
+            Assert.Equal(1, (int)R.CallStatic("", "V370ResolveTier", 40.0, new[] { 30, 0, 100, 200, 300 }));
+            Assert.Equal(0, (int)R.CallStatic("", "V370ResolveTier", 20.0, new[] { 0, 30, 100, 200, 300 }));
+            Assert.Equal(0, (int)R.CallStatic("", "V370ResolveTier", 999.0, new[] { 0, 0, 0, 0, 0 }));
+        }
+
         [Fact]
         public void VwapBucket_VwapBandsAndPath()
         {
