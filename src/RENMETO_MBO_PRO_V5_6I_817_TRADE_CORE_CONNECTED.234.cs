@@ -28,8 +28,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 int side; double score, raw; string quality; bool proxy;
                 if (!on || !V239TryGetEventData(code, f, out side, out score, out raw, out quality, out proxy) || !V239EventEligible(code, f, 2) || score < Math.Max(V238ChartEventMinScore, V56EffectiveCustomerEventScore(code))) return;
                 double anchor = price > 0 ? price : (side > 0 ? snap.Low : snap.High);
-                bool nearEdge = hasEdge && Math.Abs(anchor - c.EdgePrice) / TickSize <= V238ChartEventNearEdgeTicks;
-                if ((V238ChartEventsNearEdgeOnly && !nearEdge) || (code == "AF" && !nearEdge && score < V313MAfMidAirMinScore)) return;
+                double edgeTicks = hasEdge ? Math.Abs(anchor - c.EdgePrice) / TickSize : double.NaN;
+                bool nearEdge = edgeTicks <= V238ChartEventNearEdgeTicks;
+                string bucket = AKV214DistanceBucket(edgeTicks); // no edge counts as mid-air
+                if ((V238ChartEventsNearEdgeOnly && !nearEdge) || (code == "AF" && (bucket == "MID_AIR" || bucket == "NO_EDGE") && score < V313MAfMidAirMinScore)) return;
                 int last;
                 if (v238LastRenderedEventBar.TryGetValue(code + "|" + side, out last) && barIndex > last && barIndex - last < V238ChartEventCooldownBars) return;
                 all.Add(new V238ChartEvent { Side = side, Score = score, Value = raw, Code = code, AnchorPrice = anchor, ValueText = V90Label(code + (side > 0 ? "+" : "-"), score) });
@@ -66,7 +68,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                     double y = buy ? Math.Min(e.AnchorPrice, V1UChartLow(barsAgo, snap)) - offset - i * row
                                    : Math.Max(e.AnchorPrice, V1UChartHigh(barsAgo, snap)) + offset + i * row;
                     Draw.Text(this, prefix + e.Code, false, e.ValueText, barsAgo, y, 0, brush, smallFont, TextAlignment.Center, Brushes.Transparent, Brushes.Transparent, 0);
-                    if (i == 0) V305DrawEventFlash(prefix + (buy ? "B" : "S"), barsAgo, buy ? y + V305EventTextGapTicks * TickSize : y - V305EventTextGapTicks * TickSize, buy, brush);
+                    // The flash goes with the main text; no flash where V41VisibilityPass hides that text (Event Min Quality).
+                    if (i == 0 && V400FirstInt(e.ValueText) >= V400EventMinQuality) V305DrawEventFlash(prefix + (buy ? "B" : "S"), barsAgo, buy ? y + V305EventTextGapTicks * TickSize : y - V305EventTextGapTicks * TickSize, buy, brush);
                     v238LastRenderedEventBar[e.Code + "|" + e.Side] = barIndex;
                 }
             }
