@@ -330,7 +330,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         private class V292SyntheticLevelState
         {
             public DateTime LastExecutionUtc;
-            public int Replacements;
         }
 
         private class V292HeatTrailRenderSnapshot

@@ -348,12 +348,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             long levelVolume = V281MboLevelVolume(p.TickKey, p.IsBid);
             long exec3 = v281MboFlowWindow.Where(x => x.Kind == "EXEC" && x.TickKey == p.TickKey && x.IsBid == p.IsBid && (now - x.TimeUtc).TotalSeconds <= 3.0).Sum(x => x.Volume);
             long large = Math.Max(1, V281MboLargeOrderThreshold);
-            // Hidden liquidity: fills keep coming at a level that is replenished by other orders.
-            string synKey = side.ToString(CultureInfo.InvariantCulture) + "|" + p.TickKey.ToString(CultureInfo.InvariantCulture);
-            V292SyntheticLevelState syn;
-            if (v291SyntheticLevels.TryGetValue(synKey, out syn) && syn != null)
-                syn.Replacements = (now - syn.LastExecutionUtc).TotalMilliseconds <= Math.Max(100, V292SyntheticIcebergWindowMs) && levelVolume > 0 ? syn.Replacements + 1 : 0;
-            if (syn != null && syn.Replacements >= Math.Max(1, V292SyntheticIcebergReplacements) && exec3 > levelVolume && exec3 >= large)
+            // Hidden liquidity: fills keep coming at a level that is replenished by other orders (the orders added at
+            // this price and side from the synthetic-iceberg window before this fill on, in the book's event time).
+            int replacements = v281MboFlowWindow.Count(x => x.Kind == "ADD" && x.TickKey == p.TickKey && x.IsBid == p.IsBid && (p.TimeUtc - x.TimeUtc).TotalMilliseconds <= Math.Max(100, V292SyntheticIcebergWindowMs));
+            if (replacements >= Math.Max(1, V292SyntheticIcebergReplacements) && exec3 > levelVolume && exec3 >= large)
             {
                 V281MboPriceLevel level;
                 if (v281MboLevels.TryGetValue(p.TickKey, out level))
@@ -368,8 +366,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 v291SyntheticIcebergsDetected++;
                 V292AddPulse("SIB", side, p.Price, Math.Min(100.0, 55.0 + 15.0 * exec3 / Math.Max(1L, levelVolume)), exec3, p.OrderId, "HIDDEN_REFILL_LEVEL", now);
             }
-            if (syn == null) { syn = new V292SyntheticLevelState(); v291SyntheticLevels[synKey] = syn; }
-            syn.LastExecutionUtc = now;
             if (levelVolume > 0 && exec3 >= Math.Max(large, 2 * levelVolume))
                 V292AddPulse("PA", side, p.Price, Math.Min(100.0, 50.0 + 20.0 * exec3 / Math.Max(1L, levelVolume)), exec3, p.OrderId, "PASSIVE_ABSORPTION", now);
             if (levelVolume == 0 && exec3 >= large)
