@@ -35,7 +35,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         [NinjaScriptProperty, Range(0.0, 100.0), Display(Name = "V283 MBO Strong Min Quality", GroupName = "v283 MBO Order Book", Order = 5), Browsable(false)] public double V283MboStrongMinQuality { get; set; } = 60.0;
         [NinjaScriptProperty, Range(2, 100), Display(Name = "V283 Order Book Imbalance Depth Ticks", GroupName = "v283 MBO Order Book", Order = 6), Browsable(false)] public int V283OrderBookImbalanceDepthTicks { get; set; } = 10;
         [NinjaScriptProperty, Range(2, 4), Display(Name = "V283 Order Book Max Wall Labels", GroupName = "v283 MBO Order Book", Order = 7), Browsable(false)] public int V283OrderBookMaxWallLabels { get; set; } = 4;
-        [NinjaScriptProperty, Range(0, 3), Display(Name = "V283 Order Book Visual Mode", GroupName = "v283 MBO Order Book", Order = 8), Browsable(false)] public int V283OrderBookVisualMode { get; set; } = 2;
+        [NinjaScriptProperty, Range(0, 3), Display(Name = "V283 Order Book Visual Mode", GroupName = "v283 MBO Order Book", Order = 8), Browsable(false)] public int V283OrderBookVisualMode { get; set; }
         [NinjaScriptProperty, Display(Name = "V283 Show L2 Fallback", GroupName = "v283 MBO Order Book", Order = 9), Browsable(false)] public bool V283ShowL2Fallback { get; set; } = true;
         [NinjaScriptProperty, Display(Name = "V283 Show Only Strong L2", GroupName = "v283 MBO Order Book", Order = 10), Browsable(false)] public bool V283ShowOnlyStrongL2 { get; set; } = true;
 
