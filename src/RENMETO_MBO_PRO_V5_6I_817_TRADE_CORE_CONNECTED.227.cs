@@ -60,7 +60,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				catch (Exception exVolFilters) { V410CountError(10, exVolFilters); }
 				try { S20Render(chartControl, chartScale); }
 				catch (Exception exS20) { V410CountError(10, exS20); }
-				try { if (V400ShowDom) V53RenderFlowBook(chartScale); }
+				try { V6IMapD42NoteMarks(); if (V400ShowDom) V53RenderFlowBook(chartScale); }
 				catch (Exception exBook) { V410CountError(10, exBook); }
 				try { V56HRenderMarketContextPanel(); }
 				catch (Exception exContextPanel) { V410CountError(10, exContextPanel); }

@@ -101,7 +101,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 ToolTip = "MBO price map while the tick-storm guard is active: HIDE / LIGHT (rows + totals, redrawn at most every 250 ms) / FULL; click cycles (display only)" };
             v6iD42StormBtn.Click += delegate
             {
-                try { V6IMapD42Set(V6D42_STORM, (V6IMapD42Rt(V6D42_STORM) + 1) % 3); }
+                try
+                {
+                    V6IMapD42Set(V6D42_STORM, (V6IMapD42Rt(V6D42_STORM) + 1) % 3);
+                    if (v6iD42Win != null) v6iD42StormRadios[V6IMapD42Rt(V6D42_STORM)].IsChecked = true; // the open window's Apply keeps it
+                }
                 catch (Exception ex) { V400Log("d42_storm_button", ex); }
             };
             V6IMapD42StormLabel();
@@ -239,7 +243,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         // Event badges after the rows: the recent MBO pulses at a row's price (one per code and price), then B2 at the
-        // first print price of the latest live bt2 orders (at most 3, 3 s from when the map first saw them).
+        // first print price of the latest live bt2 orders (at most 3, 3 s from the frame that first saw them).
         private void V6IMapD42EventBadges()
         {
             long now = DateTime.UtcNow.Ticks, window = V6D42B2WindowMs * TimeSpan.TicksPerMillisecond;
@@ -254,6 +258,23 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
             }
             catch (InvalidOperationException) { } // the MBO thread added a pulse meanwhile: the rest waits for the next frame
+            if (V6IMapD42Rt(V6D42_B2) == 0) return;
+            for (int k = 1, shown = 0; k <= v6iMapD42SeenCount && shown < 3; k++)
+            {
+                int j = (v6iMapD42SeenNext - k + V6D42SeenCap) % V6D42SeenCap;
+                V410Mark m = v6iMapD42Seen[j];
+                if (m == null || now - v6iMapD42SeenAt[j] > window) break;
+                if (m.Vol < V6IMapD42Rt(V6D42_B2MIN) || !(m.P0 > 0)) continue;
+                V6IMapAddBadge("B2", V41Label(m), m.P0, m.Side);
+                shown++;
+            }
+        }
+
+        // Every chart frame (OnRender), whether or not the map or its badges are drawn: the live bt2 marks new to the
+        // marks view are stamped with this frame's time, so a B2 badge only shows a mark that arrived in the last 3 s.
+        private void V6IMapD42NoteMarks()
+        {
+            long now = DateTime.UtcNow.Ticks;
             V410MarksSnapshot view = V410MarksView();
             if (view != null && view != v6iMapD42NotedView && view.Bt2 != null)
             {
@@ -269,16 +290,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                     v6iMapD42SeenNext = (v6iMapD42SeenNext + 1) % V6D42SeenCap;
                     v6iMapD42SeenCount = Math.Min(V6D42SeenCap, v6iMapD42SeenCount + 1);
                 }
-            }
-            if (V6IMapD42Rt(V6D42_B2) == 0) return;
-            for (int k = 1, shown = 0; k <= v6iMapD42SeenCount && shown < 3; k++)
-            {
-                int j = (v6iMapD42SeenNext - k + V6D42SeenCap) % V6D42SeenCap;
-                V410Mark m = v6iMapD42Seen[j];
-                if (m == null || now - v6iMapD42SeenAt[j] > window) break;
-                if (m.Vol < V6IMapD42Rt(V6D42_B2MIN) || !(m.P0 > 0)) continue;
-                V6IMapAddBadge("B2", V41Label(m), m.P0, m.Side);
-                shown++;
             }
         }
 
