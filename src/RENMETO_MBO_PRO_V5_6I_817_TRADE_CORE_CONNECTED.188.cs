@@ -138,11 +138,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 Draw.Text(this, v.Tag, false, txt, barsAgo, v.Price, 0, brush, smallFont, TextAlignment.Center, Brushes.Transparent, Brushes.Transparent, 0);
                 if (CustomerBigTradeShowPriceLine)
                     Draw.Line(this, v.Tag + "_LN", false, barsAgo, v.Price, Math.Max(0, barsAgo - 1), v.Price, brush, DashStyleHelper.Dot, 1);
-                // Child prints merged into the parent: lots at each of its prices, beside the total.
+                // Child prints merged into the parent: lots at each of its prices, one bar right of the total (beside it, as the price line).
                 if (CustomerBigTradeShowChildPrints && v.ChildLotsByTick != null)
                     foreach (KeyValuePair<int, double> c in v.ChildLotsByTick)
                         Draw.Text(this, v.Tag + "_C" + c.Key.ToString(CultureInfo.InvariantCulture), false, ((int)Math.Round(c.Value)).ToString(CultureInfo.InvariantCulture),
-                            barsAgo, c.Key * TickSize, 0, brush, smallFont, TextAlignment.Left, Brushes.Transparent, Brushes.Transparent, 0);
+                            Math.Max(0, barsAgo - 1), c.Key * TickSize, 0, brush, smallFont, TextAlignment.Left, Brushes.Transparent, Brushes.Transparent, 0);
                 v.Displayed = true;
                 lock (v358BigTradeLock) v358HistoricalBigTradeTags.Add(v.Tag);
             }
