@@ -1,6 +1,6 @@
 // Stand-in for NinjaTrader 8 (IndicatorBase, NinjaTrader.Gui.NinjaScript.IndicatorRenderBase, Indicator).
 // Child indicators (the generated factories, e.g. ATR(14)) run SetDefaults/Configure/DataLoaded on creation and
-// are brought up to the caller's current bar when read. Host driver here: SetChart, SetRenderTarget, Render.
+// are brought up to the caller's current bar when read. No chart is attached: the chart members stay null.
 using System;
 using System.Reflection;
 using NinjaTrader.Data;
@@ -36,7 +36,7 @@ namespace NinjaTrader.NinjaScript
             int target = source.CurrentIndex;
             Bars bars = BarsArray[0];
             if (CurrentBars[0] >= 0 && CurrentBars[0] <= target && bars.Revision != lastRevision)
-                RunBarUpdate(target);
+                RunBarUpdate(CurrentBars[0]);
             while (CurrentBars[0] < target)
                 RunBarUpdate(CurrentBars[0] + 1);
             lastRevision = bars.Revision;
@@ -92,22 +92,6 @@ namespace NinjaTrader.Gui.NinjaScript
             if (ChartControl != null)
                 ChartControl.InvalidateVisual();
         }
-
-        // ---- host driver ----
-        public void SetChart(ChartControl chartControl, ChartPanel chartPanel, ChartBars chartBars)
-        {
-            ChartControl = chartControl;
-            ChartPanel = chartPanel;
-            ChartBars = chartBars;
-        }
-
-        public void SetRenderTarget(SharpDX.Direct2D1.RenderTarget renderTarget)
-        {
-            RenderTarget = renderTarget;
-            OnRenderTargetChanged();
-        }
-
-        public void Render(ChartControl chartControl, ChartScale chartScale) { OnRender(chartControl, chartScale); }
     }
 }
 
