@@ -15,10 +15,7 @@ namespace NinjaTrader.NinjaScript.BarsTypes
         public VolumetricBarsType(double tickSize, int ticksPerLevel, VolumetricDeltaType deltaType)
         {
             levelSize = tickSize * Math.Max(1, ticksPerLevel);
-            DeltaType = deltaType;
         }
-
-        public VolumetricDeltaType DeltaType { get; private set; }
 
         // One entry per bar of the series.
         public VolumetricData[] Volumes { get { return volumes; } }

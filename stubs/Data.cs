@@ -109,7 +109,6 @@ namespace NinjaTrader.Data
         public int Position { get; set; }
         public double Price { get; set; }
         public long Volume { get; set; }
-        public string MarketMaker { get; set; }
         public DateTime Time { get; set; }
     }
 

@@ -223,7 +223,7 @@ namespace AKFlowBook.Replay
                     ind.SendMarketDepth(new MarketDepthEventArgs
                     {
                         Instrument = instrument, MarketDataType = e.Side == "Ask" ? MarketDataType.Ask : MarketDataType.Bid,
-                        Operation = (Operation)Enum.Parse(typeof(Operation), e.Op), Position = e.Position, Price = e.Price, Volume = e.Size, MarketMaker = "", Time = e.Time
+                        Operation = (Operation)Enum.Parse(typeof(Operation), e.Op), Position = e.Position, Price = e.Price, Volume = e.Size, Time = e.Time
                     });
                     depth++;
                     continue;
