@@ -342,27 +342,19 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void UpdateNakedTouchesByPrice(double price, int barIndex)
         {
-            if (TickSize <= 0 || price <= 0)
-                return;
-            double tol = TickSize * 0.5;
-            foreach (RenderLevel lv in nakedLevels)
-            {
-                if (lv == null || lv.IsTouched || lv.EndBar >= barIndex) continue;
-                if (Math.Abs(price - lv.Price) <= tol) { lv.IsTouched = true; lv.TouchBar = barIndex; }
-            }
-            foreach (RenderVwap vw in nakedVwaps)
-            {
-                if (vw == null || vw.IsTouched || vw.EndBar >= barIndex) continue;
-                if (Math.Abs(price - vw.Price) <= tol) { vw.IsTouched = true; vw.TouchBar = barIndex; }
-            }
+            if (TickSize > 0 && price > 0)
+                TouchNakedLevels(price - TickSize * 0.5, price + TickSize * 0.5, barIndex);
         }
 
         private void UpdateNakedTouchesByBar()
         {
-            if (CurrentBar < 0)
-                return;
-            int bar = CurrentBar;
-            double high = High[0], low = Low[0];
+            if (CurrentBar >= 0)
+                TouchNakedLevels(Low[0], High[0], CurrentBar);
+        }
+
+        // Marks the naked levels and naked VWAPs (formed before the bar) that the range low..high reaches as touched.
+        private void TouchNakedLevels(double low, double high, int bar)
+        {
             foreach (RenderLevel lv in nakedLevels)
             {
                 if (lv == null || lv.IsTouched || lv.EndBar >= bar) continue;
@@ -375,19 +367,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
         }
 
-        private static void TrimOldest<T>(List<T> list, int max)
-        {
-            if (max > 0 && list.Count > max)
-                list.RemoveRange(0, list.Count - max);
-        }
-
         private void TrimStorage()
         {
-            TrimOldest(finalLevels, MaxFinalLevels);
-            TrimOldest(nakedLevels, MaxNakedLevels);
-            TrimOldest(previousVwaps, MaxPreviousVWAPs);
-            TrimOldest(finalizedVwaps, MaxPreviousVWAPs);
-            TrimOldest(nakedVwaps, MaxNakedVWAPs);
+            S20Cap(finalLevels, MaxFinalLevels);
+            S20Cap(nakedLevels, MaxNakedLevels);
+            S20Cap(previousVwaps, MaxPreviousVWAPs);
+            S20Cap(finalizedVwaps, MaxPreviousVWAPs);
+            S20Cap(nakedVwaps, MaxNakedVWAPs);
             if (snapshots != null && snapshots.Count > AKOFMaxSnapshotBars)
             {
                 int oldestKept = CurrentBar - AKOFMaxSnapshotBars;

@@ -153,12 +153,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             return (side > 0 ? "BTSEQ_BUY" : "BTSEQ_SELL") + (count >= 3 ? "_STACKED" : "");
         }
 
-        private bool V1XBar(int index, out BarOfSnapshot s)
-        {
-            s = null;
-            return snapshots != null && snapshots.TryGetValue(index, out s) && s != null;
-        }
-
         // Swing, structure, three-drive, delta efficiency, accept/reject, event sequences, liquidity trap,
         // auction rotation, edge memory and time context of a closed bar, for the research writer and the context.
         private void V1XUpdateResearchContext(BarOfSnapshot snap)
@@ -173,7 +167,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             for (int i = bar - 1; i >= bar - Math.Max(2, v1xSwingLookbackBars); i--)
             {
                 BarOfSnapshot s;
-                if (!V1XBar(i, out s)) continue;
+                if (!V194TrySnapshot(i, out s)) continue;
                 swingHigh = Math.Max(swingHigh, s.High);
                 swingLow = Math.Min(swingLow, s.Low);
             }
@@ -192,7 +186,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             for (int i = bar - 1; i >= bar - Math.Max(4, v1xStructureLookbackBars); i--)
             {
                 BarOfSnapshot s;
-                if (!V1XBar(i, out s)) continue;
+                if (!V194TrySnapshot(i, out s)) continue;
                 structHigh = Math.Max(structHigh, s.High);
                 structLow = Math.Min(structLow, s.Low);
             }
@@ -210,7 +204,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 for (int k = i; k < i + step && k <= bar; k++)
                 {
                     BarOfSnapshot s;
-                    if (!V1XBar(k, out s)) continue;
+                    if (!V194TrySnapshot(k, out s)) continue;
                     h = Math.Max(h, s.High);
                     l = Math.Min(l, s.Low);
                 }
@@ -239,7 +233,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             for (int i = bar; i > bar - Math.Max(1, v1xEventSequenceLookbackBars); i--)
             {
                 BarOfSnapshot s;
-                if (!V1XBar(i, out s) || Math.Abs(s.Delta) < Math.Max(1, DeltaMinVolume)) continue;
+                if (!V194TrySnapshot(i, out s) || Math.Abs(s.Delta) < Math.Max(1, DeltaMinVolume)) continue;
                 int aggression = s.Delta > 0 ? 1 : -1;
                 if (HasNoProgressAgainstAggressionV30(s, aggression)) { if (aggression > 0) absSell++; else absBuy++; }
             }

@@ -60,7 +60,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private string V150ShadowMatrix(BarOfSnapshot snap)
         {
-            return V147PlanMatrix(snap, V146InferDirection(snap));
+            return V152PlanMatrix(snap);
         }
 
         private string V150EdgeAction(BarOfSnapshot snap)

@@ -9,9 +9,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 {
     public partial class RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED : Indicator
     {
-        private double v257DayCumPv;
-        private double v257DayCumVol;
-        private double v257DayCumPv2;
+        private VwapBucket v257DayVwap; // the day VWAP of the structure lab (typical price, bar volume)
 
         #region V252 additive research setups
         // IAU/TAE and V252 strategy features as ADDITIVE-lane setup options; the best one fills the ref slots.
@@ -82,19 +80,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             v257SnapshotByBar.Clear(); v257Pivots.Clear(); v257LiquidityPools.Clear(); v257Zones.Clear(); v257MidasAnchors.Clear();
             v257PivotKeys.Clear(); v257PoolKeys.Clear(); v257ZoneKeys.Clear(); v257AnchorKeys.Clear(); v257DayVwapByBar.Clear();
             v257NextPoolId = 1; v257NextZoneId = 1; v257NextAnchorId = 1;
-            v257LastInternalBreakBar = -1000000; v257LastInternalBreakLevel = double.NaN; v257LastInternalBreakSide = 0; v257InternalBias = 0;
-            v257LastBreakBar = -1000000; v257LastBreakLevel = double.NaN; v257LastBreakEvent = "NONE"; v257LastBreakTime = DateTime.MinValue;
-            v257LastBreakSide = 0; v257LastBreakRetested = false; v257LastBreakDisplacementSide = 0; v257LastBreakDisplacementScore = 0.0; v257LastBreakStructureScore = 0.0;
-            v257StructureBias = 0; v257BreakSequenceCounter = 0; v257ValidatedSequenceId = 0;
-            v257ValidatedBreakBar = -1000000; v257ValidatedRetestBar = -1000000; v257ValidatedBreakTime = DateTime.MinValue; v257ValidatedRetestTime = DateTime.MinValue;
-            v257ValidatedBreakLevel = double.NaN; v257ValidatedRetestLevel = double.NaN; v257ValidatedRetestDistanceTicks = double.NaN;
-            v257ValidatedBreakEvent = "NONE"; v257ValidatedBreakLevelCode = "NONE"; v257ValidatedBreakLevelKind = "NONE"; v257ValidatedBreakLevelTimeframe = "NONE";
-            v257ValidatedBreakSide = 0; v257ValidatedBreakDisplacementSide = 0; v257ValidatedBreakDisplacementScore = 0.0; v257ValidatedBreakStructureScore = 0.0; v257ValidatedBreakAcceptance = false;
+            v257LastInternalBreakLevel = double.NaN; v257InternalBias = 0;
+            v257LastBreakBar = -1000000; v257LastBreakLevel = double.NaN; v257LastBreakEvent = "NONE";
+            v257LastBreakSide = 0; v257LastBreakRetested = false; v257LastBreakStructureScore = 0.0; v257StructureBias = 0;
             v257ProtectedHigh = double.NaN; v257ProtectedLow = double.NaN; v257LastHighSweepBar = -1000000; v257LastLowSweepBar = -1000000;
-            v257TrendlineBreakBar = -1000000; v257TrendlineBreakPrice = double.NaN; v257TrendlineBreakSide = 0;
-            v257PeriodDay = DateTime.MinValue; v257PeriodWeek = DateTime.MinValue; v257PeriodMonth = DateTime.MinValue;
-            v257DayHigh = double.NaN; v257DayLow = double.NaN; v257WeekHigh = double.NaN; v257WeekLow = double.NaN; v257MonthHigh = double.NaN; v257MonthLow = double.NaN;
-            v257VwapDay = DateTime.MinValue; v257DayCumPv = 0.0; v257DayCumVol = 0.0; v257DayCumPv2 = 0.0;
+            v257VwapDay = DateTime.MinValue; v257DayVwap = null;
             v257VwapCrossCount = 0; v257LastVwapSide = 0; v257TouchedUpper2 = false; v257TouchedLower2 = false;
             v257StructureRows = 0; v257ZoneRows = 0; v257MidasRows = 0; v257StructureEvents = 0;
             v257FvgCreated = 0; v257ObCreated = 0; v257PoolsCreated = 0; v257MidasCreated = 0; v257SetupSignalBars = 0;
@@ -110,25 +100,16 @@ namespace NinjaTrader.NinjaScript.Indicators
             double tick = TickSize;
             V257Snapshot z = new V257Snapshot { BarIndex = i, Time = snap.Time };
 
-            // Periods and day VWAP.
+            // Day VWAP.
             DateTime day = GetDayKey(snap.Time);
-            DateTime week = day.AddDays(-(int)day.DayOfWeek);
-            DateTime month = new DateTime(day.Year, day.Month, 1);
-            if (day != v257PeriodDay) { v257PeriodDay = day; v257DayHigh = snap.High; v257DayLow = snap.Low; }
-            if (week != v257PeriodWeek) { v257PeriodWeek = week; v257WeekHigh = snap.High; v257WeekLow = snap.Low; }
-            if (month != v257PeriodMonth) { v257PeriodMonth = month; v257MonthHigh = snap.High; v257MonthLow = snap.Low; }
-            v257DayHigh = Math.Max(v257DayHigh, snap.High); v257DayLow = Math.Min(v257DayLow, snap.Low);
-            v257WeekHigh = Math.Max(v257WeekHigh, snap.High); v257WeekLow = Math.Min(v257WeekLow, snap.Low);
-            v257MonthHigh = Math.Max(v257MonthHigh, snap.High); v257MonthLow = Math.Min(v257MonthLow, snap.Low);
             if (day != v257VwapDay)
             {
-                v257VwapDay = day; v257DayCumPv = 0.0; v257DayCumVol = 0.0; v257DayCumPv2 = 0.0;
+                v257VwapDay = day; v257DayVwap = new VwapBucket(ProfileKind.Day, day, i);
                 v257VwapCrossCount = 0; v257LastVwapSide = 0; v257TouchedUpper2 = false; v257TouchedLower2 = false;
             }
             double typical = (snap.High + snap.Low + snap.Close) / 3.0, vol = V257BarVolume(snap);
-            v257DayCumPv += typical * vol; v257DayCumVol += vol; v257DayCumPv2 += typical * typical * vol;
-            double vwap = v257DayCumPv / v257DayCumVol;
-            double sd = Math.Sqrt(Math.Max(0.0, v257DayCumPv2 / v257DayCumVol - vwap * vwap));
+            v257DayVwap.Add(typical, vol, i);
+            double vwap = v257DayVwap.Vwap, sd = v257DayVwap.StdDev;
             v257DayVwapByBar[i] = vwap;
             int vwapSide = Math.Sign(snap.Close - vwap);
             if (vwapSide != 0 && v257LastVwapSide != 0 && vwapSide != v257LastVwapSide) v257VwapCrossCount++;
@@ -188,18 +169,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 bool disp = z.DisplacementSide == breakSide;
                 double score = Math.Min(100.0, 50.0 + Math.Min(30.0, Math.Abs(snap.Close - breakLevel) / tick * 3.0) + (disp ? 20.0 : 0.0));
                 v257StructureBias = breakSide;
-                v257LastBreakSide = breakSide; v257LastBreakBar = i; v257LastBreakLevel = breakLevel; v257LastBreakEvent = evt; v257LastBreakTime = snap.Time;
-                v257LastBreakRetested = false; v257LastBreakDisplacementSide = z.DisplacementSide; v257LastBreakDisplacementScore = z.DisplacementScore; v257LastBreakStructureScore = score;
-                v257BreakSequenceCounter++;
+                v257LastBreakSide = breakSide; v257LastBreakBar = i; v257LastBreakLevel = breakLevel; v257LastBreakEvent = evt;
+                v257LastBreakRetested = false; v257LastBreakStructureScore = score;
                 z.StructureSide = breakSide; z.StructureEvent = evt; z.StructureScore = score; z.StructureVariant = evt + (disp ? "|DISPLACEMENT" : "");
-                if (disp)
-                {
-                    v257ValidatedSequenceId = v257BreakSequenceCounter; v257ValidatedBreakSide = breakSide; v257ValidatedBreakBar = i; v257ValidatedBreakTime = snap.Time;
-                    v257ValidatedBreakLevel = breakLevel; v257ValidatedBreakEvent = evt; v257ValidatedBreakLevelCode = breakSide > 0 ? "SWING_HIGH" : "SWING_LOW";
-                    v257ValidatedBreakLevelKind = "FAST_PIVOT"; v257ValidatedBreakLevelTimeframe = "PRIMARY";
-                    v257ValidatedBreakDisplacementSide = z.DisplacementSide; v257ValidatedBreakDisplacementScore = z.DisplacementScore; v257ValidatedBreakStructureScore = score;
-                    v257ValidatedBreakAcceptance = false;
-                }
                 V257AddOrderBlock(snap, breakSide);
             }
             else if (v257LastBreakSide != 0 && !v257LastBreakRetested && i > v257LastBreakBar && i - v257LastBreakBar <= 30)
@@ -209,11 +181,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     v257LastBreakRetested = true;
                     z.BreakRetestSide = v257LastBreakSide;
-                    if (v257ValidatedBreakBar == v257LastBreakBar)
-                    {
-                        v257ValidatedRetestBar = i; v257ValidatedRetestTime = snap.Time; v257ValidatedRetestLevel = v257LastBreakLevel;
-                        v257ValidatedRetestDistanceTicks = Math.Abs(snap.Close - v257LastBreakLevel) / tick; v257ValidatedBreakAcceptance = true;
-                    }
                 }
             }
             z.StructureBias = v257StructureBias;
@@ -229,7 +196,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 z.InternalStructureSide = internalSide;
                 z.InternalStructureEvent = (v257InternalBias == -internalSide ? "INTERNAL_CHOCH_" : "INTERNAL_BOS_") + (internalSide > 0 ? "UP" : "DOWN");
                 z.InternalStructureScore = Math.Min(100.0, 40.0 + Math.Abs(snap.Close - lvl) / tick * 4.0);
-                v257InternalBias = internalSide; v257LastInternalBreakSide = internalSide; v257LastInternalBreakBar = i; v257LastInternalBreakLevel = lvl;
+                v257InternalBias = internalSide; v257LastInternalBreakLevel = lvl;
             }
 
             // Fair value gap of the last three bars.
@@ -456,7 +423,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 z.TrendlineDistanceTicks = (snap.Close - line) / TickSize;
                 bool broken = z.TrendlineSide * (snap.Close - line) < 0;
                 z.TrendlineState = broken ? "TL_BROKEN" : "TL_HOLD";
-                if (broken && v257TrendlineBreakBar < b.DetectionBar) { v257TrendlineBreakBar = snap.BarIndex; v257TrendlineBreakPrice = line; v257TrendlineBreakSide = -z.TrendlineSide; }
             }
             List<double> closes = new List<double>();
             for (int k = snap.BarIndex - 19; k <= snap.BarIndex; k++) { BarOfSnapshot s = k == snap.BarIndex ? snap : V301GetSnapshot(k); if (s != null) closes.Add(s.Close); }

@@ -106,7 +106,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private void V255ObserveDiscovery(V225ResearchCandidate c)
         {
             if (c == null || c.Side == 0) return;
-            string side = V267SideText(c.Side);
+            string side = V292M2SSideBucket(c.Side);
             string htf = V255HtfBucket(c), ev = V255EventBucket(c), quality = V267Quality(c), score = V255ScoreBucket(c.Score), touch = V267Touch(c);
             foreach (V267ModelView m in V267Models(c))
             {
@@ -161,17 +161,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             st.NetR += r;
             st.NetRSq += r * r;
             if (!double.IsNaN(mfe) && !double.IsNaN(mae)) { st.ExcursionN++; st.SumMfe += mfe; st.SumMae += mae; }
-            DateTime mid = v250ResearchWindowStart == DateTime.MinValue || v250ResearchWindowEnd == DateTime.MaxValue
-                ? DateTime.MinValue : v250ResearchWindowStart.AddTicks((v250ResearchWindowEnd - v250ResearchWindowStart).Ticks / 2L);
-            if (mid == DateTime.MinValue || t <= mid) { st.FirstHalfN++; st.FirstHalfNetR += r; }
+            if (V266InFirstHalf(t)) { st.FirstHalfN++; st.FirstHalfNetR += r; }
             else { st.SecondHalfN++; st.SecondHalfNetR += r; }
-            string day = V225D(t);
-            int n; double sum;
-            st.DayN.TryGetValue(day, out n); st.DayN[day] = n + 1;
-            st.DayNetR.TryGetValue(day, out sum); st.DayNetR[day] = sum + r;
-            string month = t.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
-            st.MonthN.TryGetValue(month, out n); st.MonthN[month] = n + 1;
-            st.MonthNetR.TryGetValue(month, out sum); st.MonthNetR[month] = sum + r;
+            V267AddDay(st.DayNetR, st.DayN, t, r);
+            V267AddMonth(st.MonthNetR, st.MonthN, t, r);
         }
     }
 }

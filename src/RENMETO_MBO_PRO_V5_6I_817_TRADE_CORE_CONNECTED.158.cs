@@ -170,12 +170,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             return false;
         }
 
-        private string V267SideText(int side) { return side > 0 ? "LONG" : (side < 0 ? "SHORT" : "FLAT"); }
-
         private bool V267MatchHypothesis(V225ResearchCandidate c, V267ModelView m, V267HypothesisDefinition h)
         {
             if (c == null || m == null || h == null) return false;
-            return V267FieldMatch(c.Family, h.Family) && V267FieldMatch(m.Model, h.EntryModel) && V267FieldMatch(V267SideText(c.Side), h.Side)
+            return V267FieldMatch(c.Family, h.Family) && V267FieldMatch(m.Model, h.EntryModel) && V267FieldMatch(V292M2SSideBucket(c.Side), h.Side)
                 && V267FieldMatch(c.TimePhase, h.Session) && V267FieldMatch(c.AuctionRegime, h.Regime) && V267FieldMatch(c.EdgeTf, h.EdgeTF)
                 && V267FieldMatch(c.EdgeLevel, h.EdgeLevel) && V267FieldMatch(c.EdgeState, h.EdgeState) && V267FieldMatch(V267Touch(c), h.Touch)
                 && V267FieldMatch(V255HtfBucket(c), h.Htf) && V267FieldMatch(V255EventBucket(c), h.EventBucket) && V267FieldMatch(V267Quality(c), h.Quality)
@@ -185,7 +183,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private bool V267MatchVeto(V225ResearchCandidate c, V267ModelView m, V267VetoDefinition v)
         {
             if (c == null || m == null || v == null) return false;
-            return V267FieldMatch(c.Family, v.Family) && V267FieldMatch(m.Model, v.EntryModel) && V267FieldMatch(V267SideText(c.Side), v.Side)
+            return V267FieldMatch(c.Family, v.Family) && V267FieldMatch(m.Model, v.EntryModel) && V267FieldMatch(V292M2SSideBucket(c.Side), v.Side)
                 && V267FieldMatch(c.TimePhase, v.Session) && V267FieldMatch(c.AuctionRegime, v.Regime) && V267FieldMatch(c.EdgeTf, v.EdgeTF)
                 && V267FieldMatch(c.EdgeLevel, v.EdgeLevel) && V267FieldMatch(c.EdgeState, v.EdgeState) && V267FieldMatch(V267Touch(c), v.Touch)
                 && V267FieldMatch(V255HtfBucket(c), v.Htf) && V267FieldMatch(V255EventBucket(c), v.EventBucket) && V267FieldMatch(V267Quality(c), v.Quality)

@@ -26,20 +26,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             return high > 0 && low > 0;
         }
 
-        private double V286M2SAtrTicks(int barIndex, int period)
-        {
-            if (TickSize <= 0 || period <= 0) return 0.0;
-            double sum = 0.0; int n = 0;
-            double o, h, l, c, po, ph, pl, pc; DateTime t;
-            for (int i = barIndex; i > barIndex - period; i--)
-            {
-                if (!V286M2STryBar(i, out o, out h, out l, out c, out t)) break;
-                double tr = h - l;
-                if (V286M2STryBar(i - 1, out po, out ph, out pl, out pc, out t)) tr = Math.Max(tr, Math.Max(Math.Abs(h - pc), Math.Abs(l - pc)));
-                sum += tr; n++;
-            }
-            return n == 0 ? 0.0 : sum / n / TickSize;
-        }
+        private double V286M2SAtrTicks(int barIndex, int period) { return V252AtrTicks(barIndex, period); }
 
         private double V286M2SBigTradeScore(V238ResearchFeatureSnapshot f, int side) { return V354BigTradeScore(f, side); }
 
@@ -218,7 +205,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (string.IsNullOrWhiteSpace(value)) return false;
             if (dimension == "BASE") return value == "ALL";
             string v = value.ToUpperInvariant();
-            return v != "NA" && v != "NONE" && v != "FLAT" && v != "SEQ_NONE" && v != "HTF_NA" && !v.EndsWith("_NA", StringComparison.Ordinal) && !v.StartsWith("TF_NA", StringComparison.Ordinal);
+            return v != "NA" && v != "NONE" && v != "FLAT" && v != "SEQ_NONE" && !v.EndsWith("_NA", StringComparison.Ordinal) && !v.StartsWith("TF_NA", StringComparison.Ordinal);
         }
 
         private bool V292M2SShouldObserve(string segment, string archetype, string model, string dimension, string value)

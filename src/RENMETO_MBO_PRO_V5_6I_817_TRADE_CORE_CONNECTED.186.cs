@@ -94,12 +94,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private bool V319SessionIsAsia(string session)
         {
-            return !string.IsNullOrEmpty(session) && session.ToUpperInvariant().IndexOf("ASIA", StringComparison.Ordinal) >= 0;
+            return V319ContainsAny(session, "ASIA");
         }
 
         private bool V329IsWeeklyTag(string edgeTag)
         {
-            return V319ContainsAny(edgeTag, "WEEK", "WEEKLY", "W VWAP", "W_VWAP", "WVWAP", "PW");
+            return V319ContainsAny(edgeTag, "WEEK", "W VWAP", "W_VWAP", "WVWAP", "PW");
         }
 
         private bool V329IsOtherEdge(string edgeFamily, string edgeTag)

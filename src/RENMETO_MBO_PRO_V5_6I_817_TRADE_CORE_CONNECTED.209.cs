@@ -308,12 +308,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             foreach (long m in v410OfiByMin.Keys) if (m < cut && v410PruneScratch.Count < V410PruneStepCap) v410PruneScratch.Add(m);
             foreach (long m in v410PrintsByMin.Keys) if (m < cut && v410PruneScratch.Count < V410PruneStepCap) v410PruneScratch.Add(m);
             foreach (long m in v410Bt2ByMin.Keys) if (m < cut && v410PruneScratch.Count < V410PruneStepCap) v410PruneScratch.Add(m);
-            foreach (long m in v410BtByMin.Keys) if (m < cut && v410PruneScratch.Count < V410PruneStepCap) v410PruneScratch.Add(m);
             for (int i = 0; i < v410PruneScratch.Count; i++)
             {
                 long m = v410PruneScratch[i];
                 v410OfiByMin.Remove(m); v410OfiNByMin.Remove(m); v410PrintsByMin.Remove(m);
-                v410Bt2ByMin.Remove(m); v410BtByMin.Remove(m); v410GapMin.Remove(m);
+                v410Bt2ByMin.Remove(m);
             }
             if (v410PruneScratch.Count < V410PruneStepCap) v410PruneCursor = cut;
             v410PruneScratch.Clear();
@@ -403,7 +402,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             CultureInfo c = CultureInfo.InvariantCulture;
             double[] lv = V410SessLevels();
-            double tol = tick * 1.0001, rearm = tick * 4.999;
+            const double rearm = 4.999; // ticks
             var started = new List<string>();
             var counts = new StringBuilder();
             for (int i = 0; i < 14; i++)
@@ -416,9 +415,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
                 if (i >= 12 && !ibComplete) continue;
                 double p = lv[i];
-                if (double.IsNaN(p) || p <= 0) continue;
+                if (!V410D21Px(p)) continue;
                 if (!(v410STouchP[i] == p)) { v410STouchP[i] = p; v410STouchN[i] = 0; v410STouchOpen[i] = false; v410STouchArmed[i] = false; }
-                double d = (p >= lo - tol && p <= hi + tol) ? 0 : Math.Min(Math.Abs(lo - p), Math.Abs(hi - p));
+                double d = V410D21RangeDist(p, lo, hi, tick);
                 if (!v410STouchOpen[i])
                 {
                     if (d >= rearm) v410STouchArmed[i] = true;
