@@ -22,9 +22,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             ShowNakedLevels = CustomerShowProfileLevels && CustomerShowNakedProfileLevels;
             ShowHVNLVN = CustomerShowProfileLevels && CustomerShowHvnLvnLevels;
             MaxNodesPerProfile = Math.Max(0, CustomerProfileNodesPerPeriod);
-            MaxDayNodesToDraw = MaxNodesPerProfile;
-            MaxWeekNodesToDraw = MaxNodesPerProfile;
-            MaxMonthNodesToDraw = MaxNodesPerProfile;
             ShowLabels = CustomerShowLevelLabels;
             ShowValueMigrationLabels = CustomerShowValueMigrationLabels;
 
@@ -40,7 +37,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             V79ImbalanceRatio = CustomerUseInstrumentPresetThresholds ? v56ResolvedImbalanceRatio : CustomerDiagonalImbalanceRatio;
             V79ImbalanceMinVolume = CustomerUseInstrumentPresetThresholds ? v56ResolvedImbalanceMinimumVolume : CustomerImbalanceMinimumVolume;
             V60DeltaLadderMinLevelDelta = CustomerUseInstrumentPresetThresholds ? v56ResolvedDeltaLadderLevel : CustomerDeltaLadderMinimumLevelDelta;
-            V60DeltaLadderMinStackedLevels = CustomerUseInstrumentPresetThresholds ? v56ResolvedDeltaLadderLevels : CustomerDeltaLadderMinimumStackedLevels;
+            DeltaLadderStackedLevelsThreshold = CustomerUseInstrumentPresetThresholds ? v56ResolvedDeltaLadderLevels : CustomerDeltaLadderMinimumStackedLevels;
             TapeMergeWindowMs = CustomerBigTradeMergeWindowMs;
             V399MinRefills = CustomerUseInstrumentPresetThresholds ? v56ResolvedIcebergRefills : CustomerIcebergMinimumRefills;
             DeltaNormalMin = CustomerUseInstrumentPresetThresholds ? v56ResolvedDelta : CustomerDeltaMinimumAbs;
@@ -51,15 +48,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             V292QueueSweepMinTicks = CustomerUseInstrumentPresetThresholds ? v56ResolvedQueueSweepLevels : CustomerQueueSweepMinimumLevels;
 
             // Chart events.
-            ShowDeltaLabels = CustomerShowDelta;
             V356GEnableDeltaAlert = CustomerEnableDeltaAlert;
             ShowLiveDeltaBarOnChart = CustomerShowDelta;
-            ShowUnifiedEventMarkers = CustomerShowImportantEvents;
             ShowV86ChartEventMarkers = CustomerShowImportantEvents;
             ShowV86IcebergMarkers = CustomerShowImportantEvents && CustomerShowIcebergEvents;
-            ShowV86PullStackMarkers = CustomerShowImportantEvents && CustomerShowPullStackEvents;
-            ShowV86SweepMarkers = CustomerShowImportantEvents && CustomerShowRejectionSweepEvents;
-            ShowV86TapeMarkers = CustomerShowImportantEvents && CustomerShowTapeSweepEvents;
             ShowV86FootprintMarkers = CustomerShowImportantEvents && CustomerShowDiagonalImbalanceEvents;
             V239ShowProxyEventsOnChart = CustomerAllowProxyEvents;
             V239AllowProxyEventsInResearch = CustomerAllowProxyEvents;
@@ -89,7 +81,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             V283ShowMboEventsOnChart = CustomerShowMboEventMarkers;
             V283ShowL2Fallback = CustomerShowL2Fallback;
             V295ShowQueueRank = CustomerShowMboQueueRank;
-            V299ShowDeepTargetMap = CustomerShowDeepTargetMap;
             V297EnableDeepTargetDom = CustomerShowDeepTargetMap;
             V297TargetLevelsPerSide = CustomerPerformanceMode == 0 ? 80 : (CustomerPerformanceMode == 2 ? 240 : 160);
             if (CustomerDepthDisplayLevelsPerSide > 0)
