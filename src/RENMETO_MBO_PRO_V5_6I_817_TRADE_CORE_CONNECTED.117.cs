@@ -44,7 +44,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         // DOM-derived context (V106 best levels, V113 past-DOM memory) at most every 250 ms.
         private void V53RequestBookContextRefresh(double price)
         {
-            Interlocked.Exchange(ref v53BookContextPriceBits, BitConverter.DoubleToInt64Bits(price));
             Interlocked.Exchange(ref v53BookContextDirty, 1);
             long now = DateTime.UtcNow.Ticks;
             if (now - v53LastBookContextRefreshTicks < V53BookContextRefreshIntervalTicks)
@@ -156,8 +155,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         #endregion
 
         #region D43 historical draw budget (gate of the nested Draw wrapper)
-        // While the chart loads history, drawings older than the live render window (RenderEventsLastDays
-        // trading days before the last historical bar) are not created. Realtime drawing is never gated.
+        // While the chart loads history, drawings older than the live render window (the RenderEventsLastDays
+        // calendar days up to the last historical bar) are not created. Realtime drawing is never gated.
         private DateTime D43CutoffTime()
         {
             int count = Bars == null ? 0 : Bars.Count;
@@ -176,10 +175,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             if (!D43DrawBudgetOn || !EnableLiveRenderWindow || State != State.Historical)
                 return false;
-            bool skip = time != DateTime.MinValue && GetDayKey(time) < D43CutoffTime();
-            if (skip) d43HistSkipped++;
-            else d43HistDrawn++;
-            return skip;
+            return time != DateTime.MinValue && GetDayKey(time) < D43CutoffTime();
         }
 
         private DateTime D43TimeOfBarsAgo(int barsAgo)

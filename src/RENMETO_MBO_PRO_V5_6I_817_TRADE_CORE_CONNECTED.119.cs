@@ -59,7 +59,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             lastMasterScore = ClampScore(score);
             lastMasterGrade = ResolveMasterGrade(lastMasterScore);
-            lastMasterQualityScore = atEdge ? lastMasterScore : lastMasterScore * 0.8;
             if (direction == 0 || lastMasterScore < MasterBScore)
                 lastMasterSetupTag = "WAIT";
             else

@@ -311,12 +311,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 V151PendingSample sample = new V151PendingSample { BarIndex = snap.BarIndex, Direction = V146InferDirection(snap) };
                 V151Register(sample, v152CoreStats, v152LoggedKeys, "CORE", V152CoreKey(snap));
-                V151Register(sample, v152FamilyEventStats, v152LoggedKeys, "FEV", V152FamilyEventKey(snap));
-                V151Register(sample, v152EdgeEventStats, v152LoggedKeys, "EEV", V152EdgeEventKey(snap));
                 V151Register(sample, v152DiscoveryStats, v152LoggedKeys, "DISC", V152DiscoveryKey(snap));
                 if (sample.Targets.Count > 0) v151PendingSamples.Add(sample);
             }
-            V151ResolvePending(snap);
+            // The shared pending samples are resolved by V151UpdateSetupLab, which runs first on each bar (.57).
         }
         #endregion
     }

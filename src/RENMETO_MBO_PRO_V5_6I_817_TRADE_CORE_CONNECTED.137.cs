@@ -183,12 +183,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 V151PendingSample sample = new V151PendingSample { BarIndex = snap.BarIndex, Direction = V153ResearchDirection(snap) };
                 V151Register(sample, v153FamilyEventStats, v153LoggedKeys, "FEV", V153FamilyEventKey(snap));
-                V151Register(sample, v153FamilyReactionStats, v153LoggedKeys, "FRX", V153FamilyReactionKey(snap));
-                V151Register(sample, v153FamilyEventDeltaStats, v153LoggedKeys, "FED", V153FamilyEventDeltaKey(snap));
                 V151Register(sample, v153EliteDnaStats, v153LoggedKeys, "ELITE", V153EliteDnaKey(snap));
                 if (sample.Targets.Count > 0) v151PendingSamples.Add(sample);
             }
-            V151ResolvePending(snap);
+            // The shared pending samples are resolved by V151UpdateSetupLab, which runs first on each bar (.57).
         }
         #endregion
     }

@@ -18,8 +18,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (v222RenderCache != null && v222LastPublishedRenderBar == CurrentBar)
                 return;
             V222RenderCache cache = new V222RenderCache();
-            cache.Version = ++v222RenderCacheVersion;
-            cache.PublishedBar = CurrentBar;
+            v222RenderCacheVersion++;
             cache.CurrentDay = currentDay;
             cache.CurrentWeek = currentWeek;
             cache.CurrentMonth = currentMonth;

@@ -22,8 +22,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         private sealed class V237DomFlowEvent
         {
             public DateTime Time;
-            public double Price;
-            public int Side;
             public double Buy;
             public double Sell;
         }
@@ -74,7 +72,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             if (side == 0 || delta == 0) return;
             DateTime now = NinjaTrader.Core.Globals.Now;
-            V237DomFlowEvent e = new V237DomFlowEvent { Time = now, Price = price, Side = side };
+            V237DomFlowEvent e = new V237DomFlowEvent { Time = now };
             double size = Math.Abs((double)delta);
             if ((side > 0) == (delta > 0)) e.Buy = size; else e.Sell = size;
             V237PushDomFlow(v53DomFlow250, e, now, 250.0, ref v53DomBuy250, ref v53DomSell250);
@@ -111,7 +109,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 buy -= old.Buy;
                 sell -= old.Sell;
             }
-            if (queue.Count == 0) { buy = 0.0; sell = 0.0; }
         }
 
         // V248: removes the stacked diagnostic panels (draw objects tagged as panel/diagnostic).

@@ -49,16 +49,14 @@ namespace NinjaTrader.NinjaScript.Indicators
         // Volume at price of a session or calendar period, restarted by Reset.
         private sealed class V261PeriodProfileEngine
         {
-            public string Name = "NONE";
             public DateTime Key = DateTime.MinValue;
-            public int StartBar = -1;
             public bool CoverageComplete;
             public readonly Dictionary<int, double> Nodes = new Dictionary<int, double>();
             public V261ProfileSummary Summary = new V261ProfileSummary();
 
             public void Reset(string name, DateTime key, int startBar, bool coverageComplete)
             {
-                Name = name; Key = key; StartBar = startBar; CoverageComplete = coverageComplete;
+                Key = key; CoverageComplete = coverageComplete;
                 Nodes.Clear(); Summary = new V261ProfileSummary();
             }
 

@@ -99,7 +99,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void V268Write500DayMaster()
         {
-            V268ResolveSegments();
             bool valid = V268ConfigurationValid();
             if (!v268SegmentsResolved) v268DataWarnings++;
             if (!valid) v268DataBlocks++;

@@ -25,7 +25,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private void V358RecordRawBigTradePrint(double price, int side, double volume, DateTime time)
         {
             if (price <= 0 || side == 0 || volume <= 0 || TickSize <= 0) return;
-            int tick = (int)Math.Round(price / TickSize);
+            int tick = PriceToTickIndex(price);
             V363ParentState p = v363LiveParent;
             bool sameParent = p != null && p.Side == side && p.Bar == CurrentBar
                 && (time - p.LastTime).TotalMilliseconds >= 0
@@ -147,7 +147,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 lock (v358BigTradeLock) v358HistoricalBigTradeTags.Add(v.Tag);
             }
             lock (v358BigTradeLock) v358DisplayedRawCountByBar[snap.BarIndex] = top.Count;
-            if (V358SmartBigTradeEnabled()) V358RenderSmartBigTradeForBar(snap);
+            V358RenderSmartBigTradeForBar(snap);
         }
         #endregion
 
@@ -178,7 +178,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void V363AddHistoricalPrint(int bar, int side, double price, double volume, DateTime time)
         {
-            int tick = (int)Math.Round(price / TickSize);
+            int tick = PriceToTickIndex(price);
             V363ParentState p = v363HistoricalParent;
             bool same = p != null && p.Side == side && p.Bar == bar
                 && (time - p.LastTime).TotalMilliseconds >= 0

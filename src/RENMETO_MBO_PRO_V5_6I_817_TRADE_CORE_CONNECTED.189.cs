@@ -61,7 +61,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             v355dDepthResetReason = string.IsNullOrEmpty(reason) ? "RESET" : reason;
             v355dDepthIntegrityStatus = "DEPTH_RESET_" + v355dDepthResetReason;
             v355dDepthWarmupStartUtc = DateTime.UtcNow;
-            v355dLastConnectionEventUtc = DateTime.UtcNow;
             v355dDepthEventsSinceReset = 0;
             v355dDepthBidEventsSinceReset = 0;
             v355dDepthAskEventsSinceReset = 0;
@@ -258,7 +257,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 System.Threading.Interlocked.Exchange(ref v395WinStartTicks, now);
                 if (start != 0 && count * TimeSpan.TicksPerSecond / Math.Max(TimeSpan.TicksPerSecond, now - start) >= Math.Max(1, V395StormEventsPerSec))
                 {
-                    if (!v395StormActive) System.Threading.Interlocked.Increment(ref v395StormEpisodes);
                     System.Threading.Interlocked.Exchange(ref v395StormSinceTicks, now);
                     v395StormActive = true;
                 }
@@ -290,12 +288,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             int key = (int)Math.Round(price / TickSize) * (side > 0 ? 1 : -1);
             lock (v399Sync)
             {
-                int[] rec;
-                if (!v399Pending.TryGetValue(key, out rec)) { rec = new int[] { side, 0, 0, CurrentBar }; v399Pending[key] = rec; }
-                rec[1] = (int)Math.Max(rec[1], refills);
-                rec[2] = (int)Math.Max(rec[2], volume);
                 if (!v399DrawnKeys.Add(key)) return;
-                if (v399DrawnKeys.Count > 5000) { v399DrawnKeys.Clear(); v399Pending.Clear(); }
+                if (v399DrawnKeys.Count > 5000) v399DrawnKeys.Clear();
             }
             string tag = "AK_V399_ICE_" + key.ToString();
             Brush b = side > 0 ? Brushes.Aqua : Brushes.Magenta;

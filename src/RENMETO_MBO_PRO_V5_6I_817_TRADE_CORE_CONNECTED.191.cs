@@ -197,7 +197,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private sealed class V324KnownSetup
         {
-            public string Id, Family, Label, SideMode, Tier, SlTp, Notes;
+            public string Id, Family, Label, SideMode, Tier, Notes;
             public int Sl, Tp;
             public Func<BarOfSnapshot, V238ResearchFeatureSnapshot, string, string, string, string, int> Eval;
         }
@@ -220,7 +220,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 new V324KnownSetup { Id = "VA_NYOPEN_L", Family = "VA_REJECTION_RETEST", Label = "VA-L", SideMode = "LONG_ONLY", Tier = "RESEARCH", Sl = 30, Tp = 60, Notes = "V329 VA NY_OPEN long", Eval = (a, f, c, se, ef, et) => s(V329VaNyOpenLong(a, f, c, se, ef, et), 1) },
                 new V324KnownSetup { Id = "POC_COMEX_S", Family = "POC_EDGE_REACTION", Label = "POC-S", SideMode = "SHORT_ONLY", Tier = "RESEARCH", Sl = 30, Tp = 60, Notes = "V329 POC COMEX pre-open short", Eval = (a, f, c, se, ef, et) => s(V329PocComexShort(a, f, c, se, ef, et), -1) }
             };
-            foreach (V324KnownSetup k in v324KnownSetups) k.SlTp = k.Sl + "/" + k.Tp;
             return v324KnownSetups;
         }
 
@@ -230,7 +229,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             try
             {
                 foreach (V324KnownSetup k in V324KnownSetups())
-                    v324RegistryWriter.WriteLine(string.Join(",", new[] { k.Id, k.Family, k.Label, k.SideMode, k.Tier, k.Tier == "COMMERCIAL" ? "ON" : "OFF", "NA", "NA", k.SlTp, "REGISTERED", k.Notes }.Select(V324Csv)));
+                    v324RegistryWriter.WriteLine(string.Join(",", new[] { k.Id, k.Family, k.Label, k.SideMode, k.Tier, k.Tier == "COMMERCIAL" ? "ON" : "OFF", "NA", "NA", k.Sl + "/" + k.Tp, "REGISTERED", k.Notes }.Select(V324Csv)));
                 v324RegistryWriter.Flush();
             }
             catch { }

@@ -111,7 +111,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                     v410D22CfgEmittedAny = true;
                     if (k.Live) v410D22CfgEmittedLive = true;
                     v410D22CfgEmittedHash = h;
-                    v410D22TruncAtCfgEmit = System.Threading.Interlocked.Read(ref v410TruncN);
                 }
             }
             sb.Append(",\"cfg\":");

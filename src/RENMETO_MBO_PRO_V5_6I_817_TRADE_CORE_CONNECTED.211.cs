@@ -126,14 +126,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             string ac = at >= 0 ? acState.Substring(0, at) : acState;
             bool up = ac.IndexOf("_UP", StringComparison.Ordinal) >= 0;
             bool down = ac.IndexOf("_DOWN", StringComparison.Ordinal) >= 0;
-            bool failed = ac.IndexOf("FAILED", StringComparison.Ordinal) >= 0 || ac.IndexOf("REJECT", StringComparison.Ordinal) >= 0;
             if (up || down)
             {
-                int dir = up ? 1 : -1;
-                if (ac.IndexOf("REJECT_UP", StringComparison.Ordinal) >= 0) dir = 1;
-                else if (ac.IndexOf("REJECT_DOWN", StringComparison.Ordinal) >= 0) dir = -1;
-                else if (failed) dir = -dir;
-                return dir;
+                int dir = up ? 1 : -1; // REJECT_UP / REJECT_DOWN name the side the rejection leaves (V202AcceptanceState)
+                return ac.IndexOf("FAILED", StringComparison.Ordinal) >= 0 ? -dir : dir;
             }
             bool reversal = seq.IndexOf("Reversal", StringComparison.Ordinal) >= 0 || seq.IndexOf("Fade", StringComparison.Ordinal) >= 0
                 || seq.IndexOf("Flip", StringComparison.Ordinal) >= 0 || seq.IndexOf("Rejection", StringComparison.Ordinal) >= 0;

@@ -104,7 +104,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             // The FlowBook values as resolved in DataLoaded (instrument preset or manual settings, ApplyUnifiedInputAliases).
             if (v400OrigDelta < 0) v400OrigDelta = DeltaNormalMin;
             if (v400OrigBig < 0) v400OrigBig = BigTradeMinVolume;
-            if (v400OrigBig2 < 0) v400OrigBig2 = BigTradeMinVolume;
             if (v400OrigV1 < 0)
             {
                 v400OrigV1 = v56ResolvedVol1; v400OrigV2 = v56ResolvedVol2; v400OrigV3 = v56ResolvedVol3;
@@ -143,7 +142,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             try
             {
                 V41VisibilityPass();
-                v400LastVisPass = DateTime.UtcNow;
             }
             catch (Exception ex) { V400Log("visibility", ex); }
             finally { Volatile.Write(ref v400VisRunning, 0); }
@@ -200,8 +198,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             return true;
         }
 
-        // Feed of the live pace window: one realtime trade (receive time, volume, aggressor side).
-        private void V410PaceLiveOnPrint(long recvUtcTicks, double volume, int side)
+        // Feed of the live pace window: one realtime trade (receive time, volume).
+        private void V410PaceLiveOnPrint(long recvUtcTicks, double volume)
         {
             if (volume <= 0) return;
             lock (v410PaceLiveLock)
@@ -212,14 +210,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (v410PlSec != long.MinValue)
                     {
                         int slot = (int)(((v410PlSec % 10) + 10) % 10);
-                        v410PlRSec[slot] = v410PlSec; v410PlRB[slot] = v410PlB; v410PlRS[slot] = v410PlS; v410PlRT[slot] = v410PlT;
+                        v410PlRSec[slot] = v410PlSec; v410PlRT[slot] = v410PlT;
                     }
-                    v410PlSec = sec; v410PlB = 0; v410PlS = 0; v410PlT = 0; v410PlP = 0;
+                    v410PlSec = sec; v410PlT = 0;
                 }
-                if (side > 0) v410PlB += volume; else if (side < 0) v410PlS += volume;
-                v410PlT += volume; v410PlP++;
-                if (side != 0) v410PlLastSide = side;
-                v410PlLastPrintTicks = recvUtcTicks;
+                v410PlT += volume;
                 double sum = v410PlT;
                 for (int i = 0; i < 10; i++)
                 {
@@ -228,7 +223,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
                 double med = Volatile.Read(ref v400PaceMedPerMin);
                 bool burst = (!double.IsNaN(med) && med > 0) ? V400D40PaceStep(v410PlBurstOn, sum, med) : false;
-                if (burst && !v410PlBurstOn) v410PlBurstSince = recvUtcTicks;
                 v410PlBurstOn = burst;
                 Volatile.Write(ref v410PaceSnap, new V410PaceLiveSnap { LastPrintTicks = recvUtcTicks, Vol10 = sum, Burst = burst });
             }

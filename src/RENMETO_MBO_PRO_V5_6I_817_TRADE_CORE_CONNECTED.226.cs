@@ -67,11 +67,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			DateTime utc = V410Utc(e.Time);
 			V410D22MdClock(e, utc, V410CloseMinute(utc));
 			if (e.MarketDataType == MarketDataType.Last && e.Volume > 0)
-			{
-				// Quote rule, else the side V410OnMarketData just resolved for this print.
-				int side = (e.Ask > 0 && e.Price >= e.Ask) ? 1 : ((e.Bid > 0 && e.Price <= e.Bid) ? -1 : v410LastSide);
-				V410PaceLiveOnPrint(DateTime.UtcNow.Ticks, e.Volume, side);
-			}
+				V410PaceLiveOnPrint(DateTime.UtcNow.Ticks, e.Volume);
 		}
 
 		private void V410OnConnectionExt(ConnectionStatusEventArgs e)

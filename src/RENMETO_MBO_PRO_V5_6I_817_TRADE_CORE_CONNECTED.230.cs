@@ -69,7 +69,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (ShowPreviousVWAP)
                 foreach (VwapBucket v in c.FinalizedVwaps.GroupBy(b => b.Kind).Select(g => g.Last()))
                 {
-                    V230Edge(keep, font, BuildVwapLabel(v.Kind, v.Vwap, false), v.Kind, v.StartBar, v.Vwap, CustomerProfileLineStyle, VWAPLineWidth, vwapLabels ? BuildVwapLabel(v.Kind, v.Vwap, false) : null);
+                    string label = BuildVwapLabel(v.Kind, v.Vwap, false);
+                    V230Edge(keep, font, label, v.Kind, v.StartBar, v.Vwap, CustomerProfileLineStyle, VWAPLineWidth, vwapLabels ? label : null);
                     finals.Add(at(v.Kind, "VWAP", v.StartBar, v.Vwap));
                 }
             if (ShowNakedVWAP)

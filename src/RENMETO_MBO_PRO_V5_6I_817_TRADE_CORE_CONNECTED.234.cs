@@ -34,7 +34,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if ((V238ChartEventsNearEdgeOnly && !nearEdge) || (code == "AF" && (bucket == "MID_AIR" || bucket == "NO_EDGE") && score < V313MAfMidAirMinScore)) return;
                 int last;
                 if (v238LastRenderedEventBar.TryGetValue(code + "|" + side, out last) && barIndex > last && barIndex - last < V238ChartEventCooldownBars) return;
-                all.Add(new V238ChartEvent { Side = side, Score = score, Value = raw, Code = code, AnchorPrice = anchor, ValueText = V90Label(code + (side > 0 ? "+" : "-"), score) });
+                all.Add(new V238ChartEvent { Side = side, Score = score, Code = code, AnchorPrice = anchor, ValueText = V90Label(code + (side > 0 ? "+" : "-"), score) });
             };
             add("REJ", ShowV239RejectionEvent, f.RejectionPrice);
             add("SWP", ShowV239SweepEvent, f.SweepPrice);
@@ -56,7 +56,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (all.Count == 0) return;
 
             double offset = V238ChartEventOffsetTicks * TickSize, row = V239EventTextRowTicks * TickSize;
-            string prefix = "AK_V239_EVENT_ROW_" + barIndex.ToString(CultureInfo.InvariantCulture) + "_";
+            string prefix = V400PfxEvents[0] + barIndex.ToString(CultureInfo.InvariantCulture) + "_";
             foreach (bool buy in new[] { true, false })
             {
                 List<V238ChartEvent> picks = V313MUseEventBalancePreset ? V313MSelectBalancedEvents(all, buy)

@@ -280,7 +280,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 long at = v6iMapD42NotedView == null ? 0L : now; // marks already there at the first look are not new
                 v6iMapD42NotedView = view;
-                v6iMapD42NotedPassTicks = now;
                 for (int i = Math.Max(0, view.Bt2.Length - V6D42ScanCap); i < view.Bt2.Length; i++)
                 {
                     V410Mark m = view.Bt2[i];

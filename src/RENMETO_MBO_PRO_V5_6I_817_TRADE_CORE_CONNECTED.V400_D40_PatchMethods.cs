@@ -585,7 +585,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (lots >= 0 && lots < deltaMin)
                         show = false;
                 }
-                if (show && o.G == 7 && o.Text != null && (tool.Tag.StartsWith(V400PfxEvents[0], StringComparison.Ordinal) || tool.Tag.StartsWith("RENMETO_MBO_IMPACT_", StringComparison.Ordinal)))
+                if (show && o.G == 7 && o.Text != null && (tool.Tag.StartsWith(V400PfxEvents[0], StringComparison.Ordinal) || tool.Tag.StartsWith(V400PfxEvents[6], StringComparison.Ordinal)))
                 {
                     int score = V400FirstInt(o.Text); // unified event row "CODE+ score" (V90Label), MBO impact "MC+84 PA" (.90)
                     if (score >= 0 && score < V400EventMinQuality)
