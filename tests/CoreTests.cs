@@ -56,7 +56,6 @@ namespace AKFlowBook.Tests
             Assert.Equal(new List<int> { 205 }, (List<int>)R.Get(n, "LvnTicks"));
         }
 
-        // VwapBucket: volume-weighted price and standard deviation, sigma bands, one path point per bar.
         // Candle volume-filter tiers (V370ResolveTier, for the cached marks and the chart's re-tier against the display
         // thresholds): a threshold <= 0 is a disabled tier ("Set 0 to disable this tier"), the highest threshold met wins,
         // and below the first active threshold there is no mark.
@@ -69,6 +68,7 @@ namespace AKFlowBook.Tests
             Assert.Equal(0, (int)R.CallStatic("", "V370ResolveTier", 999.0, new[] { 0, 0, 0, 0, 0 }));
         }
 
+        // VwapBucket: volume-weighted price and standard deviation, sigma bands, one path point per bar.
         [Fact]
         public void VwapBucket_VwapBandsAndPath()
         {

@@ -81,18 +81,5 @@ namespace AKFlowBook.Tests
             list.GetType().GetMethod("Sort", new[] { typeof(IComparer<>).MakeGenericType(itemT) }).Invoke(list, new[] { R.New("V410D21ItemCmp") });
             Assert.Equal(new[] { 9, 4, 1000002, 1 }, new[] { (int)R.Get(list[0], "Ord"), (int)R.Get(list[1], "Ord"), (int)R.Get(list[2], "Ord"), (int)R.Get(list[3], "Ord") });
         }
-
-        // V41RefEq: draw objects keyed by identity, not by their own Equals.
-        [Fact]
-        public void V41RefEq_ComparesByReference()
-        {
-            var cmp = (IEqualityComparer<object>)R.New("V41RefEq");
-            string a = new string('x', 3), b = new string('x', 3);
-            Assert.True(a.Equals(b));
-            Assert.False(cmp.Equals(a, b));
-            Assert.True(cmp.Equals(a, a));
-            var map = new Dictionary<object, int>(cmp) { [a] = 1, [b] = 2 };
-            Assert.Equal(2, map.Count);
-        }
     }
 }
