@@ -394,10 +394,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             private int ClassifyLiveTrade(double price)
             {
-                if (liveLastAsk > 0 && price >= liveLastAsk - TickSize * V410PaceQuietSecFrac)
+                if (liveLastAsk > 0 && price >= liveLastAsk - TickSize * 0.25)
                     return 1;
 
-                if (liveLastBid > 0 && price <= liveLastBid + TickSize * V410PaceQuietSecFrac)
+                if (liveLastBid > 0 && price <= liveLastBid + TickSize * 0.25)
                     return -1;
 
                 if (liveLastPrice > 0)
@@ -617,7 +617,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     return "UPPER_EXT";
                 if (pos <= extremeZone)
                     return "LOWER_EXT";
-                if (pos >= V252OfiThreshold)
+                if (pos >= 1.0 - 0.40)
                     return "UPPER";
                 if (pos <= 0.40)
                     return "LOWER";
