@@ -80,12 +80,20 @@ namespace NinjaTrader.NinjaScript.Indicators
             int week = System.Globalization.CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(day, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
             int count = 0;
             int start = Math.Max(0, snap.BarIndex - 5000);
+            DateTime prevDay = day.AddDays(-1);
+            for (int j = snap.BarIndex - 1; j >= start; j--)
+            {
+                BarOfSnapshot ps;
+                if (!snapshots.TryGetValue(j, out ps) || ps == null) continue;
+                DateTime pd = GetDayKey(ps.Time);
+                if (pd < day) { prevDay = pd; break; }
+            }
             for (int i = start; i < snap.BarIndex; i++)
             {
                 BarOfSnapshot s;
                 if (!snapshots.TryGetValue(i, out s) || s == null) continue;
                 bool ok = false;
-                if (scope == "D") ok = GetDayKey(s.Time) == day.AddDays(-1);
+                if (scope == "D") ok = GetDayKey(s.Time) == prevDay;
                 else if (scope == "W")
                 {
                     DateTime sd = GetDayKey(s.Time);
@@ -355,7 +363,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             string risk = V192NearbyEdgeRisk(snap);
             string outTag = "MAIN_EDGE";
             if (main.IndexOf("NO_EDGE", StringComparison.OrdinalIgnoreCase) >= 0) outTag = "MAGNET_OR_UNKNOWN_EDGE";
-            else if (risk.IndexOf("NEAR", StringComparison.OrdinalIgnoreCase) >= 0) outTag = "EDGE_CONFLICT";
+            else if (risk.IndexOf("MAGNET", StringComparison.OrdinalIgnoreCase) >= 0) outTag = "EDGE_CONFLICT";
             else if (mainDist <= 5.0) outTag = "MAIN_EDGE_CLOSE";
             return outTag + "|Main=" + main + ":" + V225F(Math.Round(mainDist, 1)) + "|" + nearest + "|Risk=" + risk;
         }
@@ -411,13 +419,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             string trap = V194TrapState(snap);
             string complete = V194AuctionCompletion(snap);
             double velocity = V191ApproachVelocityTicks(snap, 15);
-            if (edge.IndexOf("NO_EDGE", StringComparison.OrdinalIgnoreCase) >= 0 && V194LiquidityMap(snap).IndexOf("LIQ", StringComparison.OrdinalIgnoreCase) >= 0) return "LIQUIDITY_REACTION_STORY|" + session + "|" + V194LiquidityMap(snap);
+            if (edge.IndexOf("NO_EDGE", StringComparison.OrdinalIgnoreCase) >= 0 && V194LiquidityMap(snap) != "NA" && !V194LiquidityMap(snap).StartsWith("NO_POOL|NO_SWEEP", StringComparison.Ordinal)) return "LIQUIDITY_REACTION_STORY|" + session + "|" + V194LiquidityMap(snap);
             if (effort.IndexOf("FAIL", StringComparison.OrdinalIgnoreCase) >= 0) return "EFFORT_RESULT_FAILURE_STORY|" + approach + "|" + effort;
             if (reaction.IndexOf("REJECT", StringComparison.OrdinalIgnoreCase) >= 0 || reaction.IndexOf("RT", StringComparison.OrdinalIgnoreCase) >= 0) return "REJECTION_RETEST_STORY|" + edge + "|" + approach + "|" + session;
             if (complete.IndexOf("COMPLETE", StringComparison.OrdinalIgnoreCase) >= 0) return "AUCTION_COMPLETION_STORY|" + complete + "|" + day;
-            if (trap.IndexOf("TRAP", StringComparison.OrdinalIgnoreCase) >= 0) return "TRAP_CANDIDATE_STORY|" + trap + "|" + reaction;
+            if (trap.IndexOf("TRAP", StringComparison.OrdinalIgnoreCase) >= 0 && trap != "NO_TRAP") return "TRAP_CANDIDATE_STORY|" + trap + "|" + reaction;
             if (Math.Abs(velocity) >= 2.0 && (marketState.IndexOf("TREND", StringComparison.OrdinalIgnoreCase) >= 0 || day.IndexOf("TREND", StringComparison.OrdinalIgnoreCase) >= 0)) return "TREND_CONTINUATION_STORY|" + marketState + "|Vel=" + V225F(Math.Round(velocity, 2));
-            if (V194RotationState(snap).IndexOf("ROTATION", StringComparison.OrdinalIgnoreCase) >= 0) return "ROTATION_EDGE_STORY|" + V194RotationState(snap) + "|" + edge;
+            if (V194RotationState(snap).StartsWith("ROT_HIGH", StringComparison.Ordinal) || V194RotationState(snap).StartsWith("ROT_LOW", StringComparison.Ordinal)) return "ROTATION_EDGE_STORY|" + V194RotationState(snap) + "|" + edge;
             return "CONTEXT_REACTION_STORY|" + edge + "|" + marketState + "|" + session;
         }
 
