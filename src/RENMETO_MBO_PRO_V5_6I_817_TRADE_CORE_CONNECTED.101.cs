@@ -126,7 +126,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     + ",SINCE_RT_S=" + V410LifeInt(lSinceRtS)
                     + ",RUN=" + V410LifeShortRun(lTrun));
             }
-            if (lRtNs > 0 && lCtx.SourceUtcNs >= lRtNs && lLagMs >= 0 && lLagMs <= V410LifeCatchupMaxLagMs)
+            if (v410LifePhase < 5 && lRtNs > 0 && lCtx.SourceUtcNs >= lRtNs && lLagMs >= 0 && lLagMs <= V410LifeCatchupMaxLagMs)
             {
                 v410LifePhase = 5;
                 int lCatch = v410LifeLastHistBar >= 0 ? Math.Max(0, lCtx.BarIndex - v410LifeLastHistBar - 1) : -1;
