@@ -301,7 +301,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             double best = double.MaxValue;
             foreach (V257LiquidityPool p in v257LiquidityPools)
             {
-                if (p == null || !p.Active) continue;
+                if (p == null || !p.Active || snap.BarIndex <= p.CreatedBar) continue;
                 double dist = (snap.Close - p.Price) / TickSize;
                 p.MaxDistanceTicks = Math.Max(p.MaxDistanceTicks, Math.Abs(dist));
                 if (p.MaxDistanceTicks >= 8.0) p.Armed = true;
@@ -386,7 +386,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 a.MaxDistanceTicks = Math.Max(a.MaxDistanceTicks, Math.Abs(dist));
                 if (a.MaxDistanceTicks >= 8.0) a.Armed = true;
                 string before = a.State;
-                if (snap.Low <= a.Vwap && snap.High >= a.Vwap)
+                if (snap.BarIndex > a.DetectionBar && snap.Low <= a.Vwap && snap.High >= a.Vwap)
                 {
                     a.Touches++;
                     if (a.FirstTouchBar < 0) a.FirstTouchBar = snap.BarIndex;
