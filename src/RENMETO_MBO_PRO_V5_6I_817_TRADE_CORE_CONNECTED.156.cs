@@ -38,7 +38,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     foreach (KeyValuePair<int, double> kv in Slices[0])
                     {
-                        double left = Nodes[kv.Key] - kv.Value;
+                        double cur; if (!Nodes.TryGetValue(kv.Key, out cur)) continue;
+                        double left = cur - kv.Value;
                         if (left <= 1e-9) Nodes.Remove(kv.Key); else Nodes[kv.Key] = left;
                     }
                     Slices.RemoveAt(0);

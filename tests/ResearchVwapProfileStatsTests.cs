@@ -73,6 +73,13 @@ namespace AKFlowBook.Tests
             Assert.False(nodes.ContainsKey(10));
             Assert.Equal(2.0, nodes[11], 12);
             Assert.Equal(4.0, nodes[12], 12);
+            // Zero-volume slices at one tick: the first eviction removes the node, the second must not throw.
+            R.Call(roll, "Add", new Dictionary<int, double> { { 20, 0.0 } });
+            R.Call(roll, "Add", new Dictionary<int, double> { { 20, 0.0 } });
+            R.Call(roll, "Add", new Dictionary<int, double> { { 21, 1.0 } });
+            R.Call(roll, "Add", new Dictionary<int, double> { { 21, 1.0 } });
+            Assert.False(nodes.ContainsKey(20));
+            Assert.Equal(2.0, nodes[21], 12);
 
             object period = R.New("V261PeriodProfileEngine");
             R.Call(period, "Add", new Dictionary<int, double> { { 1, 3.0 } });
