@@ -80,7 +80,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private double V264GrossRFromStatus(string status)
         {
             string s = (status ?? "").ToUpperInvariant();
-            if (s == "TP") return V354ChallengeMinForce / 30.0;
+            if (s == "TP") return 60.0 / 30.0;
             if (s.StartsWith("SL")) return -1.0;
             return 0.0;
         }
