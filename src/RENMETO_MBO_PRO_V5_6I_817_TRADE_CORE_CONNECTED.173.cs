@@ -88,11 +88,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             DateTime day = v281LastResearchTradingDay;
             if (day == DateTime.MinValue || day == v285LastCheckpointTradingDay) return;
             bool first = v285LastCheckpointTradingDay == DateTime.MinValue;
-            v285LastCheckpointTradingDay = day;
-            if (first) return;
+            if (first) { v285LastCheckpointTradingDay = day; return; }
             v285CheckpointTradingDayCount++;
             if (v285CheckpointTradingDayCount % Math.Max(1, V286CheckpointEveryTradingDays) == 0)
                 V286WriteCheckpoint("PERIODIC_" + v285CheckpointTradingDayCount.ToString(CultureInfo.InvariantCulture) + "_TRADING_DAYS", false);
+            v285LastCheckpointTradingDay = day;
         }
 
         // Flushes the research writers and writes a resumable state marker beside them.
@@ -102,6 +102,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             try
             {
                 bool flushed = V227FlushAllWriters();
+                DateTime resumeDay = final ? v281LastResearchTradingDay : v285LastCheckpointTradingDay;
                 v285CheckpointSequence++;
                 v285CheckpointPath = Path.Combine(v225ResearchDirectory, "AK_GC_V286_CHECKPOINT_" + v225ResearchRunId + ".txt");
                 using (StreamWriter w = new StreamWriter(v285CheckpointPath, false))
@@ -114,7 +115,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     w.WriteLine("ResearchPass=" + V286ResearchPassName());
                     w.WriteLine("LastResearchBar=" + v225LastResearchBar.ToString(CultureInfo.InvariantCulture));
                     w.WriteLine("LastResearchTradingDay=" + (v281LastResearchTradingDay == DateTime.MinValue ? "NONE" : v281LastResearchTradingDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
-                    w.WriteLine("ResumeWriteAfterTradingDay=" + (v281LastResearchTradingDay == DateTime.MinValue ? "NONE" : v281LastResearchTradingDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+                    w.WriteLine("ResumeWriteAfterTradingDay=" + (resumeDay == DateTime.MinValue ? "NONE" : resumeDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
                     w.WriteLine("CheckpointTradingDays=" + v285CheckpointTradingDayCount.ToString(CultureInfo.InvariantCulture));
                     w.WriteLine("DiscoveryKeys=" + v255DiscoveryStats.Count.ToString(CultureInfo.InvariantCulture));
                     w.WriteLine("M2SSourceBars=" + v286M2SSourceBars.ToString(CultureInfo.InvariantCulture));
