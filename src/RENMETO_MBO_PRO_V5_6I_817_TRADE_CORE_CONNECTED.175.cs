@@ -21,7 +21,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (v286LiveForwardStarted || v286LiveForwardClosed) return;
             try
             {
-                string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
+                string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 string dir = NinjaTrader.Core.Globals.UserDataDir;
                 v286LiveRunId = "LF_" + stamp + "_" + (Instrument == null ? "NA" : Instrument.FullName.Replace(' ', '_'));
                 v286LiveBarPath = Path.Combine(dir, "RENMETO_GC_LIVE_FORWARD_BARS_" + stamp + ".csv");
