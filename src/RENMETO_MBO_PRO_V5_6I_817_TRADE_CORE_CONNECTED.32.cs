@@ -71,7 +71,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                           (f.AggressionFailureSide==side&&f.AggressionFailureScore>=V354ChallengeMinForce);
             if(!touchOrSweep||!response||!V348EVisualProbeBodyOrImpulse(snap,f,side)){side=0;return false;}
             if(!V345NoOppositePressure(f,side)){side=0;return false;}
-            if(!V347CausalMaturityOk(snap,side,22.0,V410BtMinLots,"V353_EXACT_EDGE_REVERSAL","NEXT_OPEN")){side=0;return false;}
+            if(!V347CausalMaturityOk(snap,side,22.0,20.0,"V353_EXACT_EDGE_REVERSAL","NEXT_OPEN")){side=0;return false;}
             return true;
         }
 
