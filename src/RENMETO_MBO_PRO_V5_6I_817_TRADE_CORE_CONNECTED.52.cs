@@ -261,7 +261,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			for (int i = 0; i < candidates.Count; i++)
 			{
 				V1PBigTradeCandidate c = candidates[i];
-				if (c == null) continue;
+				if (c == null || c.Volume < threshold) continue;
 				if (best == null || c.Score > best.Score ||
 				    (Math.Abs(c.Score - best.Score) < 0.01 && c.Volume > best.Volume))
 					best = c;
