@@ -90,8 +90,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (unifiedContext == null) return 0;
             if (unifiedContext.SweepSide != 0) return unifiedContext.SweepSide;
             if (unifiedContext.V80SweepSide != 0) return unifiedContext.V80SweepSide;
-            if (unifiedContext.V94SweepType != null && unifiedContext.V94SweepType.Contains("HIGH")) return -1;
-            if (unifiedContext.V94SweepType != null && unifiedContext.V94SweepType.Contains("LOW")) return 1;
+            if (unifiedContext.V94SweepType != null && unifiedContext.V94SweepType.Contains("HIGH")) return 1;
+            if (unifiedContext.V94SweepType != null && unifiedContext.V94SweepType.Contains("LOW")) return -1;
             return 0;
         }
         private bool V137HasAggressionFailure()
