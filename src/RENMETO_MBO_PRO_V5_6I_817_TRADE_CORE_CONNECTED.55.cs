@@ -362,7 +362,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			string good = V154GoodSetupName(snap).ToUpperInvariant();
 
 			if (name.IndexOf("HUNTER_") == 0 && name.IndexOf("RESEARCH_ONLY") < 0)
-				s += V410BtMinLots;
+				s += 20.0;
 
 			if (reaction.IndexOf("REJECT_DIRTY_RETEST") >= 0)
 				s += 34.0;
@@ -371,7 +371,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				s += 18.0;
 
 			if (reaction.IndexOf("REJECT_FLOW_DELTA") >= 0)
-				s += V410BtMinLots;
+				s += 20.0;
 
 			if (ev.IndexOf("ABS_ELITE") >= 0)
 				s += 26.0;
