@@ -62,7 +62,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             string l = (label ?? "").ToUpperInvariant();
 
-            if ((l.StartsWith("A") || l.Contains("MEGA") || l.Contains("EDGE A")) && V130HideLowQualityA)
+            if (!l.StartsWith("ABS") && (l.StartsWith("A") || l.Contains("MEGA") || l.Contains("EDGE A")) && V130HideLowQualityA)
                 return unifiedContext.V128BigTradeQuality >= V130AQualityDisplayMin;
 
             if (l.StartsWith("ABS") && V130HideLowQualityAbs)
@@ -221,7 +221,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             string l = (label ?? "").ToUpperInvariant();
 
-            if (l.StartsWith("A") || l.Contains("MEGA"))
+            if (!l.StartsWith("ABS") && (l.StartsWith("A") || l.Contains("MEGA")))
                 return unifiedContext.V128BigTradeQuality >= V128BigTradeQualityMin;
             if (l.StartsWith("ABS"))
                 return unifiedContext.V128AbsQuality >= V128AbsQualityMin;
