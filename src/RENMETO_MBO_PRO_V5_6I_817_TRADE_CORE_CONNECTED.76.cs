@@ -130,9 +130,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             double advTicks=c.Side>0 ? (c.EntryPrice-snap.Low)/TickSize : (snap.High-c.EntryPrice)/TickSize;
             c.MfeTicks=Math.Max(c.MfeTicks,Math.Max(0.0,favTicks));
             c.MaeTicks=Math.Max(c.MaeTicks,Math.Max(0.0,advTicks));
-            if(c.First20Bar<0 && favTicks>=V410BtMinLots) c.First20Bar=snap.BarIndex;
-            if(c.First40Bar<0 && favTicks>=V354LowImpact) c.First40Bar=snap.BarIndex;
-            if(c.First60Bar<0 && favTicks>=V354ChallengeMinForce) c.First60Bar=snap.BarIndex;
+            if(c.First20Bar<0 && favTicks>=20.0) c.First20Bar=snap.BarIndex;
+            if(c.First40Bar<0 && favTicks>=40.0) c.First40Bar=snap.BarIndex;
+            if(c.First60Bar<0 && favTicks>=60.0) c.First60Bar=snap.BarIndex;
             if(c.First80Bar<0 && favTicks>=80.0) c.First80Bar=snap.BarIndex;
             if(c.First120Bar<0 && favTicks>=120.0) c.First120Bar=snap.BarIndex;
             if(c.P25T50=="OPEN")
