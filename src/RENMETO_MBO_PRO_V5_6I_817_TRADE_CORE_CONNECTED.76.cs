@@ -260,6 +260,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             {                akQuoteImpactByBar.Clear();
                 akqBidDepthByKey.Clear();
                 akqAskDepthByKey.Clear();
+                akqBidKeyByPosition.Clear();
+                akqAskKeyByPosition.Clear();
                 akqProxyOfiRolling.Clear();
                 akqTrueOfiRolling.Clear();
                 akqProxyOfiRollingSum=akqProxyOfiRollingSq=0.0;

@@ -55,6 +55,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                 int key = PriceToKey(e.Price);
                 Dictionary<int, long> book = e.MarketDataType == MarketDataType.Bid ? akqBidDepthByKey : akqAskDepthByKey;
+                int staleKey = AKQTrackDepthPosition(e.MarketDataType == MarketDataType.Bid ? akqBidKeyByPosition : akqAskKeyByPosition, e, key);
+                if (staleKey != int.MinValue && staleKey != key)
+                    book.Remove(staleKey);
                 long oldSize = 0;
                 book.TryGetValue(key, out oldSize);
 
@@ -179,6 +182,31 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 V237RecordModuleError("AK_QUOTE_EVENT_OFI", ex);
             }
+        }
+        private readonly List<int> akqBidKeyByPosition = new List<int>();
+        private readonly List<int> akqAskKeyByPosition = new List<int>();
+        private int AKQTrackDepthPosition(List<int> levels, MarketDepthEventArgs e, int key)
+        {
+            int pos = e.Position;
+            int stale = int.MinValue;
+            if (pos < 0)
+                return stale;
+            if (e.Operation == Operation.Add)
+            {
+                if (pos <= levels.Count) levels.Insert(pos, key);
+            }
+            else if (e.Operation == Operation.Remove)
+            {
+                if (pos < levels.Count) levels.RemoveAt(pos);
+            }
+            else if (pos < levels.Count)
+            {
+                if (levels[pos] != key) stale = levels[pos];
+                levels[pos] = key;
+            }
+            else if (pos == levels.Count)
+                levels.Add(key);
+            return stale;
         }
         private void AKQEnsureLiveFrame(int bar)
         {
