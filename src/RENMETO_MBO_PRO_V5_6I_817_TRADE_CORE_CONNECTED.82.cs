@@ -116,8 +116,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                     else if (akvNextBestBidPrice < prevBidPrice) ofi -= prevBidVol;
                     else ofi += (akvNextBestBidVolume - prevBidVol);
 
-                    if (akvNextBestAskPrice < prevAskPrice) ofi += akvNextBestAskVolume;
-                    else if (akvNextBestAskPrice > prevAskPrice) ofi -= prevAskVol;
+                    if (akvNextBestAskPrice < prevAskPrice) ofi -= akvNextBestAskVolume;
+                    else if (akvNextBestAskPrice > prevAskPrice) ofi += prevAskVol;
                     else ofi -= (akvNextBestAskVolume - prevAskVol);
                 }
                 akvNextLastOfiRaw = ofi;
