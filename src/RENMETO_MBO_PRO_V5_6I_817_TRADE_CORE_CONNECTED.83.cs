@@ -197,8 +197,11 @@ namespace NinjaTrader.NinjaScript.Indicators
 				if (!EnableResearchMode) return;
 				EnsureAKVNextResearchLog();
 				if (akvNextWriter == null || c == null) return;
-				AKVNextBridgeBigTradeIntoCandidate(c);
-				AKVNextBridgeDepthIntoCandidate(c);
+				if (rowType != "OUTCOME")
+				{
+					AKVNextBridgeBigTradeIntoCandidate(c);
+					AKVNextBridgeDepthIntoCandidate(c);
+				}
 				AKOFAttachResearchFields(c);
 				List<string> row = new List<string>();
 				row.Add(rowType);
