@@ -255,7 +255,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         private double V304ParseDouble(string s)
         {
             double x = double.NaN;
-            double.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out x);
+            if (!double.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out x))
+                x = double.NaN;
             return x;
         }
 
