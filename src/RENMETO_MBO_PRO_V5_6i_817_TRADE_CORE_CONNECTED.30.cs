@@ -419,8 +419,13 @@ namespace NinjaTrader.NinjaScript.Indicators
                 "OPENING_DRIVE_PULLBACK","LVN_ACCEPTANCE_CONTINUATION","STACKED_IMBALANCE_HOLD",
                 "NY_FAILED_AUCTION_SHORT"
             };
-            for(int i=0;i<canonical.Length;i++) if(s==canonical[i]||s.Contains(canonical[i])) return canonical[i];
-            return "NONE";
+            string best="NONE";
+            for(int i=0;i<canonical.Length;i++)
+            {
+                if(s==canonical[i]) return canonical[i];
+                if(s.Contains(canonical[i])&&(best=="NONE"||canonical[i].Length>best.Length)) best=canonical[i];
+            }
+            return best;
         }
         #endregion
     }
