@@ -270,7 +270,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 string dir = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, "AK_GC_BIGTRADE_AUDIT");
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
+                string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 v364BigTradeAuditPath = Path.Combine(dir, "AK_GC_V364_BIGTRADE_PARITY_" + stamp + ".csv");
                 v364BigTradeAuditWriter = new StreamWriter(v364BigTradeAuditPath, false);
                 v364BigTradeAuditWriter.WriteLine("Kind,Mode,Bar,Time,Price,Volume,Side,Source");

@@ -96,7 +96,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             try
             {
-                v357bRunStamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                v357bRunStamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 string dir = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, "AK_GC_V357B_DISCOVERY");
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 v357bCandidateWriter = new StreamWriter(Path.Combine(dir, "AK_GC_V357B_CANDIDATES_" + v357bRunStamp + ".csv"), false);

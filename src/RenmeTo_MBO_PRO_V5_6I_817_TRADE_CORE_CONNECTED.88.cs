@@ -107,7 +107,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 return;
             try
             {
-                string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 string path = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, "AK_GC_V356G_DETERMINISM_" + stamp + ".csv");
                 v356gDeterminismWriter = new StreamWriter(path, false, System.Text.Encoding.UTF8, V30LifeShrinkAbove);
                 v356gDeterminismWriter.WriteLine("RawTime,CanonicalET,CanonicalUTC,CanonicalSession,TradingDay,BarIndex,Open,High,Low,Close,BarDelta,DeltaSource,DeltaReliable,VapCoveragePct,EdgeTag,EdgeFamily,EdgePrice,EdgeDistanceTicks,SetupFamily,SetupCode,SetupSide,SetupScore,DominantEventSide,DominantEventScore,MidasId,MidasStableKey,MidasSource,MidasSide,MidasVwap,MidasDistanceTicks,MidasState,MidasFirstTouch,MidasClusterCount,MFTPeekSide,MFTPeekReason,MFTActualSide,MFTCompactAllowed,MCSRaw,MCSCompactAllowed,SERRaw,SERRawSide,SERSkippedByPriorLane,PendingWinner,PendingWinnerSide,PendingWinnerPriority,MboState,MboQuality,MboHealthy,MboEligible,MboAgeMs,MboParity,MboParitySampleN,MboEventStack,SnapshotHash");
@@ -264,7 +264,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             try
             {
-                string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 if (V281MboWriteShadowSummary)
                 {
                     v281MboSummaryPath = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, "RENMETO_GC_MBO_LIVE_" + stamp + ".csv");
