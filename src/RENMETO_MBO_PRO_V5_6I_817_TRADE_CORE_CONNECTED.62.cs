@@ -278,7 +278,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             // ICT_FBZONE_AK_V48_QUALITY_RENDER_KILL_FIX_FINAL
             // Hard QA gate: a visible event must pass both legacy V123 visibility
-            // and V128 renderer quality when Step 6 quality engine is enabled.
+            // and V128 renderer quality when the V128 quality engine is enabled.
             if (!V129QualityQaFix || !V129DoNotFilterTopRendererByQuality)
             {
                 if (!V128QualityAllowsRender(l))
