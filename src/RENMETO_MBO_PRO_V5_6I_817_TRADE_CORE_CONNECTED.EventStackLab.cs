@@ -186,7 +186,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 V151Register(sample, v153EliteDnaStats, v153LoggedKeys, "ELITE", V153EliteDnaKey(snap));
                 if (sample.Targets.Count > 0) v151PendingSamples.Add(sample);
             }
-            // The shared pending samples are resolved by V151UpdateSetupLab, which runs first on each bar (.57).
+            // The shared pending samples are resolved by V151UpdateSetupLab, which runs first on each bar (MasterResearchLogRowWriter).
         }
         #endregion
     }

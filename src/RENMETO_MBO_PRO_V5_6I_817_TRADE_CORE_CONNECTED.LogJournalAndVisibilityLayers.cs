@@ -587,7 +587,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
                 if (show && o.G == 7 && o.Text != null && (tool.Tag.StartsWith(V400PfxEvents[0], StringComparison.Ordinal) || tool.Tag.StartsWith(V400PfxEvents[6], StringComparison.Ordinal)))
                 {
-                    int score = V400FirstInt(o.Text); // unified event row "CODE+ score" (V90Label), MBO impact "MC+84 PA" (.90)
+                    int score = V400FirstInt(o.Text); // unified event row "CODE+ score" (V90Label), MBO impact "MC+84 PA" (MboPulseHeatmapSnapshots)
                     if (score >= 0 && score < V400EventMinQuality)
                         show = false;
                 }

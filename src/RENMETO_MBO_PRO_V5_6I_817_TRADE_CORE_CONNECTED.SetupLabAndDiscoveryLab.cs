@@ -314,7 +314,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 V151Register(sample, v152DiscoveryStats, v152LoggedKeys, "DISC", V152DiscoveryKey(snap));
                 if (sample.Targets.Count > 0) v151PendingSamples.Add(sample);
             }
-            // The shared pending samples are resolved by V151UpdateSetupLab, which runs first on each bar (.57).
+            // The shared pending samples are resolved by V151UpdateSetupLab, which runs first on each bar (MasterResearchLogRowWriter).
         }
         #endregion
     }
