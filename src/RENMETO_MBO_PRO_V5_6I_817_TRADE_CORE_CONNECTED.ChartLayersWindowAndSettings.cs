@@ -268,7 +268,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private long V41MinuteOfBar(NinjaTrader.Data.Bars bars, int idx)
         {
             System.DateTime u = V356GCanonicalUtc(bars.GetTime(idx));
-            return u == System.DateTime.MinValue ? -1L : (u.Ticks - 621355968000000000L) / 600000000L;
+            return u == System.DateTime.MinValue ? -1L : (u.Ticks - V412H2UnixEpochTicks) / System.TimeSpan.TicksPerMinute;
         }
 
         private int V41IndexOfMinute(NinjaTrader.Data.Bars bars, int cnt, long minute)
@@ -281,7 +281,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             try { tz = NinjaTrader.Core.Globals.GeneralOptions.TimeZoneInfo; } catch { tz = null; }
             if (tz == null) { tz = System.TimeZoneInfo.Local; }
             System.DateTime local = System.TimeZoneInfo.ConvertTimeFromUtc(
-                new System.DateTime(621355968000000000L + minute * 600000000L, System.DateTimeKind.Utc), tz);
+                new System.DateTime(V412H2UnixEpochTicks + minute * System.TimeSpan.TicksPerMinute, System.DateTimeKind.Utc), tz);
             int approx = bars.GetBar(local);
             for (int k = approx - 1; k <= approx + 1; k++)
             {

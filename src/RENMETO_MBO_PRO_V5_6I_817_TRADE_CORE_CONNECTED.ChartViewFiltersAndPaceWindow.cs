@@ -189,7 +189,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (s == null || s.LastPrintTicks <= 0) return false;
             long now = DateTime.UtcNow.Ticks;
             long idle = Math.Max(0L, now - s.LastPrintTicks);
-            quietS = idle >= 864000000000L ? 86400 : (int)(idle / TimeSpan.TicksPerSecond);
+            quietS = idle >= TimeSpan.TicksPerDay ? 86400 : (int)(idle / TimeSpan.TicksPerSecond);
             double med = Volatile.Read(ref v400PaceMedPerMin);
             vol10 = quietS >= 10 ? 0.0 : s.Vol10;
             ratio10 = (!double.IsNaN(med) && med > 0) ? vol10 / (med / 6d) : double.NaN;

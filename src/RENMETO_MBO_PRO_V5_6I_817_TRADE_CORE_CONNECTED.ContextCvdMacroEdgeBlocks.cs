@@ -61,7 +61,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 bool sessionPartial = (td == v410D20CvdFirstTd);
 
                 // ---- time-boxed UK session CVD (UK DST auto; anchors on NY-day-key) ----
-                DateTime closeUtc = new DateTime((minute - 1) * V410MboMinuteMs * 10000L + 621355968000000000L,
+                DateTime closeUtc = new DateTime((minute - 1) * V410MboMinuteMs * TimeSpan.TicksPerMillisecond + V412H2UnixEpochTicks,
                     DateTimeKind.Utc);
                 int ukDay = int.MinValue, ukMin = -1, ukWin = -1;
                 TimeZoneInfo uk = V410D20UkZone();
@@ -369,7 +369,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (v410D21UkTz == null)
                     v410D21UkTz = TimeZoneInfo.FindSystemTimeZoneById("GMT Standard Time");
                 long startMs = (minute - 1L) * V410MboMinuteMs;
-                DateTime startUtc = new DateTime(startMs * 10000L + 621355968000000000L, DateTimeKind.Utc);
+                DateTime startUtc = new DateTime(startMs * TimeSpan.TicksPerMillisecond + V412H2UnixEpochTicks, DateTimeKind.Utc);
                 DateTime uk = TimeZoneInfo.ConvertTimeFromUtc(startUtc, v410D21UkTz);
                 return uk.Hour * 60 + uk.Minute;
             }

@@ -130,7 +130,7 @@ private string V410StructJson(AKTradeCoreContextSnapshot x, long minute) {
         } else s.Append(",\"htf15\":null"); // nothing completed yet after warm-up/reset
 
         // ---- UK/ET session context + Initial Balance ----
-        DateTime utc = new DateTime(621355968000000000L + ((minute - 1) * V410MboMinuteMs) * 10000, DateTimeKind.Utc);
+        DateTime utc = new DateTime(V412H2UnixEpochTicks + ((minute - 1) * V410MboMinuteMs) * TimeSpan.TicksPerMillisecond, DateTimeKind.Utc);
         TimeZoneInfo uk = V410Tz(ref v410UkTz, "GMT Standard Time"), et = V410Tz(ref v410EtTz, "Eastern Standard Time");
         if (uk == null || et == null) {
             s.Append(",\"sess\":null,\"ib\":null,\"sess_touch\":null,\"tz_error\":\"")
@@ -284,7 +284,7 @@ private int V410EtMinuteOfBarStart(long sourceUtcNs) {
     if (sourceUtcNs <= 0) return -1;
     try {
         DateTime wall = TimeZoneInfo.ConvertTimeFromUtc(
-            new DateTime(621355968000000000L + (sourceUtcNs / 100) - V410MboMinuteMs * 10000, DateTimeKind.Utc), V356GEasternTimeZone());
+            new DateTime(V412H2UnixEpochTicks + (sourceUtcNs / 100) - V410MboMinuteMs * TimeSpan.TicksPerMillisecond, DateTimeKind.Utc), V356GEasternTimeZone());
         return wall.Hour * 60 + wall.Minute;
     } catch { return -1; }
 }

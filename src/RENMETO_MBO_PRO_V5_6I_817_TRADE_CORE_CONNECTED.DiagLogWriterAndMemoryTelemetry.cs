@@ -389,14 +389,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                     }
 
                     bool first = !state.Printed;
-                    if (!first && unchecked(now - state.LastPrintTicks) < 600000000L)
+                    if (!first && unchecked(now - state.LastPrintTicks) < V30DiagKeyIntervalTicks)
                     {
                         state.Suppressed++;
                         v30DiagSuppressedTotal++;
                         return false;
                     }
 
-                    if (v30DiagWindowStartTicks == 0 || unchecked(now - v30DiagWindowStartTicks) >= 600000000L)
+                    if (v30DiagWindowStartTicks == 0 || unchecked(now - v30DiagWindowStartTicks) >= TimeSpan.TicksPerMinute)
                     {
                         v30DiagWindowStartTicks = now;
                         v30DiagWindowLines = 0;

@@ -283,7 +283,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             long nowTicks = DateTime.UtcNow.Ticks;
             long lastTrim = Interlocked.Read(ref v53LastPassiveBookTrimTicks);
             bool hardCapHit = passiveBidBook.Count > 650 || passiveAskBook.Count > 650;
-            if (!hardCapHit && lastTrim > 0 && (nowTicks - lastTrim) / V410DomDupWindowTicks < 250) return;
+            if (!hardCapHit && lastTrim > 0 && (nowTicks - lastTrim) / TimeSpan.TicksPerMillisecond < 250) return;
             Interlocked.Exchange(ref v53LastPassiveBookTrimTicks, nowTicks);
             TrimPassiveBook(passiveBidBook);
             TrimPassiveBook(passiveAskBook);

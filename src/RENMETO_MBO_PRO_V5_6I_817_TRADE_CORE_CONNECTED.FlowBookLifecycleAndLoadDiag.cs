@@ -114,8 +114,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             long lLagMs = (lCtx.PublishUtcNs > 0 && lCtx.SourceUtcNs > 0)
                 ? (lCtx.PublishUtcNs - lCtx.SourceUtcNs) / 1000000L : -1;
             long lRt = Interlocked.Read(ref v410RtEntryUtcTicks);
-            long lRtNs = lRt > 0 ? (lRt - 621355968000000000L) * 100L : 0;
-            long lSinceRtS = lRt > 0 ? Math.Max(0L, (DateTime.UtcNow.Ticks - lRt) / V412H2PumpTicks) : -1;
+            long lRtNs = lRt > 0 ? (lRt - V412H2UnixEpochTicks) * 100L : 0;
+            long lSinceRtS = lRt > 0 ? Math.Max(0L, (DateTime.UtcNow.Ticks - lRt) / TimeSpan.TicksPerSecond) : -1;
             if (v410LifePhase < 4)
             {
                 v410LifePhase = 4;

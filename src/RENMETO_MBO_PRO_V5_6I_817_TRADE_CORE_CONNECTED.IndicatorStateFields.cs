@@ -1965,7 +1965,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         private V410PaceLiveSnap v410PaceSnap;
         private const int V410DomNearTicks = 5;
         private const long V410DomFillWindowTicks = 500000L;
-        private const long V410DomDupWindowTicks = 10000L;
         private const int V410DomSlotCount = 16;
         private const int V410DomShadowCap = 256;
         private const int V410DomShadowKeepTicks = 64;
@@ -2305,7 +2304,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         private const int V412H2PendMax = 50000;
         private const int V412H2PendPerPump = 20000;
         private const long V412H2DelayTicks = 100000000L;
-        private const long V412H2PumpTicks = 10000000L;
         private const long V412H2SweepTicks = 600000000L;
         private const long V412H2StoreTtlTicks = 216000000000L;
         private const long V412H2UnixEpochTicks = 621355968000000000L;

@@ -219,7 +219,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 Kind = "BT2", Minute = minute, Bar = CurrentBars != null && CurrentBars.Length > 0 ? CurrentBars[0] : CurrentBar,
                 Side = o.Side, P0 = o.P0, P1 = o.P1, Vol = o.Vol, Live = o.Live,
-                TMs = (o.FirstTicks - 621355968000000000L) / 10000L, A1 = o.Prints, A2 = o.Largest
+                TMs = (o.FirstTicks - V412H2UnixEpochTicks) / TimeSpan.TicksPerMillisecond, A1 = o.Prints, A2 = o.Largest
             });
         }
 
@@ -228,7 +228,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             CultureInfo c = CultureInfo.InvariantCulture;
             return "{\"s\":" + o.Side.ToString(c) + ",\"v\":" + V410N(o.Vol) + ",\"p0\":" + V410N(o.P0) + ",\"p1\":" + V410N(o.P1)
                 + ",\"n\":" + o.Prints.ToString(c) + ",\"max\":" + V410N(o.Largest)
-                + ",\"ms\":" + ((o.LastTicks - o.FirstTicks) / 10000L).ToString(c) + "}";
+                + ",\"ms\":" + ((o.LastTicks - o.FirstTicks) / TimeSpan.TicksPerMillisecond).ToString(c) + "}";
         }
 
         private bool V410D10Bt2Max(long minute, out double vol, out int side)

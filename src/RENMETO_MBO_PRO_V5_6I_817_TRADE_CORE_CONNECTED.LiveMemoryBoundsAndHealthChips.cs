@@ -365,7 +365,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             int n = 0;
             for (int ago = 2; ago <= 65 && ago + 1 <= currentBar && n < 60; ago++)
             {
-                long gapMin = (timeTicks(ago) - timeTicks(ago + 1)) / 600000000L - 1L;
+                long gapMin = (timeTicks(ago) - timeTicks(ago + 1)) / TimeSpan.TicksPerMinute - 1L;
                 if (gapMin < 0 || gapMin > 30) continue;
                 double v = vol(ago);
                 if (double.IsNaN(v) || v < 0) v = 0;
@@ -381,10 +381,10 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             if (volume <= 0) return;
             long now = DateTime.UtcNow.Ticks;
-            long sec = now / V412H2PumpTicks;
+            long sec = now / TimeSpan.TicksPerSecond;
             int slot = (int)(sec & 15L);
             long last = v400PaceLastRecvTicks;
-            if (v400PaceBurstOn && last > 0 && sec - last / V412H2PumpTicks >= 10) v400PaceBurstOn = false;
+            if (v400PaceBurstOn && last > 0 && sec - last / TimeSpan.TicksPerSecond >= 10) v400PaceBurstOn = false;
             if (Volatile.Read(ref v400PaceSec[slot]) != sec)
             {
                 v400PaceVol[slot] = 0d;
@@ -472,7 +472,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (v400ErrSeen < 0) v400ErrSeen = tot;
                     else if (tot != v400ErrSeen) { v400ErrSeen = tot; v400ErrChangedTicks = now; }
                     long since = v400ErrChangedTicks > 0 ? now - v400ErrChangedTicks : long.MaxValue;
-                    V400HAdd(ref n, "ERR " + sum.ToString(inv) + "/" + bridge.ToString(inv), since <= 600000000L ? 3 : since <= V30MemLogIntervalTicks ? 2 : 1);
+                    V400HAdd(ref n, "ERR " + sum.ToString(inv) + "/" + bridge.ToString(inv), since <= TimeSpan.TicksPerMinute ? 3 : since <= V30MemLogIntervalTicks ? 2 : 1);
                 }
                 string obs = V400ObsText(); V400HAdd(ref n, obs, obs.StartsWith("OBS STALE", StringComparison.Ordinal) || obs.StartsWith("BM DOWN", StringComparison.Ordinal) ? 3 : obs == "BM OK" ? 1 : 0);
                 if (feedStale) V400HAdd(ref n, "MKT IDLE", 0);
@@ -491,9 +491,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 else
                 {
                     long since = mboRecv <= 0 ? long.MaxValue : now - mboRecv;
-                    int idle = since >= 864000000000L ? 86400 : (int)Math.Max(0L, since / (long)V412H2PumpTicks);
+                    int idle = since >= TimeSpan.TicksPerDay ? 86400 : (int)Math.Max(0L, since / TimeSpan.TicksPerSecond);
                     double medv = Volatile.Read(ref v400PaceMedPerMin);
-                    long mboSec = now / (long)V412H2PumpTicks;
+                    long mboSec = now / TimeSpan.TicksPerSecond;
                     double v10 = idle >= 10 ? 0.0 : V400D40Sum10(v400PaceSec, v400PaceVol, mboSec);
                     V400D40PaceChip(idle >= 10 ? 3 : v400PaceBurstOn ? 2 : 1,
                         v10, (!double.IsNaN(medv) && medv > 0) ? v10 / (medv / 6d) : double.NaN,

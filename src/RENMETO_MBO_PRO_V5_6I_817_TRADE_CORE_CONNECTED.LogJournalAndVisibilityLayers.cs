@@ -206,7 +206,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private static long V400D40MarkDay(RENMETO_MBO_PRO_V5_6I_817_TRADE_CORE_CONNECTED.V410Mark m)
         {
             // minutes since the Unix epoch -> .NET day number
-            return (621355968000000000L + m.Minute * TimeSpan.TicksPerMinute) / TimeSpan.TicksPerDay;
+            return (V412H2UnixEpochTicks + m.Minute * TimeSpan.TicksPerMinute) / TimeSpan.TicksPerDay;
         }
 
         private void V400D40WriteMarks()

@@ -52,7 +52,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
             }
 
-            if (now >= v412H2NextSweep) { v412H2NextSweep = now + 600000000L; V412H2Sweep(now); }
+            if (now >= v412H2NextSweep) { v412H2NextSweep = now + V412H2SweepTicks; V412H2Sweep(now); }
 
             int ln = v291MboLifecycle.Count;
             System.Threading.Volatile.Write(ref v412H2LifeN, ln);
@@ -115,8 +115,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (pp != null && pp.Code == "TI" && string.Equals(pp.OrderId, id, System.StringComparison.Ordinal)) ety = pp.TimeUtc.Ticks;
             }
             if (ety <= 0) { System.Threading.Interlocked.Increment(ref v412H2TiNf); ety = now; }
-            long pmin = (ety - 621355968000000000L) / TimeSpan.TicksPerMinute;
-            int ssec = (int)(((ety - 621355968000000000L) / V412H2PumpTicks) % 60L);
+            long pmin = (ety - V412H2UnixEpochTicks) / TimeSpan.TicksPerMinute;
+            int ssec = (int)(((ety - V412H2UnixEpochTicks) / TimeSpan.TicksPerSecond) % 60L);
             System.Threading.Interlocked.Increment(ref v412H2Ti);
             lock (v412H2RingLock)
             {
@@ -274,7 +274,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             System.Array.Sort(v412H2SortKeys, v412H2SortIds, 0, m);
             int excess = System.Math.Min(m, n - 18000);
-            long retTk = System.Math.Max(10, V292LifecycleRetentionSeconds) * V412H2PumpTicks;
+            long retTk = System.Math.Max(10, V292LifecycleRetentionSeconds) * TimeSpan.TicksPerSecond;
             for (int i = 0; i < excess; i++)
             {
                 long tier = v412H2SortKeys[i] >> 60;

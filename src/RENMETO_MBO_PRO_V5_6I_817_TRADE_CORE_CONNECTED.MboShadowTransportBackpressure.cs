@@ -283,7 +283,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (depth > Math.Max(0, V298RecoveryQueueLimit) || lag > Math.Max(V410DROP_DIAG, V298MaximumSignalLagMilliseconds / 2)) { System.Threading.Interlocked.Exchange(ref v298RecoveryStableSinceTicks, 0L); return; }
             long stableTicks = System.Threading.Interlocked.Read(ref v298RecoveryStableSinceTicks);
             if (stableTicks == 0L) { System.Threading.Interlocked.CompareExchange(ref v298RecoveryStableSinceTicks, now.Ticks, 0L); return; }
-            long stableThreshold = (long)Math.Max(250, V298RecoveryStableMilliseconds) * V410DomDupWindowTicks;
+            long stableThreshold = (long)Math.Max(250, V298RecoveryStableMilliseconds) * TimeSpan.TicksPerMillisecond;
             if ((now.Ticks - stableTicks) < stableThreshold) return;
             if (System.Threading.Volatile.Read(ref v298MboResyncRequired) != 0)
             {
@@ -295,7 +295,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             // Leave DEGRADED only after an explicit rebuild completes its stability window.
             long resyncTicks = System.Threading.Interlocked.Read(ref v298LastResyncTicks);
-            if (System.Threading.Volatile.Read(ref v298MboResyncBusy) != 0 || (resyncTicks > 0L && (now.Ticks - resyncTicks) < V410DomDupWindowTicks * 3500L)) return;
+            if (System.Threading.Volatile.Read(ref v298MboResyncBusy) != 0 || (resyncTicks > 0L && (now.Ticks - resyncTicks) < TimeSpan.TicksPerMillisecond * 3500L)) return;
             System.Threading.Interlocked.Exchange(ref v298MboDegraded, 0);
             System.Threading.Interlocked.Exchange(ref v298RecoveryStableSinceTicks, 0L);
             v298BackpressureReason = "NORMAL";

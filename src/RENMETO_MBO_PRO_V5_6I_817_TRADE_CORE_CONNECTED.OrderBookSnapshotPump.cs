@@ -15,7 +15,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (State != State.Realtime) return;
             var now = DateTime.UtcNow.Ticks;
             var prev = Interlocked.Read(ref v214LastDepthSnapshotDispatchTicks);
-            if (prev > 0 && (now - prev) / V410DomDupWindowTicks < 250) return;
+            if (prev > 0 && (now - prev) / TimeSpan.TicksPerMillisecond < 250) return;
             if (Interlocked.Exchange(ref v214DepthSnapshotDispatchPending, 1) != 0) return;
             Interlocked.Exchange(ref v214LastDepthSnapshotDispatchTicks, now);
             try
@@ -33,7 +33,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             long now = DateTime.UtcNow.Ticks;
             long prev = Interlocked.Read(ref lastTicks);
-            if (prev > 0 && (now - prev) / V410DomDupWindowTicks < Math.Max(1, intervalMs)) return false;
+            if (prev > 0 && (now - prev) / TimeSpan.TicksPerMillisecond < Math.Max(1, intervalMs)) return false;
             Interlocked.Exchange(ref lastTicks, now);
             return true;
         }

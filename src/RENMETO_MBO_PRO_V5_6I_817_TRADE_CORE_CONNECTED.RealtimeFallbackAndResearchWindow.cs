@@ -59,7 +59,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             AKTradeCoreSharedBus.PublishRuntimeStatus(new AKTradeCoreRuntimeStatusSnapshot
             {
                 Version = version,
-                SourceUtcNs = (DateTime.UtcNow.Ticks - 621355968000000000L) * 100L,
+                SourceUtcNs = (DateTime.UtcNow.Ticks - V412H2UnixEpochTicks) * 100L,
                 BarIndex = barIndex,
                 ProducerRunId = v218TransportRunId,
                 TransportKey = v218TransportKey,

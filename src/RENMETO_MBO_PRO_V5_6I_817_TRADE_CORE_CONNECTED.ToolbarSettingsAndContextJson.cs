@@ -268,7 +268,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         }
                     }
                     total = ++ek.N;
-                    emit = (total <= 3) || (now - ek.LastLogTicks >= 600000000L);
+                    emit = (total <= 3) || (now - ek.LastLogTicks >= TimeSpan.TicksPerMinute);
                     if (emit)
                     {
                         suppressed = ek.Suppressed;
@@ -302,9 +302,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private static long V410CloseMinute(DateTime utc)
         {
-            long ticks = utc.Ticks - 621355968000000000L; // 1970-01-01Z
-            long floor = ticks / 600000000L;
-            return (ticks % 600000000L == 0 ? floor : floor + 1);
+            long ticks = utc.Ticks - V412H2UnixEpochTicks; // 1970-01-01Z
+            long floor = ticks / TimeSpan.TicksPerMinute;
+            return (ticks % TimeSpan.TicksPerMinute == 0 ? floor : floor + 1);
         }
 
         private static DateTime V410Utc(DateTime t)
@@ -358,7 +358,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         v410OfiNByMin[minute] = oldN + 1;
                         v410Ofi60.Enqueue(new KeyValuePair<long, double>(tu.Ticks, cs));
                         v410Ofi60Sum += cs;
-                        long trim = tu.Ticks - 600000000L;
+                        long trim = tu.Ticks - TimeSpan.TicksPerMinute;
                         while (v410Ofi60.Count > 0 && v410Ofi60.Peek().Key < trim) v410Ofi60Sum -= v410Ofi60.Dequeue().Value;
                     }
                     return;

@@ -36,13 +36,13 @@ namespace NinjaTrader.NinjaScript.Indicators
                 core.TransportContractVersion = "TRANSPORT_EPOCH_V1";
             }
             core.Version = snap.Version;
-            core.SourceUtcNs = (snap.CreatedUtc.Ticks - 621355968000000000L) * 100L;
+            core.SourceUtcNs = (snap.CreatedUtc.Ticks - V412H2UnixEpochTicks) * 100L;
             core.PublishUtcNs = core.SourceUtcNs;
             core.FullSnapshotUtcNs = core.SourceUtcNs;
             long _depthTicks = System.Threading.Interlocked.Read(ref v214LastDepthUtcTicks);
             long _tradeTicks = System.Threading.Interlocked.Read(ref v362LastMarketDataUtcTicks);
-            core.LastDepthUtcNs = _depthTicks > 0 ? (_depthTicks - 621355968000000000L) * 100L : core.SourceUtcNs;
-            core.LastTradeUtcNs = _tradeTicks > 0 ? (_tradeTicks - 621355968000000000L) * 100L : 0;
+            core.LastDepthUtcNs = _depthTicks > 0 ? (_depthTicks - V412H2UnixEpochTicks) * 100L : core.SourceUtcNs;
+            core.LastTradeUtcNs = _tradeTicks > 0 ? (_tradeTicks - V412H2UnixEpochTicks) * 100L : 0;
             core.PublishReason = "FULL_SNAPSHOT";
             core.ContractVersion = "V214";
             core.BookContractVersion = "BOOK_DEPTH_V2";

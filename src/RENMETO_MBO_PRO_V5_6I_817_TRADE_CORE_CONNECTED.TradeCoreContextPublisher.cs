@@ -24,8 +24,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 			}
 			x.IsHistorical = State != State.Realtime;
 			x.BarIndex = snap.BarIndex;
-			x.SourceUtcNs = (V356GCanonicalUtc(snap.Time).Ticks - 621355968000000000L) * 100L;   // bar close
-			x.PublishUtcNs = (DateTime.UtcNow.Ticks - 621355968000000000L) * 100L;
+			x.SourceUtcNs = (V356GCanonicalUtc(snap.Time).Ticks - V412H2UnixEpochTicks) * 100L;   // bar close
+			x.PublishUtcNs = (DateTime.UtcNow.Ticks - V412H2UnixEpochTicks) * 100L;
 			x.Open = snap.Open;
 			x.High = snap.High;
 			x.Low = snap.Low;
