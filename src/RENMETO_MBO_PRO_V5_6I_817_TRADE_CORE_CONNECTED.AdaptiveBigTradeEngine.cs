@@ -256,14 +256,14 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             List<double> vols = akvNextRollingPrintVolumes.ToList();
             vols.Sort();
-            int qIndex = Math.Max(0, Math.Min(vols.Count - 1, (int)Math.Floor(vols.Count * V410PartialShare)));
-            int pIndex = Math.Max(0, Math.Min(vols.Count - 1, (int)Math.Floor(vols.Count * V354TradeForceMultiplier)));
-            double q75 = vols[qIndex];
-            double p999 = vols[pIndex];
+            int qIndex = Math.Max(0, Math.Min(vols.Count - 1, (int)Math.Floor(vols.Count * 0.90)));
+            int pIndex = Math.Max(0, Math.Min(vols.Count - 1, (int)Math.Floor(vols.Count * 0.95)));
+            double q90 = vols[qIndex];
+            double p95 = vols[pIndex];
 
             // Prevent the adaptive layer from being less restrictive than manual panel.
             // Also cap the ceiling so a single dump cannot make the model go blind.
-            v221CachedBtThreshold = Math.Min(V354ChallengeMinForce, Math.Max(manual, Math.Min(p999, q75 * 1.35)));
+            v221CachedBtThreshold = Math.Min(V354ChallengeMinForce, Math.Max(manual, Math.Min(p95, q90 * 1.35)));
             v221LastBtThresholdTime = now;
             return v221CachedBtThreshold;
         }

@@ -443,7 +443,7 @@ private void V281PrepareRanges(int endBar) {
             row.Add(level.State ?? "LEVEL_NA");
             row.Add(V225B(level.Active));
             row.Add(detail ?? "NONE");
-            V225WriteRow(v252IauLevelWriter, row, V410MB_PRIODN, "V252_IAU_LEVEL");
+            V225WriteRow(v252IauLevelWriter, row, V410IauLevelColumnCount, "V252_IAU_LEVEL");
             v252IauLevelRows++;
             v252LevelEvents++;
         }

@@ -12,21 +12,21 @@ namespace NinjaTrader.NinjaScript.Indicators
         private int V311PortfolioPriority(string routeId, string routeFamily, string routeStage)
         {
             string key = (routeId ?? "NONE").ToUpperInvariant();
-            if (key.IndexOf("VWAP_NYOPEN", StringComparison.Ordinal) >= 0 && key.IndexOf("RESPONSE_BREAK_40_80", StringComparison.Ordinal) >= 0) return V410PruneMapCap;
+            if (key.IndexOf("VWAP_NYOPEN", StringComparison.Ordinal) >= 0 && key.IndexOf("RESPONSE_BREAK_40_80", StringComparison.Ordinal) >= 0) return 1000;
             if (key.IndexOf("VWAP_NYOPEN", StringComparison.Ordinal) >= 0 && key.IndexOf("FAILED_RESPONSE_40_80", StringComparison.Ordinal) >= 0) return 940;
             if (key.IndexOf("VWAP_NYOPEN", StringComparison.Ordinal) >= 0 && key.IndexOf("FAILED_RESPONSE_30_60", StringComparison.Ordinal) >= 0) return 930;
             if (key.IndexOf("VWAP_NYOPEN", StringComparison.Ordinal) >= 0 && key.IndexOf("FAILED_RESPONSE_30_90", StringComparison.Ordinal) >= 0) return 920;
-            if (key.IndexOf("VWAP_NYOPEN", StringComparison.Ordinal) >= 0 && key.IndexOf("SWEEP_RECLAIM_40_80", StringComparison.Ordinal) >= 0) return V259LateMinute;
+            if (key.IndexOf("VWAP_NYOPEN", StringComparison.Ordinal) >= 0 && key.IndexOf("SWEEP_RECLAIM_40_80", StringComparison.Ordinal) >= 0) return 900;
             if (key.IndexOf("NYLATE_HVN", StringComparison.Ordinal) >= 0 && key.IndexOf("RESPONSE_BREAK_40_80", StringComparison.Ordinal) >= 0) return 820;
             if (key.IndexOf("NYLATE_HVN", StringComparison.Ordinal) >= 0 && key.IndexOf("NEXT_OPEN_25_50", StringComparison.Ordinal) >= 0) return 800;
             if (key.IndexOf("NYLATE_HVN", StringComparison.Ordinal) >= 0 && key.IndexOf("NEXT_OPEN_30_60", StringComparison.Ordinal) >= 0) return 790;
             if (key.IndexOf("ASIA_HVN", StringComparison.Ordinal) >= 0 && key.IndexOf("FAILED_RESPONSE", StringComparison.Ordinal) >= 0) return 760;
-            if (key.IndexOf("DBC_MP8", StringComparison.Ordinal) >= 0) return V257AnchorMaxAgeBars;
+            if (key.IndexOf("DBC_MP8", StringComparison.Ordinal) >= 0) return 720;
             if (key.IndexOf("EXR_NYLATE", StringComparison.Ordinal) >= 0) return 700;
             if (key.IndexOf("TAPE_STRICT", StringComparison.Ordinal) >= 0) return 650;
             if (key.IndexOf("ABS_LONG", StringComparison.Ordinal) >= 0) return 250;
             if (key.IndexOf("ABS_SHORT", StringComparison.Ordinal) >= 0) return 240;
-            if (key.IndexOf("GAP_PROXY", StringComparison.Ordinal) >= 0) return V398_WARMUP_BARS;
+            if (key.IndexOf("GAP_PROXY", StringComparison.Ordinal) >= 0) return 200;
             return 100;
         }
 

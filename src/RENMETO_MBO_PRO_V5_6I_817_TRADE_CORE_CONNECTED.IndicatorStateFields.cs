@@ -74,7 +74,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         private const double V354StructureConfirm = 64.0;
         private const double V354ProxyMinConfidence = 55.0;
         private const double V354NativeForceMultiplier = 1.0;
-        private const double V354TradeForceMultiplier = 0.95;
         private const double V354ProxyForceMultiplier = 0.85;
         private const int V354MinChallengeSpanBars = 1;
         private const int V354MaxSequenceAgeBars = 32;
@@ -309,7 +308,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         private const int V257ExternalPivotStrength = 7;
         private const int V257EqualPoolToleranceTicks = 2;
         private const int V257ZoneMaxAgeBars = 520;
-        private const int V257AnchorMaxAgeBars = 720;
         private const int V257TouchToleranceTicks = 2;
         private const int V257ArmDistanceTicks = 12;
         private int v257StructureBias;
@@ -2009,7 +2007,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private const int V410MB_PRIO0ANY = 19;
         private const int V410MB_PRIO0OWN = 20;
         private const int V410MB_PRIO0OWNDEC = 21;
-        private const int V410MB_PRIODN = 22;
+        private const int V410IauLevelColumnCount = 22;
         private const int V410MB_PRIOUP = 23;
         private const int V410MB_SIZEUP = 24;
         private const int V410MB_DELNEW = 25;
@@ -2018,7 +2016,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private const int V410MB_NEWDELID = 28;
         private const int V410MB_LASTT = 29;
         private const int V410MB_GAP = 30;
-        private const int V410MB_RST = 31;
+        private const int V410ControlSampleHashMultiplier = 31;
         private const int V410MB_HOLE = 32;
         private const int V410MB_TAIL = 33;
         private const int V410MB_PUBP = 34;
@@ -2046,7 +2044,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private const bool V410RollStatusOn = true;
         private const long V410RollStatusQuietNs = 5000000000L;
         private const long V410RollStatusSettleSec = 180L;
-        private const long V410RollStatusLostNs = 1000000000L;
+        private const long V410NanosecondsPerSecond = 1000000000L;
         private const long V410RollStatusDeliveredNs = 5000000000L;
         private const int V410RollStatusMaxRetries = 2;
         private const string V410RollStatusCode = "FLOWBOOK_ROLL_PENDING";

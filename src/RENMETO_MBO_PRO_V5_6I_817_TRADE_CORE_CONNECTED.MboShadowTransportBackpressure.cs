@@ -376,7 +376,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         try
                         {
                             long ns = Math.Max(0L, Math.Min(999999999L, jopNs));
-                            e.Sequence = checked(ssboe * V410RollStatusLostNs + ns);
+                            e.Sequence = checked(ssboe * V410NanosecondsPerSecond + ns);
                             e.SourceTimeUtc = DateTimeOffset.FromUnixTimeSeconds(ssboe).UtcDateTime.AddTicks(ns / 100L);
                         }
                         catch { e.Sequence = ssboe; e.SourceTimeUtc = DateTime.MinValue; }
