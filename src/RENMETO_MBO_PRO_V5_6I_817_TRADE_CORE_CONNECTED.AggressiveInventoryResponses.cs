@@ -257,7 +257,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                             : key.Contains("SWEEP") || key.Contains("ABS") || key.Contains("AGG") ? 6.0
                             : key.Contains("EXH") ? 5.0
                             : 6.0;
-            double volScale = V260Clamp(atrTicks / V410BtMinLots, 0.65, 1.80);
+            double volScale = V260Clamp(atrTicks / 20.0, 0.65, 1.80);
             expected = (typical + Math.Max(0.0, score - 65.0) * V354PersistenceWeight) * volScale;
             model = "HEURISTIC_SCORE_VOL_COLD_START";
             baselineSamples = Math.Max(contextStat.N, Math.Max(eventSess.N, eventStat.N));

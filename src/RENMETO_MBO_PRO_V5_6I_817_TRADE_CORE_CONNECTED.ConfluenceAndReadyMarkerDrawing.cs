@@ -137,7 +137,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             int layers = 0;
             double score = 0.0;
-            if(atEdgeNow) { layers++; score += V410BtMinLots + Math.Max(0.0, 8.0 - edgeDist); }
+            if(atEdgeNow) { layers++; score += 20.0 + Math.Max(0.0, 8.0 - edgeDist); }
             if(trueEvents >= 2) { layers++; score += Math.Min(28.0, trueEvents * 8.0 + (bullScore / 100.0) * 8.0); }
             if(anchoredHtf == side) { layers++; score += 12.0; }
             if(structureSide == side) { layers++; score += 9.0; }

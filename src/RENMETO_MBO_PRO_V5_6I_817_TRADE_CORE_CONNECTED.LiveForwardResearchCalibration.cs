@@ -241,7 +241,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (fam.Contains("DELTA_BAR_EDGE_CONTINUATION"))
                 d.FamilyPrior += 4.0;
             if (fam.Contains("CANONICAL_CONFLUENCE"))
-                d.FamilyPrior -= V356DMboSameSideEpisodeTicks;
+                d.FamilyPrior -= 14.0;
             if (fam.Contains("LADDER_IMBALANCE_CONTINUATION"))
                 d.FamilyPrior -= 13.0;
             if (fam.Contains("IMBALANCE_CONTINUATION_CORE"))
@@ -265,7 +265,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (eventCode.Contains("CVD") && phase.Contains("NY_MID"))
                 d.SessionAdjustment += 3.0;
             if (eventCode.Contains("EXH") && phase.Contains("NY_LATE"))
-                d.SessionAdjustment -= V356DMboSameSideEpisodeTicks;
+                d.SessionAdjustment -= 14.0;
             if ((eventCode.Contains("VN") || fam.Contains("VOLUME_NODE")) && phase.Contains("ASIA_AFTER"))
                 d.SessionAdjustment -= 15.0;
             if ((eventCode == "ABS" || eventCode.Contains("ABS")) && phase.Contains("LONDON"))
@@ -308,7 +308,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (rea.Contains("A1_SOFT"))
                 d.VetoPenalty += 18.0;
             if (rea.Contains("A2_MP8_WATCH"))
-                d.VetoPenalty += V410BtMinLots;
+                d.VetoPenalty += 20.0;
             if (rea.Contains("A35"))
                 d.VetoPenalty += 18.0;
             if (rea.Contains("A2_NEXT_OPEN"))
